@@ -1,0 +1,31 @@
+namespace TalbeLor.Core.Models;
+
+/// <summary>
+/// Flat colour or image under everything on the spread. Fill may override it.
+/// </summary>
+public sealed class SpreadBackground
+{
+    /// <summary>
+    /// White by default.
+    /// </summary>
+    public string ColorHex { get; set; } = "#FFFFFF";
+    /// <summary>
+    /// Null means no background image.
+    /// </summary>
+    public string? ImagePath { get; set; }
+    /// <summary>Whole-page fill (axure PS page background — rules.md §15a,
+    /// REQUIREMENTS.md 6.2 "card backgrounds"); overlays the flat <see cref="ColorHex"/>/
+    /// <see cref="ImagePath"/> channels. Null on data authored before the feature —
+    /// behaves as "none": the photo group's inherited fill shows through.</summary>
+    public PageFill? Fill { get; set; }
+
+    /// <summary>
+    /// Fill is cloned, so copies share no mutable state.
+    /// </summary>
+    public SpreadBackground Clone() => new()
+    {
+        ColorHex = ColorHex,
+        ImagePath = ImagePath,
+        Fill = Fill?.Clone()
+    };
+}

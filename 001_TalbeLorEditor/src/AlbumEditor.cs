@@ -554,13 +554,13 @@ public sealed class AlbumEditor
 
         // The palette callback is consulted only for the palette backgrounds, and only when one is
         // wired.
-        IReadOnlyList<Rgb>? palette = plan.Background is AutoBackground.Palette or AutoBackground.PaletteGradient
+        IReadOnlyList<Rgb>? palette = plan.Background is AutoBackground.Dominant or AutoBackground.DominantGradient
             ? CollagePalette?.Invoke(spread) : null;
         PageFill? fill = plan.Background switch
         {
-            AutoBackground.Solid => new PageFill { Kind = "solid", Color1 = plan.BackgroundColor },
+            AutoBackground.Fixed => new PageFill { Kind = "solid", Color1 = plan.BackgroundColor },
             _ when palette is { Count: > 0 } =>
-                plan.Background == AutoBackground.PaletteGradient && palette.Count > 1
+                plan.Background == AutoBackground.DominantGradient && palette.Count > 1
                     ? new PageFill { Kind = "gradient", Color1 = Hex(palette[0]), Color2 = Hex(palette[1]), Angle = 90 }
                     : new PageFill { Kind = "solid", Color1 = Hex(palette[0]) },
             _ => null,
@@ -1368,7 +1368,7 @@ public sealed class AlbumEditor
         {
             Id = NextUserTemplateId(name),
             Name = name,
-            Kind = LayoutKind.Template,
+            Kind = LayoutKind.User,
             Category = category,
             GapPt = spread.GapPt,
             AuthoredAspect = PageAspectFit.PageAspect(Album.SpreadWidthMm, Album.PageHeightMm),
@@ -2363,7 +2363,7 @@ public sealed class AlbumEditor
         List<LayoutDefinition> fitting = Layouts.Where(l => l.Slots.Count == count && ForThisPageShape(l)).ToList();
         // Slicing is tested only for kinds other than Template and Freeform.
         List<LayoutDefinition> unsliced = fitting
-            .Where(l => l.Kind == LayoutKind.Template || l.Kind == LayoutKind.Freeform || !LayoutSlicesPhotos(spread, l))
+            .Where(l => l.Kind == LayoutKind.User || l.Kind == LayoutKind.Freeform || !LayoutSlicesPhotos(spread, l))
             .ToList();
         List<double?> photos = PhotoAspects(spread, count);
         // If every layout would slice the photos, the slicing ones are offered rather than none.

@@ -30,7 +30,7 @@ public static class LayoutLibrary
         var layouts = new List<LayoutDefinition>();
         foreach (var layout in Read(Path.Combine(templatesFolder, "layouts.default.json")))
         {
-            layout.Kind = LayoutKind.Official;
+            layout.Kind = LayoutKind.System;
             layouts.Add(layout);
         }
         // Generated layouts only fill ids the default file leaves open; on a clash the file's
@@ -38,7 +38,7 @@ public static class LayoutLibrary
         foreach (var generated in CollageLayout.DefaultLayoutDefinitions())
             if (layouts.All(l => !string.Equals(l.Id, generated.Id, StringComparison.OrdinalIgnoreCase)))
             {
-                generated.Kind = LayoutKind.Official;
+                generated.Kind = LayoutKind.System;
                 layouts.Add(generated);
             }
 
@@ -50,7 +50,7 @@ public static class LayoutLibrary
                 var category = TitleCase(Path.GetFileNameWithoutExtension(file));
                 foreach (var layout in Read(file).Where(l => !string.IsNullOrWhiteSpace(l.Id) && l.Slots.Count > 0))
                 {
-                    layout.Kind = LayoutKind.Style;
+                    layout.Kind = LayoutKind.Trend;
                     if (string.IsNullOrWhiteSpace(layout.Category)) layout.Category = category;
                     // Each later tier removes any earlier layout with the same id, so the order is
                     // official, then trend, then art, then user, with the last one winning.

@@ -39,7 +39,7 @@ public sealed class ArtStore(string folder)
             var list = JsonSerializer.Deserialize<List<LayoutDefinition>>(File.ReadAllText(DesignsPath), Json) ?? [];
             // Every stored design is forced to Album kind whatever the file says.
             foreach (var d in list)
-                d.Kind = LayoutKind.Album;
+                d.Kind = LayoutKind.Art;
 
             // Entries without an id or without slots are dropped silently rather than failing the
             // load.
@@ -68,7 +68,7 @@ public sealed class ArtStore(string folder)
         design.ArtSlug = slug;
         design.ArtVersion = version;
         design.Id = LayoutIdFor(slug);
-        design.Kind = LayoutKind.Album;
+        design.Kind = LayoutKind.Art;
 
         var all = Load();
         // Matching on the id as well as the slug removes any entry already holding the art_ id, so

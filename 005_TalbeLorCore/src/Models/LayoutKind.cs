@@ -12,5 +12,9 @@ namespace TalbeLor.Core.Models
         Art,
         Trend,
         System,
+        /// <summary>
+        /// A page laid out freely from a design or mock-up rather than picked from a catalogue.
+        /// </summary>
+        Freeform,
     }
 }

@@ -14,7 +14,7 @@ namespace TalbeLor.Core.Models
     /// checkbox back and forth can't lose whatever the other mode's
     /// fill was configured with.</para>
     /// </summary>
-    public sealed class SpreadBackground
+    public sealed partial class SpreadBackground
     {
         /// <summary>
         /// No summary of its own; the class summary covers it. Flipping it only changes which fills
@@ -27,6 +27,9 @@ namespace TalbeLor.Core.Models
         /// </summary>
         public SpreadBackground Clone() => new()
         {
+            ColorHex = ColorHex,
+            ImagePath = ImagePath,
+            Fill = Fill?.Clone(),
             PerPage = PerPage,
             Whole = Whole?.Clone() ?? new(),
             Left = Left?.Clone() ?? new(),

@@ -3,7 +3,7 @@ namespace TalbeLor.Core.Models;
 /// <summary>
 /// Flat colour or image under everything on the spread. Fill may override it.
 /// </summary>
-public sealed class SpreadBackground
+public sealed partial class SpreadBackground
 {
     /// <summary>
     /// White by default.
@@ -19,13 +19,4 @@ public sealed class SpreadBackground
     /// behaves as "none": the photo group's inherited fill shows through.</summary>
     public PageFill? Fill { get; set; }
 
-    /// <summary>
-    /// Fill is cloned, so copies share no mutable state.
-    /// </summary>
-    public SpreadBackground Clone() => new()
-    {
-        ColorHex = ColorHex,
-        ImagePath = ImagePath,
-        Fill = Fill?.Clone()
-    };
 }

@@ -5,7 +5,7 @@ namespace TalbeLor.Core.Models;
 /// when it carries a <see cref="Param"/>: the editor then shows a matching input
 /// (text widget / photo picker) instead of editing <see cref="Text"/> directly.
 /// </summary>
-public sealed class TextItem
+public sealed partial class TextItem
 {
     /// <summary>
     /// Must be unique within the spread.
@@ -124,6 +124,11 @@ public sealed class TextItem
         AutoHeight = AutoHeight,
         AuthoredHeightMm = AuthoredHeightMm,
         Locked = Locked,
-        Z = Z
+        Z = Z,
+        Scale = Scale,
+        BorderPt = BorderPt,
+        BorderColorHex = BorderColorHex,
+        Bold = Bold,
+        Italic = Italic
     };
 }

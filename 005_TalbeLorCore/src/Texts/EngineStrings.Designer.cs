@@ -978,6 +978,15 @@ namespace TalbeLor.Core.Texts {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Trial watermark.
+        /// </summary>
+        public static string TrialWatermark {
+            get {
+                return ResourceManager.GetString("TrialWatermark", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Triangle.
         /// </summary>
         public static string Triangle {

@@ -154,7 +154,7 @@ public partial class AutoAlbumWindow : Window
     {
         SetBackground(sender == FixedButton ? AutoBackground.Fixed
                     : sender == DominantButton ? AutoBackground.Dominant
-                    : sender == GradientButton ? AutoBackground.Gradient
+                    : sender == GradientButton ? AutoBackground.DominantGradient
                     : AutoBackground.White);
     }
 
@@ -164,7 +164,7 @@ public partial class AutoAlbumWindow : Window
         WhiteButton.IsChecked = mode == AutoBackground.White;
         FixedButton.IsChecked = mode == AutoBackground.Fixed;
         DominantButton.IsChecked = mode == AutoBackground.Dominant;
-        GradientButton.IsChecked = mode == AutoBackground.Gradient;
+        GradientButton.IsChecked = mode == AutoBackground.DominantGradient;
         FixedColors.IsVisible = mode == AutoBackground.Fixed;
     }
 

@@ -114,10 +114,10 @@ public partial class LayoutPickerWindow : Window
             _opinions[choice.LayoutId] = choice.Opinion;
         }
         // A template she has hidden is not offered, but it has to be reachable.
-        var hidden = choices.Where(c => c.Opinion == TemplateOpinion.Hidden).ToList();
+        var hidden = choices.Where(c => c.Opinion == TemplateOpinion.Disliked).ToList();
         // Hidden choices go only to the collapsed hidden row. Everything else is split across the
         // ART block and the two standard rows, so each choice lands in exactly one place.
-        var candidates = choices.Where(c => c.Opinion != TemplateOpinion.Hidden).ToList();
+        var candidates = choices.Where(c => c.Opinion != TemplateOpinion.Disliked).ToList();
         // ART group (may be empty). It leads the list: gradient border, tinted fill,
         // paint-brush icon + ART title.
         _artChoices = candidates.Where(c => c.IsArt).ToList();
@@ -190,7 +190,7 @@ public partial class LayoutPickerWindow : Window
 
     void BuildFilterChips()
     {
-        foreach (var option in new[] { LayoutFilter.All, LayoutFilter.NoSquareFrame, LayoutFilter.FourOrThreeOnly })
+        foreach (var option in new[] { LayoutFilter.All, LayoutFilter.NoSquareFrames, LayoutFilter.Only3To2Frames })
         {
             var chip = new Border
             {
@@ -203,8 +203,8 @@ public partial class LayoutPickerWindow : Window
             };
             ToolTip.SetTip(chip, option switch
             {
-                LayoutFilter.NoSquareFrame => Strings.LeaveOutLayoutsThatHaveASquareFrame,
-                LayoutFilter.FourOrThreeOnly => Strings.OnlyLayoutsWhoseEveryFrameIs32Or23OnThePage,
+                LayoutFilter.NoSquareFrames => Strings.LeaveOutLayoutsThatHaveASquareFrame,
+                LayoutFilter.Only3To2Frames => Strings.OnlyLayoutsWhoseEveryFrameIs32Or23OnThePage,
                 _ => Strings.EveryLayoutForThisManyPhotos,
             });
             // Takes a per-iteration copy for the handler to close over.
@@ -461,7 +461,7 @@ public partial class LayoutPickerWindow : Window
             Padding = new Thickness(8),
             Margin = new Thickness(7),
             Cursor = new Cursor(StandardCursorType.Hand),
-            Opacity = choice.Opinion == TemplateOpinion.Hidden ? 0.45 : 1,
+            Opacity = choice.Opinion == TemplateOpinion.Disliked ? 0.45 : 1,
             Child = overlay,
         };
         tile.PointerEntered += (_, _) => { if (!choice.IsCurrent) { tile.BorderBrush = Accent; } };
@@ -484,7 +484,7 @@ public partial class LayoutPickerWindow : Window
             tile.PointerEntered += (_, _) => star.IsVisible = true;
             // On leaving the tile, the star stays shown only for favourites, read from the current
             // opinion rather than the one the tile started with.
-            tile.PointerExited += (_, _) => star.IsVisible = _opinions[choice.LayoutId] == TemplateOpinion.Favourite;
+            tile.PointerExited += (_, _) => star.IsVisible = _opinions[choice.LayoutId] == TemplateOpinion.Liked;
             tile.ContextMenu = BuildOpinionMenu(choice, tile, star);
         }
         return tile;
@@ -510,7 +510,7 @@ public partial class LayoutPickerWindow : Window
         };
         void Show()
         {
-            var favourite = _opinions[choice.LayoutId] == TemplateOpinion.Favourite;
+            var favourite = _opinions[choice.LayoutId] == TemplateOpinion.Liked;
             glyph.Text = favourite ? "★" : "☆";
             glyph.Foreground = favourite ? Accent : Muted;
             ToolTip.SetTip(badge, favourite ? Strings.FavouriteClickToRemoveTheStar : Strings.StarThisLayoutToSeeItFirst);
@@ -528,8 +528,8 @@ public partial class LayoutPickerWindow : Window
             // Handling the release stops the tile's own release handler from choosing the layout
             // when the star is clicked.
             e.Handled = true;
-            ApplyOpinion(choice, tile, _opinions[choice.LayoutId] == TemplateOpinion.Favourite
-                ? TemplateOpinion.Neutral : TemplateOpinion.Favourite);
+            ApplyOpinion(choice, tile, _opinions[choice.LayoutId] == TemplateOpinion.Liked
+                ? TemplateOpinion.None : TemplateOpinion.Liked);
             Show();
             // Stays visible after the click even when the star was just cleared, since the pointer
             // is still over the tile. Leaving the tile hides it again.
@@ -548,19 +548,19 @@ public partial class LayoutPickerWindow : Window
         menu.Opening += (_, _) =>
         {
             var opinion = _opinions[choice.LayoutId];
-            like.Header = opinion == TemplateOpinion.Favourite ? Strings.RemoveFromFavourites : Strings.AddToFavourites;
-            hide.Header = opinion == TemplateOpinion.Hidden ? Strings.OfferThisLayoutAgain : Strings.HideThisLayout;
+            like.Header = opinion == TemplateOpinion.Liked ? Strings.RemoveFromFavourites : Strings.AddToFavourites;
+            hide.Header = opinion == TemplateOpinion.Disliked ? Strings.OfferThisLayoutAgain : Strings.HideThisLayout;
         };
         like.Click += (_, _) =>
         {
             ApplyOpinion(choice, tile,
-                _opinions[choice.LayoutId] == TemplateOpinion.Favourite ? TemplateOpinion.Neutral : TemplateOpinion.Favourite);
+                _opinions[choice.LayoutId] == TemplateOpinion.Liked ? TemplateOpinion.None : TemplateOpinion.Liked);
             (star.Tag as Action)?.Invoke();
         };
         hide.Click += (_, _) =>
         {
             ApplyOpinion(choice, tile,
-                _opinions[choice.LayoutId] == TemplateOpinion.Hidden ? TemplateOpinion.Neutral : TemplateOpinion.Hidden);
+                _opinions[choice.LayoutId] == TemplateOpinion.Disliked ? TemplateOpinion.None : TemplateOpinion.Disliked);
             (star.Tag as Action)?.Invoke();
         };
         menu.Items.Add(like);
@@ -590,8 +590,8 @@ public partial class LayoutPickerWindow : Window
         _opinions[choice.LayoutId] = opinion;
         // Must match the opacity BuildTile gives hidden choices, so the look is the same whether a
         // tile was hidden before opening or during.
-        tile.Opacity = opinion == TemplateOpinion.Hidden ? 0.45 : 1;
-        ToolTip.SetTip(tile, opinion == TemplateOpinion.Hidden
+        tile.Opacity = opinion == TemplateOpinion.Disliked ? 0.45 : 1;
+        ToolTip.SetTip(tile, opinion == TemplateOpinion.Disliked
             ? Strings.HiddenItWillNotBeOfferedUntilYouBringItBack
             : null);
         _setOpinion?.Invoke(choice.LayoutId, opinion);

@@ -40,8 +40,8 @@ public sealed record LayoutChoice(
     // The picker's own filter.
     public bool Passes(LayoutFilter filter) => filter switch
     {
-        LayoutFilter.HidesSquare => !HasSquareFrame,
-        LayoutFilter.AllThirdTwo => AllFrames3To2,
+        LayoutFilter.NoSquareFrames => !HasSquareFrame,
+        LayoutFilter.Only3To2Frames => AllFrames3To2,
         _                        => true, // nothing hides
     };
 }

@@ -33,7 +33,7 @@ public partial class MainWindow : Window
             return false;
         }
         // Napred instaliranog seta (šablon koji je nastao iz njega ili zadnji preuzeti).
-        var layout = editor.Layouts.FirstOrDefault(l => l.Kind == LayoutKind.ArtCollage
+        var layout = editor.Layouts.FirstOrDefault(l => l.Kind == LayoutKind.Art
                                                       && string.Equals(l.ArtSlug, design.Slug, StringComparison.OrdinalIgnoreCase));
         if (layout is null)
         {
@@ -136,7 +136,7 @@ public partial class MainWindow : Window
     private bool CanRemoveTemplate(string layoutId) =>
         _session is { } s
         && (s.OwnTemplateIds.Contains(layoutId)
-            || s.Editor.Layouts.FirstOrDefault(l => l.Id == layoutId) is { Kind: LayoutKind.ArtCollage, ArtSlug: { } slug }
+            || s.Editor.Layouts.FirstOrDefault(l => l.Id == layoutId) is { Kind: LayoutKind.Art, ArtSlug: { } slug }
                && AlbumSession.Art.IsInstalled(slug));
 
     /// <summary>
@@ -151,7 +151,7 @@ public partial class MainWindow : Window
         // The permission is checked again here, because the layout list may have changed since the
         // menu was shown.
         if (layout is null || !CanRemoveTemplate(layoutId)) return false;
-        var isArt = layout.Kind == LayoutKind.ArtCollage;
+        var isArt = layout.Kind == LayoutKind.Art;
 
         if (!await InfoDialog.Confirm(owner, isArt ? Strings.RemoveThisDesign2 : Strings.DeleteThisTemplate2,
                 string.Format(Strings.WillBeRemovedFromYourTemplates, layout.Name) +
@@ -214,7 +214,7 @@ public partial class MainWindow : Window
     /// </summary>
     private List<string> KnownArtCollections() =>
         Editor?.Layouts
-              .Where(l => l.Kind == LayoutKind.ArtCollage && !string.IsNullOrWhiteSpace(l.Category))
+              .Where(l => l.Kind == LayoutKind.Art && !string.IsNullOrWhiteSpace(l.Category))
               .Select(l => l.Category!)
               .Distinct(StringComparer.OrdinalIgnoreCase)
               .OrderBy(c => c)

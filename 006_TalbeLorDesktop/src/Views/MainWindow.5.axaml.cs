@@ -198,10 +198,10 @@ public partial class MainWindow : Window
     }
 
     private void OnAlignLeft() => AlignSelected(FrameAlignment.AlignMode.Left);
-    private void OnAlignCenterX() => AlignSelected(FrameAlignment.AlignMode.CenterHorizontal);
+    private void OnAlignCenterX() => AlignSelected(FrameAlignment.AlignMode.HorizontalCentre);
     private void OnAlignRight() => AlignSelected(FrameAlignment.AlignMode.Right);
     private void OnAlignTop() => AlignSelected(FrameAlignment.AlignMode.Top);
-    private void OnAlignCenterY() => AlignSelected(FrameAlignment.AlignMode.CenterVertical);
+    private void OnAlignCenterY() => AlignSelected(FrameAlignment.AlignMode.VerticalCentre);
     private void OnAlignBottom() => AlignSelected(FrameAlignment.AlignMode.Bottom);
     private void OnDistributeH() => DistributeSelected(true);
     private void OnDistributeV() => DistributeSelected(false);

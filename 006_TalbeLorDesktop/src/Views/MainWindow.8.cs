@@ -169,7 +169,7 @@ public partial class MainWindow : Window
     private async Task SaveOwnTemplateAsync()
     {
         if (_session is not { } s || Editor is not { } ed || CurrentSpread is not { } spread) return;
-        var collections = ed.Layouts.Where(l => l.Kind == LayoutKind.Collage && !string.IsNullOrWhiteSpace(l.Category))
+        var collections = ed.Layouts.Where(l => l.Kind == LayoutKind.User && !string.IsNullOrWhiteSpace(l.Category))
             .Select(l => l.Category!).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(c => c).ToList();
         var named = await new TemplateNameDialog(string.Format(Strings.MyTemplate, spread.Items.Count), collections).ShowDialog<(string, string)?>(this);
         // A cancelled dialog returns null and nothing is saved.

@@ -133,11 +133,11 @@ public partial class MainWindow : Window
 
         AlignButton.Flyout = _alignMenu;
         Item(Strings.AlignLeft, () => AlignSelected(FrameAlignment.AlignMode.Left), AlignIcon(FrameAlignment.AlignMode.Left));
-        Item(Strings.AlignCentresHorizontally, () => AlignSelected(FrameAlignment.AlignMode.CentreHorizontal), AlignIcon(FrameAlignment.AlignMode.CentreHorizontal));
+        Item(Strings.AlignCentresHorizontally, () => AlignSelected(FrameAlignment.AlignMode.HorizontalCentre), AlignIcon(FrameAlignment.AlignMode.HorizontalCentre));
         Item(Strings.AlignRight, () => AlignSelected(FrameAlignment.AlignMode.Right), AlignIcon(FrameAlignment.AlignMode.Right));
         _alignMenu.Items.Add(new Separator());
         Item(Strings.AlignTop, () => AlignSelected(FrameAlignment.AlignMode.Top), AlignIcon(FrameAlignment.AlignMode.Top));
-        Item(Strings.AlignCentresVertically, () => AlignSelected(FrameAlignment.AlignMode.CentreVertical), AlignIcon(FrameAlignment.AlignMode.CentreVertical));
+        Item(Strings.AlignCentresVertically, () => AlignSelected(FrameAlignment.AlignMode.VerticalCentre), AlignIcon(FrameAlignment.AlignMode.VerticalCentre));
         Item(Strings.AlignBottom, () => AlignSelected(FrameAlignment.AlignMode.Bottom), AlignIcon(FrameAlignment.AlignMode.Bottom));
         _alignMenu.Items.Add(new Separator());
         Item(Strings.DistributeHorizontally, () => DistributeSelected(true), DistributeIcon(true));
@@ -164,7 +164,7 @@ public partial class MainWindow : Window
                 Bar(3, 2, 13, 4, AlignBarBrush);
                 Bar(3, 8, 8, 4, AlignBarBrush);
                 break;
-            case FrameAlignment.AlignMode.CentreHorizontal:
+            case FrameAlignment.AlignMode.HorizontalCentre:
                 // Both bars share the centre x of 9: 2.5 + 13/2 = 9 and 5 + 8/2 = 9.
                 Bar(8.25, 0, 1.5, 14, AlignRuleBrush);
                 Bar(2.5, 2, 13, 4, AlignBarBrush);
@@ -180,7 +180,7 @@ public partial class MainWindow : Window
                 Bar(3, 3, 4, 11, AlignBarBrush);
                 Bar(11, 3, 4, 7, AlignBarBrush);
                 break;
-            case FrameAlignment.AlignMode.CentreVertical:
+            case FrameAlignment.AlignMode.VerticalCentre:
                 Bar(0, 6.25, 18, 1.5, AlignRuleBrush);
                 // Both bars share the centre y of 7: 1.5 + 11/2 = 7 and 3.5 + 7/2 = 7.
                 Bar(3, 1.5, 4, 11, AlignBarBrush);

@@ -81,7 +81,7 @@ public static class FrameAlignment
     }
 
     /// <summary>Smallest rectangle holding every one of <paramref name="rects"/>.</summary>
-    private static FrameRect Bounds(IEnumerable<FrameRect> rects)
+    public static FrameRect Bounds(IEnumerable<FrameRect> rects)
     {
         double minX = double.MaxValue;
         double minY = double.MaxValue;

@@ -150,8 +150,8 @@ public sealed class LayersPanel : UserControl
                     if (line.Length == 0) line = Strings.EmptyText;
                     Add(Row(Glyph("T"), line, ReferenceEquals(selected, text),
                         text,
-                        () => editor.RestackAcross(spread, text, ZMove.Up),
-                        () => editor.RestackAcross(spread, text, ZMove.Down),
+                        () => editor.RestackAcross(spread, text, ZMove.Forward),
+                        () => editor.RestackAcross(spread, text, ZMove.Backward),
                         isTop, isBase), text);
                     break;
 
@@ -163,8 +163,8 @@ public sealed class LayersPanel : UserControl
                         element.IsShape
                             ? AlbumEditor.ShapeName(element) : Path.GetFileName(element.Path),
                         ReferenceEquals(selected, element), element,
-                        () => editor.RestackAcross(spread, element, ZMove.Up),
-                        () => editor.RestackAcross(spread, element, ZMove.Down),
+                        () => editor.RestackAcross(spread, element, ZMove.Forward),
+                        () => editor.RestackAcross(spread, element, ZMove.Backward),
                         isTop, isBase,
                         locked: (element.Locked, () => Toggle(() => element.Locked = !element.Locked))), element);
                     break;
@@ -186,8 +186,8 @@ public sealed class LayersPanel : UserControl
                     Add(Row(thumb,
                         photo?.FileName ?? string.Format(Strings.EmptyFrame, spread.Items.IndexOf(frame) + 1),
                         selectedFrames.Contains(frame), frame,
-                        () => editor.RestackAcross(spread, frame, ZMove.Up),
-                        () => editor.RestackAcross(spread, frame, ZMove.Down),
+                        () => editor.RestackAcross(spread, frame, ZMove.Forward),
+                        () => editor.RestackAcross(spread, frame, ZMove.Backward),
                         isTop, isBase,
                         locked: (frame.Locked, () => Toggle(() => frame.Locked = !frame.Locked)),
                         hidden: (frame.IsHidden, () => Toggle(() => frame.IsHidden = !frame.IsHidden))),

@@ -418,7 +418,7 @@ public partial class MainWindow : Window
         Spread.AddCollageRequested += side =>
         {
             if (_session is null || Editor is not { } editor) return;
-            AfterEdit(new EditResult(EditOutcome.Ok, 0, 0, 0, 0, 0, 0,
+            AfterEdit(new EditResult(EditOutcome.Done, 0, 0, 0, 0, 0, 0,
                 editor.AddEmptyCollage(side < 0 ? -1 : _session.Project.Spreads.Count - 1)), true, null, null);
         };
         Spread.CoverRequested += () => CoverCommandAsync("edit");

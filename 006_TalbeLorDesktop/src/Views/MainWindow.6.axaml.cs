@@ -59,8 +59,8 @@ public partial class MainWindow : Window
         Add(TalbeLor.Desktop.Texts.Strings.StartTheFramingAgain, () => ResetFraming([.. Spread.SelectedFrames]));
         Add(TalbeLor.Desktop.Texts.Strings.BringToTheFront, () => Restack(box, ZMove.Front));
         Add(TalbeLor.Desktop.Texts.Strings.PushToTheBack, () => Restack(box, ZMove.Back));
-        Add(TalbeLor.Desktop.Texts.Strings.BringForward, () => Restack(box, ZMove.Up));
-        Add(TalbeLor.Desktop.Texts.Strings.SendBackward, () => Restack(box, ZMove.Down));
+        Add(TalbeLor.Desktop.Texts.Strings.BringForward, () => Restack(box, ZMove.Forward));
+        Add(TalbeLor.Desktop.Texts.Strings.SendBackward, () => Restack(box, ZMove.Backward));
         // Both paste entries share one method; the flag chooses a copy over a duplicate.
         Add(TalbeLor.Desktop.Texts.Strings.CopyHere, () => PasteFrames(copy: true));
         Add(TalbeLor.Desktop.Texts.Strings.ClearTheFrame, () => EmptyFrame(box));

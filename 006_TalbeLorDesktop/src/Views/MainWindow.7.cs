@@ -121,7 +121,7 @@ public partial class MainWindow : Window
         double pageAspect = PageAspectFit.PageAspect(album.SpreadWidthMm, album.PageHeightMm);
         // Presentable layouts come first and hidden ones after, each group in category order. The
         // callback applies a layout as a preview, guarded against photos being cropped off.
-        LayoutPickerWindow picker = new LayoutPickerWindow(LayoutCatalog.InCategoryOrder(options).Concat(LayoutCatalog.InCategoryOrder(hidden)).Select(layout => new LayoutChoice(layout, photos, pageAspect)).ToList(), count, session.Project, _thumbnails, LayoutMatcher.Summary(photos), async (id, opinion) => await session.ApplyUnlessPhotosCropOffAsync(spread, editor.ApplyLayout(spread, id, null, opinion), new ApplyOptions(true, detail: new PhotosCropOffCollage(photos.Count))), editor.Filter, filter => editor.Filter = filter, CanRemoveTemplate, RemoveTemplateAsync);
+        LayoutPickerWindow picker = new LayoutPickerWindow(LayoutCatalog.InCategoryOrder(options).Concat(LayoutCatalog.InCategoryOrder(hidden)).Select(layout => new LayoutChoice(layout, photos, pageAspect)).ToList(), count, session.Project, _thumbnails, LayoutMatcher.Summary(photos), async (id, opinion) => await session.ApplyUnlessPhotosCropOffAsync(spread, editor.ApplyLayout(spread, id, opinion), new ApplyOptions(true, detail: new PhotosCropOffCollage(photos.Count))), editor.Filter, filter => editor.Filter = filter, CanRemoveTemplate, RemoveTemplateAsync);
         string chosen = await picker.ShowDialog<string>(this);
         // A null result means the picker was cancelled, and the collage is left as it was.
         if (chosen is null) return;

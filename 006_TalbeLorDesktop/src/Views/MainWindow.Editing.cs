@@ -104,7 +104,7 @@ public partial class MainWindow
         // A drop can overflow the mockup's frames, so "does it fit?" has two honest answers. Ask the
         // person rather than deciding: keeping one photo per page changes the photo count, and flowing
         // them on adds pages. This mirrors the frame asking when it is dropped too many photos onto.
-        if (result.Outcome == EditOutcome.MockupOverflow && spread is not null && dropped is not null
+        if (result.Outcome == EditOutcome.MockupFull && spread is not null && dropped is not null
             && Editor is { } mockups && mockups.PlanMockupOverflow(spread, dropped) is { } overflow)
         {
             // A one-based page number for the dialog. For a spread that is not in the project,
@@ -141,7 +141,7 @@ public partial class MainWindow
         {
             // Noticing the standout is the whole point, and the dialog's illustration carries that now
             // instead of the band beside the box.
-            await InfoDialog.Show(this, message, advice, result.Outcome == EditOutcome.WillStandOut
+            await InfoDialog.Show(this, message, advice, result.Outcome == EditOutcome.OrientationClash
                 ? InfoIllustration.PhotoStandsOut
                 : InfoIllustration.PhotoIsNearTheEdge);
         }
@@ -243,17 +243,17 @@ public partial class MainWindow
             case "export-social": await ExportForSocialAsync(index); return;
             case "add":
                 // The editor returns the new collage's index, which becomes the current one.
-                AfterEdit(new EditResult(EditOutcome.Changed, 0, 0, 0, 0, 0, 0, editor.AddEmptyCollage(index)), structural: true);
+                AfterEdit(new EditResult(EditOutcome.Done, 0, 0, 0, 0, 0, 0, editor.AddEmptyCollage(index)), structural: true);
                 break;
             case "duplicate":
-                AfterEdit(new EditResult(EditOutcome.Changed, 0, 0, 0, 0, 0, 0, editor.DuplicateCollage(index)), structural: true);
+                AfterEdit(new EditResult(EditOutcome.Done, 0, 0, 0, 0, 0, 0, editor.DuplicateCollage(index)), structural: true);
                 break;
             case "left" or "right":
                 var moved = editor.MoveCollage(index, command == "left" ? index - 1 : index + 1);
                 // A returned index equal to the old one means the collage could not move, as at
                 // either end, so nothing is refreshed.
                 if (moved == index) break;
-                AfterEdit(new EditResult(EditOutcome.Changed, 0, 0, 0, 0, 0, 0, moved), structural: true);
+                AfterEdit(new EditResult(EditOutcome.Done, 0, 0, 0, 0, 0, 0, moved), structural: true);
                 break;
             case "delete":
                 var spread = session.Project.Spreads[index];

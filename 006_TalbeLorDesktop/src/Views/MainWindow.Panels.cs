@@ -229,7 +229,7 @@ public partial class MainWindow
         // or repeated arrows undo as one step. _lastNudgeUtc only moves when a nudge actually
         // changed something.
         if (editor.NudgeFrames(spread, Spread.SelectedFrames.ToList(), dxMm, dyMm,
-            startsGesture: now - _lastNudgeUtc > TimeSpan.FromSeconds(1)))
+            newStep: now - _lastNudgeUtc > TimeSpan.FromSeconds(1)))
         {
             _lastNudgeUtc = now;
             AfterFrameEdit();
@@ -289,10 +289,10 @@ public partial class MainWindow
             Add(Strings.ReframePhoto, () => Spread.SetReframe(box), hasPhoto);
             Add(Strings.ResetFraming, () => ResetFraming(new[] { box }), hasPhoto);
             items.Add(new Separator());
-            Add(Strings.BringToFront, () => Restack(box, ZMove.BringToFront), true);
+            Add(Strings.BringToFront, () => Restack(box, ZMove.Front), true);
             Add(Strings.BringForward, () => Restack(box, ZMove.Forward), true);
             Add(Strings.SendBackward, () => Restack(box, ZMove.Backward), true);
-            Add(Strings.SendToBack, () => Restack(box, ZMove.SendToBack), true);
+            Add(Strings.SendToBack, () => Restack(box, ZMove.Back), true);
             items.Add(new Separator());
             Add(Strings.Copy, CopyFrames, true);
             Add(Strings.Duplicate, () => PasteFrames(duplicate : true), true);

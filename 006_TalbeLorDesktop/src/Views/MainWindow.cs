@@ -390,9 +390,9 @@ namespace TalbeLor.Desktop.Views
             // passing the old list would apply groups computed before the crowding change.
             var result = Editor.ApplyTimelineGroups(regroup(Editor), focus);
 
-            // A DidNotFit result is only offered to the user when its collage maps to a spread
+            // A NeedsCrowdingConsent result is only offered to the user when its collage maps to a spread
             // number; otherwise it falls through and is applied as it stands by AfterEdit.
-            if (result.Outcome == EditOutcome.DidNotFit && Editor.SpreadNumber(result.CollageNumber) is { } crowded)
+            if (result.Outcome == EditOutcome.NeedsCrowdingConsent && Editor.SpreadNumber(result.CollageNumber) is { } crowded)
             {
                 var message = EditorMessages.Describe(result, Texts.Strings.Timeline);
                 if (!await InfoDialog.Confirm(this, message!.Value.Title, message.Value.Suggestion,
@@ -404,9 +404,9 @@ namespace TalbeLor.Desktop.Views
                 Editor.AllowCrowding(crowded);
                 result = Editor.ApplyTimelineGroups(regroup(Editor), focus);
             }
-            // A CouldNotRead result stops here only when it has a message to show; without one it
+            // A GroupingMismatch result stops here only when it has a message to show; without one it
             // still reaches AfterEdit.
-            if (result.Outcome == EditOutcome.CouldNotRead)
+            if (result.Outcome == EditOutcome.GroupingMismatch)
             {
                 var message = EditorMessages.Describe(result, Texts.Strings.Timeline);
                 if (message != null)

@@ -287,7 +287,7 @@ public sealed partial class SpreadView : Control
     // The same eight grips as a single frame, over the rectangle the group makes.
     private Avalonia.Rect GroupScreenRect()
     {
-        var bounds = FrameGestures.Bounds(_selection.Select(FrameRect.Of));
+        var bounds = FrameAlignment.Bounds(_selection.Select(FrameRect.Of));
         var page = Display();
         var per = PxPerMm;
         return new Avalonia.Rect(
@@ -470,7 +470,7 @@ public sealed partial class SpreadView : Control
                 // Only unlocked frames still on this spread are recorded, so a stale selection
                 // cannot be moved.
                 _startRects = _selection.Where(b => !b.Locked && spread.Items.Contains(b)).ToDictionary(b => b.Id, FrameRect.Of);
-                _groupStart = FrameGestures.Bounds(_startRects.Values);
+                _groupStart = FrameAlignment.Bounds(_startRects.Values);
                 break;
             case GestureKind.Resize:
                 _startRects = _selection.Take(1).ToDictionary(b => b.Id, FrameRect.Of);

@@ -46,7 +46,10 @@ public class FrameGesturesTests
     [Fact]
     public void Resize_StopsAtTheMinimumAndTheEdgeAndCanKeepTheShape()
     {
-        FrameGestures.Resize(_spread, "a", Rect(_a), "R", -200, 0, false, false, false, Surface, 3, 3);
+        var guide = FrameGestures.Resize(_spread, "a", Rect(_a), "R", 78, 0, false, true, false, Surface, 3, 3);
+        Assert.Equal((180, 200), (_a.WidthMm, guide.GuideX!.Value.PosMm));
+
+        FrameGestures.Resize(_spread, "a", new FrameRect(20, 20, 100, 80), "R", -200, 0, false, false, false, Surface, 3, 3);
         Assert.Equal(new FrameRect(20, 20, AlbumEditor.MinFrameMm, 80), Rect(_a));
 
         FrameGestures.Resize(_spread, "a", new FrameRect(20, 20, 100, 80), "LT", -50, -5, false, false, false, Surface, 3, 3);

@@ -28,7 +28,7 @@ internal static class TestAlbum
             });
         }
 
-        var editor = new AlbumEditor(project, Layouts);
+        var editor = new AlbumEditor(project, [.. Layouts]);
         if (photos > 0) editor.BuildAutoAlbum(new AutoBuildPlan(collages, true, true, AutoDensity.Medium));
         editor.History.Clear();
         return editor;

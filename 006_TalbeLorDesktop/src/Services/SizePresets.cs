@@ -8,7 +8,7 @@ using TalbeLor.Storage;
 namespace TalbeLor.Desktop.Services;
 
 /// <summary>A named page size that might be useful for several albums.</summary>
-public sealed record SizePreset(string Name, double W, double H, double? BleedMm, double? SafeMm, int? Dpi);
+public sealed record SizePreset(string Name, double W, double H, double? BleedMm = null, double? SafeMm = null, int? Dpi = null);
 
 /// <summary>
 /// Size presets that exist outside this album's project file. A damaged or locked file yields an

@@ -147,8 +147,8 @@ public static class Themes
         // The logo follows brightness, not the palette name, so any light palette gets the
         // dark-ink logo.
         resources["LogoImage"] = new Bitmap(AssetLoader.Open(new Uri(light
-            ? "avares://LAYON/Assets/logoprogram-light.png"
-            : "avares://LAYON/Assets/logoprogram.png")));
+            ? "avares://GALREVIK/Assets/logoprogram-light.png"
+            : "avares://GALREVIK/Assets/logoprogram.png")));
         // The theme variant is set after every brush so built-in controls and chrome brushes
         // switch together.
         app.RequestedThemeVariant = light ? ThemeVariant.Light : ThemeVariant.Dark;

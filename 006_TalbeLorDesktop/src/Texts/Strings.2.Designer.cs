@@ -187,6 +187,12 @@ namespace TalbeLor.Desktop.Texts {
             }
         }
         
+        public static string ClearTheFrame {
+            get {
+                return ResourceManager.GetString("ClearTheFrame", resourceCulture);
+            }
+        }
+        
         public static string ClickALayoutToUseItMarksAFavouriteShownFirst {
             get {
                 return ResourceManager.GetString("ClickALayoutToUseItMarksAFavouriteShownFirst", resourceCulture);
@@ -421,6 +427,12 @@ namespace TalbeLor.Desktop.Texts {
             }
         }
         
+        public static string CollapsedTag {
+            get {
+                return ResourceManager.GetString("CollapsedTag", resourceCulture);
+            }
+        }
+        
         public static string CollectionTheGroupInTheGalleryAndThePicker {
             get {
                 return ResourceManager.GetString("CollectionTheGroupInTheGalleryAndThePicker", resourceCulture);
@@ -502,6 +514,12 @@ namespace TalbeLor.Desktop.Texts {
         public static string Copy {
             get {
                 return ResourceManager.GetString("Copy", resourceCulture);
+            }
+        }
+        
+        public static string CopyHere {
+            get {
+                return ResourceManager.GetString("CopyHere", resourceCulture);
             }
         }
         
@@ -1048,6 +1066,12 @@ namespace TalbeLor.Desktop.Texts {
         public static string Duplicate {
             get {
                 return ResourceManager.GetString("Duplicate", resourceCulture);
+            }
+        }
+        
+        public static string DuplicateHere {
+            get {
+                return ResourceManager.GetString("DuplicateHere", resourceCulture);
             }
         }
         

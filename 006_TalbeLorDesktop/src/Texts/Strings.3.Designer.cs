@@ -446,6 +446,12 @@ namespace TalbeLor.Desktop.Texts {
             }
         }
         
+        public static string FramingSetInside {
+            get {
+                return ResourceManager.GetString("FramingSetInside", resourceCulture);
+            }
+        }
+        
         public static string FreeFrameCountOne {
             get {
                 return Strings.ResourceManager.GetString("FreeFrameCountOne", resourceCulture);
@@ -1046,6 +1052,12 @@ namespace TalbeLor.Desktop.Texts {
             }
         }
         
+        public static string KeepTheChangedOnes {
+            get {
+                return ResourceManager.GetString("KeepTheChangedOnes", resourceCulture);
+            }
+        }
+        
         public static string KeepTheFirst {
             get {
                 return Strings.ResourceManager.GetString("KeepTheFirst", resourceCulture);
@@ -1073,6 +1085,12 @@ namespace TalbeLor.Desktop.Texts {
         public static string KeepThePhotosTheyGoIntoItsFramesAndStayFree {
             get {
                 return Strings.ResourceManager.GetString("KeepThePhotosTheyGoIntoItsFramesAndStayFree", resourceCulture);
+            }
+        }
+        
+        public static string KeepThisDesignForLater {
+            get {
+                return ResourceManager.GetString("KeepThisDesignForLater", resourceCulture);
             }
         }
         

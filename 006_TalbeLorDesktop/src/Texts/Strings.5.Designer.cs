@@ -196,6 +196,12 @@ namespace TalbeLor.Desktop.Texts {
             }
         }
         
+        public static string PostThis {
+            get {
+                return ResourceManager.GetString("PostThis", resourceCulture);
+            }
+        }
+        
         public static string Preparing {
             get {
                 return ResourceManager.GetString("Preparing", resourceCulture);
@@ -406,6 +412,12 @@ namespace TalbeLor.Desktop.Texts {
             }
         }
         
+        public static string PublishAlbumShowcase {
+            get {
+                return ResourceManager.GetString("PublishAlbumShowcase", resourceCulture);
+            }
+        }
+        
         public static string PublishAlbumSummary {
             get {
                 return ResourceManager.GetString("PublishAlbumSummary", resourceCulture);
@@ -445,6 +457,12 @@ namespace TalbeLor.Desktop.Texts {
         public static string PublishingToART {
             get {
                 return ResourceManager.GetString("PublishingToART", resourceCulture);
+            }
+        }
+        
+        public static string PublishShowcase {
+            get {
+                return ResourceManager.GetString("PublishShowcase", resourceCulture);
             }
         }
         

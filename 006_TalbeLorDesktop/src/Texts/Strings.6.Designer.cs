@@ -238,6 +238,12 @@ namespace TalbeLor.Desktop.Texts {
             }
         }
         
+        public static string SThePhotosReReadFromDiskAndTheDesigns {
+            get {
+                return ResourceManager.GetString("SThePhotosReReadFromDiskAndTheDesigns", resourceCulture);
+            }
+        }
+        
         public static string Straight {
             get {
                 return ResourceManager.GetString("Straight", resourceCulture);
@@ -376,6 +382,12 @@ namespace TalbeLor.Desktop.Texts {
             }
         }
         
+        public static string TakeTheOriginal {
+            get {
+                return ResourceManager.GetString("TakeTheOriginal", resourceCulture);
+            }
+        }
+        
         public static string TellUsWhatWentWrongAndWeLlReplyByEmail {
             get {
                 return ResourceManager.GetString("TellUsWhatWentWrongAndWeLlReplyByEmail", resourceCulture);
@@ -511,6 +523,18 @@ namespace TalbeLor.Desktop.Texts {
         public static string TheAlbumHasNoSpreadsToSend {
             get {
                 return ResourceManager.GetString("TheAlbumHasNoSpreadsToSend", resourceCulture);
+            }
+        }
+        
+        public static string TheAlbumPictureCouldnTBeRendered {
+            get {
+                return ResourceManager.GetString("TheAlbumPictureCouldnTBeRendered", resourceCulture);
+            }
+        }
+        
+        public static string TheAlbumPictureCouldnTBeSaved {
+            get {
+                return ResourceManager.GetString("TheAlbumPictureCouldnTBeSaved", resourceCulture);
             }
         }
         

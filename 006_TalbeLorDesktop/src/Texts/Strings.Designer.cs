@@ -160,6 +160,12 @@ namespace TalbeLor.Desktop.Texts {
             }
         }
         
+        public static string AddAPhotoHere {
+            get {
+                return ResourceManager.GetString("AddAPhotoHere", resourceCulture);
+            }
+        }
+        
         public static string AddAPNGMask {
             get {
                 return ResourceManager.GetString("AddAPNGMask", resourceCulture);
@@ -799,6 +805,18 @@ namespace TalbeLor.Desktop.Texts {
         public static string ARTDesignsMadeByGALREVIKPageDesignsForYour {
             get {
                 return ResourceManager.GetString("ARTDesignsMadeByGALREVIKPageDesignsForYour", resourceCulture);
+            }
+        }
+        
+        public static string ArtGalleryShowcase {
+            get {
+                return ResourceManager.GetString("ArtGalleryShowcase", resourceCulture);
+            }
+        }
+        
+        public static string ArtGalleryShowcaseWithARandomDesign {
+            get {
+                return ResourceManager.GetString("ArtGalleryShowcaseWithARandomDesign", resourceCulture);
             }
         }
         

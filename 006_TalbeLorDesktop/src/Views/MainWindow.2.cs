@@ -136,7 +136,7 @@ public partial class MainWindow : Window
                 LicenseState.Current = result.License;
                 break;
             case GateOutcome.Invalid:
-                await InfoDialog.Show(this, Strings.GALREVIKLicense, result.Message ?? Strings.TheLicenseCouldNotBeChecked, InfoIllustration.None);
+                await InfoDialog.Show(this, Strings.LAYONLicense, result.Message ?? Strings.TheLicenseCouldNotBeChecked, InfoIllustration.None);
                 // Set before Close so OnClosing lets the window go without asking about unsaved
                 // work.
                 _closingConfirmed = true;
@@ -410,7 +410,7 @@ public partial class MainWindow : Window
         HeaderBar.IsVisible = _session is not null;
         if (_session is null) { Title = "GALREVIK"; AlbumTitle.Text = AlbumSpec.Text = ""; return; }
         var dirty = _session.IsDirty ? "• " : "";
-        Title = string.Format(Strings.GALREVIK2, dirty, _session.Name); AlbumTitle.Text = $"{dirty}{_session.Name}"; AlbumSpec.Text = Language.Count(count, Strings.CollageCountOne, Strings.CollageCountOther);
+        Title = string.Format(Strings.LAYON2, dirty, _session.Name); AlbumTitle.Text = $"{dirty}{_session.Name}"; AlbumSpec.Text = Language.Count(count, Strings.CollageCountOne, Strings.CollageCountOther);
 
         var photos = _session.CountUsage().Count;
         var total = _session.Project.Photos.Count;

@@ -195,12 +195,12 @@ public partial class MainWindow
         if (!OperatingSystem.IsMacOS())
         {
             yield return MenuEntry.Separator;
-            yield return new MenuEntry(Strings.AboutLAYON2, () => { _ = ShowAboutAsync(); });
+            yield return new MenuEntry(Strings.AboutGALREVIK2, () => { _ = ShowAboutAsync(); });
         }
     }
 
     private async System.Threading.Tasks.Task ShowAboutAsync()
-        => await InfoDialog.Show(this, Strings.AboutLAYON,
+        => await InfoDialog.Show(this, Strings.AboutGALREVIK,
             string.Format(Strings.LAYON20PreviewVersionProfessionalAlbumDesign,
                 ServiceHost.AppVersion, ServiceHost.OsInfo), InfoIllustration.None);
 

@@ -341,7 +341,7 @@ public partial class MainWindow : Window
         switch (state)
         {
             case UpdateCheck.UpToDate:
-                await InfoDialog.Show(this, Strings.YouReUpToDate, string.Format(Strings.GALREVIKIsTheNewestVersion, ServiceHost.AppVersion), InfoIllustration.None);
+                await InfoDialog.Show(this, Strings.YouReUpToDate, string.Format(Strings.LAYONIsTheNewestVersion, ServiceHost.AppVersion), InfoIllustration.None);
                 break;
             case UpdateCheck.Available when found != null:
                 await PresentUpdateAsync(found);

@@ -20,7 +20,6 @@ using TalbeLor.Editor;
 using TalbeLor.Services;
 using TalbeLor.Services.Licensing;
 using static TalbeLor.Desktop.Services.AlbumSession;
-using static TalbeLor.Desktop.Services.Receipts;
 
 namespace TalbeLor.Desktop.Views;
 

@@ -39,10 +39,10 @@ public partial class MainWindow : Window
         // need a current spread.
         if (_session is not null)
         {
-            Add(TalbeLor.Desktop.Texts.Strings.SendToClient, () => SendForApprovalAsync(), _session is not null);
-            Add(TalbeLor.Desktop.Texts.Strings.ProofDashboard, () => OpenProofingDashboardAsync(), CurrentSpread is not null);
+            Add(TalbeLor.Desktop.Texts.Strings.SendForClientApproval, () => SendForApprovalAsync(), _session is not null);
+            Add(TalbeLor.Desktop.Texts.Strings.ProofingDashboard, () => OpenProofingDashboardAsync(), CurrentSpread is not null);
             // Toggles the flag, so clicking again hides the numbers.
-            Add(TalbeLor.Desktop.Texts.Strings.ShowNumbers, () => SetShowProofNumbers(!_showProofNumbers, []), CurrentSpread is not null);
+            Add(TalbeLor.Desktop.Texts.Strings.ShowClientPhotoNumbers, () => SetShowProofNumbers(!_showProofNumbers, []), CurrentSpread is not null);
         }
     }
 
@@ -56,9 +56,9 @@ public partial class MainWindow : Window
         }
         Add(TalbeLor.Desktop.Texts.Strings.FramingSetInside, () => Spread.SetReframe(box));
         // Resets every selected frame, not only the one right-clicked.
-        Add(TalbeLor.Desktop.Texts.Strings.StartTheFramingAgain, () => ResetFraming([.. Spread.SelectedFrames]));
-        Add(TalbeLor.Desktop.Texts.Strings.BringToTheFront, () => Restack(box, ZMove.Front));
-        Add(TalbeLor.Desktop.Texts.Strings.PushToTheBack, () => Restack(box, ZMove.Back));
+        Add(TalbeLor.Desktop.Texts.Strings.ResetFraming, () => ResetFraming([.. Spread.SelectedFrames]));
+        Add(TalbeLor.Desktop.Texts.Strings.BringToFront, () => Restack(box, ZMove.Front));
+        Add(TalbeLor.Desktop.Texts.Strings.SendToBack, () => Restack(box, ZMove.Back));
         Add(TalbeLor.Desktop.Texts.Strings.BringForward, () => Restack(box, ZMove.Up));
         Add(TalbeLor.Desktop.Texts.Strings.SendBackward, () => Restack(box, ZMove.Down));
         // Both paste entries share one method; the flag chooses a copy over a duplicate.
@@ -67,7 +67,7 @@ public partial class MainWindow : Window
         // Reuses the toolbar handler, passing no sender and fresh event args.
         Add(TalbeLor.Desktop.Texts.Strings.AddAPhotoHere, () => AddFrame_Click(null, new RoutedEventArgs()));
         Add(TalbeLor.Desktop.Texts.Strings.DuplicateHere, () => PasteFrames(false));
-        Add(TalbeLor.Desktop.Texts.Strings.SelectAll, () =>
+        Add(TalbeLor.Desktop.Texts.Strings.SelectAllFrames, () =>
         {
             if (CurrentSpread is { } s)
             {
@@ -77,7 +77,7 @@ public partial class MainWindow : Window
             }
         });
         // Exports and posts act on the current index, not on the spread holding the clicked frame.
-        Add(TalbeLor.Desktop.Texts.Strings.ExportThisCollage, () => ExportAsync(_index));
+        Add(TalbeLor.Desktop.Texts.Strings.ExportThisCollagePrint, () => ExportAsync(_index));
         Add(TalbeLor.Desktop.Texts.Strings.PostThis, () => ExportForSocialAsync(_index));
     }
 
@@ -116,7 +116,7 @@ public partial class MainWindow : Window
         yield return new MenuEntry(TalbeLor.Desktop.Texts.Strings.ImportFolder, () => ImportFolderAsync(), enabled: hasAlbum);
         // Confirms first, naming the photo count with singular or plural; declining leaves the
         // photos untouched. Enabled only when the album has at least one photo.
-        yield return new MenuEntry(TalbeLor.Desktop.Texts.Strings.ReloadPhotosFromDisk, async () => { if (!await InfoDialog.Confirm(this, string.Format(TalbeLor.Desktop.Texts.Strings.SThePhotosReReadFromDiskAndTheDesigns, $"{_session!.Project.Photos.Count} {(_session.Project.Photos.Count == 1 ? "photo" : "photos")}"), TalbeLor.Desktop.Texts.Strings.ReReadEveryPhotoFileAgainAfterRetouchingOrRe, save: TalbeLor.Desktop.Texts.Strings.TakeTheOriginal, keep: TalbeLor.Desktop.Texts.Strings.KeepTheChangedOnes, primary: true)) return; ApplyOrOfferRematch(Photos.Reload(_session!, new Import(_session!.PhotosFolder))!); }, enabled: _session?.Project.Photos.Count > 0, description: TalbeLor.Desktop.Texts.Strings.ReadEveryPhotoFileAgainAfterRetouchingOrRe);
+        yield return new MenuEntry(TalbeLor.Desktop.Texts.Strings.ReloadPhotosFromDisk, async () => { if (!await InfoDialog.Confirm(this, string.Format(TalbeLor.Desktop.Texts.Strings.SThePhotosReReadFromDiskAndTheDesigns, $"{_session!.Project.Photos.Count} {(_session.Project.Photos.Count == 1 ? "photo" : "photos")}"), TalbeLor.Desktop.Texts.Strings.ReadEveryPhotoFileAgainAfterRetouchingOrRe, save: TalbeLor.Desktop.Texts.Strings.TakeTheOriginal, keep: TalbeLor.Desktop.Texts.Strings.KeepTheChangedOnes, primary: true)) return; ApplyOrOfferRematch(Photos.Reload(_session!, new Import(_session!.PhotosFolder))!); }, enabled: _session?.Project.Photos.Count > 0, description: TalbeLor.Desktop.Texts.Strings.ReadEveryPhotoFileAgainAfterRetouchingOrRe);
         // Enabled only when some photos are missing; a cancelled folder pick does nothing.
         yield return new MenuEntry(TalbeLor.Desktop.Texts.Strings.FindMissingPhotos, async () => { if (await Picker.OpenFolder(this, TalbeLor.Desktop.Texts.Strings.FindMissingPhotos) is { } folder) ApplyOrOfferRematch(Photos.Reload(_session!, new Import(ArchiveAddress.Of(folder)))!); }, enabled: (_session?.MissingPhotoCount ?? 0) > 0, description: TalbeLor.Desktop.Texts.Strings.PickTheFolderThatHoldsThePhotosThisAlbum);
         yield return MenuEntry.Separator;

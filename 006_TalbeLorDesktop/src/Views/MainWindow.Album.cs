@@ -59,7 +59,7 @@ public partial class MainWindow : Window
             SuggestedStartLocation = await StartFolderAsync(),
             FileTypeFilter =
             [
-                new FilePickerFileType(Strings.GALREVIKAlbum)
+                new FilePickerFileType(Strings.LAYONAlbum)
                 {
                     Patterns = ["*.acalbum"]
                 }
@@ -96,7 +96,7 @@ public partial class MainWindow : Window
                 Path.GetDirectoryName(_session.FilePath)),
             FileTypeChoices =
             [
-                new FilePickerFileType(Strings.GALREVIKAlbum) { Patterns = ["*.acalbum"] }
+                new FilePickerFileType(Strings.LAYONAlbum) { Patterns = ["*.acalbum"] }
             ]
         });
         var path = file?.TryGetLocalPath();

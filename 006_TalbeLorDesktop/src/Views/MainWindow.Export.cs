@@ -118,7 +118,7 @@ public partial class MainWindow
             ? string.Format(Strings.In, made, Path.GetFileName(target))
             : string.Format(Strings.AsFilesIn, made, options.Format.ToString().ToUpperInvariant(), target);
         // The trial notice is appended only when the watermark was applied to this export.
-        if (options.ApplyWatermark) where += Strings.ThisIsATrialLicenceTheFilesCarryTheGALREVIK;
+        if (options.ApplyWatermark) where += Strings.ThisIsATrialLicenceTheFilesCarryTheLAYON;
 
         string details = "";
         if (result.Warnings.Count > 0)

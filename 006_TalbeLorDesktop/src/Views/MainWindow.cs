@@ -29,7 +29,7 @@ namespace TalbeLor.Desktop.Views
             if (files.Count == 0)
             {
                 await InfoDialog.Show(this, Texts.Strings.NoPhotosFound,
-                    Texts.Strings.ThatFolderHasNoPhotosGALREVIKCanReadJPGOrPNG, InfoIllustration.None);
+                    Texts.Strings.ThatFolderHasNoPhotosLAYONCanReadJPGOrPNG, InfoIllustration.None);
                 return;
             }
             if (files.Count > AutomaticFolderCap)
@@ -118,7 +118,7 @@ namespace TalbeLor.Desktop.Views
             if (files.Count == 0)
             {
                 await InfoDialog.Show(this, Texts.Strings.NoPhotosFound,
-                    Texts.Strings.ThatFolderHasNoPhotosGALREVIKCanReadJPGOrPNG, InfoIllustration.None);
+                    Texts.Strings.ThatFolderHasNoPhotosLAYONCanReadJPGOrPNG, InfoIllustration.None);
                 return;
             }
 

@@ -96,8 +96,8 @@ public partial class NewAlbumWindow : Window
             AddCard(preset, removable: true);
         }
 
-        // GALREVIK's own print sizes: a size already among the user's own isn't shown twice.
-        foreach (var preset in SizePresets.Galrevik1().Where(p => own.All(o => !string.Equals(o.Name, p.Name, StringComparison.OrdinalIgnoreCase))))
+        // The older LAYON's sizes: a size already among the user's own isn't shown twice.
+        foreach (var preset in SizePresets.Layon1().Where(p => own.All(o => !string.Equals(o.Name, p.Name, StringComparison.OrdinalIgnoreCase))))
         {
             AddCard(preset);
         }

@@ -122,7 +122,7 @@ public sealed class PhotoPreviewWindow : Window
         _index = System.Math.Clamp(index, 0, _photos.Count - 1);
         var photo = _photos[_index];
         var generation = ++_generation;
-        Title = string.Format(Strings.GALREVIK3, photo.FileName);
+        Title = string.Format(Strings.LAYON3, photo.FileName);
         _name.Text = photo.FileName;
         _info.Text = string.Format(Strings.PositionOfTotal, _index + 1, _photos.Count)
             + (photo.WidthPx > 0 ? string.Format(Strings.PixelSizeSuffix, photo.WidthPx, photo.HeightPx) : "");

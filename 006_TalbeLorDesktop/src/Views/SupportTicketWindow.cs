@@ -17,7 +17,7 @@ public sealed class SupportTicketWindow : Window
 {
     public SupportTicketWindow()
     {
-        Ui.Dress(this, Strings.GALREVIKReportAProblem, width: 520);
+        Ui.Dress(this, Strings.LAYONReportAProblem, width: 520);
     }
 
     /// <summary>

@@ -29,7 +29,7 @@ internal static class Ui
         // already open.
         window.Bind(TemplatedControl.BackgroundProperty, window.GetResourceObservable("WorkspaceBrush"));
         // A missing or unreadable icon is logged and the window opens without it.
-        try { window.Icon = new WindowIcon(Avalonia.Platform.AssetLoader.Open(new Uri("avares://LAYON/Assets/icon.ico"))); }
+        try { window.Icon = new WindowIcon(Avalonia.Platform.AssetLoader.Open(new Uri("avares://GALREVIK/Assets/icon.ico"))); }
         catch (Exception ex) { Log.Error("window icon", ex); }
     }
 

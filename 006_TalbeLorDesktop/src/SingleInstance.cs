@@ -1,0 +1,67 @@
+using System;
+using System.IO;
+using System.IO.Pipes;
+using System.Threading.Tasks;
+using TalbeLor.Desktop.Services;
+
+namespace TalbeLor.Desktop;
+
+/// <summary>
+/// One running copy per user: a second start hands what it was asked to open to the copy that
+/// is already running, over a local pipe, and ends.
+/// </summary>
+public static class SingleInstance
+{
+    private static readonly string PipeName = "GALREVIK-" + Environment.UserName;
+
+    /// <summary>The file this start was asked to open, or null; what a hand-off sends.</summary>
+    public static string? ActivateArg { get; set; }
+
+    /// <summary>
+    /// Called in the running copy, on a worker thread, with the file a later start handed over
+    /// (null when it had none).
+    /// </summary>
+    public static Action<string?>? Activated { get; set; }
+
+    /// <summary>
+    /// True when a running copy took the hand-off, so this start should end. Otherwise this copy
+    /// becomes the one that listens, and false is returned.
+    /// </summary>
+    public static bool TryHandOff()
+    {
+        try
+        {
+            using var client = new NamedPipeClientStream(".", PipeName, PipeDirection.Out);
+            client.Connect(300);
+            using var writer = new StreamWriter(client);
+            writer.WriteLine(ActivateArg ?? "");
+            return true;
+        }
+        catch (Exception ex) when (ex is TimeoutException or IOException)
+        {
+            // Nobody is listening: this is the first copy.
+        }
+        _ = Task.Run(ListenAsync);
+        return false;
+    }
+
+    private static async Task ListenAsync()
+    {
+        while (true)
+        {
+            try
+            {
+                await using var server = new NamedPipeServerStream(PipeName, PipeDirection.In, 1);
+                await server.WaitForConnectionAsync();
+                using var reader = new StreamReader(server);
+                var line = await reader.ReadLineAsync();
+                Activated?.Invoke(string.IsNullOrEmpty(line) ? null : line);
+            }
+            catch (Exception ex)
+            {
+                Log.Error("single instance: hand-off failed", ex);
+                await Task.Delay(1000);
+            }
+        }
+    }
+}

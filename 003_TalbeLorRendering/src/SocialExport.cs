@@ -28,7 +28,7 @@ public static class SocialExport
         var album = project.Album;
         var aspect = album.SpreadWidthMm / Math.Max(1, album.PageHeightMm);
         List<SKBitmap> pictures;
-        if (options.Layout == SocialLayout.SpreadImage)
+        if (options.Layout == SocialLayout.FullSpread)
         {
             var width = aspect >= 1 ? longSide : (int)Math.Round(longSide * aspect);
             // Portrait spreads get the long side as height; e.g. aspect 0.5 at 2048 renders 1024

@@ -122,9 +122,9 @@ public partial class ExportWindow : Window
         // unused.
         Close(new ExportOptions
         {
-            Format = FormatPdf.IsChecked == true ? ExportFormat.Pdf : FormatPng.IsChecked == true ? ExportFormat.Png : FormatTiff.IsChecked == true ? ExportFormat.Tiff : ExportFormat.Jpeg,
+            Format = FormatPdf.IsChecked == true ? ExportFormat.Pdf : FormatPng.IsChecked == true ? ExportFormat.Png : FormatTiff.IsChecked == true ? ExportFormat.Tiff : ExportFormat.Jpg,
             JpegQuality = (int)QualitySlider.Value,
-            ColorSpace = ColorAdobeRgb.IsChecked == true ? ExportColorSpace.AdobeRgb1998 : ExportColorSpace.Srgb,
+            ColorSpace = ColorAdobeRgb.IsChecked == true ? ExportColorSpace.AdobeRgb : ExportColorSpace.Srgb,
             IncludeBleed = IncludeBleed.IsChecked == true,
             IncludeCover = IncludeCover.IsChecked == true,
             SpreadIndices = indices,

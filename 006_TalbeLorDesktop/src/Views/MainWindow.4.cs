@@ -235,11 +235,11 @@ public partial class MainWindow : Window
 
         var settings = SettingsStore.Current;
         string studio = Proofing.Photographer().name;
-        // Stored layout and corner names that no longer parse fall back to a square flat layout
+        // Stored layout and corner names that no longer parse fall back to the full-spread layout
         // and the bottom-right corner; the studio name falls back to the photographer, then to
         // empty.
         var remembered = new SocialExportChoice(
-            Enum.TryParse(settings.SocialLayout, out SocialLayout layout) ? layout : SocialLayout.SquareFlat,
+            Enum.TryParse(settings.SocialLayout, out SocialLayout layout) ? layout : SocialLayout.FullSpread,
             settings.SocialSigned, settings.SocialStudio ?? studio ?? "",
             Enum.TryParse(settings.SocialCorner, out SignatureCorner corner) ? corner : SignatureCorner.BottomRight);
         var choice = await new SocialExportWindow(project, spread, index + 1, remembered, GalrevikMark.Bitmap).ShowDialog<SocialExportChoice?>(this);

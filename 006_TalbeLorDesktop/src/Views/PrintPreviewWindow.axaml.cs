@@ -237,7 +237,7 @@ public partial class PrintPreviewWindow : Window
             var export = new ExportOptions
             {
                 IncludeBleed = false,
-                ColorSpace = ExportColorSpace.Rgb,
+                ColorSpace = ExportColorSpace.Srgb,
                 ApplyWatermark = false
             };
 

@@ -84,7 +84,7 @@ public sealed class SocialExportWindow : Window
         body.Children.Add(_sizes);
 
         var layouts = new Grid { ColumnDefinitions = new ColumnDefinitions("*,12,*") };
-        layouts.Children.Add(LayoutOption(SocialLayout.Single, Strings.FullSpread,
+        layouts.Children.Add(LayoutOption(SocialLayout.FullSpread, Strings.FullSpread,
             Strings.OnePictureOfTheWholeCollage2048PxOnItsLong, 0));
         layouts.Children.Add(LayoutOption(SocialLayout.Carousel, Strings.InstagramCarousel,
             Strings.TwoPicturesOnePerPage2048PxEachTheySwipeFrom, 2));
@@ -194,7 +194,7 @@ public sealed class SocialExportWindow : Window
             choice.Signed ? _logo : null);
         // The preview is drawn small: 600 px on the long side for one picture, 300 px per panel
         // for the carousel, which keeps the pair about as wide as the single picture.
-        var longSide = choice.Layout == SocialLayout.Single ? 600 : 300;
+        var longSide = choice.Layout == SocialLayout.FullSpread ? 600 : 300;
         Task.Run(() =>
         {
             List<SKBitmap> pictures;
@@ -238,7 +238,7 @@ public sealed class SocialExportWindow : Window
                             {
                                 Source = BitmapBridge.ToAvalonia(picture),
                                 Stretch = Stretch.Uniform, MaxHeight = 266,
-                                MaxWidth = choice.Layout == SocialLayout.Single ? 690 : 330,
+                                MaxWidth = choice.Layout == SocialLayout.FullSpread ? 690 : 330,
                             },
                         });
                     }
@@ -262,7 +262,7 @@ public sealed class SocialExportWindow : Window
         // The width to height ratio of the whole spread; the height is held at no less than 1 mm
         // so a zero height cannot divide by zero.
         var wide = album.SpreadWidthMm / Math.Max(1.0, album.PageHeightMm);
-        if (layout == SocialLayout.Single)
+        if (layout == SocialLayout.FullSpread)
         {
             // The long side is 2048 px. A 600 x 300 mm spread gives a ratio of 2, so the size is
             // 2048 x 1024; a 200 x 400 mm spread gives 0.5, so the size is 1024 x 2048.

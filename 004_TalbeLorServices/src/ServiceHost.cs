@@ -28,6 +28,21 @@ public static class ServiceHost
     public static string OwnLinkOr(string url, string fallback = BaseUrl) =>
         IsOwnLink(url) ? url.Trim() : fallback;
 
+    /// <summary>
+    /// The address a client talks to: the one its code names, unless the setting TALBELOR_SERVER
+    /// points every client at another server (a stand-in on this machine).
+    /// </summary>
+    public static string Address(string own) =>
+        System.Environment.GetEnvironmentVariable("TALBELOR_SERVER") is { Length: > 0 } server ? server : own;
+
+    /// <summary>
+    /// The user's data folder, for the services that keep a file of their own there. Settable so the
+    /// host can hand over its own; LAYON_DATA_DIR is honoured as the diagnostic modes expect.
+    /// </summary>
+    public static string DataDir { get; set; } =
+        System.Environment.GetEnvironmentVariable("LAYON_DATA_DIR") is { Length: > 0 } dir ? dir
+            : Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "TalbeLorStudio");
+
     public static string OsInfo => System.Runtime.InteropServices.RuntimeInformation.OSDescription;
 
     /// <summary>

@@ -21,7 +21,7 @@ public sealed class ArtApiClient
     /// </summary>
     private static readonly HttpClient Http = new()
     {
-        BaseAddress = new Uri("https://albumart.example"),
+        BaseAddress = new Uri(ServiceHost.Address("https://albumart.example")),
         Timeout = TimeSpan.FromSeconds(60)
     };
 

@@ -18,6 +18,9 @@ public sealed class ArtPrefs
         _legacyFile = legacyPath;
     }
 
+    /// <summary>The prefs kept in the user's data folder.</summary>
+    public static ArtPrefs Default() => new(Path.Combine(ServiceHost.DataDir, "art-prefs.json"));
+
     private Data Current => _cache ??= Load();
 
     /// <summary>The most recent published_at already shown to the user, in either file.</summary>

@@ -31,7 +31,7 @@ public static class AlbumUnlockClient
 {
     private static readonly HttpClient Http = new()
     {
-        BaseAddress = new Uri("https://licensing.example"),
+        BaseAddress = new Uri(ServiceHost.Address("https://licensing.example")),
         Timeout = TimeSpan.FromSeconds(20)
     };
 

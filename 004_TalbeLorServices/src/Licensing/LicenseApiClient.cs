@@ -13,7 +13,7 @@ public sealed class LicenseApiClient : ILicenseApi
     // One shared client for the licence server, with a 15 s timeout.
     private static readonly HttpClient Http = new()
     {
-        BaseAddress = new Uri("https://licensing.example"),
+        BaseAddress = new Uri(ServiceHost.Address("https://licensing.example")),
         Timeout = TimeSpan.FromSeconds(15),
     };
 
@@ -52,7 +52,7 @@ public sealed class LicenseApiClient : ILicenseApi
                 // carry an HTML page that would fail to parse as JSON.
                 ServiceHost.Note($"License activate: server returned {(int)response.StatusCode}.");
                 return new ActivationResult(false, EngineStrings.TheServerIsBusyRightNowPleaseTryAgainInAFew, null,
-                                            ServerUnavailable: true);
+                                            NetworkError: true);
             }
 
             // A non-JSON body on a 4xx throws here and lands in the network-failure branch, so it
@@ -88,7 +88,7 @@ public sealed class LicenseApiClient : ILicenseApi
             ServiceHost.Error("License activate: network failure", ex);
             return new ActivationResult(false,
                                         EngineStrings.CouldnTConnectToTheServerCheckYourInternet, null,
-                                        ServerUnavailable: true);
+                                        NetworkError: true);
         }
     }
 
@@ -158,14 +158,14 @@ public sealed class LicenseApiClient : ILicenseApi
             bool hiccup = IsServerHiccup(response.StatusCode);
             return new ActivationResult(false,
                 data?.ErrorText ?? (hiccup ? EngineStrings.TheServerIsBusyRightNowPleaseTryAgainInAFew : string.Format(EngineStrings.SignInFailedCode, (int)response.StatusCode)),
-                null, ServerUnavailable: hiccup);
+                null, NetworkError: hiccup);
         }
         catch (Exception ex) when (IsNetworkFailure(ex))
         {
             ServiceHost.Error("Sign-in: network failure", ex);
             return new ActivationResult(false,
                                         EngineStrings.CouldnTConnectToTheServerCheckYourInternet, null,
-                                        ServerUnavailable: true);
+                                        NetworkError: true);
         }
     }
 

@@ -35,7 +35,7 @@ public sealed record ActivationResult(
     bool Success,
     string? Error,
     StoredLicense? License,
-    bool NetworkError,
+    bool NetworkError = false,
     // Set together on failure the app can recover on-device: the one-time
     // code box (key lookup), an emailed-code prompt (seat cap), or the
     // click-the-link notice (device change). Error may be null then --
@@ -49,7 +49,7 @@ public sealed record ValidationResult(
     ValidationOutcome Outcome,
     string? LicenseType,
     DateTime? ExpiresAt,
-    string? Error,
+    string? Error = null,
     int? GraceDays = null,
     string? ProofToken = null,
     bool ProofPartialUpdate = false,

@@ -34,7 +34,7 @@ public sealed class OfferService
 {
     private static readonly HttpClient Http = new()
     {
-        BaseAddress = new Uri("https://shop.example"),
+        BaseAddress = new Uri(ServiceHost.Address("https://shop.example")),
         Timeout = TimeSpan.FromSeconds(10),
     };
 

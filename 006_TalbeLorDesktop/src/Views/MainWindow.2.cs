@@ -112,7 +112,7 @@ public partial class MainWindow : Window
             // After a timeout only a usable offline answer is kept; any other offline outcome
             // becomes NeedsActivation with the server-not-answering message, so the user is sent
             // to activation rather than closed out.
-            if (!finished && decided is not { Outcome: GateOutcome.OfflineOk })
+            if (!finished && decided is not { Outcome: GateOutcome.OfflineGrace })
                 decided = new(GateOutcome.NeedsActivation, null, Strings.TheLicenseServerDidNotAnswerCheckTheInternet);
             result = decided;
         }
@@ -131,11 +131,11 @@ public partial class MainWindow : Window
 
         switch (result.Outcome)
         {
-            case GateOutcome.Ok or GateOutcome.OfflineOk:
-                _offline = result.Outcome == GateOutcome.OfflineOk;
+            case GateOutcome.Valid or GateOutcome.OfflineGrace:
+                _offline = result.Outcome == GateOutcome.OfflineGrace;
                 LicenseState.Current = result.License;
                 break;
-            case GateOutcome.Invalid:
+            case GateOutcome.GraceExpired:
                 await InfoDialog.Show(this, Strings.GALREVIKLicense, result.Message ?? Strings.TheLicenseCouldNotBeChecked, InfoIllustration.None);
                 // Set before Close so OnClosing lets the window go without asking about unsaved
                 // work.
@@ -143,7 +143,7 @@ public partial class MainWindow : Window
                 Close();
                 return;
             default:
-                // Every outcome other than Ok, OfflineOk and Invalid lands here; cancelling
+                // Every outcome other than Valid, OfflineGrace and GraceExpired lands here; cancelling
                 // activation returns null and closes the app.
                 var license = await new ActivationWindow(gate, result.Message).ShowDialog<StoredLicense?>(this);
                 if (license is null) { _closingConfirmed = true; Close(); return; }

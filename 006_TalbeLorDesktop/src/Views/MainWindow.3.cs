@@ -64,8 +64,8 @@ public partial class MainWindow : Window
         // Until the server has answered, the stage comes from the status saved in the project.
         var stage = _liveStage ?? ProofingOverview.StageFrom(_session.Project.Proofing?.Status, null);
         var (label, background, foreground, _) = ProofingOverview.Style(stage);
-        ProofBadgeText.Text = stage == ProofStage.None ? Strings.Proofing : label;
-        if (stage == ProofStage.None)
+        ProofBadgeText.Text = stage == ProofStage.NotSent ? Strings.Proofing : label;
+        if (stage == ProofStage.NotSent)
         {
             // With no stage, the styled colours are cleared so the badge falls back to its theme
             // look.

@@ -68,7 +68,7 @@ public partial class MainWindow : Window
         var categories = await new ArtApiClient().GetCategoriesAsync(Language.Current);
         // Only categories that accept designs are offered. A null result from the store stays null
         // and is passed to the dialog unchanged.
-        categories = categories?.Where(c => c.In(design: true)).ToList();
+        categories = categories?.Where(c => c.In(albums: true)).ToList();
         HideBusy();
 
         var form = await new ArtPublishDialog(s.Name, KnownArtCollections(), fonts, ShapeLabelOf(aspect), photoSlots, layouts.Count, showcase, categories).ShowDialog<ArtPublishForm?>(this);

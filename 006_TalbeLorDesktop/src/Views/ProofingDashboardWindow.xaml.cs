@@ -127,7 +127,7 @@ public sealed class ProofingDashboardWindow : Window
         // At most four status requests run at once.
         using var gate = new SemaphoreSlim(4);
         // Albums without a session or already delivered are never queried.
-        await Task.WhenAll(_entries.Where(e => e.HasSession && e.Stage != ProofStage.Delivered).Select(async entry =>
+        await Task.WhenAll(_entries.Where(e => e.HasSession && e.Stage != ProofStage.Printed).Select(async entry =>
         {
             await gate.WaitAsync();
             try
@@ -160,8 +160,8 @@ public sealed class ProofingDashboardWindow : Window
         2 => entry.Stage == ProofStage.ChangesRequested,
         3 => entry.Stage == ProofStage.Approved,
         4 => entry.Stage == ProofStage.InReview,
-        5 => entry.Stage == ProofStage.Sent,
-        6 => entry.Stage == ProofStage.Delivered,
+        5 => entry.Stage == ProofStage.AwaitingReview,
+        6 => entry.Stage == ProofStage.Printed,
         7 => entry.Stage == ProofStage.NotSent,
         _ => true,
     };

@@ -60,7 +60,7 @@ public sealed class SupportTicketWindow : Window
             var problem =
                 ticket.Name.Length == 0 || ticket.Email.Length == 0 || ticket.Subject.Length == 0 || ticket.Message.Length == 0
                     ? Strings.PleaseFillInYourNameEmailSubjectAndMessage
-                    : !SupportApiClient.LooksLikeEmail(ticket.Email)
+                    : !LicenseGate.LooksLikeEmail(ticket.Email)
                         ? Strings.PleaseEnterAValidEmailAddressSoWeCanReply
                         : null;
             if (problem is not null) { status.Text = problem; status.IsVisible = true; return; }

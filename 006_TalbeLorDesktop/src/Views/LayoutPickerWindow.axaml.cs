@@ -5,10 +5,8 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using TalbeLor.Core;
-using TalbeLor.Core.Library;
 using TalbeLor.Core.Models;
 using TalbeLor.Core.Services;
-using TalbeLor.Editor.Actions;
 using TalbeLor.Rendering;
 using TalbeLor.Storage;
 

@@ -10,14 +10,11 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using TalbeLor.Desktop.Controls;
-using TalbeLor.Desktop.Models;
 using TalbeLor.Desktop.Services;
 using TalbeLor.Desktop.Texts;
-using TalbeLor.Desktop.ViewModels;
 using TalbeLor.Core.Models;
 using TalbeLor.Editor;
 using TalbeLor.Rendering;
-using TalbeLor.Services.Ai;
 using TalbeLor.Services.Art;
 using System.Text.Json;
 

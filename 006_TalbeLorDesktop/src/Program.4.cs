@@ -104,7 +104,7 @@ internal static partial class Program
         var session = new AlbumSession
         {
             Project = new AlbumProject { Album = new AlbumSize(1250, 850, 80), Spreads = new List<Spread> { new Spread(new List<PhotoBox>(), fromMockup: true) } },
-            ProjectPath = Path.Combine(dir, "t.talbelor"),
+            FilePath = Path.Combine(dir, "t.talbelor"),
         };
 
         // Low opacity keeps the window nearly invisible while it still renders for captures.

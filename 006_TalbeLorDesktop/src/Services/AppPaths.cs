@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using TalbeLor.Services;
 
 namespace TalbeLor.Desktop.Services;
 
@@ -11,18 +12,19 @@ namespace TalbeLor.Desktop.Services;
 public static class AppPaths
 {
     /// <summary>
-    /// The data folder, created on first use. LAYON_DATA_DIR points it elsewhere, as the
-    /// diagnostic modes do so that a run never touches the real settings.
+    /// The data folder, created on first use: the one the services keep their files in
+    /// (ServiceHost.DataDir). LAYON_DATA_DIR points it elsewhere, as the diagnostic modes do so
+    /// that a run never touches the real settings; they set it after the start, so it is read
+    /// on every use and handed on to the services.
     /// </summary>
     public static string DataDir
     {
         get
         {
-            var dir = Environment.GetEnvironmentVariable("LAYON_DATA_DIR") is { Length: > 0 } set
-                ? set
-                : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GALREVIK");
-            Directory.CreateDirectory(dir);
-            return dir;
+            if (Environment.GetEnvironmentVariable("LAYON_DATA_DIR") is { Length: > 0 } set)
+                ServiceHost.DataDir = set;
+            Directory.CreateDirectory(ServiceHost.DataDir);
+            return ServiceHost.DataDir;
         }
     }
 

@@ -152,6 +152,12 @@ internal static partial class EditCursors
                 (28, 16), (22, 22), (22, 18), (10, 18), (10, 22)));
     }
 
+    /// <summary>Turns what is drawn next by <paramref name="step"/> degrees about the tile's centre, until disposed.</summary>
+    private static DrawingContext.PushedState Turned(DrawingContext c, int step) =>
+        c.PushTransform(Matrix.CreateTranslation(-Size / 2.0, -Size / 2.0)
+            * Matrix.CreateRotation(step * Math.PI / 180)
+            * Matrix.CreateTranslation(Size / 2.0, Size / 2.0));
+
     /// <summary>An arc with a head at each end, turned to the handle's angle.</summary>
     private static void DrawRotate(DrawingContext c, int step)
     {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Media;
@@ -49,7 +50,7 @@ public partial class InfoDialog : Window
     }
 
     /// <summary>Apre il dialogo modale.</summary>
-    public static Task Show(Window owner, string title, string message, InfoIllustration kind)
+    public static Task Show(Window owner, string title, string message, InfoIllustration kind = InfoIllustration.None)
         => new InfoDialog(title, message, kind).ShowDialog(owner);
 
     /// <summary>Conferma: pulsante rosso se l'azione è pericolosa, verde

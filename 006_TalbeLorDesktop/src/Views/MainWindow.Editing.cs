@@ -261,12 +261,12 @@ public partial class MainWindow
                 // at least one placed photo.
                 if (session.Project.Spreads.Count > 1 && spread.Items.Any(b => b.PhotoId is not null)
                     && !await InfoDialog.Confirm(this, Strings.DeleteThisCollage,
-                        string.Format(Strings.CollageAndItsPhotoPlacementsWillBeRemovedThe, index + 1), InfoIllustration.DeleteSpread, Strings.DeleteCollage, Strings.Keep, dangerous: true)) return;
+                        string.Format(Strings.CollageAndItsPhotoPlacementsWillBeRemovedThe, index + 1), InfoIllustration.DeleteSpread, Strings.DeleteCollage, Strings.Keep, danger: true)) return;
                 // The only collage is emptied, not removed. This asks only when it has frames or
                 // texts to lose.
                 if (session.Project.Spreads.Count == 1 && (spread.Items.Count > 0 || spread.Texts.Count > 0)
                     && !await InfoDialog.Confirm(this, Strings.DeleteThisCollage,
-                        Strings.ItIsTheOnlyCollageInTheAlbumSoItIsEmptied, InfoIllustration.DeleteSpread, Strings.EmptyIt, Strings.Keep, dangerous: true)) return;
+                        Strings.ItIsTheOnlyCollageInTheAlbumSoItIsEmptied, InfoIllustration.DeleteSpread, Strings.EmptyIt, Strings.Keep, danger: true)) return;
                 var result = editor.DeleteCollage(index);
                 // An only collage that is already empty produces no edit, just a toast.
                 if (result.Outcome == EditOutcome.AlreadyEmpty)

@@ -128,7 +128,7 @@ public partial class MainWindow
             if (result.Warnings.Count > 12) details += string.Format(Strings.AndMore, result.Warnings.Count - 12);
         }
         bool show = await InfoDialog.Confirm(this, Strings.ExportFinished,
-            where + details, InfoIllustration.None, okText: Strings.ShowTheFiles, cancelText: Strings.Close);
+            where + details, InfoIllustration.None, confirmText: Strings.ShowTheFiles, cancelText: Strings.Close);
         // For PDF the single file is shown; for image formats the first written file, or the
         // folder when none was written.
         if (show) RevealInFileManager(options.Format == ExportFormat.Pdf

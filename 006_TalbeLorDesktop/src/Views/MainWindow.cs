@@ -188,7 +188,7 @@ namespace TalbeLor.Desktop.Views
                         var go = await InfoDialog.Confirm(owner,
                             string.Format(Texts.Strings.BuildTheAlbumOn, design.Name),
                             reading, InfoIllustration.None, Texts.Strings.BuildTheAlbum,
-                            Texts.Strings.ChooseAnother, dangerous: false);
+                            Texts.Strings.ChooseAnother, danger: false);
                         if (!go)
                             return false;
                         // The chosen mock-up is only kept after the user confirms; returning false

@@ -364,7 +364,7 @@ public sealed class ProofingStatusWindow : Window
                 partial
                     ? string.Format(S.UploadTheChangedSpreadSAsANewRevisionThe, changed.Count)
                     : S.UploadTheWholeAlbumAgainAsANewRevisionThe, InfoIllustration.None,
-                primary: S.Upload, secondary: S.Cancel))
+                confirmText: S.Upload, cancelText: S.Cancel))
             return;
 
         _error.IsVisible = false;
@@ -422,7 +422,7 @@ public sealed class ProofingStatusWindow : Window
 
         if (!await InfoDialog.Confirm(this, S.MarkAsSentToPrint,
                 S.MarkThisAlbumAsSentToPrintThisClosesThe, InfoIllustration.None,
-                primary: S.MarkAsSentToPrint, secondary: S.Cancel, destructive: true))
+                confirmText: S.MarkAsSentToPrint, cancelText: S.Cancel, danger: true))
             return;
 
         SetWorking(true, S.ClosingTheReview);

@@ -57,7 +57,7 @@ public sealed partial class SelectionImportWindow : Window
 
         Ui.Dress(this, Strings.NewAlbumFromTheClientSSelection, width: 540);
 
-        var browse = Ui.Button(Strings.Browse, primary: false, width: 32);
+        var browse = Ui.Button(Strings.Browse, accent: false, height: 32);
         browse.Click += async (_, _) =>
         {
             var folders = await StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
@@ -68,10 +68,10 @@ public sealed partial class SelectionImportWindow : Window
                 _folder.Text = path;
         };
 
-        var next = Ui.Button(Strings.Next, primary: true, width: 34);
+        var next = Ui.Button(Strings.Next, accent: true, height: 34);
         next.Click += (_, _) => Next();
 
-        var cancel = Ui.Button(Strings.Cancel, primary: false, width: 34);
+        var cancel = Ui.Button(Strings.Cancel, accent: false, height: 34);
         cancel.Click += (_, _) => Close(null);
 
         // The browse button pins itself to the right of the folder box and

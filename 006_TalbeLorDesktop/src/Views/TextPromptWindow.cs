@@ -16,7 +16,7 @@ public sealed class TextPromptWindow : Window
     {
         Title = heading;
         var box = Ui.Box(initial);
-        var ok = Ui.Button(confirm, primary: true, height: 34);
+        var ok = Ui.Button(confirm, accent: true, height: 34);
         // IsDefault makes Enter confirm and IsCancel makes Escape cancel.
         ok.IsDefault = true;
         // OK returns the box text, with null turned into an empty string, so a null result can

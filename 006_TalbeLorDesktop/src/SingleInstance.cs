@@ -1,18 +1,22 @@
 using System;
 using System.IO;
 using System.IO.Pipes;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading.Tasks;
 using TalbeLor.Desktop.Services;
 
 namespace TalbeLor.Desktop;
 
 /// <summary>
-/// One running copy per user: a second start hands what it was asked to open to the copy that
-/// is already running, over a local pipe, and ends.
+/// One running copy per user and data folder: a second start hands what it was asked to open to
+/// the copy that is already running, over a local pipe, and ends.
 /// </summary>
 public static class SingleInstance
 {
-    private static readonly string PipeName = "GALREVIK-" + Environment.UserName;
+    /// <summary>The pipe of the copy that works in this data folder (a copy with another LAYON_DATA_DIR is left alone).</summary>
+    private static string PipeName => "GALREVIK-" + Environment.UserName + "-"
+        + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(AppPaths.DataDir)))[..12];
 
     /// <summary>The file this start was asked to open, or null; what a hand-off sends.</summary>
     public static string? ActivateArg { get; set; }

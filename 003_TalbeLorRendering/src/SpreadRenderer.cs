@@ -119,11 +119,11 @@ public sealed class SpreadRenderer
     private enum Look
     {
         None = 0,
-        VeilBleed = 2,
-        CoreOnly = 4,
-        Placeholders = 8,
-        Texts = 16,
-        Guides = 32,
+        VeilBleed = 1,
+        CoreOnly = 2,
+        Placeholders = 4,
+        Texts = 8,
+        Guides = 16,
     }
 
     /// <summary>
@@ -179,7 +179,9 @@ public sealed class SpreadRenderer
                 canvas.Clear(look.HasFlag(Look.CoreOnly) ? SKColors.Transparent : SKColors.White);
                 canvas.Translate(bleedPx, bleedPx);
                 canvas.Scale((float)PxPerMm);
-                var whole = new SKRect((float)-bleedMm, (float)-bleedMm, (float)(widthMm + bleedMm), (float)(heightMm + bleedMm));
+                // The whole picture in mm, so rounding the bleed to whole pixels leaves no bare edge.
+                var edge = (float)(bleedPx / PxPerMm);
+                var whole = new SKRect(-edge, -edge, (float)(bitmap.Width / PxPerMm) - edge, (float)(bitmap.Height / PxPerMm) - edge);
 
                 if (!look.HasFlag(Look.CoreOnly))
                     DrawBackground(canvas, spread.Background, whole, (float)(widthMm / 2));

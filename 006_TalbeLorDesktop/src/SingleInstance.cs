@@ -45,17 +45,33 @@ public static class SingleInstance
         {
             // Nobody is listening: this is the first copy.
         }
-        _ = Task.Run(ListenAsync);
+        // The pipe is opened before this returns, so a start right after this one finds it.
+        NamedPipeServerStream server;
+        try
+        {
+            server = Open();
+        }
+        catch (IOException ex)
+        {
+            Log.Error("single instance: the pipe could not be opened", ex);
+            return false;
+        }
+        _ = Task.Run(() => ListenAsync(server));
         return false;
     }
 
-    private static async Task ListenAsync()
+    private static NamedPipeServerStream Open() =>
+        new(PipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+
+    private static async Task ListenAsync(NamedPipeServerStream first)
     {
+        NamedPipeServerStream? next = first;
         while (true)
         {
             try
             {
-                await using var server = new NamedPipeServerStream(PipeName, PipeDirection.In, 1);
+                await using var server = next ?? Open();
+                next = null;
                 await server.WaitForConnectionAsync();
                 using var reader = new StreamReader(server);
                 var line = await reader.ReadLineAsync();

@@ -52,24 +52,42 @@ public static class ArtLinks
     }
 
     /// <summary>Takes the links later starts forward, for as long as this copy runs.</summary>
-    public static void Listen() => _ = Task.Run(async () =>
+    public static void Listen()
     {
-        while (true)
+        NamedPipeServerStream? next;
+        try
         {
-            try
-            {
-                await using var server = new NamedPipeServerStream(PipeName, PipeDirection.In, 1);
-                await server.WaitForConnectionAsync();
-                using var reader = new StreamReader(server);
-                if (await reader.ReadLineAsync() is { Length: > 0 } slug) Deliver(slug);
-            }
-            catch (Exception ex)
-            {
-                Log.Error("ART link: hand-off failed", ex);
-                await Task.Delay(1000);
-            }
+            // The pipe is opened before this returns, so a link sent right after finds it.
+            next = Open();
         }
-    });
+        catch (IOException ex)
+        {
+            Log.Error("ART link: the pipe could not be opened", ex);
+            return;
+        }
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                try
+                {
+                    await using var server = next ?? Open();
+                    next = null;
+                    await server.WaitForConnectionAsync();
+                    using var reader = new StreamReader(server);
+                    if (await reader.ReadLineAsync() is { Length: > 0 } slug) Deliver(slug);
+                }
+                catch (Exception ex)
+                {
+                    Log.Error("ART link: hand-off failed", ex);
+                    await Task.Delay(1000);
+                }
+            }
+        });
+    }
+
+    private static NamedPipeServerStream Open() =>
+        new(PipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
 
     /// <summary>
     /// Registers talbelor:// for this user, pointing at this program (Windows; the other systems

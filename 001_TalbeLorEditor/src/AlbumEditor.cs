@@ -2044,6 +2044,13 @@ public sealed class AlbumEditor
     /// <summary>Record the gesture as one step when it changed the project.</summary>
     public bool EndGesture(string before) => History.PushIfChanged(before, Project);
 
+    /// <summary>Drop a gesture without recording it: a project that changed since
+    /// <paramref name="before"/> is put back as it was then.</summary>
+    public void Cancel(string before)
+    {
+        if (History.Snapshot(Project) != before) Replace(new ProjectSerializer().Deserialize(before));
+    }
+
     /// <summary>Turn a template-placed or auto-grid spread into free-form boxes before it is
     /// edited by hand; a free-form spread is left as it is.</summary>
     public void PrepareForHandEditing(Spread spread)

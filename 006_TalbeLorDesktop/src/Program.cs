@@ -100,6 +100,14 @@ internal static partial class Program
             ArtLinks.Find(args) is { } link && ArtLinks.ForwardToRunning(link))
             return 0;
 
+        // The path from the command line is recorded before the hand-off check, so a running
+        // instance can receive it.
+        SingleInstance.ActivateArg = ExpressOpen.PathFromArgs(args);
+
+        // When another instance takes over, this one exits without building a window.
+        if (SingleInstance.TryHandOff())
+            return 0;
+
         // Listening starts before the UI so that links sent from later launches can reach this
         // instance.
         if (OperatingSystem.IsWindows()) { ArtLinks.Listen(); ArtLinks.Register(); }
@@ -107,6 +115,14 @@ internal static partial class Program
         BuildAvaloniaApp()
             .StartWithClassicDesktopLifetime(args);
         return 0;
+    }
+
+    /// <summary>The self-tests (Program.4.cs) need windows and helpers this program does not have, so
+    /// none is built into it; this says so instead of running one.</summary>
+    private static int SelfTest(string name)
+    {
+        System.Console.WriteLine($"no self-test is built into this program, so \"{name}\" cannot run (see the README)");
+        return 1;
     }
 
     /// <summary>Drives the eyedropper against the real built app on Windows:
@@ -301,7 +317,7 @@ internal static partial class Program
                     System.Reflection.FieldInfo F(string n) => argsType.GetField(n,
                         System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
                     F("_key").SetValue(e, key);
-                    F("_keyboard").SetValue(e, Avalonia.Input.Mocks.MockKeyboardDevice.Instance);
+                    F("_keyboard").SetValue(e, null);
                     F("_keySymbol").SetValue(e, "x");
                     F("_physicalKey").SetValue(e, Avalonia.Input.PhysicalKey.None);
                     F("_timestamp").SetValue(e, 1ul);

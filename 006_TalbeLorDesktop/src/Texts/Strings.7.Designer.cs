@@ -216,6 +216,15 @@ namespace TalbeLor.Desktop.Texts {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to View.
+        /// </summary>
+        public static string View {
+            get {
+                return ResourceManager.GetString("View", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to W.
         /// </summary>
         public static string W {

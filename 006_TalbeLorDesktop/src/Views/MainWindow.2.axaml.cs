@@ -53,7 +53,7 @@ public partial class MainWindow : Window
             }
         }
 
-        return await PlaceArtCollageAsync(layout, design.Name, owner);
+        return await AddImageToCollageAsync(layout, owner, design.Name);
     }
 
     /// <summary>
@@ -122,7 +122,7 @@ public partial class MainWindow : Window
             if (choice == ArtNewsChoice.Mute)
                 _artPrefs.Mute();                              // and checked no longer in the meantime
             else if (choice == ArtNewsChoice.Open)
-                await OpenArtGalleryAsync(newest.IsAlbum, null);
+                await OpenArtGalleryAsync(albums: newest.IsAlbum);
         }
         catch (Exception ex)
         {

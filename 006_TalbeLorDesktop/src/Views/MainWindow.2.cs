@@ -12,6 +12,7 @@ using TalbeLor.Services.Offers;
 using TalbeLor.Desktop.Texts;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
+using TalbeLor.Services;
 using TalbeLor.Services.Licensing;
 using TalbeLor.Services.Updates;
 namespace TalbeLor.Desktop.Views;
@@ -88,6 +89,18 @@ public partial class MainWindow : Window
     private void OpenStartAlbum()
     {
         if (OpenOnStart is { } path && File.Exists(path)) OpenAlbum(path);
+    }
+
+    /// <summary>
+    /// A later start handed this copy what it was asked to open: the window comes to the front and,
+    /// once a licence is in place, the album opens after any unsaved work is settled.
+    /// </summary>
+    public async void ActivateFromOutside(string? path)
+    {
+        if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
+        Activate();
+        if (path is null || !File.Exists(path) || (LicenseState.Current is null && !SkipLicenseGate)) return;
+        if (await ConfirmLeaveAsync()) OpenAlbum(path);
     }
 
     /// <summary>Loads the saved licence, checks it, and closes the app if it isn't valid. Runs before the album opens.</summary>

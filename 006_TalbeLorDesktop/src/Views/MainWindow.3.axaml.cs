@@ -8,6 +8,7 @@ using TalbeLor.Core.Models;
 using TalbeLor.Desktop.Services;
 using TalbeLor.Desktop.Texts;
 using TalbeLor.Services;
+using TalbeLor.Services.Licensing;
 using TalbeLor.Services.Proofing;
 using System;
 using System.Collections.Generic;
@@ -24,7 +25,7 @@ public partial class MainWindow
         {
             // A disabled entry with no action, so the submenu never opens empty.
             yield return new MenuEntry(Strings.NoRecentAlbums,
-                null, enabled: false);
+                null, Enabled: false);
             yield break;
         }
         foreach (var path in recent)
@@ -33,7 +34,7 @@ public partial class MainWindow
             string p = path;
             yield return new MenuEntry(System.IO.Path.GetFileNameWithoutExtension(p),
                       () => { _ = OpenRecentAsync(p); },
-                      enabled: true, toolTip: p);
+                      Enabled: true, Tip: p);
         }
     }
 
@@ -51,17 +52,17 @@ public partial class MainWindow
         bool open = _session != null;
         // Undo and redo stay disabled when no album is open, because the null history reads as
         // false.
-        yield return new MenuEntry(Strings.Undo, () => UndoRedo(undo: true), new KeyGesture(Key.Z, Cmd), enabled: _session?.Editor.History.CanUndo ?? false);
+        yield return new MenuEntry(Strings.Undo, () => UndoRedo(undo: true), new KeyGesture(Key.Z, Cmd), Enabled: _session?.Editor.History.CanUndo ?? false);
         // macOS uses Shift+Cmd+Z for redo, while other systems use Cmd+Y.
         yield return new MenuEntry(Strings.Redo, () => UndoRedo(undo: false),
             OperatingSystem.IsMacOS() ? new KeyGesture(Key.Z, Cmd | KeyModifiers.Shift) : new KeyGesture(Key.Y, Cmd),
-            enabled: _session?.Editor.History.CanRedo ?? false);
+            Enabled: _session?.Editor.History.CanRedo ?? false);
         yield return MenuEntry.Separator;
         // Only available while an album is open and the single-collage editor is not already
         // active.
         yield return new MenuEntry(Strings.EditThisCollage, () => EnterAdvanced(Spread.Selected),
-            enabled: open && !_advanced, toolTip: Strings.TheAdvancedEditorMoveResizeAndReframeThe);
-        yield return new MenuEntry(Strings.BackToCollages, ExitAdvanced, new KeyGesture(Key.Escape), enabled: _advanced);
+            Enabled: open && !_advanced, Tip: Strings.TheAdvancedEditorMoveResizeAndReframeThe);
+        yield return new MenuEntry(Strings.BackToCollages, ExitAdvanced, new KeyGesture(Key.Escape), Enabled: _advanced);
     }
 
     // View menu: theme, language, print preview, layouts, guides, snap, zoom + fit.
@@ -69,42 +70,42 @@ public partial class MainWindow
     {
         bool open = _session != null;
         yield return new MenuEntry(Strings.Theme,
-            null, toolTip: Strings.TheInterfaceColoursThreeDarkThemesAndALight, sub: ThemeEntries);
+            null, Tip: Strings.TheInterfaceColoursThreeDarkThemesAndALight, Items: ThemeEntries);
         yield return new MenuEntry(Strings.LanguageMenu,
-            null, toolTip: Strings.LanguageMenuTip, sub: LanguageEntries);
+            null, Tip: Strings.LanguageMenuTip, Items: LanguageEntries);
         yield return MenuEntry.Separator;
         yield return new MenuEntry(Strings.PrintPreview, () => PrintPreview_Click(null, new RoutedEventArgs()),
-            new KeyGesture(Key.P, Cmd | KeyModifiers.Shift), enabled: open);
+            new KeyGesture(Key.P, Cmd | KeyModifiers.Shift), Enabled: open);
         yield return MenuEntry.Separator;
         // The strip and the timeline are two checked options for one view, so at most one is
         // ticked, and only while an album is open.
-        yield return new MenuEntry(Strings.CollageStrip, () => ShowTimeline(false), enabled: open, isChecked: open && !_timelineShown,
-            toolTip: Strings.TheCollagesUnderThePageEachAsASmallPage);
-        yield return new MenuEntry(Strings.Timeline, () => ShowTimeline(true), enabled: open, isChecked: open && _timelineShown,
-            toolTip: Strings.TheAlbumAsOneRunOfPhotosCutIntoCollages);
+        yield return new MenuEntry(Strings.CollageStrip, () => ShowTimeline(false), Enabled: open, Checked: open && !_timelineShown,
+            Tip: Strings.TheCollagesUnderThePageEachAsASmallPage);
+        yield return new MenuEntry(Strings.Timeline, () => ShowTimeline(true), Enabled: open, Checked: open && _timelineShown,
+            Tip: Strings.TheAlbumAsOneRunOfPhotosCutIntoCollages);
         yield return new MenuEntry(Strings.PhotoGalleryInItsOwnWindow, () => SplitGallery_Click(null, new RoutedEventArgs()),
-            enabled: open, isChecked: _galleryWindow != null,
-            toolTip: Strings.ForASecondScreenTheGalleryInAWindowOfItsOwn);
+            Enabled: open, Checked: _galleryWindow != null,
+            Tip: Strings.ForASecondScreenTheGalleryInAWindowOfItsOwn);
         yield return new MenuEntry(Strings.OriginalFileNamesOnPhotos,
-            null, sub: FileNameEntries);
+            null, Items: ViewMenuEntries);
         yield return new MenuEntry(Strings.PreviewQuality,
-            null, toolTip: Strings.HowSharpThePhotosAreOnScreenWhileYouEditThe,
-            sub: PreviewQualityEntries);
+            null, Tip: Strings.HowSharpThePhotosAreOnScreenWhileYouEditThe,
+            Items: PreviewQualityEntries);
         yield return MenuEntry.Separator;
         yield return new MenuEntry(Strings.BleedSafeZoneGuides, () => Guides_Click(null, new RoutedEventArgs()),
-            isChecked: Spread.ShowGuides,
-            toolTip: Strings.TheSafeMarginAndTheFoldOverTheCollageInThe);
+            Checked: Spread.ShowGuides,
+            Tip: Strings.TheSafeMarginAndTheFoldOverTheCollageInThe);
         yield return new MenuEntry(Strings.SnapToGrid, () => Snap_Click(null, new RoutedEventArgs()),
-            isChecked: Spread.SnapToGrid,
-            toolTip: Strings.MovesAndResizesRoundToA10MmGridWhereNoMagnet);
+            Checked: Spread.SnapToGrid,
+            Tip: Strings.MovesAndResizesRoundToA10MmGridWhereNoMagnet);
         yield return MenuEntry.Separator;
         // The page-scale commands only work in the single collage page, so they are enabled in that page only.
         yield return new MenuEntry(Strings.ZoomIn, () => ZoomIn_Click(null, new RoutedEventArgs()),
-            new KeyGesture(Key.OemPlus, Cmd), enabled: _advanced);
+            new KeyGesture(Key.OemPlus, Cmd), Enabled: _advanced);
         yield return new MenuEntry(Strings.ZoomOut, () => ZoomOut_Click(null, new RoutedEventArgs()),
-            new KeyGesture(Key.OemMinus, Cmd), enabled: _advanced);
+            new KeyGesture(Key.OemMinus, Cmd), Enabled: _advanced);
         yield return new MenuEntry(Strings.FitTheCollageInView, () => ZoomFit_Click(null, new RoutedEventArgs()),
-            new KeyGesture(Key.D0, Cmd), enabled: _advanced);
+            new KeyGesture(Key.D0, Cmd), Enabled: _advanced);
     }
 
     /// The best of LAYON's preview sizes for a value (an exact match, else 1600 px) — keeps a
@@ -118,7 +119,7 @@ public partial class MainWindow
     {
         foreach (var (px, name, why) in PreviewQualities)
             yield return new MenuEntry(string.Format(Strings.Px, name, px),
-                () => SetPreviewQuality(px, name), isChecked: Spread.PhotoDecodeWidth == px, toolTip: why);
+                () => SetPreviewQuality(px, name), Checked: Spread.PhotoDecodeWidth == px, Tip: why);
     }
 
     private void SetPreviewQuality(int px, string name)
@@ -138,22 +139,22 @@ public partial class MainWindow
         // A collage with no items, or no current spread, disables the layout picker and
         // save-as-template.
         bool collage = CurrentSpread?.Items is { Count: > 0 };   // a collage with photos gets the layout picker
-        yield return new MenuEntry(Strings.LayoutsForThisCollage2, () => { _ = OpenLayoutPickerAsync(); },
-            enabled: collage);
-        yield return new MenuEntry(Strings.SaveThisCollageAsMyTemplate, () => { _ = SaveAsTemplateAsync(); },
-            enabled: collage);
+        yield return new MenuEntry(Strings.LayoutsForThisCollage2, () => { _ = BounceLayoutToCollageAsync(); },
+            Enabled: collage);
+        yield return new MenuEntry(Strings.SaveThisCollageAsMyTemplate, () => { _ = SaveOwnTemplateAsync(); },
+            Enabled: collage);
         yield return MenuEntry.Separator;
         yield return new MenuEntry(Strings.BrowseARTDesigns, () => { _ = OpenArtGalleryAsync(); });
-        yield return new MenuEntry(Strings.WholeAlbumMockUps, () => { _ = OpenArtGalleryAsync(wholeAlbum: true); },
-            toolTip: Strings.LayOutTheWholeAlbumFromAnARTMockUpThenDrag);
+        yield return new MenuEntry(Strings.WholeAlbumMockUps, () => { _ = OpenArtGalleryAsync(albums: true); },
+            Tip: Strings.LayOutTheWholeAlbumFromAnARTMockUpThenDrag);
         // Publishing is for publishers only; everyone else gets just the browsing items.
-        if (Licensing.LicenseState.IsPublisher)
+        if (LicenseState.IsPublisher)
         {
             yield return MenuEntry.Separator;
             yield return new MenuEntry(Strings.PublishThisCollageToART2, () => { _ = PublishCollageAsync(); },
-                enabled: collage);
-            yield return new MenuEntry(Strings.PublishThisAlbumToARTAsAMockUp, () => { _ = PublishAlbumAsync(); },
-                enabled: _session != null);
+                Enabled: collage);
+            yield return new MenuEntry(Strings.PublishThisAlbumToARTAsAMockUp, () => { _ = PublishToArtAsync(); },
+                Enabled: _session != null);
         }
     }
 
@@ -163,17 +164,17 @@ public partial class MainWindow
         // A proof already lives in the file (or was sent this session) → it becomes "send again".
         bool sent = _session?.Project.Proofing != null;
         yield return new MenuEntry(sent ? Strings.SendAgainForApproval : Strings.SendForClientApproval,
-            () => { _ = SendForApprovalAsync(); }, enabled: _session != null);
+            () => { _ = SendForApprovalAsync(); }, Enabled: _session != null);
         // Status has nothing to show until a proof exists for this album.
         yield return new MenuEntry(Strings.ProofingStatus, ShowProofingStatus,
-            enabled: sent);
+            Enabled: sent);
         yield return new MenuEntry(Strings.ShowClientPhotoNumbers,
-            () => SetShowProofNumbers(!_showProofNumbers), enabled: _session != null,
-            isChecked: _showProofNumbers,
-            toolTip: Strings.TheNumberEachPhotoHasOnTheClientSReviewPage);
+            () => SetShowProofNumbers(!_showProofNumbers, null), Enabled: _session != null,
+            Checked: _showProofNumbers,
+            Tip: Strings.TheNumberEachPhotoHasOnTheClientSReviewPage);
         yield return MenuEntry.Separator;
         yield return new MenuEntry(Strings.ProofingDashboard, () => { _ = OpenProofingDashboardAsync(); },
-            toolTip: Strings.WhereEveryAlbumSClientReviewStands); // one tab, every album's review
+            Tip: Strings.WhereEveryAlbumSClientReviewStands); // one tab, every album's review
     }
 
     // Help menu: the video tutorials, support, diagnostics, licence, updates and About.
@@ -181,9 +182,9 @@ public partial class MainWindow
     {
         yield return new MenuEntry(Strings.VideoTutorialsYouTube, () => Ui.OpenUrl(TutorialsUrl));
         yield return new MenuEntry(Strings.ReportAProblem, () => { _ = ReportProblemAsync(); },
-            toolTip: Strings.WriteToTheLAYONTeamYourVersionSystemAnd);
+            Tip: Strings.WriteToTheLAYONTeamYourVersionSystemAnd);
         yield return new MenuEntry(Strings.OpenDiagnosticsLog, () => { _ = OpenDiagnosticsLogAsync(); },
-            toolTip: Strings.WhatLAYONNotedErrorsIncludedToLookAtOrToSend);
+            Tip: Strings.WhatLAYONNotedErrorsIncludedToLookAtOrToSend);
         yield return MenuEntry.Separator;
         yield return new MenuEntry(Strings.LicenseAccount, ShowLicenseMenu);
         // The Store owns the single-app update, so the item steps aside there.
@@ -249,10 +250,10 @@ public partial class MainWindow
         => Ui.OpenUrl(TutorialsUrl);
 
     // One-click visual redesign.
-    private void Redesign_Click(object sender, RoutedEventArgs e) => RedesignAsync();
+    private void Redesign_Click(object sender, RoutedEventArgs e) => RedesignAlbumAsync();
 
     // Chronological rebuild of the album.
-    private void Chronological_Click(object sender, RoutedEventArgs e) => ChronologicalAsync();
+    private void Chronological_Click(object sender, RoutedEventArgs e) => OfferChronologyAsync();
 
     // The project summary: page size, DPI, bleed and safe margin of the open album.
     private void UpdateProjectSummary()

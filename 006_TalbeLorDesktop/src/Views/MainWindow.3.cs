@@ -135,7 +135,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        var photos = await FingerprintsAsync(session);
+        var photos = await FingerprintAllAsync(session);
         var albumId = session.Project.AlbumId;
         // A receipt stored on this device is checked before the server, so an album that went out
         // before is known without the network.
@@ -182,7 +182,7 @@ public partial class MainWindow : Window
         }
 
         ShowBusy(Strings.CheckingThisAlbum);
-        var photos = await FingerprintsAsync(session);
+        var photos = await FingerprintAllAsync(session);
 
         // The unlock is remembered against the album's identity, so this is the
         // moment it gets one, before anything is remembered against it.

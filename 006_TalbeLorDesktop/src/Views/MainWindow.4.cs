@@ -122,7 +122,7 @@ public partial class MainWindow : Window
             _autoSaveDueUtc = DateTime.UtcNow.AddMinutes(AutoSaveMinutes);
             // Panel edits are committed first so the save includes what is still being typed.
             CommitPanels();
-            TrySave(automatic: true);
+            TrySave(auto: true);
             Log.Note("auto-saved " + _session.FilePath);
         }
         UpdateSaveStatus();
@@ -234,7 +234,7 @@ public partial class MainWindow : Window
         }
 
         var settings = SettingsStore.Current;
-        string studio = Proofing.Photographer().name;
+        string studio = Proofing.Photographer().Name;
         // Stored layout and corner names that no longer parse fall back to the full-spread layout
         // and the bottom-right corner; the studio name falls back to the photographer, then to
         // empty.
@@ -409,7 +409,7 @@ public partial class MainWindow : Window
 
         // The collage in the middle: a neighbour clicked, or dropped on — directly or as a new collage.
         Spread.NeighbourChosen += side => GoTo(Math.Clamp(_index + side, 0, Math.Max(0, _session?.Project.Spreads.Count - 1 ?? 0)));
-        Spread.PhotosDroppedOnNeighbour += (side, ids) => _ = AddPhotosToCollageAsync(_index + side, ids);
+        Spread.PhotosDroppedOnNeighbour += (side, ids) => _ = AddPhotosToSpreadAsync(_index + side, ids);
         // Dropping on the left inserts before the current collage, dropping on the right inserts
         // after it.
         Spread.PhotosDroppedBeside += (side, ids) => _ = InsertCollageWithPhotosAsync(side < 0 ? _index : _index + 1, ids);
@@ -426,7 +426,7 @@ public partial class MainWindow : Window
         // The grid: choose or open a collage, or drop photos on one.
         AllGrid.CollageChosen += GoTo;
         AllGrid.CollageOpened += index => { _index = index; SetCollageView(_lastSingleView); };
-        AllGrid.PhotosDropped += (index, ids) => _ = AddPhotosToCollageAsync(index, ids);
+        AllGrid.PhotosDropped += (index, ids) => _ = AddPhotosToSpreadAsync(index, ids);
 
         // The columns slider of the grid; the chosen number is remembered.
         AllColumnsSlider.PropertyChanged += (_, e) =>

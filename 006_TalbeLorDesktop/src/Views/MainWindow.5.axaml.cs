@@ -210,4 +210,30 @@ public partial class MainWindow : Window
         RenderStatus.Text = string.Format(Strings.PrintRendererStatus, t);
 
     private void OnWindowResize(object? sender, SizeChangedEventArgs e) => FitBar();
+
+    /// <summary>Where the original file names can show: the advanced editor, the collages view and the proofs.</summary>
+    private enum Surface { Advanced, Fast, Proofing }
+
+    /// <summary>Turns the file names on or off, and the surfaces named flip between shown and not.</summary>
+    private void SetFileNames(bool show, IEnumerable<Surface>? flip = null)
+    {
+        var settings = SettingsStore.Current;
+        settings.ShowFileNames = show;
+        foreach (var surface in flip ?? [])
+        {
+            if (surface == Surface.Advanced) settings.FileNamesInAdvanced = !settings.FileNamesInAdvanced;
+            else if (surface == Surface.Fast) settings.FileNamesInFast = !settings.FileNamesInFast;
+            else settings.FileNamesInProofing = !settings.FileNamesInProofing;
+        }
+        SettingsStore.Save();
+        ApplyFileNameLabels();
+    }
+
+    /// <summary>The file names on the open spread, as the settings have them for the view it is in.</summary>
+    private void ApplyFileNameLabels()
+    {
+        var settings = SettingsStore.Current;
+        Spread.FileNameOpacity = settings.ShowFileNames
+            && (_advanced ? settings.FileNamesInAdvanced : settings.FileNamesInFast) ? settings.FileNameOpacity : 0;
+    }
 }

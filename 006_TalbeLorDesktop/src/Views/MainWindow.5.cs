@@ -25,30 +25,6 @@ namespace TalbeLor.Desktop.Views;
 
 public partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        InitializeComponent();
-        _toastTimer.Tick += (_, _) => { _toastTimer.Stop(); Toast.IsVisible = false; };
-        AttachPlaceholderMenu();
-        Opened += async (_, _) =>
-        {
-            // Claim any talbelor:// link this instance is waiting for so a link opened
-            // at startup still reaches a design.
-            ArtLinks.Attach(ArtLink_Received);
-            // A licence is planted only when none is set already, so an existing licence is kept.
-            if (!SkipLicenseGate)
-                await RunLicenseGateAsync();
-            else
-            {
-                // The gate is bypassed, so plant a self-test licence for licensed features.
-                LicenseState.Current ??= SelfTestLicence();
-                // On this path the start album is opened before the linked design.
-                OpenStartAlbum();
-                OpenLinkedDesign();
-            }
-        };
-    }
-
     /// <summary>The width a DockPanel's children want when unconstrained: every
     /// descendant's measure is invalidated, then the children's desired widths at
     /// infinite size are summed.</summary>

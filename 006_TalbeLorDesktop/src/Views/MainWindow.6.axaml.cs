@@ -59,7 +59,7 @@ public partial class MainWindow : Window
         Add(TalbeLor.Desktop.Texts.Strings.BringForward, () => Restack(box, ZMove.Forward));
         Add(TalbeLor.Desktop.Texts.Strings.SendBackward, () => Restack(box, ZMove.Backward));
         // Both paste entries share one method; the flag chooses a copy over a duplicate.
-        Add(TalbeLor.Desktop.Texts.Strings.CopyHere, () => PasteFrames(copy: true));
+        Add(TalbeLor.Desktop.Texts.Strings.CopyHere, () => PasteFrames(duplicate: false));
         Add(TalbeLor.Desktop.Texts.Strings.ClearTheFrame, () => EmptyFrame(box));
         // Reuses the toolbar handler, passing no sender and fresh event args.
         Add(TalbeLor.Desktop.Texts.Strings.AddAPhotoHere, () => AddFrame_Click(null, new RoutedEventArgs()));
@@ -88,11 +88,11 @@ public partial class MainWindow : Window
         }
 
         // The flag asks the showcase for a random design instead of the current one.
-        Add(TalbeLor.Desktop.Texts.Strings.ArtGalleryShowcase, () => OpenArtGalleryAsync(false));
-        Add(TalbeLor.Desktop.Texts.Strings.ArtGalleryShowcaseWithARandomDesign, () => OpenArtGalleryAsync(true));
-        Add(TalbeLor.Desktop.Texts.Strings.KeepThisDesignForLater, () => SaveAsTemplateAsync());
+        Add(TalbeLor.Desktop.Texts.Strings.ArtGalleryShowcase, () => OpenArtGalleryAsync(albums: false));
+        Add(TalbeLor.Desktop.Texts.Strings.ArtGalleryShowcaseWithARandomDesign, () => OpenArtGalleryAsync(albums: true));
+        Add(TalbeLor.Desktop.Texts.Strings.KeepThisDesignForLater, () => SaveOwnTemplateAsync());
         Add(TalbeLor.Desktop.Texts.Strings.PublishShowcase, () => PublishCollageAsync());
-        Add(TalbeLor.Desktop.Texts.Strings.PublishAlbumShowcase, () => PublishAlbumAsync());
+        Add(TalbeLor.Desktop.Texts.Strings.PublishAlbumShowcase, () => PublishToArtAsync());
     }
 
     IEnumerable<MenuEntry> EditMenuEntries()
@@ -101,27 +101,27 @@ public partial class MainWindow : Window
         // One event args object serves the handler started from this menu.
         var routed = new RoutedEventArgs();
         // The task is discarded; errors are not observed here.
-        yield return new MenuEntry(TalbeLor.Desktop.Texts.Strings.RedesignAlbum, () => _ = RedesignAsync(), enabled: hasAlbum, description: TalbeLor.Desktop.Texts.Strings.EveryCollageReArrangedAndReFramedInOneGoThe);
-        yield return new MenuEntry(TalbeLor.Desktop.Texts.Strings.ArrangeChronologically, () => _ = OfferChronologyAsync(), enabled: hasAlbum, description: TalbeLor.Desktop.Texts.Strings.RegroupTheCollagesByThePausesInThePhotos);
-        yield return new MenuEntry(TalbeLor.Desktop.Texts.Strings.BuildTheAlbumAutomatically, () => BuildAutomatically_Click(null, routed), enabled: hasAlbum, description: TalbeLor.Desktop.Texts.Strings.ShareThePhotosOrTheSelectedOnesOutOverNew);
+        yield return new MenuEntry(TalbeLor.Desktop.Texts.Strings.RedesignAlbum, () => _ = RedesignAlbumAsync(), Enabled: hasAlbum, Tip: TalbeLor.Desktop.Texts.Strings.EveryCollageReArrangedAndReFramedInOneGoThe);
+        yield return new MenuEntry(TalbeLor.Desktop.Texts.Strings.ArrangeChronologically, () => _ = OfferChronologyAsync(), Enabled: hasAlbum, Tip: TalbeLor.Desktop.Texts.Strings.RegroupTheCollagesByThePausesInThePhotos);
+        yield return new MenuEntry(TalbeLor.Desktop.Texts.Strings.BuildTheAlbumAutomatically, () => _ = AutoAlbumAsync(), Enabled: hasAlbum, Tip: TalbeLor.Desktop.Texts.Strings.ShareThePhotosOrTheSelectedOnesOutOverNew);
         yield return MenuEntry.Separator;
-        yield return new MenuEntry(TalbeLor.Desktop.Texts.Strings.AddACollage, () => AddSpread(), enabled: hasAlbum);
-        yield return new MenuEntry(TalbeLor.Desktop.Texts.Strings.DuplicateThisCollage, () => DuplicateSpread(), enabled: CurrentSpread is not null);
-        yield return new MenuEntry(TalbeLor.Desktop.Texts.Strings.DeleteThisCollage2, () => DeleteSpread(), enabled: CurrentSpread is not null);
+        yield return new MenuEntry(TalbeLor.Desktop.Texts.Strings.AddACollage, () => AddCollage_Click(null, routed), Enabled: hasAlbum);
+        yield return new MenuEntry(TalbeLor.Desktop.Texts.Strings.DuplicateThisCollage, () => DuplicateCollage_Click(null, routed), Enabled: CurrentSpread is not null);
+        yield return new MenuEntry(TalbeLor.Desktop.Texts.Strings.DeleteThisCollage2, () => DeleteCollage_Click(null, routed), Enabled: CurrentSpread is not null);
         yield return MenuEntry.Separator;
-        yield return new MenuEntry(TalbeLor.Desktop.Texts.Strings.AddPhotos, () => AddPhotos(), enabled: hasAlbum);
-        yield return new MenuEntry(TalbeLor.Desktop.Texts.Strings.ImportFolder, () => ImportFolderAsync(), enabled: hasAlbum);
+        yield return new MenuEntry(TalbeLor.Desktop.Texts.Strings.AddPhotos, () => AddPhotos_Click(null, routed), Enabled: hasAlbum);
+        yield return new MenuEntry(TalbeLor.Desktop.Texts.Strings.ImportFolder, () => ImportFolder_Click(null, routed), Enabled: hasAlbum);
         // Confirms first, naming the photo count with singular or plural; declining leaves the
         // photos untouched. Enabled only when the album has at least one photo.
-        yield return new MenuEntry(TalbeLor.Desktop.Texts.Strings.ReloadPhotosFromDisk, async () => { if (!await InfoDialog.Confirm(this, string.Format(TalbeLor.Desktop.Texts.Strings.SThePhotosReReadFromDiskAndTheDesigns, $"{_session!.Project.Photos.Count} {(_session.Project.Photos.Count == 1 ? "photo" : "photos")}"), TalbeLor.Desktop.Texts.Strings.ReadEveryPhotoFileAgainAfterRetouchingOrRe, save: TalbeLor.Desktop.Texts.Strings.TakeTheOriginal, keep: TalbeLor.Desktop.Texts.Strings.KeepTheChangedOnes, primary: true)) return; ApplyOrOfferRematch(Photos.Reload(_session!, new Import(_session!.PhotosFolder))!); }, enabled: _session?.Project.Photos.Count > 0, description: TalbeLor.Desktop.Texts.Strings.ReadEveryPhotoFileAgainAfterRetouchingOrRe);
+        yield return new MenuEntry(TalbeLor.Desktop.Texts.Strings.ReloadPhotosFromDisk, async () => { if (!await InfoDialog.Confirm(this, string.Format(TalbeLor.Desktop.Texts.Strings.SThePhotosReReadFromDiskAndTheDesigns, $"{_session!.Project.Photos.Count} {(_session.Project.Photos.Count == 1 ? "photo" : "photos")}"), TalbeLor.Desktop.Texts.Strings.ReadEveryPhotoFileAgainAfterRetouchingOrRe, InfoIllustration.None, TalbeLor.Desktop.Texts.Strings.TakeTheOriginal, TalbeLor.Desktop.Texts.Strings.KeepTheChangedOnes, danger: false)) return; await ReloadPhotosAsync(onlyIfStale: false); }, Enabled: _session?.Project.Photos.Count > 0, Tip: TalbeLor.Desktop.Texts.Strings.ReadEveryPhotoFileAgainAfterRetouchingOrRe);
         // Enabled only when some photos are missing; a cancelled folder pick does nothing.
-        yield return new MenuEntry(TalbeLor.Desktop.Texts.Strings.FindMissingPhotos, async () => { if (await Picker.OpenFolder(this, TalbeLor.Desktop.Texts.Strings.FindMissingPhotos) is { } folder) ApplyOrOfferRematch(Photos.Reload(_session!, new Import(ArchiveAddress.Of(folder)))!); }, enabled: (_session?.MissingPhotoCount ?? 0) > 0, description: TalbeLor.Desktop.Texts.Strings.PickTheFolderThatHoldsThePhotosThisAlbum);
+        yield return new MenuEntry(TalbeLor.Desktop.Texts.Strings.FindMissingPhotos, () => FindPhotos_Click(null, routed), Enabled: (_session?.MissingPhotoCount ?? 0) > 0, Tip: TalbeLor.Desktop.Texts.Strings.PickTheFolderThatHoldsThePhotosThisAlbum);
         yield return MenuEntry.Separator;
         // The header follows the cover state at build time, so the menu must be rebuilt to show a
         // change.
-        yield return new MenuEntry(_session?.Project.Cover is null ? TalbeLor.Desktop.Texts.Strings.AddACover : TalbeLor.Desktop.Texts.Strings.EditTheCover, () => EditCoverSpread(null), enabled: hasAlbum);
+        yield return new MenuEntry(_session?.Project.Cover is null ? TalbeLor.Desktop.Texts.Strings.AddACover : TalbeLor.Desktop.Texts.Strings.EditTheCover, () => _ = CoverCommandAsync("edit"), Enabled: hasAlbum);
         // Removing the cover means starting a new one and redrawing the pages.
-        yield return new MenuEntry(TalbeLor.Desktop.Texts.Strings.RemoveTheCover2, () => { StartNewCover(); ShowPages(); }, enabled: _session?.Project.Cover is not null);
+        yield return new MenuEntry(TalbeLor.Desktop.Texts.Strings.RemoveTheCover2, () => _ = CoverCommandAsync("remove"), Enabled: _session?.Project.Cover is not null);
     }
 
     IEnumerable<MenuEntry> ViewMenuEntries()
@@ -134,19 +134,19 @@ public partial class MainWindow : Window
         var set = new Action<double>(set =>
         {
             SettingsStore.Current.FileNameOpacity = set;
-            SaveSettings();
-            RefreshFileNames();
+            SettingsStore.Save();
+            ApplyFileNameLabels();
         });
-        yield return new MenuEntry(TalbeLor.Desktop.Texts.Strings.ShowLabels, () => SetFileNames(!SettingsStore.Current.ShowFileNames), enabled: true, isChecked: s.ShowFileNames, description: TalbeLor.Desktop.Texts.Strings.EachPhotoSOriginalFileNameInItsCornerOnThe);
+        yield return new MenuEntry(TalbeLor.Desktop.Texts.Strings.ShowLabels, () => SetFileNames(!SettingsStore.Current.ShowFileNames), Enabled: true, Checked: s.ShowFileNames, Tip: TalbeLor.Desktop.Texts.Strings.EachPhotoSOriginalFileNameInItsCornerOnThe);
         yield return MenuEntry.Separator;
         // These three entries keep the overall switch as it is and pass only the surface to
         // change.
-        yield return new MenuEntry(TalbeLor.Desktop.Texts.Strings.InTheAdvancedEditor, () => SetFileNames(SettingsStore.Current.ShowFileNames, new[] { Surface.Advanced }), enabled: s.ShowFileNames, isChecked: s.FileNamesInAdvanced);
-        yield return new MenuEntry(TalbeLor.Desktop.Texts.Strings.InTheCollagesView, () => SetFileNames(SettingsStore.Current.ShowFileNames, new[] { Surface.Fast }), enabled: s.ShowFileNames, isChecked: s.FileNamesInFast);
-        yield return new MenuEntry(TalbeLor.Desktop.Texts.Strings.InProofsSentToClients, () => SetFileNames(SettingsStore.Current.ShowFileNames, new[] { Surface.Proofing }), enabled: s.ShowFileNames, isChecked: s.FileNamesInProofing, description: TalbeLor.Desktop.Texts.Strings.TheClientSeesTheFileNamesTooSoAChangeTheyAsk);
+        yield return new MenuEntry(TalbeLor.Desktop.Texts.Strings.InTheAdvancedEditor, () => SetFileNames(SettingsStore.Current.ShowFileNames, new[] { Surface.Advanced }), Enabled: s.ShowFileNames, Checked: s.FileNamesInAdvanced);
+        yield return new MenuEntry(TalbeLor.Desktop.Texts.Strings.InTheCollagesView, () => SetFileNames(SettingsStore.Current.ShowFileNames, new[] { Surface.Fast }), Enabled: s.ShowFileNames, Checked: s.FileNamesInFast);
+        yield return new MenuEntry(TalbeLor.Desktop.Texts.Strings.InProofsSentToClients, () => SetFileNames(SettingsStore.Current.ShowFileNames, new[] { Surface.Proofing }), Enabled: s.ShowFileNames, Checked: s.FileNamesInProofing, Tip: TalbeLor.Desktop.Texts.Strings.TheClientSeesTheFileNamesTooSoAChangeTheyAsk);
         yield return MenuEntry.Separator;
         // Entries are worded as transparency: an opacity of 0.75 reads as 25.
         foreach (var opacity in FileNameOpacities)
-            yield return new MenuEntry(string.Format(TalbeLor.Desktop.Texts.Strings.Transparency, Math.Round((1 - opacity) * 100)), () => set(opacity), enabled: s.ShowFileNames, isChecked: Math.Abs(s.FileNameOpacity - opacity) < 0.01);
+            yield return new MenuEntry(string.Format(TalbeLor.Desktop.Texts.Strings.Transparency, Math.Round((1 - opacity) * 100)), () => set(opacity), Enabled: s.ShowFileNames, Checked: Math.Abs(s.FileNameOpacity - opacity) < 0.01);
     }
 }

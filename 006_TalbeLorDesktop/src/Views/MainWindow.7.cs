@@ -34,7 +34,7 @@ public partial class MainWindow : Window
             byte[] bytes = _thumbnails != null ? await _thumbnails.GetAsync(photo) : null;
             // Fingerprinting runs on the thread pool so hashing large images does not block the UI
             // thread.
-            string print = bytes != null ? await Task.Run(() => AlbumIdentity.Fingerprint(bytes)) : null;
+            string print = bytes != null ? await Task.Run(() => TalbeLor.Desktop.Controls.PhotoFingerprint.Of(bytes)) : null;
             if (print == null) continue;
             prints.Add(print);
             // A stored fingerprint that differs from the fresh one is overwritten. The session is
@@ -95,7 +95,7 @@ public partial class MainWindow : Window
         int photoCount = editor == null || CurrentSpread == null ? 0 : editor.TimelinePhotos(CurrentSpread).Distinct().Count();
         ArtEventLog artLog = new ArtEventLog();
         // The cart is passed only when a license state exists.
-        await new ArtGalleryWindow(designs, PageAspectFit.PageAspect(album.SpreadWidthMm, album.PageHeightMm), IsArtInstalled, InstallArtDesignAsync, UseArtAlbumAsync, albums, UseArtCollageAsync, categories: categories, owned: ownedList, photoCount: photoCount, log: artLog, installedVersion: AlbumSession.Art.InstalledVersion, cart: LicenseState.Current == null ? null : _artCart, payCart: PayArtCartAsync, openLibrary: () => api.GetCollectionAsync(), focus: focus).ShowDialog(this);
+        await new ArtGalleryWindow(designs, PageAspectFit.PageAspect(album.SpreadWidthMm, album.PageHeightMm), IsArtInstalled, InstallArtDesignAsync, UseArtAlbumAsync, albums, UseArtCollageAsync, categories: categories, owned: ownedList, collagePhotos: photoCount, events: artLog, installedVersion: AlbumSession.Art.InstalledVersion, cart: LicenseState.Current == null ? null : _artCart, pay: PayArtCartAsync, refreshOwned: () => api.GetCollectionAsync(), focus: focus).ShowDialog(this);
         // Not awaited. The event log is flushed after the dialog closes.
         artLog.FlushAsync(api, Language.Current);
     }
@@ -126,7 +126,7 @@ public partial class MainWindow : Window
         // A null result means the picker was cancelled, and the collage is left as it was.
         if (chosen is null) return;
         EditResult applied = editor.ApplyLayout(spread, chosen);
-        applied.Index = _index;
+        applied = applied with { Index = _index };
         AfterEdit(applied);
     }
 
@@ -156,7 +156,7 @@ public partial class MainWindow : Window
         // No change means no edit is recorded and no toast is shown.
         if (!added.Changed) return false;
         EditResult applied = added;
-        applied.Index = _index;
+        applied = applied with { Index = _index };
         AfterEdit(applied);
         int stillFree = editor.FreeFrames(spread).Count;
         ShowToast(stillFree == 0 ? string.Format(Strings.IsOnCollageFilledWithYourPhotos, name, number) : string.Format(Strings.IsOnCollageDragPhotosOntoIts, name, number, Language.Count(stillFree, Strings.FreeFrameCountOne, Strings.FreeFrameCountOther)));

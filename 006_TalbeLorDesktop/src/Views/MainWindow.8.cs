@@ -1,4 +1,3 @@
-using TalbeLor.Core.Database;
 using TalbeLor.Core.Models;
 using TalbeLor.Core.Services;
 using TalbeLor.Desktop.Services;
@@ -56,7 +55,7 @@ public partial class MainWindow : Window
         ShowBusy(Strings.PreparingThePresentationPictures);
         // The showcase pictures are rendered off the UI thread so the busy indicator can keep
         // drawing.
-        var showcase = await Task.Run(() => ShowcaseFor(s));
+        var showcase = await Task.Run(() => RenderAlbumShowcase(s.Project));
         var categories = await new ArtApiClient().GetCategoriesAsync(Language.Current);
         // Only categories that accept designs are offered. A null result from the store stays null
         // and is passed to the dialog unchanged.
@@ -117,24 +116,6 @@ public partial class MainWindow : Window
             Log.Error("ART: album publish failed", ex);
             await InfoDialog.Show(this, Strings.PublishToART, string.Format(Strings.PublishingFailed, ex.Message));
         }
-    }
-
-    /// <summary>Renders the whole open album, unframed, for the design card picture.</summary>
-    private static void RenderAlbumPreviewJpeg(AlbumProject project, string outputPath)
-    {
-        // A preview with a long edge of 1500 pixels is enough for the design card. A width below 1
-        // means nothing was drawn, and that counts as a packaging failure.
-        var rendered = PrerenderedAlbum.Render(project, previewLongEdge: 1500);
-        if (rendered.Width < 1)
-            throw new InvalidOperationException(Strings.TheAlbumPictureCouldnTBeRendered);
-        using var background = PrerenderedAlbum.ProcessingBackground(rendered);
-        using var image = SKImage.FromBitmap(background);
-        // Encode returns null when it fails, and that is turned into an exception so the caller's
-        // catch reports it.
-        using var data = image.Encode(SKEncodedImageFormat.Jpeg, 85)
-            ?? throw new InvalidOperationException(Strings.TheAlbumPictureCouldnTBeSaved);
-        using var stream = File.Create(outputPath);
-        data.SaveTo(stream);
     }
 
     /// <summary>Redesigns the whole album.</summary>

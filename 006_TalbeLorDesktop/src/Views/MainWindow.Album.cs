@@ -240,8 +240,9 @@ public partial class MainWindow : Window
         var captions = TopBar.GetVisualDescendants().OfType<TextBlock>()
             .Where(t => t.Classes.Contains("barCaption")).ToList();
         // Everything is made visible again before measuring, so a wider window can bring back
-        // labels and captions that an earlier, narrower pass hid.
+        // labels, captions and buttons that an earlier, narrower pass hid.
         foreach (var t in labels.Concat(captions)) t.IsVisible = true;
+        foreach (var c in new Control[] { FindPhotos, AddCover, ReplacePhotos, AddText, PhotoCrop, AddFrame, AddMask, IrregularFrames, About }) c.IsVisible = true;
 
         Action[] squeeze =
         [
@@ -258,7 +259,7 @@ public partial class MainWindow : Window
             // steps are applied in array order and stop at the first fit. Reordering the array
             // changes what disappears first: labels, then captions, then individual buttons, then
             // About.
-            if (BarNeed() <= TopBar.Bounds.Width) break;
+            if (BarContentWidth(TopBar) <= TopBar.Bounds.Width) break;
             step();
         }
 
@@ -268,7 +269,7 @@ public partial class MainWindow : Window
         ProjectSummary.IsVisible = _session != null;
         foreach (var item in new Control[] { VersionChip, ProjectSummary, OwnerChip })
         {
-            if (MenuNeed() <= MenuStrip.Bounds.Width) break;
+            if (BarContentWidth(MenuStrip) <= MenuStrip.Bounds.Width) break;
             item.IsVisible = false;
         }
     }

@@ -75,7 +75,7 @@ public partial class MainWindow
             }
             // Onto a tile that renders a size mismatch matters: the tile's own tray warns about
             // exactly the photos that cannot be this print shape, and asking again is noise.
-            await AddPhotosToCollageAsync(index, ids);
+            await AddPhotosToSpreadAsync(index, ids);
         };
         Strip.PlacedPhotoDropped += async (index, between, boxId, spreadId) =>
         {
@@ -203,7 +203,7 @@ public partial class MainWindow
 
     // ----- layouts ------------------------------------------------------------
 
-    private void Layouts_Click(object? sender, RoutedEventArgs e) => OpenLayoutPickerAsync();
+    private void Layouts_Click(object? sender, RoutedEventArgs e) => BounceLayoutToCollageAsync();
 
     private void Shuffle_Click(object? sender, RoutedEventArgs e) => Shuffle(1);
 
@@ -291,7 +291,7 @@ public partial class MainWindow
             || Spread.Selected is not { PhotoId: not null } box) return;
         var result = editor.RemovePhoto(spread, box);
         // Removing a photo keeps the current collage selected.
-        result.Index = _index;
+        result = result with { Index = _index };
         AfterEdit(result);
         // The selection is cleared because the selected box no longer holds a photo.
         Spread.Select(null);

@@ -39,7 +39,7 @@ public partial class MainWindow
         var dialog = new ExportWindow(spreads, currentSpread,
             hasCover: project.Cover != null,
             album: project.Album,
-            oneSpreadOnly: onlyCollage.HasValue);
+            currentOnly: onlyCollage.HasValue);
         var options = await dialog.ShowDialog<ExportOptions?>(this);
         if (options == null) return;
         string mainName = ExportService.MakeFileSafe(project.ProjectName);

@@ -5,6 +5,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Input.Platform;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -258,5 +259,65 @@ public partial class MainWindow
     {
         // The same button splits the gallery off or closes the separate gallery window again.
         if (_galleryWindow == null) SplitGalleryOff(); else _galleryWindow.Close();
+    }
+
+    /// <summary>
+    /// Moves the gallery, header and all, into a window of its own for a second screen; its row in
+    /// the editor folds away, and closing the window docks the gallery back.
+    /// </summary>
+    private void SplitGalleryOff()
+    {
+        if (GalleryHost.Content is not Control gallery) return;
+        var row = EditorPanel.RowDefinitions[2];
+        _galleryRowHeight = row.Height;
+        GalleryHost.Content = null;
+        row.Height = new GridLength(0);
+        row.MinHeight = 0;
+        ThumbnailSizeSlider.Maximum = SplitMaxThumbnail;
+        _galleryWindow = new Window
+        {
+            Title = Strings.PhotoGallery, Width = 1100, Height = 760, Content = gallery,
+            Background = Background,
+        };
+        _galleryWindow.Closed += (_, _) =>
+        {
+            _galleryWindow.Content = null;
+            _galleryWindow = null;
+            GalleryHost.Content = gallery;
+            row.MinHeight = 110;
+            row.Height = _galleryRowHeight;
+            ThumbnailSizeSlider.Maximum = DockedMaxThumbnail;
+        };
+        _galleryWindow.Show(this);
+    }
+
+    /// <summary>
+    /// Reads the album's photo files again — every one, or with <paramref name="onlyIfStale"/> only
+    /// those changed on disk since — and shows the photos whose files changed anew. One reload runs
+    /// at a time.
+    /// </summary>
+    private async Task ReloadPhotosAsync(bool onlyIfStale)
+    {
+        if (_reloading || _session is not { } session || _thumbnails is not { } thumbnails) return;
+        _reloading = true;
+        try
+        {
+            var stamps = session.Project.Photos.ToDictionary(p => p.Id, p => (p.FileSizeBytes, p.FileModifiedUtc));
+            var (reread, _) = await PhotoImporter.ReloadAsync(session, everyPhoto: !onlyIfStale);
+            var changed = reread.Where(p => stamps.GetValueOrDefault(p.Id) != (p.FileSizeBytes, p.FileModifiedUtc))
+                .Select(p => p.Id).ToList();
+            if (changed.Count == 0 || session != _session) return;
+            thumbnails.Forget(changed);
+            foreach (var id in changed) _thumbnailCache.Remove(id);
+            _previews.Forget();
+            session.MarkDirty();
+            Gallery.Show(session, thumbnails);
+            Strip.Show(session, thumbnails, _index);
+            ShowCurrent();
+        }
+        finally
+        {
+            _reloading = false;
+        }
     }
 }

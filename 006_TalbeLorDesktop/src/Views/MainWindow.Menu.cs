@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using Avalonia.Controls;
 using Avalonia.Input;
+using TalbeLor.Desktop.Texts;
 
 namespace TalbeLor.Desktop.Views;
 
@@ -27,5 +30,73 @@ public partial class MainWindow
         /// Shared instance; records compare by value, so any new("-") equals it.
         /// </summary>
         public static readonly MenuEntry Separator = new("-");
+    }
+
+    /// <summary>The menus after File: each is built again as it opens, so what it offers follows the album.</summary>
+    private void WireMenus()
+    {
+        foreach (var (header, entries) in new (string, Func<IEnumerable<MenuEntry>>)[]
+                 {
+                     (Strings.Edit, () => EditMenu().Append(MenuEntry.Separator).Concat(EditMenuEntries())),
+                     (Strings.View, ViewMenu), (Strings.Template, TemplateMenu),
+                     (Strings.Proofing, ProofingMenu), (Strings.Help, HelpMenu),
+                 })
+            MainMenu.Items.Add(Submenu(header, entries));
+    }
+
+    /// <summary>A menu item whose rows are filled in each time it opens.</summary>
+    private MenuItem Submenu(string header, Func<IEnumerable<MenuEntry>> entries)
+    {
+        var item = new MenuItem { Header = header };
+        // One placeholder row makes it a submenu; opening replaces it with the current rows.
+        item.Items.Add(new Separator());
+        item.SubmenuOpened += (_, e) =>
+        {
+            if (e.Source != item) return;
+            item.Items.Clear();
+            Fill(item.Items, entries());
+        };
+        return item;
+    }
+
+    /// <summary>The rows of a menu, in order: separators, commands with their key, ticks and tips, submenus.</summary>
+    private void Fill(ItemCollection items, IEnumerable<MenuEntry> entries)
+    {
+        foreach (var entry in entries)
+        {
+            if (entry.IsSeparator) { items.Add(new Separator()); continue; }
+            var item = entry.Items is { } sub ? Submenu(entry.Header, sub) : new MenuItem { Header = entry.Header };
+            item.IsEnabled = entry.Enabled;
+            item.InputGesture = entry.Gesture;
+            if (entry.Checked is { } ticked)
+            {
+                item.ToggleType = MenuItemToggleType.CheckBox;
+                item.IsChecked = ticked;
+            }
+            if (entry.Tip is { } tip) ToolTip.SetTip(item, tip);
+            if (entry.Run is { } run) item.Click += (_, _) => run();
+            items.Add(item);
+        }
+    }
+
+    /// <summary>A control that opens a menu when clicked, its rows filled as it opens.</summary>
+    private void AttachMenu(Control target, Action<ItemCollection> fill)
+    {
+        if (target is Button button) button.Click += (_, _) => ShowMenu(target, fill);
+        else target.PointerPressed += (_, e) =>
+        {
+            if (!e.GetCurrentPoint(target).Properties.IsLeftButtonPressed) return;
+            e.Handled = true;
+            ShowMenu(target, fill);
+        };
+    }
+
+    /// <summary>Opens a menu under the control, filled now.</summary>
+    private void ShowMenu(Control target, Action<ItemCollection> fill)
+    {
+        _shownMenu?.Hide();
+        _shownMenu = new MenuFlyout { Placement = PlacementMode.BottomEdgeAlignedRight };
+        fill(_shownMenu.Items);
+        _shownMenu.ShowAt(target);
     }
 }

@@ -52,7 +52,7 @@ public partial class MainWindow
     /// the frames, so revoke Auto and refresh the view — no history batch, hence
     /// no undo count to report.</summary>
     private void AfterFrameEdit() =>
-        AfterEdit(new(EditOutcome.NoChange, 0, 0, 0, 0, 0, 0, _index), commitPanels: false);
+        AfterEdit(new(EditOutcome.NoChange, 0, 0, 0, 0, 0, 0, _index));
 
     // ---------------- frame + arrangement ops ----------------
 
@@ -308,8 +308,8 @@ public partial class MainWindow
             Add(Strings.SelectAllFrames,
                 () => Spread.SelectFrames((CurrentSpread?.Items ?? new()).Where(b => !b.IsHidden && !b.Locked)), true);
             items.Add(new Separator());
-            Add(Strings.ExportThisCollagePrint, () => ShowShareCard(CurrentSpread), true);
-            Add(Strings.ExportForSocialMediaBeta, () => ShowSocialCard(CurrentSpread), true);
+            Add(Strings.ExportThisCollagePrint, () => _ = ExportAsync(_index), true);
+            Add(Strings.ExportForSocialMediaBeta, () => _ = ExportForSocialAsync(_index), true);
         }
 
         var menu = new ContextMenu { ItemsSource = items };

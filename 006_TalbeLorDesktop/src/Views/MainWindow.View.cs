@@ -57,14 +57,14 @@ public partial class MainWindow
         // The same picker delegate is given to every panel; all of them offer the collage's
         // colours as presets.
         Inspector.PickColor = ElementPanel.PickColor = CollageSettings.PickColor =
-            async hex => await new ColorPickerWindow(hex, CollageColors()).ShowDialog<string?>(this);
+            async hex => await new ColorPickerWindow(hex, PaletteHexes()).ShowDialog<string?>(this);
         TextPanel.PickColor = Inspector.PickColor;
-        CollageSettings.CollageColors = CollageColors;
+        CollageSettings.CollageColors = PaletteHexes;
         CollageSettings.AddRequested += Add;
         CollageSettings.ScopeChanged += scope => Spread.HighlightPage = scope == "whole" ? null : scope;
         CollageSettings.PhotoPreview = id => _thumbnailCache.TryGetValue(id, out var b) ? b : null;
         CollageSettings.ChoosePhoto = async () => _session is { } session
-            ? await new BackgroundPhotoWindow(session.Project.Photos, LoadThumbnailAsync).ShowDialog<BackgroundPhoto?>(this)
+            ? await new BackgroundPhotoWindow(session.Project.Photos, LoadAsync).ShowDialog<BackgroundPhoto?>(this)
             : null;
         // A click on the paper of a per-page background shows that page's
         // settings: the spread reports the position, the window turns it into
@@ -80,7 +80,7 @@ public partial class MainWindow
             // divides it: on a 600 mm spread, 300 mm or more picks the right page.
             CollageSettings.Show(Editor!, spread, xMm < project.Album.SpreadWidthMm / 2 ? "left" : "right");
         };
-        Inspector.LoadThumbnail = Layers.LoadThumbnail = LoadThumbnailAsync;
+        Inspector.LoadThumbnail = Layers.LoadThumbnail = LoadAsync;
         Inspector.AddRequested += Add;
         Layers.Committed += AfterFrameEdit;
         // Only photo boxes, texts and elements are selected; any other layer item is ignored.
@@ -307,8 +307,7 @@ public partial class MainWindow
                 // entry; keeping unchanged text just repaints.
                 if (textChanged && keep && !string.IsNullOrEmpty(text.Text) && editor.EndGesture(before))
                 {
-                    CaptureForUndo();
-                    MutateRepaint();
+                    AfterEdit(EditResult.Done with { Index = _index });
                 }
                 else if (keep && !string.IsNullOrEmpty(text.Text))
                 {
@@ -482,6 +481,20 @@ public partial class MainWindow
         {
             _normalPosition = Position;
             _normalSize = new Size(Width, Height);
+        }
+    }
+
+    /// <summary>Runs a step on the spread at once; if it throws, the log says what it was doing and the window says something went wrong.</summary>
+    private void Direct(Action step, string what)
+    {
+        try
+        {
+            step();
+        }
+        catch (Exception ex)
+        {
+            Log.Error(what, ex);
+            ShowProblem(ex);
         }
     }
 }

@@ -22,39 +22,33 @@ public partial class MainWindow : Window
 {
     private const int AutomaticFolderCap = 300;
 
-    private readonly HashSet<string> _fontsOffered;
-
     private readonly ArtPrefs _artPrefs = ArtPrefs.Default();
     private int _advancedEntries;
     private bool _advanced;
-    private List<PhotoBox> _frameClipboard;
     private DateTime _lastNudgeUtc;
     private bool _showProofNumbers;
     private string _linkedDesign;
-    private readonly HashSet<string> _artCart;
+    private readonly HashSet<string> _artCart = new(StringComparer.OrdinalIgnoreCase);
     private bool _buyingOpened;
     private bool _timelineShown;
-    private readonly MenuFlyout _alignMenu;
     private bool _albumOut;
     private TalbeLor.Services.Proofing.ProofingStore _proofingStore;
     private ProofingStatusWindow _statusWindow;
-    private readonly DispatcherTimer _autoSaveTimer;
+    private readonly DispatcherTimer _autoSaveTimer = new() { Interval = TimeSpan.FromSeconds(5) };
     private DateTime? _autoSaveDueUtc;
     private DateTime? _lastSavedLocal;
     private bool _confirmingLeave;
     private AlbumSession _session;
     private ThumbnailService _thumbnails;
     private int _index;
-    private bool _closingConfirmed;
-    private bool _offline;
     private System.Nullable<TalbeLor.Services.Proofing.ProofStage> _liveStage;
-    private readonly DispatcherTimer _toastTimer;
+    private readonly DispatcherTimer _toastTimer = new() { Interval = TimeSpan.FromSeconds(4) };
     private const double DockedMaxThumbnail = 168;
     private const double SplitMaxThumbnail = 360;
     private int _searchGeneration;
-    private readonly DispatcherTimer _sizeSave;
-    private readonly UpdateService _updates;
-    private readonly CollagePreviews _previews;
+    private readonly DispatcherTimer _sizeSave = new() { Interval = TimeSpan.FromMilliseconds(600) };
+    private readonly UpdateService _updates = new();
+    private readonly CollagePreviews _previews = new();
 
     private bool _pointerHeld;
     private const string TutorialsUrl = "https://tutorials.example/album-design";
@@ -64,13 +58,13 @@ public partial class MainWindow : Window
     private bool _reloading;
     private bool _altUsedAsModifier;
     private bool _altHeld;
-    private readonly OfferService _offers;
+    private readonly OfferService _offers = new();
     private TalbeLor.Services.Offers.Offer _offer;
     private readonly Dictionary<string, Bitmap> _thumbnailCache = new();
     private bool _offerDismissed;
     private DispatcherTimer _offerTick;
     private DispatcherTimer _offerRecheck;
-    private readonly MenuFlyout _addMenu;
+    private readonly MenuFlyout _addMenu = new();
     private TextBox _inlineEditor;
     private bool _syncingColumns;
     private const double DefaultWidth = 1440;

@@ -47,11 +47,11 @@ namespace TalbeLor.Desktop.Views
             var name = Path.GetFileName(Path.TrimEndingDirectorySeparator(folder));
             var created = await new NewAlbumWindow(
                     string.IsNullOrWhiteSpace(name) ? Texts.Strings.AutomaticAlbum : name, files.Count, folder)
-                .ShowDialog<NewAlbumWindow.NewAlbum?>(this);
+                .ShowDialog<NewAlbum?>(this);
             if (created == null)
                 return;
 
-            var plan = await new AutoAlbumWindow(files.Count).ShowDialog<AutoBuildPlan?>(this);
+            var plan = await new AutoAlbumWindow(files.Count, false, 0).ShowDialog<AutoBuildPlan?>(this);
             if (plan == null)
                 return;
 
@@ -86,7 +86,7 @@ namespace TalbeLor.Desktop.Views
             ShowBusy(Texts.Strings.BuildingTheAlbum);
             var result = Editor.BuildAutoAlbum(plan, photoIds);
             HideBusy();
-            AfterEdit(result, scrollToEnd: true, placedPhotoIds: photoIds);
+            AfterEdit(result, structural: true, placed: photoIds);
             ShowToast(string.Format(Texts.Strings.AlbumBuiltCollagesFromPhotosSaveItWhenYou, _session.Project.Spreads.Count, photoIds.Count));
         }
 
@@ -125,7 +125,7 @@ namespace TalbeLor.Desktop.Views
             var name = Path.GetFileName(Path.TrimEndingDirectorySeparator(folder));
             var created = await new NewAlbumWindow(
                     string.IsNullOrWhiteSpace(name) ? Texts.Strings.ARTAlbum : name, files.Count, folder)
-                .ShowDialog<NewAlbumWindow.NewAlbum?>(this);
+                .ShowDialog<NewAlbum?>(this);
             if (created == null)
                 return;
 
@@ -152,8 +152,8 @@ namespace TalbeLor.Desktop.Views
                 created.Project.Album.SpreadWidthMm, created.Project.Album.PageHeightMm);
             await new ArtGalleryWindow(designs, viewAspect,
                     isInstalled: IsArtInstalled,
-                    onInstall: _ => Task.FromResult(false),
-                    onSelect: async (design, owner) =>
+                    install: _ => Task.FromResult(false),
+                    useAlbum: async (design, owner) =>
                     {
                         AlbumDesign mockup;
                         try
@@ -196,7 +196,7 @@ namespace TalbeLor.Desktop.Views
                         chosen = mockup;
                         return true;
                     },
-                    offerUse: true, primary: Texts.Strings.BuildMyAlbumWithIt)
+                    albumAction: Texts.Strings.BuildMyAlbumWithIt)
                 .ShowDialog(this);
 
             // Closing the gallery without confirming a design leaves chosen null, and the album
@@ -209,7 +209,7 @@ namespace TalbeLor.Desktop.Views
         /// A mock-up holds a fixed number of frames; the folder usually holds more photos than that,
         /// so only the first lot are placed and the rest stay out of the album.
         /// </summary>
-        private async Task BuildArtAlbumAsync(NewAlbumWindow.NewAlbum created, AlbumDesign mockup,
+        private async Task BuildArtAlbumAsync(NewAlbum created, AlbumDesign mockup,
             IReadOnlyList<string> files)
         {
             // Only as many files as the mock-up has frames are imported; with 40 photos and 24
@@ -247,7 +247,7 @@ namespace TalbeLor.Desktop.Views
             ShowBusy(Texts.Strings.BuildingTheAlbum);
             var result = Editor.BuildFromMockup(mockup, placed);
             HideBusy();
-            AfterEdit(result, scrollToEnd: true, placedPhotoIds: placed);
+            AfterEdit(result, structural: true, placed: placed);
 
             ShowToast(result.Free == 0
                 ? string.Format(Texts.Strings.AlbumBuiltOnCollagesPhotosSaveItWhenYouLike,
@@ -289,7 +289,7 @@ namespace TalbeLor.Desktop.Views
                         string.Format(Texts.Strings.FoundOfPhotosNotFoundCreateTheAlbumWithThe,
                             count, count + selection.Missing.Count, gone, count),
                         InfoIllustration.None,
-                        Texts.Strings.CreateTheAlbum, Texts.Strings.Cancel, dangerous: false))
+                        Texts.Strings.CreateTheAlbum, Texts.Strings.Cancel, danger: false))
                     return;
             }
 
@@ -301,7 +301,7 @@ namespace TalbeLor.Desktop.Views
                     string.IsNullOrWhiteSpace(name) ? Texts.Strings.UntitledAlbum : name,
                     Texts.Strings.AlbumFromTheClientSSelection, reading,
                     selection.Automatic ? Texts.Strings.Next : Texts.Strings.CreateAlbum)
-                .ShowDialog<NewAlbumWindow.NewAlbum?>(this);
+                .ShowDialog<NewAlbum?>(this);
             if (created == null)
                 return;
 
@@ -309,7 +309,7 @@ namespace TalbeLor.Desktop.Views
             // The build plan is asked for only when the selection is automatic; a cancelled plan
             // dialog ends the whole flow, while a chosen selection goes on with plan left null.
             if (selection.Automatic &&
-                (plan = await new AutoAlbumWindow(count).ShowDialog<AutoBuildPlan?>(this)) == null)
+                (plan = await new AutoAlbumWindow(count, false, 0).ShowDialog<AutoBuildPlan?>(this)) == null)
                 return;
 
             try
@@ -337,7 +337,7 @@ namespace TalbeLor.Desktop.Views
                 ShowBusy(Texts.Strings.BuildingTheAlbum);
                 var result = Editor.BuildAutoAlbum(plan, photoIds);
                 HideBusy();
-                AfterEdit(result, scrollToEnd: true, placedPhotoIds: photoIds);
+                AfterEdit(result, structural: true, placed: photoIds);
                 ShowToast(string.Format(Texts.Strings.AlbumBuiltCollagesFromPhotosSaveItWhenYou, _session.Project.Spreads.Count, photoIds.Count));
             }
         }
@@ -395,9 +395,9 @@ namespace TalbeLor.Desktop.Views
             if (result.Outcome == EditOutcome.NeedsCrowdingConsent && Editor.SpreadNumber(result.CollageNumber) is { } crowded)
             {
                 var message = EditorMessages.Describe(result, Texts.Strings.Timeline);
-                if (!await InfoDialog.Confirm(this, message!.Value.Title, message.Value.Suggestion,
+                if (!await InfoDialog.Confirm(this, message!.Value.Title, message.Value.Body,
                         InfoIllustration.TooManyPhotosForPrint,
-                        primaryLabel: Texts.Strings.AddThemAnyway))
+                        confirmText: Texts.Strings.AddThemAnyway))
                     return;
                 // Crowding is allowed on that one spread only, then the whole timeline is applied
                 // once more; if the second pass still does not fit, it is not asked about again.
@@ -411,7 +411,7 @@ namespace TalbeLor.Desktop.Views
                 var message = EditorMessages.Describe(result, Texts.Strings.Timeline);
                 if (message != null)
                 {
-                    await InfoDialog.Show(this, message!.Value.Title, message.Value.Suggestion,
+                    await InfoDialog.Show(this, message!.Value.Title, message.Value.Body,
                         InfoIllustration.TooManyPhotosForPrint);
                     return;
                 }
@@ -433,16 +433,16 @@ namespace TalbeLor.Desktop.Views
             Entry(Texts.Strings.BrowseARTDesigns, () => OpenArtGalleryAsync(albums: false));
             Entry(Texts.Strings.WholeAlbumMockUps, () => OpenArtGalleryAsync(albums: true));
 
-            Entry(Texts.Strings.SaveThisCollageAsMyTemplate, () => ExportArtLayoutAsync(),
+            Entry(Texts.Strings.SaveThisCollageAsMyTemplate, () => SaveOwnTemplateAsync(),
                 CurrentSpread is { Items.Count: > 0 });
 
             // Publishing entries are added only for publishers, after a separator.
             if (!LicenseState.IsPublisher)
                 return;
             items.Add(new Separator());
-            Entry(Texts.Strings.PublishThisCollageToART2, () => ExportCollageToPublishAsync(),
+            Entry(Texts.Strings.PublishThisCollageToART2, () => PublishCollageAsync(),
                 CurrentSpread is { Items.Count: > 0 });
-            Entry(Texts.Strings.PublishThisAlbumToARTAsAMockUp, () => ExportAlbumToPublishAsync(), _session != null);
+            Entry(Texts.Strings.PublishThisAlbumToARTAsAMockUp, () => PublishToArtAsync(), _session != null);
 
             void Entry(string header, Action action, bool enabled = true)
             {

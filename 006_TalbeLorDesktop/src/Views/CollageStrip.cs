@@ -44,6 +44,27 @@ public sealed class CollageStrip : UserControl
 
     public int TileCount => _images.Count;
 
+    public CollageStrip()
+    {
+        _tiles = new StackPanel { Orientation = Orientation.Horizontal, Spacing = Gap, Margin = new Thickness(12, 8) };
+        _scroller = new ScrollViewer
+        {
+            HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
+            VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled,
+            Content = _tiles,
+        };
+        // The insert bar floats over the tiles, so showing it never moves them.
+        _insertMarker = new Border { Width = 4, CornerRadius = new CornerRadius(2), Background = Gold, IsVisible = false };
+        _overlay = new Canvas { IsHitTestVisible = false, Children = { _insertMarker } };
+        Background = Brushes.Transparent;
+        Content = new Grid { Children = { _scroller, _overlay } };
+
+        DragDrop.SetAllowDrop(this, true);
+        AddHandler(DragDrop.DragOverEvent, OnDragOver);
+        AddHandler(DragDrop.DragLeaveEvent, OnDragLeave);
+        AddHandler(DragDrop.DropEvent, OnDrop);
+    }
+
     /// <summary>
     /// Completes once every miniature of the current draw has been rendered.
     /// </summary>
@@ -411,6 +432,15 @@ public sealed class CollageStrip : UserControl
         // When the drag ends or leaves, the normal full-gold current highlight is restored over
         // the dimmed one.
         if (target is null) Highlight(_current);
+    }
+
+    private void OnDragOver(object? sender, DragEventArgs e)
+    {
+        // A collage tile or a placed photo moves; photos from the gallery are copied in;
+        // anything else is refused.
+        e.DragEffects = DragFormats.Collage(e) is not null || DragFormats.Placed(e) is not null ? DragDropEffects.Move
+            : DragFormats.PhotoIds(e).Count > 0 ? DragDropEffects.Copy : DragDropEffects.None;
+        ShowDropTarget(e.DragEffects == DragDropEffects.None ? null : TargetAt(e));
     }
 
     private void OnDragLeave(object? sender, DragEventArgs e) => ShowDropTarget(null);

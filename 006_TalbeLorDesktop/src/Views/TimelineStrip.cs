@@ -73,6 +73,37 @@ public sealed partial class TimelineStrip : UserControl
         }
     }
 
+    /// <summary>
+    /// One event: its number, then its photos with a cut gap between each two. The current
+    /// group is outlined in the accent colour; clicking anywhere on it selects it.
+    /// </summary>
+    Control BuildGroup(int group, IReadOnlyList<string> photoIds, bool current)
+    {
+        var tiles = new List<Control>();
+        var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2 };
+        row.Children.Add(new TextBlock { Text = (group + 1).ToString(), FontSize = 10, Foreground = Muted,
+            VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 4, 0) });
+        for (int i = 0; i < photoIds.Count; i++)
+        {
+            // The gap before photo i cuts after photo i - 1.
+            if (i > 0) tiles.Add(BuildCutGap(group, i - 1));
+            tiles.Add(BuildPhotoTile(group, photoIds[i]));
+        }
+        if (photoIds.Count == 0)
+            row.Children.Add(new TextBlock { Text = Strings.TimelineEmpty, FontSize = 11, Foreground = Muted,
+                VerticalAlignment = VerticalAlignment.Center, Height = TileHeight, Padding = new Thickness(4, 15) });
+        row.Children.AddRange(tiles);
+        _groupTiles.Add((group, tiles));
+        var box = new Border
+        {
+            Background = GroupFill, BorderBrush = current ? Accent : GroupBorder, BorderThickness = new Thickness(current ? 2 : 1),
+            CornerRadius = new CornerRadius(5), Padding = new Thickness(6, 4), Child = row,
+            Cursor = new Cursor(StandardCursorType.Hand),
+        };
+        box.PointerReleased += (_, e) => { e.Handled = true; GroupSelected?.Invoke(group); };
+        return box;
+    }
+
     Control BuildPhotoTile(int group, string photoId)
     {
         var asset = _session?.Photo(photoId);

@@ -24,5 +24,7 @@ public static class HeadlessUi
 
     public static T Run<T>(Func<T> action) => Session.Dispatch(action, CancellationToken.None).GetAwaiter().GetResult();
 
-    public static void Run(Func<Task> action) => Session.Dispatch(action, CancellationToken.None).GetAwaiter().GetResult();
+    // Dispatch has no overload for a plain Task: given one it would hand the task back unawaited,
+    // so the test's own failures would be lost.
+    public static void Run(Func<Task> action) => Session.Dispatch(async () => { await action(); return true; }, CancellationToken.None).GetAwaiter().GetResult();
 }

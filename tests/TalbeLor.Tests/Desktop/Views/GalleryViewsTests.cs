@@ -74,6 +74,13 @@ public sealed class GalleryViewsTests
     private static Border Cell(PhotoGallery gallery, string id) =>
         Cells(gallery).Single(c => ToolTip.GetTip(c) is string tip && tip.StartsWith(id + ".jpg\n"));
 
+    /// <summary>Drags photo p05 in from the gallery and drops it at <paramref name="at"/>.</summary>
+    private static void DropPhotos(Window window, Point at)
+    {
+        foreach (var step in new[] { RawDragEventType.DragEnter, RawDragEventType.DragOver, RawDragEventType.Drop })
+            window.DragDrop(at, step, DragFormats.ForPhotos(["p05"]), DragDropEffects.Copy);
+    }
+
     private static List<string> Visible(PhotoGallery gallery) => gallery.Visible.Select(p => p.Id).ToList();
 
     [Fact]
@@ -244,6 +251,12 @@ public sealed class GalleryViewsTests
         await strip.Drawn;
         Pump(() => strip.GetVisualDescendants().OfType<Image>().Count(i => i.Source is not null) == 2);
         Assert.Equal(2, strip.TileCount);
+        // Photos dropped on the middle of a strip tile are placed on that collage, not between.
+        (int, bool, IReadOnlyList<string>)? onStrip = null;
+        strip.PhotosDropped += (i, between, ids) => onStrip = (i, between, ids);
+        var second = strip.GetVisualDescendants().OfType<Border>().Single(b => b.Tag is 1);
+        DropPhotos(window, second.TranslatePoint(new Point(second.Bounds.Width / 2, 30), window)!.Value);
+        Assert.Equal((1, false), (onStrip?.Item1, onStrip?.Item2));
 
         grid.Show(session, previews, 0);
         Assert.Equal(2, grid.ColumnsInUse);
@@ -257,7 +270,7 @@ public sealed class GalleryViewsTests
         Click(window, tiles[1], times: 2);
         Assert.Equal((1, 1), (chosen, opened));
         var onFirst = tiles[0].TranslatePoint(new Point(20, 20), window)!.Value;
-        window.DragDrop(onFirst, RawDragEventType.Drop, DragFormats.ForPhotos(["p05"]), DragDropEffects.Copy);
+        DropPhotos(window, onFirst);
         Assert.Equal(0, dropped?.Item1);
         Assert.Equal(["p05"], dropped?.Item2);
 

@@ -30,6 +30,9 @@ public sealed partial class SelectionImportWindow : Window
     private readonly TextBox _folder;
     private readonly TextBox _list;
     private readonly TextBlock _error;
+    private readonly CheckBox _subfolders;
+    private readonly RadioButton _manual;
+    private readonly RadioButton _automatic;
 
     public SelectionImportWindow()
     {
@@ -144,7 +147,7 @@ public sealed partial class SelectionImportWindow : Window
             // and the parsed tokens.
             var resolved = SelectionMatcher.Resolve(files, tokens);
             matched = resolved.Matched;
-            missing = resolved.Missing;
+            missing = resolved.Unmatched;
         }
         catch (Exception ex)
         {

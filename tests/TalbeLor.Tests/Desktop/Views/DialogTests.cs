@@ -158,6 +158,26 @@ public class DialogTests
     });
 
     [Fact]
+    public void SelectionImportWindowGivesTheClientsPhotosAndTheMisses() => HeadlessUi.Run(async () =>
+    {
+        using var temp = new TempFolder();
+        Album(temp);
+        var selection = await Answer<SelectionImport?>(new SelectionImportWindow(), w =>
+        {
+            var boxes = w.GetLogicalDescendants().OfType<TextBox>().ToList();
+            boxes[0].Text = temp.Path;
+            boxes[1].Text = "p03.jpg, 1; 99";
+            w.GetLogicalDescendants().OfType<RadioButton>().Last().IsChecked = true;
+            Dispatcher.UIThread.RunJobs();
+            Click(w, Strings.Next);
+        });
+        // In the client's order; what nothing answers comes along to be reported.
+        Assert.Equal([temp.File("p03.jpg"), temp.File("p01.jpg")], selection!.Matched);
+        Assert.Equal(["99"], selection.Missing);
+        Assert.True(selection.Automatic);
+    });
+
+    [Fact]
     public void LayoutPickerListsTheLayoutsForTheCollage() => HeadlessUi.Run(async () =>
     {
         using var temp = new TempFolder();

@@ -14,7 +14,6 @@ using TalbeLor.Services.Art;
 using TalbeLor.Services.Licensing;
 using TalbeLor.Services.Proofing;
 using TalbeLor.Services.Updates;
-using TalbeLor.Tests.Services;
 using Xunit;
 
 namespace TalbeLor.Tests.Desktop.Views;
@@ -23,23 +22,16 @@ namespace TalbeLor.Tests.Desktop.Views;
 /// the test makes.</summary>
 public class DialogTests
 {
-    static DialogTests()
-    {
-        // The windows read and write the settings: never this machine's own.
-        if (Environment.GetEnvironmentVariable("LAYON_DATA_DIR") is not { Length: > 0 })
-            Environment.SetEnvironmentVariable("LAYON_DATA_DIR", Directory.CreateTempSubdirectory("talbelor-desktop-").FullName);
-    }
-
     [Fact]
-    public void EachWindowOpensWithItsContent() => HeadlessUi.Run(() =>
+    public void EachWindowOpensWithItsContent() => HeadlessUi.Run(async () =>
     {
-        using var temp = new TempFolder();
-        var session = Album(temp);
+        var folder = DesktopData.Folder();
+        var session = await Album(folder);
         var project = session.Project;
         var spread = project.Spreads[0];
         var store = new ProofingStore(AppPaths.DataDir);
         var design = new ArtDesignInfo { Id = "d1", Slug = "sea-light", Name = "Sea light", Kind = "page", PhotoFrames = 3, PublishedAt = DateTimeOffset.Now };
-        var gate = new LicenseGate(new LicenseApiClient(), new LicenseStore(temp.File("licence")));
+        var gate = new LicenseGate(new LicenseApiClient(), new LicenseStore(Path.Combine(folder, "licence")));
         var plan = new MockupOverflowPlan(5, ["p00", "p01", "p02"], [(2, 2)], 0, 1);
 
         var windows = new (Window Window, string Shows)[]
@@ -74,18 +66,18 @@ public class DialogTests
     [Fact]
     public void NewAlbumWindowGivesTheAlbumToCreate() => HeadlessUi.Run(async () =>
     {
-        using var temp = new TempFolder();
-        File.WriteAllText(temp.File("Wedding.acalbum"), "");
+        var folder = DesktopData.Folder();
+        File.WriteAllText(Path.Combine(folder, "Wedding.acalbum"), "");
         var created = await Answer<NewAlbum?>(new NewAlbumWindow(), w =>
         {
-            Set(w, "NameBox", "Wedding"); Set(w, "FolderBox", temp.Path);
+            Set(w, "NameBox", "Wedding"); Set(w, "FolderBox", folder);
             Set(w, "WidthBox", "250"); Set(w, "HeightBox", "200"); Set(w, "DpiBox", "300");
             Set(w, "BleedBox", "3"); Set(w, "SafeBox", "12");
             Click(w, w.FindControl<Button>("CreateButton")!);
         });
 
         // An existing file is never overwritten; the new album starts as one empty collage.
-        Assert.Equal(temp.File("Wedding (2).acalbum"), created!.FilePath);
+        Assert.Equal(Path.Combine(folder, "Wedding (2).acalbum"), created!.FilePath);
         Assert.Equal("Wedding", created.Project.ProjectName);
         Assert.Equal(500, created.Project.Album.SpreadWidthMm);
         Assert.Equal(200, created.Project.Album.PageHeightMm);
@@ -160,19 +152,19 @@ public class DialogTests
     [Fact]
     public void SelectionImportWindowGivesTheClientsPhotosAndTheMisses() => HeadlessUi.Run(async () =>
     {
-        using var temp = new TempFolder();
-        Album(temp);
+        var folder = DesktopData.Folder();
+        foreach (var name in new[] { "p01.jpg", "p02.jpg", "p03.jpg" }) DesktopData.Photo(Path.Combine(folder, name), 60, 40);
         var selection = await Answer<SelectionImport?>(new SelectionImportWindow(), w =>
         {
             var boxes = w.GetLogicalDescendants().OfType<TextBox>().ToList();
-            boxes[0].Text = temp.Path;
+            boxes[0].Text = folder;
             boxes[1].Text = "p03.jpg, 1; 99";
             w.GetLogicalDescendants().OfType<RadioButton>().Last().IsChecked = true;
             Dispatcher.UIThread.RunJobs();
             Click(w, Strings.Next);
         });
         // In the client's order; what nothing answers comes along to be reported.
-        Assert.Equal([temp.File("p03.jpg"), temp.File("p01.jpg")], selection!.Matched);
+        Assert.Equal([Path.Combine(folder, "p03.jpg"), Path.Combine(folder, "p01.jpg")], selection!.Matched);
         Assert.Equal(["99"], selection.Missing);
         Assert.True(selection.Automatic);
     });
@@ -180,8 +172,7 @@ public class DialogTests
     [Fact]
     public void LayoutPickerListsTheLayoutsForTheCollage() => HeadlessUi.Run(async () =>
     {
-        using var temp = new TempFolder();
-        var session = Album(temp);
+        var session = await Album(DesktopData.Folder());
         var editor = session.Editor;
         var spread = editor.Project.Spreads[0];
         int count = spread.Items.Count;
@@ -248,8 +239,7 @@ public class DialogTests
     [Fact]
     public void ActivationWindowShowsItsFormAndTheServersRefusal() => HeadlessUi.Run(async () =>
     {
-        using var temp = new TempFolder();
-        var window = new ActivationWindow(new LicenseGate(new LicenseApiClient(), new LicenseStore(temp.Path)), "");
+        var window = new ActivationWindow(new LicenseGate(new LicenseApiClient(), new LicenseStore(DesktopData.Folder())), "");
         window.Show();
         Dispatcher.UIThread.RunJobs();
         Assert.True(window.FindControl<Control>("EmailPanel")!.IsVisible);
@@ -270,25 +260,15 @@ public class DialogTests
         window.Close();
     });
 
-    /// <summary>An album as the program makes one: photo files in a folder, the album file beside
-    /// them, and two collages built from the photos.</summary>
-    private static AlbumSession Album(TempFolder temp, int count = 6)
+    /// <summary>An album as the program makes one: photo files in a folder, imported into a new
+    /// album beside them, built into two collages.</summary>
+    private static async Task<AlbumSession> Album(string folder, int count = 6)
     {
-        var project = new AlbumProject { ProjectName = "Seaside", Album = AlbumSettings.CreateForPageSize(300, 300) };
         for (int i = 0; i < count; i++)
-        {
-            bool landscape = i % 2 == 0;
-            var path = temp.File($"p{i:00}.jpg");
-            using (var bitmap = new SKBitmap(landscape ? 90 : 60, landscape ? 60 : 90))
-            {
-                bitmap.Erase(new SKColor((byte)(40 * i), 120, 200));
-                using var file = File.Create(path);
-                bitmap.Encode(file, SKEncodedImageFormat.Jpeg, 80);
-            }
-            project.Photos.Add(new PhotoAsset { Id = $"p{i:00}", FileName = Path.GetFileName(path), Path = path,
-                WidthPx = landscape ? 90 : 60, HeightPx = landscape ? 60 : 90, Orientation = landscape ? "landscape" : "portrait" });
-        }
-        var session = AlbumSession.Create(temp.File("Seaside.acalbum"), project);
+            DesktopData.Photo(Path.Combine(folder, $"p{i:00}.jpg"), i % 2 == 0 ? 90 : 60, i % 2 == 0 ? 60 : 90, new SKColor((byte)(40 * i), 120, 200));
+        var session = AlbumSession.Create(Path.Combine(folder, "Seaside.acalbum"),
+            new AlbumProject { ProjectName = "Seaside", Album = AlbumSettings.CreateForPageSize(300, 300) });
+        await PhotoImporter.ImportAsync(session, [folder]);
         session.Editor.BuildAutoAlbum(new AutoBuildPlan(2, true, true, AutoDensity.Medium));
         return session;
     }

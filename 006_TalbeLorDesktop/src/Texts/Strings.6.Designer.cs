@@ -976,6 +976,12 @@ namespace TalbeLor.Desktop.Texts {
             }
         }
         
+        public static string ThisSystemCannotTakeAColourFromTheScreen {
+            get {
+                return ResourceManager.GetString("ThisSystemCannotTakeAColourFromTheScreen", resourceCulture);
+            }
+        }
+        
         public static string ThisWindowBelongsToAnAlbumThatIsNoLongerOpen {
             get {
                 return ResourceManager.GetString("ThisWindowBelongsToAnAlbumThatIsNoLongerOpen", resourceCulture);

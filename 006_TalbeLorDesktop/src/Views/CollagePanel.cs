@@ -36,7 +36,7 @@ public sealed class CollagePanel : InspectorPanel<PageFill>
 
     public CollagePanel()
     {
-        Layers = new LayersPanel(isCollage: true);
+        Layers = new LayersPanel(compact: true);
 
         var content = new StackPanel { Spacing = 4 };
 

@@ -134,7 +134,7 @@ namespace TalbeLor.Desktop.Views
             // Fits the cover inside the control with a 16 px margin on each side, keeping the mm
             // aspect ratio; a negative size clamps to zero.
             var scale = Math.Min(Math.Max(0d, Bounds.Width - 32) / _cover.WidthMm, Math.Max(0d, Bounds.Height - 32) / _cover.HeightMm);
-            var width = _cover.WidthMm * scale, height = _cover.HeightMm * scale;
+            double width = _cover.WidthMm * scale, height = _cover.HeightMm * scale;
             return new Rect((Bounds.Width - width) / 2, (Bounds.Height - height) / 2, width, height);
         }
         /// <summary>

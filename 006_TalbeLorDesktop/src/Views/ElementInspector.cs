@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Platform.Storage;
 using TalbeLor.Core.Models;
 using TalbeLor.Desktop.Services;
 using TalbeLor.Desktop.Texts;
@@ -16,6 +17,8 @@ public sealed class ElementInspector : InspectorPanel<ElementItem>
     private readonly StackPanel _shapeBody;
     private readonly Control _shapeHeader;
     private readonly Control _cornerRow;
+    private readonly Button _replace;
+    private readonly Button _toFrame;
     private Spread? _spread;
     public event Action<PhotoBox>? ConvertedToFrame;
     public ElementInspector()

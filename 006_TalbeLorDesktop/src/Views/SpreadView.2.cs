@@ -176,6 +176,36 @@ public sealed partial class SpreadView : Control
     }
 
     /// <summary>
+    /// Closes the gesture the press opened: the whole drag becomes one undo step, a swap drag hands
+    /// its two frames to the host, and a moved group keeps its sliding picture until a render
+    /// started after the commit replaces it. Ending when no gesture runs does nothing, so the
+    /// release and the capture loss that follows it end a gesture only once.
+    /// </summary>
+    private void EndGesture()
+    {
+        if (_gesture == GestureKind.None) return;
+        var kind = _gesture;
+        var travelled = _travelled;
+        var before = _before;
+        var anchor = _spread?.Items.FirstOrDefault(b => b.Id == _anchorId);
+        var target = _swapHover;
+        bool swap = kind == GestureKind.Swap && anchor != null && target != null && (!_swapBlocked || _swapForce);
+        bool force = _swapForce;
+        CancelGesture();
+        // The move's pictures stay on screen until the commit's own render lands.
+        if (kind == GestureKind.Move && (_slidePicture != null || _slidePending))
+        {
+            _slideHeld = true;
+            _slideUntilSerial = _renderSerial;
+        }
+        else ClearSlide();
+        if (before != null && Editor != null && Editor.EndGesture(before)) FramesEdited?.Invoke();
+        // The swap is the host's own edit, recorded after the drag's step is closed.
+        if (swap) SwapRequested?.Invoke(anchor!, target!, force);
+        if (travelled) RequestRender();
+    }
+
+    /// <summary>
     /// Resets every gesture field without committing; start rects and crops get new dictionaries
     /// rather than being cleared.
     /// </summary>

@@ -487,7 +487,7 @@ public sealed partial class SpreadView : Control
     IReadOnlyList<int> _highlightedProofNumbers = [];
     public Task Rendered { get; private set; } = Task.CompletedTask;
     readonly Stopwatch[] _neighbourFades = new Stopwatch[2];
-    List<(string Key, Rect Rect)> _reflowFrom = [], _reflowTo = [];
+    List<(string Id, Rect Rect)> _reflowFrom = [], _reflowTo = [];
     Dictionary<string, (double X, double Y)> _slideStart = [];
 
     double _zoom = 1;

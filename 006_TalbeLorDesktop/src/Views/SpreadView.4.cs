@@ -204,6 +204,10 @@ public sealed partial class SpreadView : Control
         }
     }
 
+    /// <summary>A file-name caption as it is drawn in its pill.</summary>
+    private static FormattedText Label(string text) =>
+        new(text, System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, LabelFace, 10.5, Brushes.White);
+
     private PhotoBox? FrameAt(Point p) =>
         // Topmost first: the last placed render is the one on screen, so it is the one
         // a click should grab when two collages overlap.

@@ -477,6 +477,32 @@ public sealed partial class SpreadView : Control
             : new Rect(area.Right + 28, area.Y, area.Width, area.Height);
     }
 
+    /// <summary>The neighbouring pages beside this one, dimmed, popping in as their pictures
+    /// arrive; the page just left stands in a side until its own picture comes, and the page
+    /// beyond it slides off with it.</summary>
+    private void RenderNeighbours(DrawingContext context)
+    {
+        if (!ShowsNeighbours) return;
+        DrawNeighbour(context, _previousPreview ?? (_departedSide < 0 ? _departed : null), NeighbourRect(-1), FadeOf(_neighbourFades[0]), _dropNeighbour < 0);
+        DrawNeighbour(context, _nextPreview ?? (_departedSide > 0 ? _departed : null), NeighbourRect(1), FadeOf(_neighbourFades[1]), _dropNeighbour > 0);
+        if (_outgoing is { } outgoing && Sliding)
+        {
+            // The slide comes in from the step's side, so the page beyond the one left lies one
+            // more page out on the other side.
+            int side = _slideFrom > 0 ? -1 : 1;
+            var rect = NeighbourRect(side);
+            DrawNeighbour(context, outgoing, rect.Translate(new Vector(side * (rect.Width + NeighbourGap), 0)), 1, false);
+        }
+    }
+
+    private static void DrawNeighbour(DrawingContext context, Bitmap? picture, Rect rect, double fade, bool dropTarget)
+    {
+        if (picture == null) return;
+        using (context.PushOpacity(NeighbourOpacity * fade))
+            context.DrawImage(picture, new Rect(0, 0, picture.PixelSize.Width, picture.PixelSize.Height), rect);
+        if (dropTarget) context.DrawRectangle(null, new Pen(Gold, 3), rect.Inflate(2));
+    }
+
     private int NeighbourAt(Point p)
     {
         if (!ShowsNeighbours)

@@ -132,6 +132,14 @@ public sealed partial class SpreadView : Control
         }
     }
 
+    /// <summary>Where a box given in millimetres lies in a rendered frame's own pixels: the frame
+    /// carries <paramref name="bleedMm"/> of bleed around the spread on every side.</summary>
+    private static Rect BleededPixels(Bitmap frame, double bleedMm, Rect mmRect, AlbumSettings album)
+    {
+        double perMm = frame.PixelSize.Width / (album.SpreadWidthMm + 2 * bleedMm);
+        return new Rect((mmRect.X + bleedMm) * perMm, (mmRect.Y + bleedMm) * perMm, mmRect.Width * perMm, mmRect.Height * perMm);
+    }
+
     /// <summary>Bakes a move's two pictures on a thread of its own - the spread without the moved boxes, and the moved boxes alone - so a drag can slide one over the other until the commit renders for real.</summary>
     private void StartSlide(IReadOnlyCollection<string> ids)
     {
@@ -190,8 +198,8 @@ public sealed partial class SpreadView : Control
                         RequestRender();    // no fallback frame worth drawing - the next real render gets there
                         return;
                     }
-                    _slideBack = backBitmap.ToAvalonia();
-                    _slidePicture = picture.ToAvalonia();
+                    _slideBack = BitmapBridge.ToAvalonia(backBitmap);
+                    _slidePicture = BitmapBridge.ToAvalonia(picture);
                     _slideStart = start;
                     _slideRect = rect;
                     // Mid-move pictures that do not answer the live offset are of no use: drop them and let the real render catch up.
@@ -349,8 +357,8 @@ public sealed partial class SpreadView : Control
         }
     }
     // The theme's field and dim-text brushes; the fallbacks cover a detached control.
-    private IBrush RulerBack => FindResource("FieldBrush") as IBrush ?? Brushes.Black;
-    private IBrush RulerTick => FindResource("DimTextBrush") as IBrush ?? Brushes.Gray;
+    private IBrush RulerBack => this.FindResource("FieldBrush") as IBrush ?? Brushes.Black;
+    private IBrush RulerTick => this.FindResource("DimTextBrush") as IBrush ?? Brushes.Gray;
 
     public event Action<double>? ZoomChanged;
     public double Zoom => _zoom;

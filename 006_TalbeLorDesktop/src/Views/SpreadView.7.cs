@@ -259,5 +259,8 @@ public sealed partial class SpreadView : Control
         ResizeElement,
         Rotate,
         Radius,
+        ShapeStart,
+        ShapeEnd,
+        ShapeScale,
     }
 }

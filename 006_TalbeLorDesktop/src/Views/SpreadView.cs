@@ -30,7 +30,6 @@ public sealed partial class SpreadView : Control
     private bool _advanced;
     private bool _showGuides;
     private PhotoBox? _reframe;             // a photo is wearing its frame, its corners on show
-    private enum GestureKind { None, Move, Resize, GroupResize, Divider, Radius, Rotate, ShapeStart, ShapeEnd, ShapeScale, Pan }
     private GestureKind _gesture;
     private bool _travelled;                // the pointer moved
     private Point _pressAt;                 // where the pointer went down, for the click/drag telling
@@ -40,7 +39,7 @@ public sealed partial class SpreadView : Control
     private FrameRect _groupStart;
     private FrameDividers.Divider? _divider;
     private double _dividerDelta;
-    private (double, double) _panFrameMm;
+    private (double Width, double Height) _panFrameMm;
     private FrameDividers.Divider? _hoverDivider;
     private string? _wheelBefore;
     private DispatcherTimer? _wheelTimer;
@@ -114,14 +113,14 @@ public sealed partial class SpreadView : Control
     private int _pendingSide;
     private TextItem? _text;
     private ElementItem? _element;
-    private (double, double) _startPoint;                      // where the grab was, in fractions of the box
+    private (double X, double Y) _startPoint;                      // where the grab was, in fractions of the box
     private (double, double, double, double) _startBox;
 
     private const double ReflowMs = 420;
     private const double ReflowStaggerMs = 28;
     private const double ReflowStaggerMaxMs = 168;
     private string? _shownSpreadId;                   // the spread on screen, so a switch to another spread is not animated
-    private List<(string, Avalonia.Rect)>? _shownGeometry;
+    private List<(string Id, Avalonia.Rect Rect)>? _shownGeometry;
     private Bitmap? _reflowBare, _reflowOld;
     private double _reflowOldBleedMm;     // the old spread's bleed
     private Stopwatch? _reflowClock;

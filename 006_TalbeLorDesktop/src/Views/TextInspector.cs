@@ -30,7 +30,7 @@ public sealed class TextInspector : InspectorPanel<TextItem>
         var stack = new StackPanel { Spacing = 4 };
         stack.Children.Add(new TextBlock { Text = Strings.Text, Classes = { "section" }, FontSize = 15 });
 
-        var section = Section(stack, Strings.TextCaption, null);
+        var section = Section(stack, Strings.TextCaption);
         section.Children.Add(_content);
         // A null box text is stored as an empty string, so the item never holds null.
         _content.TextChanged += (_, _) => Edit(t => t.Text = _content.Text ?? "");

@@ -158,7 +158,7 @@ public sealed class FrameInspector : InspectorPanel<PhotoBox>
         {
             var bitmap = await LoadThumbnail(asset);
             // Another selection may have been shown while the picture loaded.
-            if (ReferenceEquals(Primary?.PhotoId, asset.Id)) _photo.Source = bitmap;
+            if (Primary?.PhotoId == asset.Id) _photo.Source = bitmap;
         }
         catch (Exception ex) { Log.Error("frame photo preview", ex); }
     }

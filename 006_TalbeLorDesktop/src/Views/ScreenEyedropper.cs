@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
@@ -43,7 +44,7 @@ public sealed class ScreenEyedropper
         if (!OperatingSystem.IsWindows()) { Finish(null); return; }
         if (stills)
         {
-            foreach (var screen in owner.Screens.All) _overlays.Add(Still(screen));
+            foreach (var screen in owner.Screens?.All ?? []) _overlays.Add(Still(screen));
             foreach (var overlay in _overlays) overlay.Show();
         }
         var at = TryCursor(out var cursor) ? cursor : owner.PointToScreen(default);
@@ -72,7 +73,7 @@ public sealed class ScreenEyedropper
 
     private void Finish(string? hex)
     {
-        foreach (var overlay in _overlays) overlay.Close();
+        foreach (var overlay in _overlays.Where(o => o.IsVisible)) overlay.Close();
         _magnifier?.Close();
         _magnifier = null;
         _picked.TrySetResult(hex);

@@ -189,7 +189,7 @@ public sealed partial class SpreadView : Control
         var before = _before;
         var anchor = _spread?.Items.FirstOrDefault(b => b.Id == _anchorId);
         var target = _swapHover;
-        bool swap = kind == GestureKind.Swap && anchor != null && target != null && (!_swapBlocked || _swapForce);
+        bool swap = kind == GestureKind.Swap && anchor != null && target != null && !_swapBlocked;
         bool force = _swapForce;
         CancelGesture();
         // The move's pictures stay on screen until the commit's own render lands.

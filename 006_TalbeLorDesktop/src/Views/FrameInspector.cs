@@ -18,7 +18,7 @@ namespace TalbeLor.Desktop.Views;
 /// </summary>
 public sealed class FrameInspector : InspectorPanel<PhotoBox>
 {
-    private readonly TextBlock _title = new() { Classes = { "section" }, FontSize = 15 };
+    private readonly TextBlock _title = new() { Classes = { "section" }, FontSize = 15, TextWrapping = TextWrapping.Wrap };
     private readonly Image _photo = new() { Height = 120, Stretch = Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Left };
     private readonly TextBlock _photoName = new() { Classes = { "muted" }, FontSize = 11.5, TextTrimming = TextTrimming.CharacterEllipsis };
     private AlbumProject? _project;

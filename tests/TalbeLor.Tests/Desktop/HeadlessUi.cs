@@ -24,5 +24,7 @@ public static class HeadlessUi
 
     public static T Run<T>(Func<T> action) => Session.Dispatch(action, CancellationToken.None).GetAwaiter().GetResult();
 
-    public static void Run(Func<Task> action) => Session.Dispatch(action, CancellationToken.None).GetAwaiter().GetResult();
+    // The session has no Dispatch(Func<Task>): handing it the task as a result would return before
+    // the task ends and lose its failures, so the task is awaited on the UI thread.
+    public static void Run(Func<Task> action) => Session.Dispatch(async () => { await action(); return true; }, CancellationToken.None).GetAwaiter().GetResult();
 }

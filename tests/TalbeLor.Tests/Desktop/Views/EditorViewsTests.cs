@@ -58,29 +58,41 @@ public class EditorViewsTests
         await view.Rendered;
         Assert.True(view.Display().Width > 100);
 
-        var box = spread.Items.First(b => b.PhotoId != null);
-        var (id, x, y) = (box.Id, box.XMm, box.YMm);
+        var (a, b) = (spread.Items[0], spread.Items[1]);
+        var (id, x, y) = (a.Id, a.XMm, a.YMm);
         double perMm = view.Display().Width / editor.Project.Album.SpreadWidthMm;
-        var centre = new Point(view.Display().X + (box.XMm + box.WidthMm / 2) * perMm, view.Display().Y + (box.YMm + box.HeightMm / 2) * perMm);
+        Point Centre(PhotoBox box) => new(view.Display().X + (box.XMm + box.WidthMm / 2) * perMm, view.Display().Y + (box.YMm + box.HeightMm / 2) * perMm);
         int edits = 0;
         view.FramesEdited += () => edits++;
 
-        // A click selects the frame and records nothing.
-        window.MouseDown(centre, MouseButton.Left);
-        window.MouseUp(centre, MouseButton.Left);
-        Assert.Same(box, Assert.Single(view.SelectedFrames));
-        Assert.Equal(0, edits);
+        var from = Centre(a);
+        window.MouseDown(from, MouseButton.Left);
+        window.MouseMove(from + new Vector(30, 0));
+        window.MouseMove(from + new Vector(60, 20));
+        window.MouseUp(from + new Vector(60, 20), MouseButton.Left);
+        var moved = spread.Items.First(f => f.Id == id);
+        Assert.InRange(moved.XMm - x, 52 / perMm, 68 / perMm);
+        Assert.InRange(moved.YMm - y, 12 / perMm, 28 / perMm);
+        Assert.Equal(1, edits);
 
-        window.MouseDown(centre, MouseButton.Left);
-        window.MouseMove(centre + new Vector(30, 0));
-        window.MouseMove(centre + new Vector(60, 20));
-        window.MouseUp(centre + new Vector(60, 20), MouseButton.Left);
-        var moved = spread.Items.First(b => b.Id == id);
-        Assert.InRange(moved.XMm - x, 60 / perMm - 8 / perMm, 60 / perMm + 8 / perMm);
-        Assert.InRange(moved.YMm - y, 20 / perMm - 8 / perMm, 20 / perMm + 8 / perMm);
+        // A click selects a frame and records nothing.
+        window.MouseDown(Centre(b), MouseButton.Left);
+        window.MouseUp(Centre(b), MouseButton.Left);
+        Assert.Same(b, Assert.Single(view.SelectedFrames));
         Assert.Equal(1, edits);
         Assert.True(editor.Undo());
-        Assert.Equal(x, editor.Project.Spreads[0].Items.First(b => b.Id == id).XMm, 3);
+        Assert.Equal(x, editor.Project.Spreads[0].Items.First(f => f.Id == id).XMm, 3);
+
+        // Alt pans the photo; dragged out onto another frame (Ctrl: whatever its shape) it asks for a swap.
+        view.Show(editor.Project, editor.Project.Spreads[0]);
+        (a, b) = (view.Spread!.Items[0], view.Spread.Items[1]);
+        (PhotoBox, PhotoBox, bool)? swap = null;
+        view.SwapRequested += (one, other, force) => swap = (one, other, force);
+        window.MouseDown(Centre(a), MouseButton.Left, RawInputModifiers.Alt);
+        window.MouseMove(Centre(a) + new Vector(8, 0), RawInputModifiers.Alt);
+        window.MouseMove(Centre(b), RawInputModifiers.Control);
+        window.MouseUp(Centre(b), MouseButton.Left, RawInputModifiers.Control);
+        Assert.Equal((a, b, true), swap);
         window.Close();
     });
 
@@ -137,6 +149,7 @@ public class EditorViewsTests
         Assert.Equal("#808080", hex.Text);
 
         hex.Text = "ff8000";
+        Dispatcher.UIThread.RunJobs();
         Assert.Equal(255, SliderBeside(picker, Strings.Red).Value);
         Assert.Equal(128, SliderBeside(picker, Strings.Green).Value);
         SliderBeside(picker, Strings.Blue).Value = 64;

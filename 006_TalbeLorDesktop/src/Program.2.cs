@@ -268,7 +268,7 @@ internal static partial class Program
         export.Close();
         PumpFrames();
 
-        typeof(MainWindow).GetMethod("OpenArtGalleryAsync", flags)!.Invoke(window, new object?[] { false, null });
+        typeof(MainWindow).GetMethod("OpenArtGalleryAsync", flags)!.Invoke(window, new object?[] { null, false });
         ArtGalleryWindow? gallery = null;
         var wait = Stopwatch.StartNew();
         // The gallery window opens asynchronously, so this waits up to 20 s for it to show up

@@ -2479,15 +2479,9 @@ public sealed class AlbumEditor
     /// Place a stored layout on a spread (<see cref="ApplyLayoutToSpread"/>): its photos are
     /// re-fitted onto the layout's slots orientation-aware, its styling, background, texts and
     /// figures applied. Nothing happens when the layout is unknown or already active. Undoable.
-    /// An <paramref name="opinion"/> given from the picker is recorded on the layout as well.
     /// </summary>
-    public EditResult ApplyLayout(Spread spread, string layoutId, TemplateOpinion? opinion = null)
+    public EditResult ApplyLayout(Spread spread, string layoutId)
     {
-        if (opinion is { } liking)
-        {
-            Preferences.Set(layoutId, liking);
-        }
-
         // Applying the already-active layout is a no-op, so reselecting it records no step.
         if (Layouts.FirstOrDefault(l => l.Id == layoutId) is not { } layout || ActiveLayoutId(spread) == layoutId)
         {

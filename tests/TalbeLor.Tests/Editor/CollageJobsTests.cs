@@ -8,16 +8,15 @@ namespace TalbeLor.Tests.Editor;
 public class CollageJobsTests
 {
     [Fact]
-    public void ApplyLayout_PlacesTheLayoutOnceAndRecordsTheOpinion()
+    public void ApplyLayout_PlacesTheLayoutOnce()
     {
         var editor = TestAlbum.Editor(3);
         var spread = editor.Project.Spreads[0];
         var layout = editor.PresentableLayouts(spread, 3)[0];
 
-        Assert.Equal(EditOutcome.Done, editor.ApplyLayout(spread, layout.Id, TemplateOpinion.Liked).Outcome);
+        Assert.Equal(EditOutcome.Done, editor.ApplyLayout(spread, layout.Id).Outcome);
         Assert.Equal(layout.Id, editor.ActiveLayoutId(spread));
         Assert.Equal(["p00", "p01", "p02"], TestAlbum.PhotosOn(spread).Order());
-        Assert.True(editor.Preferences.IsLiked(layout.Id));
         // Reapplying the active layout, or an unknown one, changes nothing and records no step.
         Assert.Equal(EditOutcome.NoChange, editor.ApplyLayout(spread, layout.Id).Outcome);
         Assert.Equal(EditOutcome.NoChange, editor.ApplyLayout(spread, "no-such-layout").Outcome);

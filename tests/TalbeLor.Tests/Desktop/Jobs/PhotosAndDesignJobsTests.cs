@@ -351,7 +351,7 @@ public class PhotosAndDesignJobsTests
             await picker.PreviewsDrawn;
             var choices = picker.GetVisualDescendants().OfType<Border>().Where(b => b.Cursor is not null && b.Child is Grid).ToList();
             Assert.True(choices.Count > 1);
-            Mouse(picker, choices[^1]);
+            Mouse(picker, choices[1]);
             await Until(() => !picker.IsVisible);
             var chosen = spread.LayoutId;
             Assert.False(string.IsNullOrEmpty(chosen));

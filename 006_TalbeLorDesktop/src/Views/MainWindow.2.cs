@@ -67,6 +67,7 @@ public partial class MainWindow : Window
             Toast.IsVisible = false;
         };
         FillRecentList();
+        UpdateOwnerChip();
         UpdateBar();
 
         Opened += async (_, _) =>

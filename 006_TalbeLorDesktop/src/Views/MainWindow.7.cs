@@ -81,7 +81,7 @@ public partial class MainWindow : Window
 
         if (focus != null)
         {
-            ArtDesignInfo match = designs.FirstOrDefault(d => d.Id == focus);
+            ArtDesignInfo match = designs.FirstOrDefault(d => string.Equals(d.Slug, focus, StringComparison.OrdinalIgnoreCase));
             // A design that is still in the catalog decides whether the gallery opens on albums.
             // One that is gone falls back to the default view and clears the focus.
             if (match != null) albums = match.IsAlbum;

@@ -196,7 +196,7 @@ namespace TalbeLor.Desktop.Views
                         chosen = mockup;
                         return true;
                     },
-                    albumAction: Texts.Strings.BuildMyAlbumWithIt)
+                    startWithAlbums: true, albumAction: Texts.Strings.BuildMyAlbumWithIt)
                 .ShowDialog(this);
 
             // Closing the gallery without confirming a design leaves chosen null, and the album

@@ -546,10 +546,11 @@ public sealed partial class SpreadView : Control
     public Func<string, string>? FileNameOf { get; set; }
     public event Action? CollageMenuRequested;
 
-    public IReadOnlyList<int> HighlightedProofNumbers
+    public IReadOnlyList<int>? HighlightedProofNumbers
     {
         get => _highlightedProofNumbers;
-        set { _highlightedProofNumbers = value; InvalidateVisual(); }
+        // Null (the numbers shown with nothing to pick out) highlights none.
+        set { _highlightedProofNumbers = value ?? []; InvalidateVisual(); }
     }
     /// <summary>A shared picture source the app gives this view.</summary>
     public IPhotoImageSource? QuickPhotos { get; set; }

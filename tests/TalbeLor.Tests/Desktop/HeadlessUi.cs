@@ -1,4 +1,5 @@
 using Avalonia;
+using Avalonia.Dialogs;
 using Avalonia.Headless;
 using TalbeLor.Desktop;
 
@@ -15,7 +16,8 @@ public static class HeadlessUi
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>()
         .UseSkia()
         .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
-        .WithInterFont();
+        .WithInterFont()
+        .UseManagedSystemDialogs();
 
     public static void Run(Action action) => Session.Dispatch(action, CancellationToken.None).GetAwaiter().GetResult();
 

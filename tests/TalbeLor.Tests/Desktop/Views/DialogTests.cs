@@ -289,7 +289,7 @@ public class DialogTests
     }
 
     /// <summary>Every text the window shows: its visible texts, labels and boxes.</summary>
-    private static string Shown(Window window) => string.Join("\n", window.GetLogicalDescendants().OfType<Control>()
+    internal static string Shown(Window window) => string.Join("\n", window.GetLogicalDescendants().OfType<Control>()
         .Where(c => c.IsEffectivelyVisible)
         .Select(c => c switch { TextBlock t => t.Text, ContentControl { Content: string s } => s, TextBox b => b.Text, _ => null }));
 
@@ -299,10 +299,10 @@ public class DialogTests
         Dispatcher.UIThread.RunJobs();
     }
 
-    private static void Click(Window window, string label) =>
+    internal static void Click(Window window, string label) =>
         Click(window, window.GetLogicalDescendants().OfType<Button>().First(b => Equals(b.Content, label) && b.IsEffectivelyVisible));
 
-    private static void Click(Window window, Button button)
+    internal static void Click(Window window, Button button)
     {
         button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Dispatcher.UIThread.RunJobs();

@@ -323,7 +323,7 @@ public partial class MainWindow : Window
                 // the cover, as the remove prompt promises.
                 editor.Record();
                 editor.Project.Cover = result;
-                AfterEdit(new EditResult(EditOutcome.NoChange, 0, 0, 0, 0, 0, 0, _index));
+                AfterEdit(new EditResult(EditOutcome.Done, 0, 0, 0, 0, 0, 0, _index), structural: true);
                 break;
             case "export":
                 if (session.Project.Cover == null) break;
@@ -371,7 +371,7 @@ public partial class MainWindow : Window
                 {
                     editor.Record();
                     editor.Project.Cover = null;
-                    AfterEdit(new EditResult(EditOutcome.NoChange, 0, 0, 0, 0, 0, 0, _index));
+                    AfterEdit(new EditResult(EditOutcome.Done, 0, 0, 0, 0, 0, 0, _index), structural: true);
                 }
                 break;
         }

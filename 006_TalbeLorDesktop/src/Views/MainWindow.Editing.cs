@@ -122,7 +122,7 @@ public partial class MainWindow
             };
         }
 
-        if (result.Outcome == EditOutcome.TooManyPhotos && spread is not null && Editor is { } editor)
+        if (result.Outcome == EditOutcome.NeedsCrowdingConsent && spread is not null && Editor is { } editor)
         {
             var (header, body) = EditorMessages.Describe(result, action ?? Strings.AddPhotosAction).Value;
             if (!await InfoDialog.Confirm(this, header, body, InfoIllustration.TooManyPhotosForPrint,
@@ -130,13 +130,12 @@ public partial class MainWindow
             editor.AllowCrowding(spread);
             // The same delegate runs a second time, now that crowding is allowed on this spread.
             // Each edit passed in must therefore be safe to repeat after its first run returned
-            // TooManyPhotos.
+            // NeedsCrowdingConsent.
             result = edit();
         }
-        // A drop that was still too crowded after crowding was allowed has already been confirmed,
-        // so it gets no second dialog here. Any other outcome EditorMessages can describe is shown
-        // as information only.
-        if (result.Outcome != EditOutcome.TooManyPhotos && EditorMessages.Describe(result, action ?? Strings.AddPhotosAction)
+        // A drop that still asks for consent has already been asked about, so it gets no second
+        // dialog here. Any other outcome EditorMessages can describe is shown as information only.
+        if (result.Outcome != EditOutcome.NeedsCrowdingConsent && EditorMessages.Describe(result, action ?? Strings.AddPhotosAction)
             is var (message, advice))
         {
             // Noticing the standout is the whole point, and the dialog's illustration carries that now

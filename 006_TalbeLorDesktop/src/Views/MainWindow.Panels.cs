@@ -52,7 +52,7 @@ public partial class MainWindow
     /// the frames, so revoke Auto and refresh the view — no history batch, hence
     /// no undo count to report.</summary>
     private void AfterFrameEdit() =>
-        AfterEdit(new(EditOutcome.NoChange, 0, 0, 0, 0, 0, 0, _index));
+        AfterEdit(new(EditOutcome.Done, 0, 0, 0, 0, 0, 0, _index));
 
     // ---------------- frame + arrangement ops ----------------
 
@@ -338,7 +338,7 @@ public partial class MainWindow
             var index = editor.MoveCollage(from, to);
             // MoveCollage returns from when nothing moved, so dropping a row back in place records
             // no edit.
-            if (index != from) AfterEdit(new(EditOutcome.NoChange, 0, 0, 0, 0, 0, 0, index), true);
+            if (index != from) AfterEdit(new(EditOutcome.Done, 0, 0, 0, 0, 0, 0, index), true);
         };
         Timeline.GroupSelected += GoTo;
         Timeline.SplitRequested += (group, after) =>

@@ -9,7 +9,6 @@ using Avalonia.Input.Platform;
 using Avalonia.Input.Raw;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
-using Avalonia.Threading;
 using Avalonia.VisualTree;
 using SkiaSharp;
 using TalbeLor.Core.Models;
@@ -22,6 +21,7 @@ using TalbeLor.Editor;
 using TalbeLor.Services.Licensing;
 using TalbeLor.Tests.Storage;
 using Xunit;
+using static TalbeLor.Tests.Desktop.MainWindowTests;
 
 namespace TalbeLor.Tests.Desktop.Jobs;
 
@@ -516,48 +516,6 @@ public class EditorJobsTests
             Pump();
         }
         Assert.True(done());
-    }
-
-    /// <summary>The window shown with the gate skipped, as the headless modes show it.</summary>
-    private static MainWindow Open(MainWindow window)
-    {
-        MainWindow.SkipLicenseGate = true;
-        window.Show();
-        Pump();
-        Assert.NotNull(LicenseState.Current);
-        return window;
-    }
-
-    private static string? Text(Window window, string name) => window.FindControl<TextBlock>(name)!.Text;
-
-    /// <summary>Runs the UI thread's jobs, with render ticks, until the task is done (at most 30 s).</summary>
-    private static void Pump(Task? until = null)
-    {
-        var clock = Stopwatch.StartNew();
-        do
-        {
-            Dispatcher.UIThread.RunJobs();
-            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
-            if (until is null || until.IsCompleted) break;
-            Thread.Sleep(15);
-        }
-        while (clock.ElapsedMilliseconds < 30000);
-        Dispatcher.UIThread.RunJobs();
-    }
-
-    /// <summary>An album of <paramref name="collages"/> collages over three photos each, made here
-    /// and saved in <paramref name="folder"/>; returns its file.</summary>
-    internal static string Album(string folder, int collages = 6, string name = "Seaside")
-    {
-        for (int i = 0; i < collages * 3; i++)
-            DesktopData.Photo(Path.Combine(folder, "shoot", $"p{i:00}.jpg"), i % 2 == 0 ? 90 : 60, i % 2 == 0 ? 60 : 90,
-                new SKColor((byte)(12 * i), 120, 200));
-        var session = AlbumSession.Create(Path.Combine(folder, name + ".acalbum"),
-            new AlbumProject { ProjectName = name, Album = AlbumSettings.CreateForPageSize(300, 300) });
-        PhotoImporter.ImportAsync(session, [Path.Combine(folder, "shoot")]).GetAwaiter().GetResult();
-        session.Editor.BuildAutoAlbum(new AutoBuildPlan(collages, true, true, AutoDensity.Medium));
-        session.Save();
-        return session.FilePath;
     }
 
     /// <summary>The system's file pickers, answered with the paths a test queued; with none queued the user cancels.</summary>

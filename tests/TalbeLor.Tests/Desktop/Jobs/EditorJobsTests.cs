@@ -138,7 +138,7 @@ public class EditorJobsTests
     });
 
     [Fact]
-    public void PlacedPhotos_SwapMoveToANeighbourOrTile_AndDeleteTakesOneOut() => Run(Album(DesktopData.Folder(), 3), (window, session, view) =>
+    public void PlacedPhotos_Swap_MoveToANeighbourBesideOrATile_AndDeleteTakesOneOut() => Run(Album(DesktopData.Folder(), 3), (window, session, view) =>
     {
         var spreads = session.Project.Spreads;
         DragSession.Use();
@@ -153,16 +153,23 @@ public class EditorJobsTests
         // Dragged onto another frame with Ctrl (whatever its shape), the two photos change places.
         DragPlaced(window, At(window, a), At(window, b), RawInputModifiers.Control);
         Assert.Equal((photoB, photoA), (spreads[0].Items[0].PhotoId, spreads[0].Items[1].PhotoId));
-        // Onto the next collage peeking in, the photo moves there; onto a strip tile, to that collage.
+        // Onto the next collage peeking in, the photo moves there.
         WaitFor(() => typeof(SpreadView).GetField("_nextPreview", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(view) is not null);
+        var next = spreads[1];
         DragPlaced(window, At(window, spreads[0].Items[0], 0.3, 0.3), OnView(window, new Point(view.Display().Right + 100, view.Display().Center.Y)));
-        Assert.Contains(spreads[1].Items, p => p.PhotoId == photoB);
+        Assert.Contains(next.Items, p => p.PhotoId == photoB);
         Assert.DoesNotContain(spreads[0].Items, p => p.PhotoId == photoB);
-        // The last photo moved off a collage takes the emptied collage with it.
-        var (moving, photo, target) = (Assert.Single(spreads[0].Items), spreads[0].Items[0].PhotoId, spreads[2]);
+        // Beside the first spread it starts a collage of its own; the emptied collage goes.
+        KeyDown(window, Key.Home);
+        var (emptied, last) = (spreads[0].Id, Assert.Single(spreads[0].Items).PhotoId);
+        DragPlaced(window, At(window, spreads[0].Items[0], 0.3, 0.3), OnView(window, new Point(view.Display().X - 60, view.Display().Center.Y)));
+        Assert.Equal(last, Assert.Single(spreads[0].Items).PhotoId);
+        Assert.Equal(3, spreads.Count);
+        Assert.DoesNotContain(spreads, s => s.Id == emptied);
+        // Onto a strip tile, to that collage.
+        var (moving, target) = (spreads[0].Items[0], spreads[2]);
         Drop(window, Centre(window, Tile(window, 2)), DragFormats.ForPlacedPhoto(moving.Id, spreads[0].Id));
-        Assert.Contains(target.Items, p => p.PhotoId == photo);
-        Assert.Equal(2, spreads.Count);
+        Assert.Contains(target.Items, p => p.PhotoId == last);
     });
 
     [Fact]
@@ -201,11 +208,19 @@ public class EditorJobsTests
         Assert.Same(spread.Items[0], Assert.Single(view.SelectedFrames));
         KeyDown(window, Key.Escape);
         Assert.False(window.FindControl<Control>("AdvancedTools")!.IsVisible);
-        Click(Tipped(window, Strings.EditThisCollageByHandMoveResizeAndReframeIts));
+        Press(window, At(window, spread.Items[2]), MouseButton.Right);
+        ClickMenu(window, Strings.EditThisCollage);
+        Assert.True(window.FindControl<Control>("AdvancedTools")!.IsVisible);
         Pump(view.Rendered);
 
-        // The frame's own menu: bring to front, take the photo out; reset framing; fit into the safe area.
+        // The frame's own menu: reframe (Esc ends it first), bring to front, take the photo out;
+        // reset framing; fit into the safe area.
         var photo = spread.Items[1];
+        Press(window, At(window, photo), MouseButton.Right);
+        ClickMenu(window, Strings.ReframePhoto);
+        Assert.Same(photo, view.Reframing);
+        KeyDown(window, Key.Escape);
+        Assert.Null(view.Reframing);
         photo.Crop.OffsetX = 0.4;
         view.SelectFrames([photo]);
         Click(Tipped(window, Strings.ResetFramingTheSelectedPhotosBackToTheir));
@@ -304,12 +319,13 @@ public class EditorJobsTests
 
         // A star from the panel's shape row, and a PNG from the Add menu.
         Click(Tipped(window, string.Format(Strings.AddAColourShapeDropAPhotoOnItAndItBecomesA, Strings.AStar)));
-        Assert.True(window.FindControl<ElementInspector>("ElementPanel")!.IsVisible);
+        var frames = spread.Items.Count;
+        Click(Tipped(window.FindControl<ElementInspector>("ElementPanel")!, Strings.TheShapeBecomesAnEmptyPhotoFrameCutToIts));
+        Assert.Equal((frames + 1, 0), (spread.Items.Count, spread.Elements.Count));
         Pickers.Use();
         Pickers.Answer(DesktopData.Photo(Path.Combine(DesktopData.Folder(), "leaf.png"), 40, 20));
         Click(Item(((MenuFlyout)window.FindControl<Button>("AddMenuButton")!.Flyout!).Items, Strings.ImagePNG2));
-        Assert.Equal(new[] { "star", null }, spread.Elements.Select(e => e.IsShape ? e.Shape : null));
-        Assert.EndsWith("leaf.png", spread.Elements[1].Path);
+        Assert.EndsWith("leaf.png", Assert.Single(spread.Elements).Path);
 
         // The layers: a row for each, and its eye hides the frame.
         var settings = window.FindControl<CollagePanel>("CollageSettings")!;
@@ -344,8 +360,11 @@ public class EditorJobsTests
         Pickers.Answer(PsdFile.Write(3543, 2362, 300, (1654, true), (1890, true)));
         Click(editor.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == Strings.ImportPSD));
         Assert.Single(Directory.GetFiles(Path.Combine(AppPaths.DataDir, "cover-templates")));
+        Click(editor.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == Strings.ChoosePhoto));
+        Click(Dialog<BackgroundPhotoWindow>(window).GetVisualDescendants().OfType<Button>().First(b => b.Content is not string));
         Click(editor.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == Strings.SaveCover));
         Assert.Equal(3543, session.Project.Cover?.WidthPx);
+        Assert.Equal(session.Project.Photos[0].Id, session.Project.Cover!.Items[0].PhotoId);
         Assert.True(session.IsDirty);
 
         // The cover tile's menu now exports it (the self-test licence lets the album out) and removes it.
@@ -354,7 +373,8 @@ public class EditorJobsTests
         var file = Path.Combine(DesktopData.Folder(), "Seaside_cover.jpg");
         Pickers.Answer(file);
         Click(menu[1]);
-        WaitFor(() => Text(window, "ToastText") == Strings.CoverExported);
+        // The toast adds the export's first warning (a test photo is far below print size).
+        WaitFor(() => Text(window, "ToastText") is { } toast && toast.StartsWith(Strings.CoverExported + " — "), 20000);
         using (var exported = SKBitmap.Decode(file)) Assert.Equal(3543, exported.Width);
         Click(menu[2]);
         Click(Dialog<InfoDialog>(window).FindControl<Button>("OkButton")!);

@@ -110,7 +110,7 @@ public class EditorJobsTests
     }), (window, session, view) =>
     {
         var spreads = session.Project.Spreads;
-        var others = spreads.Skip(1).SelectMany(s => s.Items).Select(b => b.PhotoId!).ToList();
+        var others = spreads.Skip(1).SelectMany(s => s.Items).Select(b => b.PhotoId).OfType<string>().ToList();
         var frame = At(window, spreads[0].Items[0], 0.12, 0.12);
         // Past 25 photos the collage asks; "Cancel" adds nothing, "Add them anyway" adds them all.
         Drop(window, frame, DragFormats.ForPhotos(others));

@@ -25,6 +25,9 @@ public static class RecentAlbums
         tracked.Insert(0, Path.GetFullPath(path));
         // The merge drops the later spellings of the same file and keeps the list short.
         tracked = RecentProjectList.Order(tracked, [], Max);
+        // Its folder is where the next album is looked for and made.
+        SettingsStore.Current.LastFolder = Path.GetDirectoryName(Path.GetFullPath(path));
+        SettingsStore.Save();
         try
         {
             AtomicFile.WriteAllText(FilePath, JsonSerializer.Serialize(tracked));

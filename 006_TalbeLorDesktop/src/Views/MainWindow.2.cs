@@ -80,6 +80,7 @@ public partial class MainWindow : Window
                 // A licence already present is kept; the self-test licence only fills an empty
                 // slot.
                 LicenseState.Current ??= SelfTestLicence();
+                UpdateLicenseButton();
                 OpenStartAlbum();
                 OpenLinkedDesign();
             }

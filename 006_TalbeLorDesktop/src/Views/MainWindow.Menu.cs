@@ -42,6 +42,8 @@ public partial class MainWindow
                      (Strings.Proofing, ProofingMenu), (Strings.Help, HelpMenu),
                  })
             MainMenu.Items.Add(Submenu(header, entries));
+        // File → Open recent, under Open: the recent albums as the menu opens.
+        ((MenuItem)MainMenu.Items[0]!).Items.Insert(2, Submenu(Strings.OpenRecent, RecentEntries));
     }
 
     /// <summary>A menu item whose rows are filled in each time it opens.</summary>

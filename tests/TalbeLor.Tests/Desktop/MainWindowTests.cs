@@ -137,7 +137,7 @@ public class MainWindowTests
     }
 
     /// <summary>The window shown with the gate skipped, as the headless modes show it.</summary>
-    private static MainWindow Open(MainWindow window)
+    internal static MainWindow Open(MainWindow window)
     {
         MainWindow.SkipLicenseGate = true;
         window.Show();
@@ -146,10 +146,10 @@ public class MainWindowTests
         return window;
     }
 
-    private static string? Text(Window window, string name) => window.FindControl<TextBlock>(name)!.Text;
+    internal static string? Text(Window window, string name) => window.FindControl<TextBlock>(name)!.Text;
 
     /// <summary>Runs the UI thread's jobs, with render ticks, until the task is done (at most 30 s).</summary>
-    private static void Pump(Task? until = null)
+    internal static void Pump(Task? until = null)
     {
         var clock = Stopwatch.StartNew();
         do

@@ -538,52 +538,6 @@ public class EditorJobsTests
         Assert.True(done());
     }
 
-    /// <summary>The system's file pickers, answered with the paths a test queued; with none queued the user cancels.</summary>
-    private sealed class Pickers : IStorageProviderFactory
-    {
-        private static readonly Queue<string> Answers = new();
-
-        public static void Answer(string path) => Answers.Enqueue(path);
-
-        /// <summary>Every window's pickers are these from now on (a TopLevel asks the locator's factory first).</summary>
-        public static void Use()
-        {
-            Answers.Clear();
-            Bind<IStorageProviderFactory>(new Pickers());
-        }
-
-        public IStorageProvider CreateProvider(TopLevel topLevel) => Item<IStorageProvider>("");
-
-        private static T Item<T>(string path)
-        {
-            var item = DispatchProxy.Create<T, Proxy>();
-            ((Proxy)(object)item!).Path = path;
-            return item;
-        }
-
-        public class Proxy : DispatchProxy
-        {
-            public string Path = "";
-
-            protected override object? Invoke(MethodInfo? method, object?[]? args)
-            {
-                string[] Next() => Answers.TryDequeue(out var path) ? [path] : [];
-                return method!.Name switch
-                {
-                    "get_Path" => new Uri(Path),
-                    "get_Name" => System.IO.Path.GetFileName(Path),
-                    "OpenFilePickerAsync" => Task.FromResult<IReadOnlyList<IStorageFile>>(Next().Select(Item<IStorageFile>).ToList()),
-                    "OpenFolderPickerAsync" => Task.FromResult<IReadOnlyList<IStorageFolder>>(Next().Select(Item<IStorageFolder>).ToList()),
-                    "SaveFilePickerAsync" => Task.FromResult(Next().Select(Item<IStorageFile>).FirstOrDefault()),
-                    "TryGetFolderFromPathAsync" => Task.FromResult<IStorageFolder?>(null),
-                    "TryGetFileFromPathAsync" => Task.FromResult<IStorageFile?>(null),
-                    _ when method.ReturnType == typeof(bool) => true,
-                    _ => null,
-                };
-            }
-        }
-    }
-
     /// <summary>The system's drag session: a drag the program starts is carried to where the test
     /// lets it go. Unarmed, a drag ends at once, as it does with no system to carry it.</summary>
     public class DragSession : DispatchProxy

@@ -506,54 +506,6 @@ public class StartAndFilesJobsTests
         Pump();
     }
 
-    /// <summary>The system's file pickers, answered with the paths a test queued; with none queued the user cancels.</summary>
-    private sealed class Pickers : IStorageProviderFactory
-    {
-        private static readonly Queue<string> Answers = new();
-
-        public static void Answer(string path) => Answers.Enqueue(path);
-
-        /// <summary>Every window's pickers are these from now on (a TopLevel asks the locator's factory first).</summary>
-        public static void Use()
-        {
-            Answers.Clear();
-            var locator = typeof(AvaloniaLocator).GetProperty("CurrentMutable")!.GetValue(null)!;
-            var bind = locator.GetType().GetMethod("Bind")!.MakeGenericMethod(typeof(IStorageProviderFactory)).Invoke(locator, null)!;
-            bind.GetType().GetMethod("ToConstant")!.MakeGenericMethod(typeof(Pickers)).Invoke(bind, [new Pickers()]);
-        }
-
-        public IStorageProvider CreateProvider(TopLevel topLevel) => Item<IStorageProvider>("");
-
-        private static T Item<T>(string path)
-        {
-            var item = DispatchProxy.Create<T, Proxy>();
-            ((Proxy)(object)item!).Path = path;
-            return item;
-        }
-
-        public class Proxy : DispatchProxy
-        {
-            public string Path = "";
-
-            protected override object? Invoke(MethodInfo? method, object?[]? args)
-            {
-                string[] Next() => Answers.TryDequeue(out var path) ? [path] : [];
-                return method!.Name switch
-                {
-                    "get_Path" => new Uri(Path),
-                    "get_Name" => System.IO.Path.GetFileName(Path),
-                    "OpenFilePickerAsync" => Task.FromResult<IReadOnlyList<IStorageFile>>(Next().Select(Item<IStorageFile>).ToList()),
-                    "OpenFolderPickerAsync" => Task.FromResult<IReadOnlyList<IStorageFolder>>(Next().Select(Item<IStorageFolder>).ToList()),
-                    "SaveFilePickerAsync" => Task.FromResult(Next().Select(Item<IStorageFile>).FirstOrDefault()),
-                    "TryGetFolderFromPathAsync" => Task.FromResult<IStorageFolder?>(null),
-                    "TryGetFileFromPathAsync" => Task.FromResult<IStorageFile?>(null),
-                    _ when method.ReturnType == typeof(bool) => true,
-                    _ => null,
-                };
-            }
-        }
-    }
-
     /// <summary>The system's opener (xdg-open, which the program hands web links and folders to) as a
     /// script first on the PATH that writes down what it was asked to open.</summary>
     private static class Opener

@@ -407,6 +407,11 @@ public class PhotosAndDesignJobsTests
             await Until(() => window.OwnedWindows.Count == 0);
             Assert.Equal(order, session.Project.Spreads.SelectMany(s => session.Editor.TimelinePhotos(s)));
 
+            // The files carry no capture time, so the window's re-reading of them on every activation
+            // would take the times set here away again: it is held as if a reading were under way.
+            var reloading = typeof(MainWindow).GetField("_reloading", BindingFlags.NonPublic | BindingFlags.Instance)!;
+            await Until(() => !(bool)reloading.GetValue(window)!);
+            reloading.SetValue(window, true);
             // Taken in the reverse of the album's order, in two sittings a day apart.
             for (int i = 0; i < order.Count; i++)
                 session.Photo(order[i])!.DateTaken = new DateTime(2024, 6, i < 6 ? 2 : 1, 10, 0, 0).AddMinutes(-i);

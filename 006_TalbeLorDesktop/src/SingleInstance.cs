@@ -33,55 +33,65 @@ public static class SingleInstance
     /// </summary>
     public static bool TryHandOff()
     {
+        // Nobody listening means this is the first copy, which then listens itself.
+        if (Send(PipeName, ActivateArg ?? "")) return true;
+        Listen(PipeName, line => Activated?.Invoke(string.IsNullOrEmpty(line) ? null : line), "single instance");
+        return false;
+    }
+
+    /// <summary>Writes one line to the copy listening on this pipe; false when none is.</summary>
+    internal static bool Send(string pipe, string line)
+    {
         try
         {
-            using var client = new NamedPipeClientStream(".", PipeName, PipeDirection.Out);
+            using var client = new NamedPipeClientStream(".", pipe, PipeDirection.Out);
             client.Connect(300);
             using var writer = new StreamWriter(client);
-            writer.WriteLine(ActivateArg ?? "");
+            writer.WriteLine(line);
             return true;
         }
         catch (Exception ex) when (ex is TimeoutException or IOException)
         {
-            // Nobody is listening: this is the first copy.
+            return false;
         }
-        // The pipe is opened before this returns, so a start right after this one finds it.
-        NamedPipeServerStream server;
+    }
+
+    /// <summary>
+    /// Takes the lines later starts send on this pipe, for as long as this copy runs. The pipe is
+    /// opened before this returns, so a start right after this one finds it.
+    /// </summary>
+    internal static void Listen(string pipe, Action<string?> received, string what)
+    {
+        NamedPipeServerStream Open() =>
+            new(pipe, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        NamedPipeServerStream? next;
         try
         {
-            server = Open();
+            next = Open();
         }
         catch (IOException ex)
         {
-            Log.Error("single instance: the pipe could not be opened", ex);
-            return false;
+            Log.Error(what + ": the pipe could not be opened", ex);
+            return;
         }
-        _ = Task.Run(() => ListenAsync(server));
-        return false;
-    }
-
-    private static NamedPipeServerStream Open() =>
-        new(PipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-
-    private static async Task ListenAsync(NamedPipeServerStream first)
-    {
-        NamedPipeServerStream? next = first;
-        while (true)
+        _ = Task.Run(async () =>
         {
-            try
+            while (true)
             {
-                await using var server = next ?? Open();
-                next = null;
-                await server.WaitForConnectionAsync();
-                using var reader = new StreamReader(server);
-                var line = await reader.ReadLineAsync();
-                Activated?.Invoke(string.IsNullOrEmpty(line) ? null : line);
+                try
+                {
+                    await using var server = next ?? Open();
+                    next = null;
+                    await server.WaitForConnectionAsync();
+                    using var reader = new StreamReader(server);
+                    received(await reader.ReadLineAsync());
+                }
+                catch (Exception ex)
+                {
+                    Log.Error(what + ": hand-off failed", ex);
+                    await Task.Delay(1000);
+                }
             }
-            catch (Exception ex)
-            {
-                Log.Error("single instance: hand-off failed", ex);
-                await Task.Delay(1000);
-            }
-        }
+        });
     }
 }

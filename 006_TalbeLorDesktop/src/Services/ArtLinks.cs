@@ -1,6 +1,4 @@
 using System;
-using System.IO;
-using System.IO.Pipes;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
@@ -35,59 +33,11 @@ public static class ArtLinks
     }
 
     /// <summary>Hands the design to a running copy; false when none is listening.</summary>
-    public static bool ForwardToRunning(string slug)
-    {
-        try
-        {
-            using var client = new NamedPipeClientStream(".", PipeName, PipeDirection.Out);
-            client.Connect(300);
-            using var writer = new StreamWriter(client);
-            writer.WriteLine(slug);
-            return true;
-        }
-        catch (Exception ex) when (ex is TimeoutException or IOException)
-        {
-            return false;
-        }
-    }
+    public static bool ForwardToRunning(string slug) => SingleInstance.Send(PipeName, slug);
 
     /// <summary>Takes the links later starts forward, for as long as this copy runs.</summary>
-    public static void Listen()
-    {
-        NamedPipeServerStream? next;
-        try
-        {
-            // The pipe is opened before this returns, so a link sent right after finds it.
-            next = Open();
-        }
-        catch (IOException ex)
-        {
-            Log.Error("ART link: the pipe could not be opened", ex);
-            return;
-        }
-        _ = Task.Run(async () =>
-        {
-            while (true)
-            {
-                try
-                {
-                    await using var server = next ?? Open();
-                    next = null;
-                    await server.WaitForConnectionAsync();
-                    using var reader = new StreamReader(server);
-                    if (await reader.ReadLineAsync() is { Length: > 0 } slug) Deliver(slug);
-                }
-                catch (Exception ex)
-                {
-                    Log.Error("ART link: hand-off failed", ex);
-                    await Task.Delay(1000);
-                }
-            }
-        });
-    }
-
-    private static NamedPipeServerStream Open() =>
-        new(PipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+    public static void Listen() =>
+        SingleInstance.Listen(PipeName, line => { if (line is { Length: > 0 } slug) Deliver(slug); }, "ART link");
 
     /// <summary>
     /// Registers talbelor:// for this user, pointing at this program (Windows; the other systems

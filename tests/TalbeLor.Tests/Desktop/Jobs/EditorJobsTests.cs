@@ -473,6 +473,7 @@ public class EditorJobsTests
 
     private static void Press(Window window, Point at, MouseButton button = MouseButton.Left, int times = 1)
     {
+        if (times > 1) Pump(Task.Delay(300)); // leftover work would stretch a double click (Mouse in PhotosAndDesignJobsTests)
         for (var i = 0; i < times; i++)
         {
             window.MouseDown(at, button);

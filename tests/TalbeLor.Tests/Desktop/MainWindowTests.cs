@@ -1,6 +1,8 @@
 using System.Diagnostics;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using SkiaSharp;
@@ -161,6 +163,22 @@ public class MainWindowTests
         }
         while (clock.ElapsedMilliseconds < 30000);
         Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>Presses and lets go of a mouse button at a point of the window (<paramref name="times"/>
+    /// for a double click), then lets the window answer.</summary>
+    internal static void Press(Window window, Point at, MouseButton button = MouseButton.Left, int times = 1,
+        RawInputModifiers modifiers = RawInputModifiers.None)
+    {
+        // Work left over from the last step would run between the presses of a double click and
+        // could stretch them past the double-click time, so it runs first.
+        if (times > 1) Pump(Task.Delay(300));
+        for (var i = 0; i < times; i++)
+        {
+            window.MouseDown(at, button, modifiers);
+            window.MouseUp(at, button, modifiers);
+        }
+        Pump();
     }
 
     /// <summary>An album of <paramref name="collages"/> collages over three photos each, made here

@@ -471,17 +471,6 @@ public class EditorJobsTests
         Pump();
     }
 
-    private static void Press(Window window, Point at, MouseButton button = MouseButton.Left, int times = 1)
-    {
-        if (times > 1) Pump(Task.Delay(300)); // leftover work would stretch a double click (Mouse in PhotosAndDesignJobsTests)
-        for (var i = 0; i < times; i++)
-        {
-            window.MouseDown(at, button);
-            window.MouseUp(at, button);
-        }
-        Pump();
-    }
-
     /// <summary>A point of a frame on the open spread (its centre unless told), in the window.</summary>
     private static Point At(MainWindow window, PhotoBox box, double fx = 0.5, double fy = 0.5)
     {

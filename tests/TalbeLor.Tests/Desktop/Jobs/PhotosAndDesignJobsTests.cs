@@ -581,16 +581,9 @@ public class PhotosAndDesignJobsTests
     /// <summary>Presses the mouse on the middle of a control (<paramref name="times"/> for a double click).</summary>
     private static void Mouse(Window window, Control target, int times = 1, RawInputModifiers modifiers = RawInputModifiers.None)
     {
-        // Work left over from the last step would run between the presses of a double click and
-        // could stretch them past the double-click time, so it runs first.
-        Pump(times > 1 ? Task.Delay(300) : null);
-        var point = target.TranslatePoint(new Point(target.Bounds.Width / 2, target.Bounds.Height / 2), window)!.Value;
-        for (var i = 0; i < times; i++)
-        {
-            window.MouseDown(point, MouseButton.Left, modifiers);
-            window.MouseUp(point, MouseButton.Left, modifiers);
-        }
         Pump();
+        Press(window, target.TranslatePoint(new Point(target.Bounds.Width / 2, target.Bounds.Height / 2), window)!.Value,
+            times: times, modifiers: modifiers);
     }
 
     /// <summary>Drags files from outside the program onto a control and lets go.</summary>

@@ -444,10 +444,7 @@ public class StartAndFilesJobsTests
     private static void Press(Window window, Control target)
     {
         Pump();
-        var at = target.TranslatePoint(new Point(target.Bounds.Width / 2, target.Bounds.Height / 2), window)!.Value;
-        window.MouseDown(at, MouseButton.Left);
-        window.MouseUp(at, MouseButton.Left);
-        Pump();
+        MainWindowTests.Press(window, target.TranslatePoint(new Point(target.Bounds.Width / 2, target.Bounds.Height / 2), window)!.Value);
     }
 
     private static Button Button(Window window, string content) =>

@@ -88,6 +88,7 @@ public partial class MainWindow : Window
         {
             _altUsedAsModifier = false;       // close() may fire Closed more than once
             MainMenu.Close();
+            Spread.Focus();                   // opening took the keys: they go back to the collage
         }
     }
 

@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
+using TalbeLor.Desktop.Services;
 using TalbeLor.Desktop.Texts;
 
 namespace TalbeLor.Desktop.Views;
@@ -44,6 +47,31 @@ public partial class MainWindow
             MainMenu.Items.Add(Submenu(header, entries));
         // File → Open recent, under Open: the recent albums as the menu opens.
         ((MenuItem)MainMenu.Items[0]!).Items.Insert(2, Submenu(Strings.OpenRecent, RecentEntries));
+        // Alt used with a pointer press or wheel turn: the menu its key-up opens is closed again.
+        AddHandler(KeyDownEvent, Window_PreviewKeyDown, RoutingStrategies.Tunnel, true);
+        AddHandler(KeyUpEvent, Window_PreviewKeyUp, RoutingStrategies.Tunnel, true);
+        AddHandler(PointerPressedEvent, Window_PreviewPointerPressed, RoutingStrategies.Tunnel, true);
+        AddHandler(PointerWheelChangedEvent, Window_PreviewPointerWheelChanged, RoutingStrategies.Tunnel, true);
+        // On the window, so it runs after the menu's own handler has moved the keys to its first item.
+        AddHandler(MenuBase.OpenedEvent, (s, e) => { if (e.Source == MainMenu) MainMenu_Closed(s, e); });
+        if (OperatingSystem.IsMacOS()) WireSystemMenu();
+    }
+
+    /// <summary>macOS's own menu bar: About under the app menu (HelpMenu leaves it out there), Help with the
+    /// update check beside the window's menus.</summary>
+    private void WireSystemMenu()
+    {
+        static NativeMenuItem Item(string header, EventHandler click)
+        {
+            var item = new NativeMenuItem(header);
+            item.Click += click;
+            return item;
+        }
+        NativeMenu.SetMenu(Application.Current!, new NativeMenu { Item(Strings.AboutGALREVIK2, AboutButton_Click) });
+        var help = new NativeMenu();
+        if (!AppPaths.FromStore) help.Add(Item(Strings.CheckForUpdates, Help_CheckForUpdates));
+        help.Opening += Help_SystemMenuBar;
+        NativeMenu.SetMenu(this, new NativeMenu { new NativeMenuItem(Strings.Help) { Menu = help } });
     }
 
     /// <summary>A menu item whose rows are filled in each time it opens.</summary>

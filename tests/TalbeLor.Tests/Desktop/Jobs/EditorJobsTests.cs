@@ -403,6 +403,29 @@ public class EditorJobsTests
         finally { LicenseState.Current = null; }
     });
 
+    [Fact]
+    public void AltUsedWithTheMouse_LeavesTheKeysToTheCollage_WhileAnAltTapOpensTheMenu() => Run(Album(DesktopData.Folder(), 2), (window, session, view) =>
+    {
+        var photo = session.Project.Spreads[0].Items[0];
+        var menu = window.FindControl<Menu>("MainMenu")!;
+        Press(window, At(window, photo), times: 2);
+        window.KeyPress(Key.LeftAlt, RawInputModifiers.Alt, PhysicalKey.AltLeft, null);
+        window.MouseDown(At(window, photo), MouseButton.Left, RawInputModifiers.Alt);
+        window.MouseMove(At(window, photo, 0.6), RawInputModifiers.LeftMouseButton | RawInputModifiers.Alt);
+        window.MouseUp(At(window, photo, 0.6), MouseButton.Left, RawInputModifiers.Alt);
+        window.KeyRelease(Key.LeftAlt, RawInputModifiers.None, PhysicalKey.AltLeft, null);
+        Pump();
+        Assert.False(menu.IsOpen);
+        var x = photo.XMm;
+        KeyDown(window, Key.Right);
+        Assert.True(photo.XMm > x);
+
+        window.KeyPress(Key.LeftAlt, RawInputModifiers.Alt, PhysicalKey.AltLeft, null);
+        window.KeyRelease(Key.LeftAlt, RawInputModifiers.None, PhysicalKey.AltLeft, null);
+        Pump();
+        Assert.True(menu.IsOpen);
+    });
+
     // ----- the window, as the user works it -------------------------------------------------
 
     private static void Run(string album, Action<MainWindow, AlbumSession, SpreadView> job) => HeadlessUi.Run(() =>

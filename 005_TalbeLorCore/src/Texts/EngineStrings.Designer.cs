@@ -240,7 +240,7 @@ namespace TalbeLor.Core.Texts {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to I have the address’s permission to upload these photos, and I have the owner’s consent to share them on this album..
+        ///   Looks up a localized string similar to Put {0} photos on one collage? Past {1} each photo prints small..
         /// </summary>
         public static string CrowdingConsent {
             get {

@@ -1531,7 +1531,7 @@ namespace TalbeLor.Desktop.Texts {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to The photos are never in the file, whatever you choose here — only this says whether JPEGs carry their filename in their Exif, so a doctored photo is found where it came from. It makes the export a little slower..
+        ///   Looks up a localized string similar to Original file names on photos.
         /// </summary>
         public static string OriginalFileNamesOnPhotos {
             get {

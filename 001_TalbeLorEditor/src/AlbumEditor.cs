@@ -639,9 +639,10 @@ public sealed class AlbumEditor
             }
             else
             {
-                // A group without a source gets a fresh collage. Its id is issued against the old
-                // list, which is still in place until the Clear below.
+                // A group without a source gets a fresh collage. It joins the list at once so the
+                // next fresh id skips it; the Clear below then sets the final order.
                 spread = new Spread { Id = NextSpreadId(), LayoutId = Layouts.FirstOrDefault()?.Id ?? string.Empty };
+                Project.Spreads.Add(spread);
                 regroup = true;
             }
 

@@ -217,6 +217,11 @@ public class CollageJobsTests
         var merged = TimelineGroups.Merge(editor.TimelineFromAlbum(), 0);
         Assert.Equal(EditOutcome.Done, editor.ApplyTimelineGroups(merged, 0).Outcome);
         Assert.Equal(2, editor.Project.Spreads.Count);
+
+        // Two fresh collages in one reading each get an id of their own.
+        var last = editor.TimelineFromAlbum()[1].Photos;
+        editor.ApplyTimelineGroups([editor.TimelineFromAlbum()[0], new(null, last.Take(1).ToList()), new(null, last.Skip(1).ToList())], 0);
+        Assert.Equal(3, editor.Project.Spreads.DistinctBy(s => s.Id).Count());
     }
 
     [Fact]

@@ -38,11 +38,14 @@ namespace TalbeLor.Editor
             if (background.PerPage == perPage) return false;
             if (perPage)
             {
-                // Sides that already match the whole fill are left as they are; only when neither
-                // does are both reseeded from it.
-                if (!SameFill(background.Whole, background.Left) && !SameFill(background.Whole, background.Right))
+                // Sides that already match the whole fill are left as they are; any other side
+                // is reseeded from it.
+                if (!SameFill(background.Whole, background.Left))
                 {
                     background.Left = background.Whole.Clone();
+                }
+                if (!SameFill(background.Whole, background.Right))
+                {
                     background.Right = background.Whole.Clone();
                 }
             }

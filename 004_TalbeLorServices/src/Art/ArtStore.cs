@@ -70,7 +70,7 @@ public sealed class ArtStore(string folder)
         design.Id = LayoutIdFor(slug);
         design.Kind = LayoutKind.Art;
 
-        var all = Load();
+        var all = LoadForWrite();
         // Matching on the id as well as the slug removes any entry already holding the art_ id, so
         // the store never holds two entries with one id.
         all.RemoveAll(d => string.Equals(d.ArtSlug, slug, StringComparison.OrdinalIgnoreCase)
@@ -96,6 +96,10 @@ public sealed class ArtStore(string folder)
 
         return true;
     }
+
+    /// <summary>Every stored entry as written, throwing when designs.json cannot be read so it is never overwritten.</summary>
+    private List<LayoutDefinition> LoadForWrite()
+        => File.Exists(DesignsPath) ? JsonSerializer.Deserialize<List<LayoutDefinition>>(File.ReadAllText(DesignsPath), Json) ?? [] : [];
 
     private void Save(List<LayoutDefinition> designs)
     {

@@ -43,6 +43,11 @@ public class ArtLibraryTests
         Assert.True(store.Remove("sunset"));
         Assert.False(store.Remove("sunset"));
         Assert.Null(store.InstalledVersion("sunset"));
+
+        // A designs.json that can't be read is left as it is, not replaced by the new design alone.
+        File.WriteAllText(Path.Combine(store.Folder, "designs.json"), "[{");
+        Assert.ThrowsAny<Exception>(() => store.Install(dir.File("sunset.layonart"), "sunset", 3));
+        Assert.Equal("[{", File.ReadAllText(Path.Combine(store.Folder, "designs.json")));
     }
 
     [Fact]

@@ -167,7 +167,7 @@ public static class CollageComposer
     /// <summary>
     /// Reflect a finished page's cells: <c>horizontal</c> is left-right,
     /// otherwise top-bottom. The results are sorted top-to-bottom, then
-    /// left-to-right, and re-indexed in that order.
+    /// left-to-right, and each cell keeps its photo index.
     /// </summary>
     public static List<Placement> Mirror(IReadOnlyList<Placement> cells, bool horizontal)
     {
@@ -175,19 +175,12 @@ public static class CollageComposer
         foreach (var cell in cells)
         {
             result.Add(horizontal
-                ? new Placement(0, 1.0 - cell.X - cell.W, cell.Y, cell.W, cell.H)
-                : new Placement(0, cell.X, 1.0 - cell.Y - cell.H, cell.W, cell.H));
+                ? new Placement(cell.PhotoIndex, 1.0 - cell.X - cell.W, cell.Y, cell.W, cell.H)
+                : new Placement(cell.PhotoIndex, cell.X, 1.0 - cell.Y - cell.H, cell.W, cell.H));
         }
 
         // Exact equality on Y is used, so rows with float-noise differences in Y sort apart.
         result.Sort((a, b) => a.Y == b.Y ? a.X.CompareTo(b.X) : a.Y.CompareTo(b.Y));
-        for (int i = 0; i < result.Count; i++)
-        {
-            var cell = result[i];
-            // After mirroring, photo indices follow reading order, not the photos' original order.
-            result[i] = cell with { PhotoIndex = i };
-        }
-
         return result;
     }
 

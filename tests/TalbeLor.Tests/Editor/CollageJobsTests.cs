@@ -156,6 +156,12 @@ public class CollageJobsTests
         Assert.False(editor.History.CanUndo);
 
         Assert.Equal(EditOutcome.NothingPlaced, TestAlbum.Editor(0).RedesignAlbum().Outcome);
+
+        // A mirrored composition keeps each photo in the cell shaped for it.
+        double[] aspects = [1.5, 0.667, 0.667];
+        var plain = CollageComposer.ComposeAvoidingRepeats(aspects, 2, []);
+        var mirrored = CollageComposer.ComposeAvoidingRepeats(aspects, 2, [plain.SelectedSignature]);
+        Assert.Equal(plain.Placements.OrderBy(p => p.PhotoIndex).Select(p => (p.W, p.H)), mirrored.Placements.OrderBy(p => p.PhotoIndex).Select(p => (p.W, p.H)));
     }
 
     [Fact]

@@ -46,9 +46,9 @@ internal static partial class Program
         rb.AddRange("8BIM"u8.ToArray()); U16(rb, 1032); rb.Add(0); rb.Add(0); // guides 1032
         var g = new List<byte>();
         U32(g, 1); U32(g, 0); U32(g, 0); U32(g, guides.Length);
-        // Guide positions are stored as millimetres times 32 and rounded, so 10.5 mm becomes 336.
+        // Guide positions are stored as pixels times 32 and rounded, so millimetres are converted with the dpi first.
         // The orientation byte is 1 for a guide that is not horizontal and 0 for a horizontal one.
-        foreach (var (mm, h) in guides) { U32(g, (long)Math.Round(mm * 32)); g.Add((byte)(!h ? 1 : 0)); }
+        foreach (var (mm, h) in guides) { U32(g, (long)Math.Round(mm / 25.4 * dpi * 32)); g.Add((byte)(!h ? 1 : 0)); }
         // The length is written before the block and does not count the pad byte added below.
         U32(rb, g.Count); rb.AddRange(g);
         // Each guide adds 5 bytes after a 16-byte header, so an odd number of guides gives an odd
@@ -91,12 +91,12 @@ internal static partial class Program
         spread.Status += s => Console.WriteLine($"  {clock.ElapsedMilliseconds,6} ms  {s}");
         Console.WriteLine("open:");
         window.OpenAlbum(album);
-        Pump(null, 4000);
+        PumpFor(4000);
 
         // Names that match no control are skipped without any message.
         foreach (var name in hide)
             if (window.FindControl<Control>(name) is { } hidden) { hidden.IsVisible = false; Console.WriteLine($"hidden for the experiment: {name}"); }
-        Pump(null, 1500);
+        PumpFor(1500);
         // Entering the editor twice shows how the first entry differs from a repeated one.
         foreach (var run in new[] { 1, 2 })
         {
@@ -110,7 +110,7 @@ internal static partial class Program
                 .Invoke(window, new object[] { first });
             Console.WriteLine($"  {clock.ElapsedMilliseconds,6} ms  EnterAdvanced returned");
 
-            Pump(null, 2500);
+            PumpFor(2500);
             Console.WriteLine($"  UI thread busy {busyMs} ms in all");
             var galleryNow = window.FindControl<PhotoGallery>("Gallery")!;
             // This reads a private field, so it relies on _realized staying an IDictionary.
@@ -134,7 +134,7 @@ internal static partial class Program
             clock.Restart(); busyMs = 0;
             typeof(MainWindow).GetMethod("ExitAdvanced", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
                 .Invoke(window, Array.Empty<object>());
-            Pump(null, 2500);
+            PumpFor(2500);
             Console.WriteLine($"  UI thread busy {busyMs} ms in all");
         }
         return 0;

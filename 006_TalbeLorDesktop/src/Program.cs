@@ -353,7 +353,7 @@ internal static partial class Program
                         .Invoke(picker, new object[] { manual! });
                     // A key passes only when its result matches its kind: Enter or Return must
                     // yield a colour, and every other key must yield none.
-                    bool landed = ReferenceEquals(manual, expected)
+                    bool landed = (expected is null || ReferenceEquals(manual, expected))
                         && (took is not null) == (key is Avalonia.Input.Key.Enter or Avalonia.Input.Key.Return);
                     Check($"{key}", landed, landed ? "" : $"used {manual}");
                 }

@@ -18,6 +18,9 @@ public static class SizePresets
 {
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
 
+    // Set by Read when the file existed but could not be read on this thread.
+    [ThreadStatic] private static bool _readFailed;
+
     /// <summary>The presets that accompany this person wherever LAYON is installed.</summary>
     public static List<SizePreset> Own() => Read(AppPaths.SizePresetsPath);
 
@@ -34,6 +37,8 @@ public static class SizePresets
         // The read-modify-write runs against the current file, so a preset added elsewhere since
         // the last read survives; the catalogue of the older version is never written.
         var presets = Own();
+        // An unreadable file is left untouched so its stored presets are not overwritten.
+        if (_readFailed) return;
         // Names match without regard to case, so "A4" replaces "a4" instead of sitting beside it.
         presets.RemoveAll(p =>
             string.Equals(p.Name, preset.Name, StringComparison.OrdinalIgnoreCase));
@@ -51,6 +56,7 @@ public static class SizePresets
 
     private static List<SizePreset> Read(string path)
     {
+        _readFailed = false;
         try
         {
             if (!File.Exists(path)) return new();
@@ -65,6 +71,7 @@ public static class SizePresets
         {
             // Any read failure, including malformed JSON, is logged and becomes an empty list.
             Log.Error("Size presets could not be read: " + path, ex);
+            _readFailed = true;
             return new List<SizePreset>();
         }
     }

@@ -55,6 +55,13 @@ public class DesktopServicesTests
 
         Assert.Equal([new SizePreset("square", 250, 250)], SizePresets.Own());
         Assert.Empty(OperatingSystem.IsWindows() ? [] : SizePresets.Layon1());
+
+        // A file that can't be read is left as it is, not replaced by the new preset alone.
+        var stored = File.ReadAllText(AppPaths.SizePresetsPath);
+        File.WriteAllText(AppPaths.SizePresetsPath, "[{");
+        SizePresets.Add(new SizePreset("A4", 210, 297));
+        Assert.Equal("[{", File.ReadAllText(AppPaths.SizePresetsPath));
+        File.WriteAllText(AppPaths.SizePresetsPath, stored);
     }
 
     [Fact]

@@ -323,6 +323,8 @@ public abstract class InspectorPanel<T> : UserControl where T : class
         };
         void ApplyTyped()
         {
+            // Text that still reads as the slider's own value was not typed, so nothing is applied.
+            if (box.Text == Shown(slider.Value)) return;
             // Only digits, signs and separators are kept, so "12%" or "12 px" still parse. A
             // decimal comma becomes a point, so "1,5" gives 1.5.
             var digits = new string((box.Text ?? "")

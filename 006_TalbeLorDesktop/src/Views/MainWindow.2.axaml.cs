@@ -195,8 +195,9 @@ public partial class MainWindow : Window
             }
             if (await InfoDialog.Confirm(this, Strings.AFontIsMissing,
                     string.Format(Strings.ThisDesignSTextsUseWhichIsNotInstalledOnThis, family),
-                    InfoIllustration.None, Strings.OpenDownloadPage, Strings.Later))
-                await Launcher.LaunchUriAsync(new Uri(link));
+                    InfoIllustration.None, Strings.OpenDownloadPage, Strings.Later)
+                && Uri.TryCreate(link, UriKind.Absolute, out var uri))
+                await Launcher.LaunchUriAsync(uri);
         }
     }
 

@@ -400,7 +400,7 @@ public sealed class ProofingStatusWindow : Window
             session.SpreadFingerprints = current;
             session.SpreadRefs = refs;
             session.LastSyncedUtc = DateTime.UtcNow;
-            SessionChanged?.Invoke();
+            if (AlbumStillOpen) SessionChanged?.Invoke();
 
             // Refresh after saving so the badge and feedback show the server's view of the new
             // revision.
@@ -436,7 +436,7 @@ public sealed class ProofingStatusWindow : Window
         // disables at once.
         session.Status = "printed";
         session.LastSyncedUtc = DateTime.UtcNow;
-        SessionChanged?.Invoke();
+        if (AlbumStillOpen) SessionChanged?.Invoke();
         SetStatus(session.Status, session.Revision);
     }
 

@@ -7,7 +7,7 @@ namespace TalbeLor.Tests.Desktop;
 
 /// <summary>
 /// Runs test code on one dedicated Avalonia UI thread on the headless platform with Skia drawing,
-/// the way the program's own headless modes (Program.2.cs) set the app up.
+/// the way the program's own headless modes (Program.HeadlessModes.cs) set the app up.
 /// </summary>
 public static class HeadlessUi
 {

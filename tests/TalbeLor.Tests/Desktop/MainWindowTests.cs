@@ -17,7 +17,7 @@ using Xunit;
 namespace TalbeLor.Tests.Desktop;
 
 /// <summary>The main window on the headless platform, opened the way the program's headless modes
-/// open it (Program.2.cs): the licence gate skipped, so the self-test licence is in place.</summary>
+/// open it (Program.HeadlessModes.cs): the licence gate skipped, so the self-test licence is in place.</summary>
 [Collection("LicenceState")]
 public class MainWindowTests
 {

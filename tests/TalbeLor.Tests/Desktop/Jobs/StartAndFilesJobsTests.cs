@@ -385,7 +385,7 @@ public class StartAndFilesJobsTests
 
     // ---- the main window, as the program's headless modes open it ----------------------------
 
-    /// <summary>The window shown with the gate skipped (Program.2.cs), behind <paramref name="licence"/>
+    /// <summary>The window shown with the gate skipped (Program.HeadlessModes.cs), behind <paramref name="licence"/>
     /// or, without one, the program's own self-test licence; the pickers answer what a test queues.</summary>
     private static MainWindow Open(StoredLicense? licence = null)
     {

@@ -117,7 +117,7 @@ internal static partial class Program
         return 0;
     }
 
-    /// <summary>The self-tests (Program.4.cs) need windows and helpers this program does not have, so
+    /// <summary>The self-tests (Program.SelfTests.cs) need windows and helpers this program does not have, so
     /// none is built into it; this says so instead of running one.</summary>
     private static int SelfTest(string name)
     {

@@ -277,10 +277,10 @@ public sealed class AlbumEditor
         double areaWidth = Math.Max(MinFrameMm, Album.SpreadWidthMm - 2 * inset);
         double areaHeight = Math.Max(MinFrameMm, Album.PageHeightMm - 2 * inset);
 
-        var (placements, layoutId) = CollageComposer.ComposeAvoidingRepeats(
+        var (placements, signature) = CollageComposer.ComposeAvoidingRepeats(
             aspects, areaWidth / areaHeight, history);
-        // When the composer cannot place every photo, the spread is left untouched and no layout
-        // id is added to the history.
+        // When the composer cannot place every photo, the spread is left untouched and no
+        // signature is added to the history.
         if (placements.Count != photoIds.Count) return; // the composer refuses rather than losing a photo
 
         // Where the chosen composition reproduces what the spread already shows, compose again
@@ -289,8 +289,8 @@ public sealed class AlbumEditor
         {
             // The retry avoids both the shared history and the layout that just reproduced the
             // spread. The shared history itself is not changed by the retry.
-            var avoidBoth = new List<string>(history) { layoutId };
-            var (retryPlacements, retryLayoutId) = CollageComposer.ComposeAvoidingRepeats(
+            var avoidBoth = new List<string>(history) { signature };
+            var (retryPlacements, retrySignature) = CollageComposer.ComposeAvoidingRepeats(
                 aspects, areaWidth / areaHeight, avoidBoth);
             // The retry is taken only when it both places every photo and differs. Otherwise the
             // first composition is applied, even though it matches what is shown.
@@ -298,13 +298,13 @@ public sealed class AlbumEditor
                 && !FramedPlacementsMatchCurrent(spread, retryPlacements, inset, gapPt))
             {
                 placements = retryPlacements;
-                layoutId = retryLayoutId;
+                signature = retrySignature;
             }
         }
 
         // Whichever layout was applied is recorded, so later spreads in the same redesign steer
         // away from it.
-        history.Add(layoutId);
+        history.Add(signature);
         spread.FromMockup = false;
         // The spread takes the framing's gap before the placements are laid out, because
         // ApplyFreeformPlacements reads spread.GapPt for the spacing.
@@ -404,7 +404,7 @@ public sealed class AlbumEditor
         }
 
         DateTime? lastValid = null;
-        var withDate = new List<(string Id, DateTime Result)>(photoIds.Count);
+        var withDate = new List<(string Id, DateTime Date)>(photoIds.Count);
         for (int i = 0; i < photoIds.Count; i++)
         {
             if (FindPhoto(photoIds[i])?.DateTaken is { } date)
@@ -419,9 +419,9 @@ public sealed class AlbumEditor
         }
 
         // OrderBy is a stable sort, so photos sharing a borrowed date keep their album order.
-        var sorted = withDate.OrderBy(x => x.Result).ToList();
+        var sorted = withDate.OrderBy(x => x.Date).ToList();
         // At most 6 phases are asked for, and never more than there are collages to hold them.
-        var phaseResult = ChronologyPlanner.DetectPhases(sorted.Select(x => x.Result).ToList(), Math.Min(6, spreads.Count));
+        var phaseResult = ChronologyPlanner.DetectPhases(sorted.Select(x => x.Date).ToList(), Math.Min(6, spreads.Count));
         // A single phase means no time break was found, so there is nothing to arrange by.
         if (phaseResult.PhaseCount <= 1)
         {
@@ -917,14 +917,14 @@ public sealed class AlbumEditor
         // A caller with a layout history threads it through so repeats are avoided; every other
         // caller goes through the plain path.
         List<CollageComposer.Placement> placements;
-        string? layoutId = null;
+        string? signature = null;
         if (layoutHistory is null)
         {
             placements = CollageComposer.Compose(aspects, areaWidth / areaHeight, false);
         }
         else
         {
-            (placements, layoutId) = CollageComposer.ComposeAvoidingRepeats(
+            (placements, signature) = CollageComposer.ComposeAvoidingRepeats(
                 aspects, areaWidth / areaHeight, layoutHistory);
         }
 
@@ -936,8 +936,8 @@ public sealed class AlbumEditor
             return;
         }
 
-        // The history gains the layout id only after the composition is known to be used.
-        if (layoutId is not null) layoutHistory!.Add(layoutId);
+        // The history gains the signature only after the composition is known to be used.
+        if (signature is not null) layoutHistory!.Add(signature);
 
         // The plain path places the composition in its natural-fit area within the safe area;
         // with a history, the composition fills the whole safe area.
@@ -2215,31 +2215,31 @@ public sealed class AlbumEditor
     /// <summary>Align the unlocked frames; a single frame aligns to the page.</summary>
     public bool AlignFrames(Spread spread, IReadOnlyList<PhotoBox> boxes, FrameAlignment.AlignMode mode)
     {
-        List<PhotoBox> free = boxes.Where(b => !b.Locked).ToList();
-        if (free.Count == 0)
+        List<PhotoBox> unlocked = boxes.Where(b => !b.Locked).ToList();
+        if (unlocked.Count == 0)
         {
             return false;
         }
 
         // A lone frame aligns to the page rectangle. Several frames align to each other.
-        FrameRect? page = free.Count == 1
-            ? FrameGestures.PageRectFor(free[0], FrameGestures.SurfaceOf(Album))
+        FrameRect? page = unlocked.Count == 1
+            ? FrameGestures.PageRectFor(unlocked[0], FrameGestures.SurfaceOf(Album))
             : null;
         return ApplyFrameRects(spread, FrameAlignment.Align(
-            free.Select(b => (b.Id, FrameRect.Of(b))).ToList(), mode, page));
+            unlocked.Select(b => (b.Id, FrameRect.Of(b))).ToList(), mode, page));
     }
 
     /// <summary>Space three or more unlocked frames evenly, horizontally or vertically.</summary>
     public bool DistributeFrames(Spread spread, IReadOnlyList<PhotoBox> boxes, bool horizontal)
     {
-        List<PhotoBox> free = boxes.Where(b => !b.Locked).ToList();
-        if (free.Count < 3)
+        List<PhotoBox> unlocked = boxes.Where(b => !b.Locked).ToList();
+        if (unlocked.Count < 3)
         {
             return false;
         }
 
         return ApplyFrameRects(spread, FrameAlignment.Distribute(
-            free.Select(b => (b.Id, FrameRect.Of(b))).ToList(), horizontal));
+            unlocked.Select(b => (b.Id, FrameRect.Of(b))).ToList(), horizontal));
     }
 
     /// <summary>Scale and move all frames together so they sit inside the page's safe area.
@@ -2333,8 +2333,8 @@ public sealed class AlbumEditor
     /// step, otherwise the nudge joins the one before.</summary>
     public bool NudgeFrames(Spread spread, IReadOnlyList<PhotoBox> boxes, double dxMm, double dyMm, bool newStep)
     {
-        List<PhotoBox> free = boxes.Where(b => !b.Locked && spread.Items.Contains(b)).ToList();
-        if (free.Count == 0)
+        List<PhotoBox> unlocked = boxes.Where(b => !b.Locked && spread.Items.Contains(b)).ToList();
+        if (unlocked.Count == 0)
         {
             return false;
         }
@@ -2343,7 +2343,7 @@ public sealed class AlbumEditor
         // step's snapshot is undone.
         string? before = newStep ? History.Snapshot(Project) : null;
         PrepareForHandEditing(spread);
-        if (!FrameGestures.Nudge(free, dxMm, dyMm, FrameGestures.SurfaceOf(Album)))
+        if (!FrameGestures.Nudge(unlocked, dxMm, dyMm, FrameGestures.SurfaceOf(Album)))
         {
             return false;
         }
@@ -3101,16 +3101,16 @@ public sealed class AlbumEditor
     /// <summary>Human name of a shape by kind and proportions, for the layers panel.</summary>
     public static string ShapeName(ElementItem element)
     {
-        // Within 0.5 mm of square counts as round, naming a circle or a square.
-        bool round = Math.Abs(element.WidthMm - element.HeightMm) < 0.5;
+        // Within 0.5 mm of square counts as equal-sided, naming a circle or a square.
+        bool equalSides = Math.Abs(element.WidthMm - element.HeightMm) < 0.5;
         return (element.Shape ?? string.Empty).Trim().ToLowerInvariant() switch
         {
-            "ellipse" => round ? EngineStrings.Circle : EngineStrings.Ellipse,
+            "ellipse" => equalSides ? EngineStrings.Circle : EngineStrings.Ellipse,
             "triangle" => EngineStrings.Triangle,
             "diamond" => EngineStrings.Diamond,
             "star" => EngineStrings.Star,
             "heart" => EngineStrings.Heart,
-            _ => round ? EngineStrings.Square2 : EngineStrings.Rectangle,
+            _ => equalSides ? EngineStrings.Square2 : EngineStrings.Rectangle,
         };
     }
 }

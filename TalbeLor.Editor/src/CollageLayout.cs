@@ -297,9 +297,9 @@ public static class CollageLayout
         {
             // Limiting the inset to 45% of the size keeps at least 10% of each tiny cell, so
             // widths never go negative.
-            var inset = Math.Min(half, cell.W * .45);
+            var insetX = Math.Min(half, cell.W * .45);
             var insetY = Math.Min(half, cell.H * .45);
-            result.Add(new Cell(cell.X + inset, cell.Y + insetY, cell.W - 2 * inset, cell.H - 2 * insetY));
+            result.Add(new Cell(cell.X + insetX, cell.Y + insetY, cell.W - 2 * insetX, cell.H - 2 * insetY));
         }
         return result;
     }

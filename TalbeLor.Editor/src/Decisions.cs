@@ -32,7 +32,7 @@ namespace TalbeLor.Editor
     public sealed record MockupOverflowPlan(
         int Dropped,
         IReadOnlyList<string> Kept,
-        IReadOnlyList<(int From, int Count)> Onward,
+        IReadOnlyList<(int CollageNumber, int Count)> Onward,
         int IntoNewCollages,
         int AfterCollage)
     {

@@ -10,7 +10,7 @@ public sealed class ExportResult
     /// <summary>
     /// Counts every file written, so it includes the cover file and can exceed ExportedSpreads.
     /// </summary>
-    public int SpreadCount => Files.Count;
+    public int FileCount => Files.Count;
 
     /// <summary>
     /// Set from the selected spread count once the loop completes, so it is never left partly

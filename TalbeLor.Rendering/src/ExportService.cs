@@ -402,7 +402,7 @@ public sealed class ExportService
     {
         // The JFIF density fields are 16-bit, so the DPI is clamped to 1..65535; 0 is written as
         // 1.
-        var units = Math.Clamp(dpi, 1, 65535);
+        var density = Math.Clamp(dpi, 1, 65535);
 
         // SOI FF D8, then segments until SOS or EOI.
         if (bytes.Length < 2 || bytes[0] != 0xFF || bytes[1] != 0xD8)
@@ -447,8 +447,8 @@ public sealed class ExportService
                 bytes[payload + 2] == 0x49 && bytes[payload + 3] == 0x46 && bytes[payload + 4] == 0x00)
             {
                 bytes[payload + 7] = 0x01; // dots per inch
-                WriteUInt16BigEndian(bytes, payload + 8, units);
-                WriteUInt16BigEndian(bytes, payload + 10, units);
+                WriteUInt16BigEndian(bytes, payload + 8, density);
+                WriteUInt16BigEndian(bytes, payload + 10, density);
                 return bytes;
             }
 
@@ -464,8 +464,8 @@ public sealed class ExportService
         header[4] = 0x4A; header[5] = 0x46; header[6] = 0x49; header[7] = 0x46; header[8] = 0x00;
         header[9] = 0x01; header[10] = 0x02;
         header[11] = 0x01; // dots per inch
-        WriteUInt16BigEndian(header, 12, units);
-        WriteUInt16BigEndian(header, 14, units);
+        WriteUInt16BigEndian(header, 12, density);
+        WriteUInt16BigEndian(header, 14, density);
 
         var combined = new byte[bytes.Length + header.Length];
         // The SOI marker stays first; the new APP0 is placed between it and the original segments.

@@ -120,23 +120,23 @@ public static class SocialExport
         SKBitmap? logo,
         SignatureCorner corner)
     {
-        var edge = Math.Max(picture.Width, picture.Height);
+        var longSide = Math.Max(picture.Width, picture.Height);
         var shorter = Math.Min(picture.Width, picture.Height);
         // Text scales with the longest edge, about 24 px at 2048, never below 10 px.
-        var size = Math.Max(10f, edge * 0.0117f);
+        var size = Math.Max(10f, longSide * 0.0117f);
         var plainFace = Typeface(SKFontStyle.Normal);
         var boldFace = Typeface(SKFontStyle.Bold);
         using var plain = new SKFont(plainFace, size, 1f, 0f);
-        using var word = new SKFont(boldFace, size, 1f, 0f);
+        using var boldFont = new SKFont(boldFace, size, 1f, 0f);
 
         // A trailing GALREVIK is split off so it can be drawn bold right after the plain text.
-        var plainLength = line.EndsWith("GALREVIK", StringComparison.Ordinal)
+        var plainText = line.EndsWith("GALREVIK", StringComparison.Ordinal)
             ? line[..^"GALREVIK".Length]
             : line;
         var brand = line.EndsWith("GALREVIK", StringComparison.Ordinal) ? "GALREVIK" : "";
 
-        var plainWidth = plain.MeasureText(plainLength);
-        var brandWidth = brand.Length == 0 ? 0 : word.MeasureText(brand);
+        var plainWidth = plain.MeasureText(plainText);
+        var brandWidth = brand.Length == 0 ? 0 : boldFont.MeasureText(brand);
         var height = size * 1.95f;
         var pad = size * 0.72f;
         var logoHeight = logo is null ? 0 : size * 1.4f;
@@ -159,9 +159,9 @@ public static class SocialExport
         if (logo is not null)
         {
             var logoTop = top + (height - logoHeight) / 2;
-            using var scaled = SKImage.FromBitmap(logo);
+            using var logoImage = SKImage.FromBitmap(logo);
             canvas.DrawImage(
-                scaled,
+                logoImage,
                 new SKRect(run, logoTop, run + logoWidth, logoTop + logoHeight),
                 new SKSamplingOptions(SKCubicResampler.Mitchell));
             run += logoWidth + gap;
@@ -172,10 +172,10 @@ public static class SocialExport
         // Centres the text vertically: ascent is negative, so half the ascent-plus-descent sum
         // offsets from the pill middle.
         var baseline = top + height / 2 - (metrics.Ascent + metrics.Descent) / 2;
-        canvas.DrawText(plainLength, run, baseline, plain, ink);
+        canvas.DrawText(plainText, run, baseline, plain, ink);
         if (brand.Length > 0)
         {
-            canvas.DrawText(brand, run + plainWidth, baseline, word, ink);
+            canvas.DrawText(brand, run + plainWidth, baseline, boldFont, ink);
         }
 
         canvas.Flush();

@@ -536,7 +536,7 @@ public sealed class SpreadRenderer
             font.GetFontMetrics(out var metrics);
             var rect = SKRect.Create((float)text.XMm, (float)text.YMm, blockWidth, lineHeight * lines.Length);
 
-            using var blob = new SKPath();
+            using var textPath = new SKPath();
             for (var i = 0; i < lines.Length; i++)
             {
                 var x = text.Alignment?.Trim().ToLowerInvariant() switch
@@ -548,22 +548,22 @@ public sealed class SpreadRenderer
                 // Ascent is negative: the glyphs sit centred in their line.
                 var baseline = rect.Top + i * lineHeight + (lineHeight - metrics.Descent + metrics.Ascent) / 2 - metrics.Ascent;
                 using var glyphs = font.GetTextPath(lines[i], new SKPoint(x, baseline));
-                blob.AddPath(glyphs);
+                textPath.AddPath(glyphs);
             }
 
             canvas.Save();
             canvas.RotateDegrees((float)text.RotationDeg, rect.MidX, rect.MidY);
             if (text.ShadowEnabled)
-                DrawShadow(canvas, blob, text.ShadowColor, text.ShadowOpacity, text.ShadowAngle, text.ShadowDistancePt, text.ShadowBlurPt);
+                DrawShadow(canvas, textPath, text.ShadowColor, text.ShadowOpacity, text.ShadowAngle, text.ShadowDistancePt, text.ShadowBlurPt);
             if (text.BorderPt > 0 && ParseColor(text.BorderColorHex, 1) is { } outline)
             {
                 // Stroked under the fill at twice the width, so the line shows around the letters.
                 using var stroke = new SKPaint { Color = outline, Style = SKPaintStyle.Stroke, IsAntialias = true,
                     StrokeWidth = (float)(text.BorderPt * MmPerPoint * 2), StrokeJoin = SKStrokeJoin.Round };
-                canvas.DrawPath(blob, stroke);
+                canvas.DrawPath(textPath, stroke);
             }
             using (var fill = new SKPaint { Color = ParseColor(text.ColorHex, 1) ?? SKColors.Black, IsAntialias = true })
-                canvas.DrawPath(blob, fill);
+                canvas.DrawPath(textPath, fill);
             canvas.Restore();
         }
 

@@ -107,11 +107,11 @@ public static class PsdCoverTemplateReader
                 for (int g = 0; g < count && offset + 5 <= block.Length; g++)
                 {
                     // Guide positions are stored in 1/32 pixel units, so 3200 means pixel 100.
-                    double position32Nds = BinaryPrimitives.ReadUInt32BigEndian(block[offset..(offset + 4)]) / 32.0;
+                    double positionPx = BinaryPrimitives.ReadUInt32BigEndian(block[offset..(offset + 4)]) / 32.0;
                     bool vertical = block[offset + 4] == 0;     // direction 0 = vertical, 1 = horizontal
                     offset += 5;
 
-                    raw.Add((position32Nds, vertical));
+                    raw.Add((positionPx, vertical));
                 }
             }
         }

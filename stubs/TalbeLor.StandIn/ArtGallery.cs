@@ -84,19 +84,19 @@ internal static partial class ArtGallery
             if (form.Files["package"] is not { } package || form.Files["preview"] is not { } preview)
                 return Results.Json(new { status = "error", message = "The package and its preview are needed." }, statusCode: 400);
 
-            var streams = new Dictionary<string, byte[]>();
+            var uploads = new Dictionary<string, byte[]>();
             foreach (var file in form.Files)
             {
                 using var copy = new MemoryStream();
                 await file.CopyToAsync(copy);
-                streams[file.Name] = copy.ToArray();
+                uploads[file.Name] = copy.ToArray();
             }
             var design = StandInServer.Locked(() =>
             {
                 var all = Designs();
                 var existing = all.FirstOrDefault(d => string.Equals(d.Slug, form["slug"], StringComparison.OrdinalIgnoreCase));
                 var slug = existing?.Slug ?? NewSlug(form["name"].ToString(), all);
-                var showcase = streams.Keys.Where(k => k.StartsWith("showcase_")).Order().ToList();
+                var showcase = uploads.Keys.Where(k => k.StartsWith("showcase_")).Order().ToList();
                 var made = new Design(slug, form["name"].ToString(), form["kind"].ToString() is "album" ? "album" : "page",
                     form["collection"].ToString(), form["description"].ToString(),
                     form["categories"].Where(c => !string.IsNullOrWhiteSpace(c)).Select(c => c!).ToList(),
@@ -104,10 +104,10 @@ internal static partial class ArtGallery
                     int.Parse(form["price_cents"].ToString(), CultureInfo.InvariantCulture), (existing?.Version ?? 0) + 1,
                     int.Parse(form["spread_count"].ToString(), CultureInfo.InvariantCulture), showcase.Count, DateTimeOffset.UtcNow);
                 Directory.CreateDirectory(files);
-                File.WriteAllBytes(Path.Combine(files, slug + ".layonart"), streams["package"]);
-                File.WriteAllBytes(Path.Combine(files, slug + "-preview.jpg"), streams["preview"]);
+                File.WriteAllBytes(Path.Combine(files, slug + ".layonart"), uploads["package"]);
+                File.WriteAllBytes(Path.Combine(files, slug + "-preview.jpg"), uploads["preview"]);
                 for (int i = 0; i < showcase.Count; i++)
-                    File.WriteAllBytes(Path.Combine(files, $"{slug}-showcase-{i + 1}.jpg"), streams[showcase[i]]);
+                    File.WriteAllBytes(Path.Combine(files, $"{slug}-showcase-{i + 1}.jpg"), uploads[showcase[i]]);
                 all.RemoveAll(d => d.Slug == slug);
                 all.Add(made);
                 StandInServer.Write(designsPath, all);

@@ -86,11 +86,11 @@ internal static class Proofing
     /// <summary>Keeps each uploaded spread_N picture under the revision's folder and marks that spread pending.</summary>
     private static async Task StoreSpreadsAsync(IFormCollection form, Session session, string folder)
     {
-        var revision = Directory.CreateDirectory(Path.Combine(folder, "r" + session.Revision)).FullName;
+        var revisionFolder = Directory.CreateDirectory(Path.Combine(folder, "r" + session.Revision)).FullName;
         foreach (var file in form.Files.Where(f => f.Name.StartsWith("spread_")))
         {
             if (!int.TryParse(file.Name["spread_".Length..], out var order)) continue;
-            await using (var target = File.Create(Path.Combine(revision, file.Name + ".jpg")))
+            await using (var target = File.Create(Path.Combine(revisionFolder, file.Name + ".jpg")))
                 await file.CopyToAsync(target);
             session.Spreads[order] = new SpreadReview(order, "pending", [], "", []);
         }

@@ -46,9 +46,9 @@ public static class AutoGridLayout
         for (int r = 0; r < rows; r++)
         {
         // Rows differ by at most one cell, and the wider rows sit at the top.
-        int rowW = perRow + (r < extras ? 1 : 0);
-        double rw = 1.0 / rowW;
-        for (int c = 0; c < rowW; c++)
+        int cellsInRow = perRow + (r < extras ? 1 : 0);
+        double rw = 1.0 / cellsInRow;
+        for (int c = 0; c < cellsInRow; c++)
         {
         // Slots are appended row by row, left to right, so the list order is reading order on the
         // canvas.

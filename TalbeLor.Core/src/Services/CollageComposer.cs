@@ -42,7 +42,7 @@ public static class CollageComposer
     private const double MinCellWeight = 9.0;
 
     /// <summary>
-    /// Centre ratio at or past which (or at or below its inverse) a cell counts as a slice.
+    /// Cell aspect at or past which (or at or below its inverse) a cell counts as a slice.
     /// </summary>
     private const double SliceAspect = 3.0;
 
@@ -361,16 +361,16 @@ public static class CollageComposer
             }
 
             // Cells are page fractions, so multiplying by target gives the real cell aspect.
-            double centerRatio = cell.W * target / cell.H;
+            double cellAspect = cell.W * target / cell.H;
             double photo = aspects[cell.PhotoIndex];
-            double crop = Math.Max(centerRatio / photo, photo / centerRatio);
+            double crop = Math.Max(cellAspect / photo, photo / cellAspect);
             if (crop >= MaxCropFactor)
             {
                 return false;
             }
 
             // Slice: a cell at least three times as wide as high, or as high as wide.
-            if (centerRatio >= MaxCropFactor || centerRatio <= 1.0 / 3.0)
+            if (cellAspect >= MaxCropFactor || cellAspect <= 1.0 / 3.0)
             {
                 if (crop >= SliceCrop)
                 {
@@ -411,7 +411,7 @@ public static class CollageComposer
         }
 
         var buckets = BucketsFor(n);
-        double worst = double.MaxValue;
+        double leastCrop = double.MaxValue;
         foreach (int[] order in Orderings(safe, allowReorder))
         {
             foreach (Node node in SolveRoot(Reorder(safe, order), buckets))
@@ -421,14 +421,14 @@ public static class CollageComposer
                 // design is not included, and the least crop over all roots and orderings is
                 // returned.
                 double crop = photoCell >= 1.0 ? photoCell : 1.0 / photoCell;
-                if (crop < worst)
+                if (crop < leastCrop)
                 {
-                    worst = crop;
+                    leastCrop = crop;
                 }
             }
         }
 
-        return worst == double.MaxValue ? 1.0 : worst;
+        return leastCrop == double.MaxValue ? 1.0 : leastCrop;
     }
 
     private static double SafeTarget(double target) => target > 0 && double.IsFinite(target) ? target : 1.0;
@@ -667,9 +667,9 @@ public static class CollageComposer
             // Stacked cells share the width, so heights are proportional to inverse aspects; h * B
             // / (A + B) equals h * (1/A) / (1/A + 1/B). With aspects 2 and 1 the top takes a third
             // of h.
-            double leftHeight = h * node.B!.Aspect / (node.A!.Aspect + node.B.Aspect);
-            Assign(node.A, order, x, y, w, leftHeight, outList);
-            Assign(node.B!, order, x, y + leftHeight, w, h - leftHeight, outList);
+            double topHeight = h * node.B!.Aspect / (node.A!.Aspect + node.B.Aspect);
+            Assign(node.A, order, x, y, w, topHeight, outList);
+            Assign(node.B!, order, x, y + topHeight, w, h - topHeight, outList);
         }
     }
 
@@ -802,7 +802,7 @@ public static class CollageComposer
         int rows = counts.Length, extra = n % rows;
         // Rows share the page height equally whatever their counts, so only the cells' widths vary
         // from row to row.
-        double areaShare = 1.0 / rows;
+        double rowHeight = 1.0 / rows;
 
         var slots = new List<(double X, double Y, double W, double H, double CellAspect)>(n);
         double boxY = 0;
@@ -819,13 +819,13 @@ public static class CollageComposer
             for (int j = 0; j < countInRow; j++)
             {
                 (double cellX, double cellY, double cellW, double cellH) = columns
-                    ? (boxY, boxX, areaShare, width)
-                    : (boxX, boxY, width, areaShare);
+                    ? (boxY, boxX, rowHeight, width)
+                    : (boxX, boxY, width, rowHeight);
                 slots.Add((cellX, cellY, cellW, cellH, cellW * target / cellH));
                 boxX += width;
             }
 
-            boxY += areaShare;
+            boxY += rowHeight;
         }
 
         // preserveOrder places the photos in the caller's order; column

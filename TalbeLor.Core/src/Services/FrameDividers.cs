@@ -136,7 +136,7 @@ public static class FrameDividers
 
         // Both edge lines come from the seed pair, so every frame joining later is matched against
         // them, not against one another.
-        var edge = End(first);
+        var beforeEdge = End(first);
         var afterEdge = Start(second);
 
         var beforeSide = new List<PhotoBox> { first };
@@ -159,7 +159,7 @@ public static class FrameDividers
                 if (beforeSide.Contains(f) || afterSide.Contains(f))
                     continue;
 
-                if (Math.Abs(End(f) - edge) <= EdgeToleranceMm && Overlaps(f, afterSide))
+                if (Math.Abs(End(f) - beforeEdge) <= EdgeToleranceMm && Overlaps(f, afterSide))
                 {
                     beforeSide.Add(f);
                     grew = true;
@@ -188,7 +188,7 @@ public static class FrameDividers
 
         return new Divider(
             vertical,
-            edge,
+            beforeEdge,
             afterEdge,
             spanStart,
             spanEnd,

@@ -40,12 +40,12 @@ public static class FrameSnapping
         var others = Attractors(frames, movingIds);
         var markers = new List<GapMarker>();
 
-        var (bestX, guideX, crossX) = SnapAxis(x, w, others, thresholdXmm, surface, horizontal: true);
+        var (bestX, guideX, deltaX) = SnapAxis(x, w, others, thresholdXmm, surface, horizontal: true);
         // Caught stays true after a spacing snap even though the guide is cleared, so callers
         // cannot use the guide alone to tell whether the axis snapped.
         bool caughtX = guideX.HasValue;
         // Spacing snaps compete with edge/centre snaps per axis: the finer alignment wins.
-        if (SpacingSnap(x, w, y, h, others, thresholdXmm, horizontal: true) is var (sx, sCross, sMarkers) && sCross <= crossX)
+        if (SpacingSnap(x, w, y, h, others, thresholdXmm, horizontal: true) is var (sx, spacingDeltaX, sMarkers) && spacingDeltaX <= deltaX)
         {
             bestX = sx;
             // A spacing snap has no single guide line, so the guide is cleared and the caught flag
@@ -55,9 +55,9 @@ public static class FrameSnapping
             markers.AddRange(sMarkers);
         }
 
-        var (bestY, guideY, crossY) = SnapAxis(y, h, others, thresholdYmm, surface, horizontal: false);
+        var (bestY, guideY, deltaY) = SnapAxis(y, h, others, thresholdYmm, surface, horizontal: false);
         bool caughtY = guideY.HasValue;
-        if (SpacingSnap(y, h, x, w, others, thresholdYmm, horizontal: false) is var (sy, sCrossY, sMarkersY) && sCrossY <= crossY)
+        if (SpacingSnap(y, h, x, w, others, thresholdYmm, horizontal: false) is var (sy, spacingDeltaY, sMarkersY) && spacingDeltaY <= deltaY)
         {
             bestY = sy;
             guideY = null;
@@ -142,7 +142,7 @@ public static class FrameSnapping
     /// against surface lines and other photos' edges, or its centre against those
     /// photos' centres and the surface's centre and quarter lines - with the snapped line reported.
     /// </summary>
-    private static (double pos, Guide? guide, double cross) SnapAxis(
+    private static (double pos, Guide? guide, double delta) SnapAxis(
         double pos, double size, List<PhotoBox> others, double threshold, Surface surface, bool horizontal)
     {
         double extent = horizontal ? surface.WidthMm : surface.HeightMm;
@@ -271,7 +271,7 @@ public static class FrameSnapping
     /// frames. The two neighbours are the nearest other frames whose band overlaps the frame's
     /// cross extent.
     /// </summary>
-    private static (double pos, double cross, List<GapMarker> markers)? SpacingSnap(
+    private static (double pos, double delta, List<GapMarker> markers)? SpacingSnap(
         double pos, double size, double crossPos, double crossSize,
         List<PhotoBox> others, double threshold, bool horizontal)
     {

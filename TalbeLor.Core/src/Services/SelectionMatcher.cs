@@ -41,8 +41,8 @@ public static class SelectionMatcher
         var byStem = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         // Files whose stem is wholly a number, such as 0042, are found by that number before any
         // file merely ending in it, so 42 picks that file over IMG_42.
-        var endingWith = new Dictionary<long, string>();
-        var containing = new Dictionary<long, string>();
+        var byWholeNumber = new Dictionary<long, string>();
+        var byLastNumber = new Dictionary<long, string>();
         foreach (var path in files)
         {
             var stem = Path.GetFileNameWithoutExtension(path);
@@ -51,9 +51,9 @@ public static class SelectionMatcher
             byFileName.TryAdd(Path.GetFileName(path), path);
             byStem.TryAdd(stem, path);
             if (long.TryParse(stem, out var whole))
-                endingWith.TryAdd(whole, path);
+                byWholeNumber.TryAdd(whole, path);
             else if (LastNumber(stem) is {} number)
-                containing.TryAdd(number, path);
+                byLastNumber.TryAdd(number, path);
         }
 
         var matched = new List<string>();
@@ -88,7 +88,7 @@ public static class SelectionMatcher
             {
                 // A number too long for a long fails to parse and is reported as unmatched.
                 if (long.TryParse(match.Value, out var number)
-                    && (endingWith.GetValueOrDefault(number) ?? containing.GetValueOrDefault(number)) is {} path)
+                    && (byWholeNumber.GetValueOrDefault(number) ?? byLastNumber.GetValueOrDefault(number)) is {} path)
                 {
                     Take(path);
                     continue;

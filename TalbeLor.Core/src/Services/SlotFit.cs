@@ -38,12 +38,12 @@ public static class SlotFit
             cost[s, k] = crop + OrderWeight * Math.Abs(s - k);
         }
 
-        var forSlot = Solve(cost, n);
-        var atSlot = new int[n];
+        var slotOfPhoto = Solve(cost, n);
+        var photoAtSlot = new int[n];
         // Solve returns a slot for each photo; this inverts it to a photo for each slot.
         for (var photo = 0; photo < n; photo++)
-            atSlot[forSlot[photo]] = photo;
-        return atSlot;
+            photoAtSlot[slotOfPhoto[photo]] = photo;
+        return photoAtSlot;
     }
 
     /// <summary>
@@ -56,10 +56,10 @@ public static class SlotFit
         var n = slotAspects.Count;
         if (n == 0)
             return 0;
-        var atSlot = Assign(photoAspects, slotAspects);
+        var photoAtSlot = Assign(photoAspects, slotAspects);
         var sum = 0.0;
         for (var slot = 0; slot < n; slot++)
-            sum += Crop(photoAspects[atSlot[slot]], slotAspects[slot]);
+            sum += Crop(photoAspects[photoAtSlot[slot]], slotAspects[slot]);
         return sum / n;
     }
 
@@ -71,7 +71,7 @@ public static class SlotFit
     // Hungarian method on a square matrix; the working arrays are 1-indexed.
     private static int[] Solve(double[,] cost, int n)
     {
-        var matchedCost = new double[n + 1];
+        var rowReduction = new double[n + 1];
         var columnReduction = new double[n + 1];
         var forColumn = new int[n + 1];
         var parent = new int[n + 1];
@@ -94,7 +94,7 @@ public static class SlotFit
                 {
                     if (done[k])
                         continue;
-                    var reduced = cost[current - 1, k - 1] - matchedCost[current] - columnReduction[k];
+                    var reduced = cost[current - 1, k - 1] - rowReduction[current] - columnReduction[k];
                     if (reduced < min[k])
                     {
                         min[k] = reduced;
@@ -112,7 +112,7 @@ public static class SlotFit
                 {
                     if (done[k])
                     {
-                        matchedCost[forColumn[k]] += adjust;
+                        rowReduction[forColumn[k]] += adjust;
                         columnReduction[k] -= adjust;
                     }
                     else
@@ -134,8 +134,8 @@ public static class SlotFit
         }
 
         var assignment = new int[n];
-        for (var row = 1; row <= n; row++)
-            assignment[forColumn[row] - 1] = row - 1;
+        for (var column = 1; column <= n; column++)
+            assignment[forColumn[column] - 1] = column - 1;
         return assignment;
     }
 }

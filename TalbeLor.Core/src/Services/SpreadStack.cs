@@ -66,10 +66,10 @@ public static class SpreadStack
     /// </summary>
     private static void Realign<T>(List<T> list, IEnumerable<T> ordered)
     {
-        var roles = ordered.ToList();
-        if (roles.Count != list.Count)
+        var reordered = ordered.ToList();
+        if (reordered.Count != list.Count)
             return;
         list.Clear();
-        list.AddRange(roles);
+        list.AddRange(reordered);
     }
 }

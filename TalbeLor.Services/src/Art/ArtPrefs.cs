@@ -31,15 +31,15 @@ public sealed class ArtPrefs
             // The legacy file is re-read on every access and never cached or written; only the
             // newer of the two timestamps counts, so an announcement seen in either file is not
             // repeated.
-            var separate = _legacyFile is { } legacy ? Read(legacy) : null;
-            var merged = Current.LastAnnounced;
+            var legacy = _legacyFile is { } legacyPath ? Read(legacyPath) : null;
+            var current = Current.LastAnnounced;
 
-            // With both present the later one wins, e.g. a merged value from March and a legacy
+            // With both present the later one wins, e.g. a current value from March and a legacy
             // one from May gives May.
-            if (merged is { } a && separate?.LastAnnounced is { } b)
+            if (current is { } a && legacy?.LastAnnounced is { } b)
                 return a > b ? a : b;
 
-            return merged ?? separate?.LastAnnounced;
+            return current ?? legacy?.LastAnnounced;
         }
     }
 

@@ -16,7 +16,7 @@ public static class ProofFingerprint
     {
         string album = JsonSerializer.Serialize(project.Album);
         var photos = project.Photos.GroupBy(p => p.Id).ToDictionary(g => g.Key, g => g.First());
-        var prints = new Dictionary<int, string>();
+        var fingerprints = new Dictionary<int, string>();
         int order = 0;
         foreach (var spread in project.Spreads.OrderBy(s => s.Index))
         {
@@ -24,8 +24,8 @@ public static class ProofFingerprint
             foreach (var item in spread.Items)
                 if (item.PhotoId is { } id && photos.TryGetValue(id, out var photo))
                     text.Append('|').Append(photo.Path).Append('|').Append(photo.Fingerprint);
-            prints[++order] = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text.ToString())))[..16];
+            fingerprints[++order] = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text.ToString())))[..16];
         }
-        return prints;
+        return fingerprints;
     }
 }

@@ -45,7 +45,7 @@ public static class LayoutFilters
     public static string Label(LayoutFilter filter) => filter switch
     {
         LayoutFilter.NoSquareFrames => EngineStrings.NoSquareFrames,
-        LayoutFilter.Only3To2Frames => EngineStrings.T32FramesOnly,
+        LayoutFilter.Only3To2Frames => EngineStrings.ThreeToTwoFramesOnly,
         _ => EngineStrings.AllLayouts,
     };
 

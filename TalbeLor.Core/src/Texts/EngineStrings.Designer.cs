@@ -764,9 +764,9 @@ namespace TalbeLor.Core.Texts {
         /// <summary>
         ///   Looks up a localized string similar to 3:2 frames only.
         /// </summary>
-        public static string T32FramesOnly {
+        public static string ThreeToTwoFramesOnly {
             get {
-                return ResourceManager.GetString("T32FramesOnly", resourceCulture);
+                return ResourceManager.GetString("ThreeToTwoFramesOnly", resourceCulture);
             }
         }
         

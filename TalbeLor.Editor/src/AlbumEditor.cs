@@ -2369,7 +2369,7 @@ public sealed class AlbumEditor
         // The frame count must match exactly. The page-shape filter applies only when
         // OnlyThisPageShape is set.
         List<LayoutDefinition> fitting = Layouts.Where(l => l.Slots.Count == count && ForThisPageShape(l)).ToList();
-        // Slicing is tested only for kinds other than Template and Freeform.
+        // Slicing is tested only for kinds other than User and Freeform.
         List<LayoutDefinition> unsliced = fitting
             .Where(l => l.Kind == LayoutKind.User || l.Kind == LayoutKind.Freeform || !LayoutSlicesPhotos(spread, l))
             .ToList();

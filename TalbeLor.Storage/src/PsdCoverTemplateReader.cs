@@ -6,7 +6,7 @@ namespace TalbeLor.Storage;
 /// <summary>
 /// Reads the guide lines and dimensions of a cover PSD - using only managed code, without loading Photoshop.
 ///
-/// Why not use <see cref="PhotoshopBridge"/>: running Photoshop takes tens of seconds for every template.
+/// Why Adobe Photoshop is not driven instead: running Photoshop takes tens of seconds for every template.
 /// The list of PSD files can be read directly from the binary format, so this reader scans only the guide resources (ID 1032).
 /// The project re-reads the cover template whenever it loads and is opened, so the speed difference is felt immediately.
 /// </summary>

@@ -37,7 +37,7 @@ public sealed class ArtStore(string folder)
                 return [];
 
             var list = JsonSerializer.Deserialize<List<LayoutDefinition>>(File.ReadAllText(DesignsPath), Json) ?? [];
-            // Every stored design is forced to Album kind whatever the file says.
+            // Every stored design is forced to Art kind whatever the file says.
             foreach (var d in list)
                 d.Kind = LayoutKind.Art;
 

@@ -30,7 +30,7 @@ public sealed record PlanInfo(
     }
 }
 
-/// <summary>Outcome of <see cref="ILicenseService.ActivateAsync"/>.</summary>
+/// <summary>Outcome of <see cref="ILicenseApi.ActivateAsync"/>.</summary>
 public sealed record ActivationResult(
     bool Success,
     string? Error,
@@ -44,7 +44,7 @@ public sealed record ActivationResult(
     string? EmailHint = null,
     string? Notice = null);
 
-/// <summary>Outcome of <see cref="ILicenseService.ValidateAsync"/>.</summary>
+/// <summary>Outcome of <see cref="ILicenseApi.ValidateAsync"/>.</summary>
 public sealed record ValidationResult(
     ValidationOutcome Outcome,
     string? LicenseType,

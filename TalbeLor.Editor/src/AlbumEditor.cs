@@ -125,7 +125,7 @@ public sealed class AlbumEditor
     }
 
     /// <summary>
-    /// Apply AI layouts (Pass 31 "smart fit") to the focused collage.
+    /// Apply AI layouts ("smart fit") to the focused collage.
     ///
     /// The engine pass keeps a ranked pool of near-best variants for each framing option, and
     /// repeated taps on one collage walk that pool in order: a different arrangement each time.
@@ -365,7 +365,7 @@ public sealed class AlbumEditor
     private const int AiLayoutVariantPool = 12;
 
     /// <summary>
-    /// Chronology Phase 4: "Arrange by time" — re-distributes every photo already on the album's
+    /// "Arrange by time" — re-distributes every photo already on the album's
     /// collages back across them by time instead, grouping along the same detected time-phases
     /// (<see cref="ChronologyPlanner"/>) but allocating the album's *existing*
     /// collage count rather than treating each detected phase as its own collage. No new
@@ -745,8 +745,8 @@ public sealed class AlbumEditor
         spread.Items.Clear();
     }
 
-    /// <summary>Reconcile a spread's frames with its chosen template's slot count
-    /// (Pass 27 §6.8): grow by appending new empty frames, or truncate to the first N, so switching
+    /// <summary>Reconcile a spread's frames with its chosen template's slot count:
+    /// grow by appending new empty frames, or truncate to the first N, so switching
     /// templates never throws.</summary>
     public static void ReconcileSpreadItems(Spread spread, int slotCount)
     {
@@ -881,7 +881,7 @@ public sealed class AlbumEditor
     }
 
     /// <summary>
-    /// Auto-import photos into a collage (Pass 28 §B): the spread renders as a Freeform collage
+    /// Auto-import photos into a collage: the spread renders as a Freeform collage
     /// composed by <see cref="CollageComposer"/> for the album's safe area from the photos'
     /// natural aspects. Photos keep their own aspect. With <paramref name="uniformGrid"/>, or
     /// when the composition cannot place every photo, the spread falls back to an auto grid.
@@ -1223,7 +1223,7 @@ public sealed class AlbumEditor
 
     private int CollageNumber(Spread spread) => Project.Spreads.IndexOf(spread) + 1;
 
-    // --- Capture & save as reusable template (Pass 13 §16) -------------
+    // --- Capture & save as reusable template --------------------------------
 
     /// <summary>
     /// Capture the frames currently on a collage as context-free slots in fractions of the spread:
@@ -1350,7 +1350,7 @@ public sealed class AlbumEditor
     }
 
     /// <summary>
-    /// Save a collage's current arrangement as a named, reusable template (Pass 13 §16) —
+    /// Save a collage's current arrangement as a named, reusable template —
     /// apply it anywhere via the layout picker (<see cref="ApplyLayout"/>) or the
     /// header bar's live cycle (<see cref="CycleLayout"/>). Returns the created layout, or
     /// null when there is nothing arranged to save.
@@ -2553,7 +2553,7 @@ public sealed class AlbumEditor
     }
 
     /// <summary>
-    /// Orientation-aware fit (spec §3.7): the spread's boxes are reconciled with the layout's
+    /// Orientation-aware fit: the spread's boxes are reconciled with the layout's
     /// slot count, then reordered so each slot gets the box whose photo suits its shape — a
     /// portrait slot a portrait photo, a landscape slot a landscape one — instead of strictly
     /// positionally.
@@ -2746,7 +2746,7 @@ public sealed class AlbumEditor
         return $"{prefix}{max + 1:000}";
     }
 
-    // --- Mockup overflow (spec "mockup page overflow") -----------------
+    // --- Mockup overflow ----------------------------------------------------
 
     /// <summary>
     /// The plan when a mockup page is offered more photos than its free frames can hold: the

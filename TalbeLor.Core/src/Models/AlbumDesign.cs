@@ -1,7 +1,7 @@
 namespace TalbeLor.Core.Models;
 
 /// <summary>
-/// A chosen album design (REQUIREMENTS.md §6.1): the named, complete visual package that
+/// A chosen album design: the named, complete visual package that
 /// runs a project album's pages — its layout set (the shared library the spread
 /// inspector picks from) plus its SUGGESTED spread pages (sample collage by book
 /// position → book spreads). Spreads ride as a PURE LayoutDefinition list, dense slot
@@ -28,7 +28,7 @@ public sealed class AlbumDesign
     /// <summary>Suggested spread pages, book order (dense grids first; background-only last).</summary>
     public List<LayoutDefinition> Spreads { get; set; } = new();
     /// <summary>Aspect the authored size/position values were drawn for; null when
-    /// unknown (photo-pipeline-spec.md §4).</summary>
+    /// unknown.</summary>
     public double? AuthoredAspect { get; set; }
     /// <summary>Authored spread width in mm; 0 = unknown → fall back to the sides ratio.</summary>
     public double AuthoredSpreadWidthMm { get; set; }

@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace TalbeLor.Core.Models;
 
 /// <summary>
-/// A cataloged cover template (COVER-TEMPLATES.md) — SERVER-owned, produced by
+/// A cataloged cover template — SERVER-owned, produced by
 /// `scripts/import-cover-template.mjs`, fetched in the Library tree's Covers
 /// section and consumed by cover editing.
 ///

@@ -39,11 +39,11 @@ public sealed class ElementItem
     /// </summary>
     public double CornerRadiusMm { get; set; }
 
-    // Stock shape vocabulary (data-model.md SpreadElement.shape) — the drawn SVG
+    // Stock shape vocabulary — the drawn SVG
     // equivalents stay the rendering truth; the name lets inserts be a library action.
     public string? Shape { get; set; }
     /// <summary>Stacking order (higher = in front); null for data authored before
-    /// reorder existed → array index (axure Position() listgroup fix).</summary>
+    /// reorder existed → array index.</summary>
     public int? Z { get; set; }
 
     /// <summary>

@@ -53,7 +53,7 @@ public sealed class LayoutDefinition
     public int? ArtVersion { get; set; }
 }
 
-/// <summary>A brushed shape on a preset layout (data-model.md). The path is
+/// <summary>A brushed shape on a preset layout. The path is
 /// fractions of the design's authoring page (its spread when authored, else one
 /// page) — one-piece relative to those whatever size it lands at. <see cref="Path"/>
 /// SVG path data; the core draws it filled then stroked.</summary>
@@ -97,8 +97,8 @@ public sealed class LayoutElement
 }
 
 /// <summary>A photographer-linked web font riding a user layout/preset/template:
-/// the family name text boxes reference and the stylesheet URL the renderers reference
-/// (data-model.md). Stock fonts carry none.</summary>
+/// the family name text boxes reference and the stylesheet URL the renderers reference.
+/// Stock fonts carry none.</summary>
 public sealed class FontLink
 {
     /// <summary>
@@ -162,7 +162,7 @@ public sealed class LayoutSlot
     /// </summary>
     public double ShadowAngle { get; set; } = 315;
     /// <summary>
-    /// Per-item shadow model (axure shadow inspector): distance = HOW FAR the shadow
+    /// Per-item shadow model: distance = HOW FAR the shadow
     /// sits from the item, blur = HOW DIFFUSE its edges are — render offset and blur
     /// are decoupled so the inspector's two sliders mean what they say.
     /// </summary>
@@ -186,7 +186,7 @@ public sealed class LayoutSlot
     /// <summary>Frame tilt in degrees (negative = counter-clockwise).</summary>
     public double RotationDeg { get; set; }
     /// <summary>
-    /// Photo tilt independent of the frame (axure citta item.rotation, shot 53): OFF
+    /// Photo tilt independent of the frame: OFF
     /// means the viewport does not inherit the frame's rotation, so the photo keeps
     /// its OWN tilt while the frame turns under it (smart-import baselines and legacy
     /// decks ride ON — the old single angle tilted both together).
@@ -196,13 +196,13 @@ public sealed class LayoutSlot
     /// True by default, so the photo turns with the frame.
     /// </summary>
     public bool PhotoFollowsFrame { get; set; } = true;
-    /// <summary>Whole-item mayLeavePage (axure PS §1.2.7): photo and frame paint past
+    /// <summary>Whole-item mayLeavePage: photo and frame paint past
     /// the page edges instead of clipping at them. Per item, template/layout/preset
     /// authored and inherited by imported photos until the photo overrides it
-    /// (REQUIREMENTS.md 8c — "pages may clip images": album-wide off).</summary>
+    /// ("pages may clip images": album-wide off).</summary>
     public bool MayLeavePage { get; set; }
     /// <summary>
-    /// Image effect fields (data-model.md): grayscale amount 0–1 (0 off, 1 full);
+    /// Image effect fields: grayscale amount 0–1 (0 off, 1 full);
     /// contrast shifts the viewport photo fill from mid-gray.
     /// </summary>
     public double GrayscaleAmount { get; set; }
@@ -212,7 +212,7 @@ public sealed class LayoutSlot
     public double Contrast { get; set; }
 
     /// <summary>
-    /// Fade to background (data-model.md): a linear gradient over the frame from
+    /// Fade to background: a linear gradient over the frame from
     /// start (X1,Y1)@start-opacity to end (X2,Y2)@end-opacity, independent of the
     /// photo mask; the frame fill is the gradient anchor when set.
     /// </summary>
@@ -246,8 +246,8 @@ public sealed class LayoutSlot
     /// <summary>
     /// Mask: a built-in shape (<see cref="MaskShape"/>) or a custom path
     /// (<see cref="MaskImagePath"/>, same wire shape as layout elements) clipping the
-    /// photo inside the frame; mask resize/rotate/inverse/move/center mirror the
-    /// axure dialog's per-item values.
+    /// photo inside the frame; mask resize/rotate/inverse/move/center are
+    /// per-item values.
     /// </summary>
     public string MaskShape { get; set; } = "rectangle";
     /// <summary>

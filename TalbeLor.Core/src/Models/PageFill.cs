@@ -1,14 +1,13 @@
 namespace TalbeLor.Core.Models;
 
 /// <summary>
-/// Whole-page background of a spread/page/cover (axure PS page background — rules.md §15a,
-/// REQUIREMENTS.md 6.2 "card backgrounds"). <see cref="Kind"/> drives which channels apply
-/// and mirrors the axure `page` struct: "solid" → <see cref="Color1"/>;
+/// Whole-page background of a spread/page/cover. <see cref="Kind"/> drives which channels apply:
+/// "solid" → <see cref="Color1"/>;
 /// "lgradient"/"rgradient" → <see cref="Color1"/>/<see cref="Color2"/> with
 /// <see cref="Midpoint"/> (0–1, 0.5 = even); "image" → the chosen photo through the
 /// photo group's background transform (<see cref="Blur"/>/<see cref="Zoom"/>/offset/
 /// angle); "none" runs the photo group's inherited card background (the palette
-/// array) — the per-group default for legacy decks (rules.md §15u).
+/// array) — the per-group default for legacy decks.
 /// </summary>
 public sealed class PageFill
 {

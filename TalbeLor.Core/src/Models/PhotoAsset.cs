@@ -12,7 +12,7 @@ public sealed class PhotoAsset
     public string? ColorLabel { get; set; }
     /// <summary>Times placed in the album.</summary>
     public int UsedCount { get; set; }
-    /// <summary>Photo pipeline (UX-THREE-TIER.md §5), all additive + nullable —
+    /// <summary>Photo pipeline, all additive + nullable —
     /// every photo already in a saved album hydrates them as exactly today's unset
     /// state. <see cref="Fingerprint"/>: album-local content identity (display px +
     /// FNV-1a of the persisted thumbnail), the relink matcher's input.

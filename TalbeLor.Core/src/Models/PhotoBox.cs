@@ -37,12 +37,12 @@ public sealed class PhotoBox
     /// </summary>
     public bool Locked { get; set; }
     /// <summary>
-    /// Hidden item — inspector's hide/show (axure textItem gap "visible"): no paint,
+    /// Hidden item — inspector's hide/show: no paint,
     /// no render, out of hit-testing; restored only from the shapes tree.
     /// </summary>
     public bool IsHidden { get; set; }
     /// <summary>Explicit stacking order (higher = in front); null for data authored
-    /// before reorder existed → array index (axure Position() listgroup fix).</summary>
+    /// before reorder existed → array index.</summary>
     public int? Z { get; set; }
     /// <summary>Per-corner rounding — radius in pt at print size per corner
     /// (see <see cref="LayoutSlot.CornerRadiusTLPt"/>); <see cref="CornersUniform"/>
@@ -117,7 +117,7 @@ public sealed class PhotoBox
     /// <summary>Frame tilt in degrees (negative = counter-clockwise).</summary>
     public double RotationDeg { get; set; }
     /// <summary>
-    /// Photo tilt independent of the frame (axure citta item.rotation, shot 53):
+    /// Photo tilt independent of the frame:
     /// OFF keeps the photo's own tilt (<see cref="PhotoTiltDeg"/>) while the frame
     /// turns. Defaults ON (<see cref="Models.LayoutSlot.PhotoFollowsFrame">PhotoFollowsFrame</see>)
     /// like every authored deck and the layout/template pipeline.
@@ -131,8 +131,8 @@ public sealed class PhotoBox
     /// <summary>Whole-item mayLeavePage (see <see cref="LayoutSlot.MayLeavePage"/>).</summary>
     public bool MayLeavePage { get; set; }
     /// <summary>
-    /// The photo's tilt INSIDE its rotating viewport (axure citta item.rotation,
-    /// shot 53) — with follow-frame on the photo takes the whole frame tilt, off
+    /// The photo's tilt INSIDE its rotating viewport
+    /// — with follow-frame on the photo takes the whole frame tilt, off
     /// the frame rotation is taken out of it.
     /// </summary>
     [JsonIgnore] public double PhotoTiltDeg =>
@@ -152,8 +152,8 @@ public sealed class PhotoBox
 
     /// <summary>
     /// Legacy v1.x boolean the generic settings dialog wrote
-    /// (<c>type: box → grayscale: not|must</c>, template-schema-and-v1-migration.md
-    /// §12): reads false; a written true folds to full grayscale so a freshly walked
+    /// (<c>type: box → grayscale: not|must</c>): reads false; a written true folds to full
+    /// grayscale so a freshly walked
     /// v1 copy renders like v1 — already-hydrated collages round-trip as
     /// <c>grayscaleAmount</c>.
     /// </summary>

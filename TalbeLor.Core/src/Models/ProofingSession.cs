@@ -1,7 +1,7 @@
 namespace TalbeLor.Core.Models;
 
 /// <summary>
-/// A client proofing session of an album (PROOFING.md) — one photographer, one client,
+/// A client proofing session of an album — one photographer, one client,
 /// one proofing album. Spread identity persists as a content fingerprint per spread
 /// and as stable spread/photo-box ids per spread.
 /// </summary>
@@ -19,7 +19,7 @@ public sealed class ProofingSession
     /// Full link sent to the client.
     /// </summary>
     public string ProofUrl { get; set; } = "";
-    // The client-identity lines + footer (PROOFING.md v1).
+    // The client-identity lines + footer.
     public string AlbumTitle { get; set; } = "";
     /// <summary>
     /// Client name on the identity lines.

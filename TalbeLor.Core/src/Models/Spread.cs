@@ -18,7 +18,7 @@ public sealed class Spread
     /// </summary>
     public string LayoutId { get; set; } = string.Empty;
     /// <summary>
-    /// Collage provenance (album-and-shaping.md §14): the photo count of the
+    /// Collage provenance: the photo count of the
     /// relevance group the autofiller rolled when it built this spread; null for a
     /// layout chosen some other way.
     /// </summary>
@@ -41,18 +41,18 @@ public sealed class Spread
     public List<ElementItem> Elements { get; set; } = new();
     /// <summary>Gap between adjacent photo slots in pt (spread inspector gap widget).</summary>
     public double GapPt { get; set; }
-    /// <summary>Mirrored spread (axure mockup.pages flag).</summary>
+    /// <summary>Mirrored spread.</summary>
     public bool Mirrored { get; set; }
     /// <summary>True when the autofiller built this spread via freeform placement
-    /// (axure Freeplace) rather than a grid layout — frameless tilted stacked photos.
+    /// rather than a grid layout — frameless tilted stacked photos.
     /// Ambient orchestration moves such a spread between neighbours as one group.</summary>
     public bool IsFreeform { get; set; }
-    /// <summary>Vertically flipped spread (axure mockup.upsideDown).</summary>
+    /// <summary>Vertically flipped spread.</summary>
     public bool FlippedVertically { get; set; }
-    /// <summary>Built from a mockup (album-and-shaping.md Step 6): a mockup-authored
+    /// <summary>Built from a mockup: a mockup-authored
     /// spread is already placed and must never be autofilled over. Stamped by the
     /// ordering resolver when it applies a spec; false on every other spread — which
-    /// is what lets intent=mockup re-apply repair a plain-wave fallback (§8b.2 bug).</summary>
+    /// is what lets intent=mockup re-apply repair a plain-wave fallback.</summary>
     public bool FromMockup { get; set; }
 
     /// <summary>

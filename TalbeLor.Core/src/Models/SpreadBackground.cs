@@ -13,8 +13,7 @@ public sealed partial class SpreadBackground
     /// Null means no background image.
     /// </summary>
     public string? ImagePath { get; set; }
-    /// <summary>Whole-page fill (axure PS page background — rules.md §15a,
-    /// REQUIREMENTS.md 6.2 "card backgrounds"); overlays the flat <see cref="ColorHex"/>/
+    /// <summary>Whole-page fill; overlays the flat <see cref="ColorHex"/>/
     /// <see cref="ImagePath"/> channels. Null on data authored before the feature —
     /// behaves as "none": the photo group's inherited fill shows through.</summary>
     public PageFill? Fill { get; set; }

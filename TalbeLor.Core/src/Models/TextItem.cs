@@ -1,7 +1,7 @@
 namespace TalbeLor.Core.Models;
 
 /// <summary>
-/// A text overlay on a spread (axure text layer). Doubles as a template text block
+/// A text overlay on a spread. Doubles as a template text block
 /// when it carries a <see cref="Param"/>: the editor then shows a matching input
 /// (text widget / photo picker) instead of editing <see cref="Text"/> directly.
 /// </summary>
@@ -53,7 +53,7 @@ public sealed partial class TextItem
     /// <summary>Clockwise text rotation in degrees.</summary>
     public double RotationDeg { get; set; }
 
-    /// <summary>Text-group shadow (data-model.md group textShadow*) — a group
+    /// <summary>Text-group shadow (group textShadow*) — a group
     /// member's own per-text flags win over the slot decision field-by-field.</summary>
     public bool ShadowEnabled { get; set; }
     /// <summary>
@@ -79,9 +79,9 @@ public sealed partial class TextItem
     /// <summary>Whole-item mayLeavePage (see <see cref="LayoutSlot.MayLeavePage"/>):
     /// the block paints past the page edges instead of clipping at them.</summary>
     public bool MayLeavePage { get; set; }
-    /// <summary>Text auto-height (axure text.auto2): the block's height is the
+    /// <summary>Text auto-height: the block's height is the
     /// tallest it AUTHORED (the album-wide sample shape) and renders the font —
-    /// shrunk proportionally (light and dark axis together, axure text.fixSample)
+    /// shrunk proportionally (light and dark axis together)
     /// when the text outlives the block, floored at 80%, never below the authored
     /// size when the live block got shorter.</summary>
     public bool AutoHeight { get; set; }
@@ -93,7 +93,7 @@ public sealed partial class TextItem
     /// </summary>
     public bool Locked { get; set; }
     /// <summary>Explicit stacking order (higher = in front); null for data authored
-    /// before reorder existed → array index (axure Position() listgroup fix).</summary>
+    /// before reorder existed → array index.</summary>
     public int? Z { get; set; }
 
     /// <summary>

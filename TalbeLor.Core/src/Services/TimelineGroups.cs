@@ -16,7 +16,7 @@ public static class TimelineGroups
             .ToList();
 
     /// <summary>
-    /// Split a group into two after the given photo (axure interaction 2: pick the
+    /// Split a group into two after the given photo (pick the
     /// photo where the new collage starts). The first part keeps its position — so a
     /// single collage is always one unbroken group from top to bottom, never the
     /// detached top/bottom halves the old in-card split could produce.
@@ -51,7 +51,7 @@ public static class TimelineGroups
     }
 
     /// <summary>
-    /// Merge the group at `boundary` with the one below (axure interaction 3: connect
+    /// Merge the group at `boundary` with the one below (connect
     /// the next collage). Click-only gesture, same philosophy as drag: no precise
     /// pointer work needed for a double spread.
     /// </summary>
@@ -71,7 +71,7 @@ public static class TimelineGroups
     }
 
     /// <summary>
-    /// Interaction 12a, applied deterministically: move the border between groups
+    /// Deterministic: move the border between groups
     /// `boundary` and `boundary+1` by `delta` photos — positive hands the next
     /// group's leading photos to this one, negative hands this one's trailing
     /// photos to the next. Empty groups are dropped; the caller bounds the delta by

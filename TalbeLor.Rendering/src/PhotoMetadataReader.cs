@@ -86,7 +86,7 @@ public static class PhotoMetadataReader
         foreach (var sub in directories.OfType<ExifSubIfdDirectory>())
         {
             // The original capture time comes first, then the digitised time, then the IFD0
-            // modification stamp at line 86.
+            // modification stamp.
             if (sub.TryGetDateTime(ExifDirectoryBase.TagDateTimeOriginal, out var original))
                 return original;
             if (sub.TryGetDateTime(ExifDirectoryBase.TagDateTimeDigitized, out var digitized))

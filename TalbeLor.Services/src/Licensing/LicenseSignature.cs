@@ -13,7 +13,7 @@ namespace TalbeLor.Services.Licensing;
 public static class LicenseSignature
 {
     /// <summary>
-    /// The maker's public key (PEM). The first commit does not hold it, so none is shipped: no token
+    /// The maker's public key (PEM). No key is shipped, so no token
     /// and no receipt verifies, and nothing signed is trusted.
     /// </summary>
     private static readonly string? PublicKeyPem = null;

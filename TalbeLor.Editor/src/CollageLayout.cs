@@ -442,8 +442,7 @@ public static class CollageLayout
         {
             var h = heights[row] / heightTotal;
             var band = aspects.Skip(index).Take(counts[row]).ToList();
-            var split = SplitCreativeBand(band, y, h, keepAspect, variant + row);
-            cells.AddRange(split);
+            cells.AddRange(SplitCreativeBand(band, y, h, keepAspect, variant + row));
             index += counts[row];
             y += h;
         }
@@ -455,7 +454,6 @@ public static class CollageLayout
         var count = aspects.Count;
         // Pre-sized list so each cell stays at the index of its photo; the hero is always photo 0.
         var cells = Enumerable.Repeat(default(Cell), count).ToList();
-        var heroIndex = Math.Clamp(0, 0, count - 1);
         var heroSize = Math.Clamp(.5 + (variant % 4) * .035, .5, .62);
         Cell hero, rest;
         switch (side)
@@ -477,7 +475,7 @@ public static class CollageLayout
                 rest = new Cell(heroSize, 0, 1 - heroSize, 1);
                 break;
         }
-        cells[heroIndex] = hero;
+        cells[0] = hero;
         // The rest is laid out in unit space and then mapped into the rest rectangle, so cell
         // order matches photo order 1..n-1.
         var restCells = CreativeRows(aspects.Skip(1).ToList(), keepAspect, variant + 1, story: count <= 8);

@@ -33,11 +33,7 @@ public sealed class UndoHistory
 
     /// <summary>The serialized project WITHOUT an undo entry — the "before"
     /// that <see cref="PushIfChanged"/> later compares against.</summary>
-    public string Snapshot(AlbumProject project)
-    {
-        var snapshot = _serializer.Serialize(project);
-        return snapshot;
-    }
+    public string Snapshot(AlbumProject project) => _serializer.Serialize(project);
 
     /// <summary>THE EDIT BOUNDARY. Push <paramref name="before"/> onto the undo
     /// stack IF the current project serializes differently, and do nothing at

@@ -31,8 +31,7 @@ public static class TiffWriter
         // Layout: header, IFD, the values that do not fit an entry, the profile, then the pixels.
         var entryCount = profile is null ? 13 : 14;
         var ifdSize = 2 + entryCount * 12 + 4;
-        var extraOffset = 8 + ifdSize;
-        var bitsOffset = extraOffset;
+        var bitsOffset = 8 + ifdSize;
         var xResOffset = bitsOffset + 6;
         var yResOffset = xResOffset + 8;
         var stripOffsetsOffset = yResOffset + 8;

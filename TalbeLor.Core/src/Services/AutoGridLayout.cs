@@ -52,8 +52,7 @@ public static class AutoGridLayout
         {
         // Slots are appended row by row, left to right, so the list order is reading order on the
         // canvas.
-        var slot = new LayoutSlot { X = c * rw, Y = r * h, W = rw, H = h };
-        slots.Add(slot);
+        slots.Add(new LayoutSlot { X = c * rw, Y = r * h, W = rw, H = h });
         }
         }
         return slots;

@@ -70,7 +70,7 @@ public static class FrameAlignment
 
         // Laying out starts at the first frame's own edge, so it stays put, and the last frame
         // ends where it began.
-        var edge = Start(ordered[0].Rect);
+        var edge = originEdge;
         foreach (var (id, r) in ordered)
         {
             positions[id] = horizontal ? r with { X = edge } : r with { Y = edge };

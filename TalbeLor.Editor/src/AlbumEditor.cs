@@ -421,7 +421,7 @@ public sealed class AlbumEditor
         // OrderBy is a stable sort, so photos sharing a borrowed date keep their album order.
         var sorted = withDate.OrderBy(x => x.Date).ToList();
         // At most 6 phases are asked for, and never more than there are collages to hold them.
-        var phaseResult = ChronologyPlanner.DetectPhases(sorted.Select(x => x.Date).ToList(), Math.Min(6, spreads.Count));
+        var phaseResult = ChronologyPlanner.DetectPhases(sorted.Select(x => x.Date).ToList(), Math.Min(ChronologyPlanner.DefaultMaxPhases, spreads.Count));
         // A single phase means no time break was found, so there is nothing to arrange by.
         if (phaseResult.PhaseCount <= 1)
         {
@@ -3065,7 +3065,7 @@ public sealed class AlbumEditor
             YMm = shape.YMm,
             WidthMm = shape.WidthMm,
             HeightMm = shape.HeightMm,
-            MaskShape = ElementItem.OutlineShapes.Contains(mask) ? mask : "rectangle",
+            MaskShape = ElementItem.OutlineShapes.Contains(mask) ? mask : ElementItem.RectangleShape,
             CornerRadiusTLPt = roundPt,
             CornerRadiusTRPt = roundPt,
             CornerRadiusBRPt = roundPt,
@@ -3105,11 +3105,11 @@ public sealed class AlbumEditor
         bool equalSides = Math.Abs(element.WidthMm - element.HeightMm) < 0.5;
         return (element.Shape ?? string.Empty).Trim().ToLowerInvariant() switch
         {
-            "ellipse" => equalSides ? EngineStrings.Circle : EngineStrings.Ellipse,
-            "triangle" => EngineStrings.Triangle,
-            "diamond" => EngineStrings.Diamond,
-            "star" => EngineStrings.Star,
-            "heart" => EngineStrings.Heart,
+            ElementItem.EllipseShape => equalSides ? EngineStrings.Circle : EngineStrings.Ellipse,
+            ElementItem.TriangleShape => EngineStrings.Triangle,
+            ElementItem.DiamondShape => EngineStrings.Diamond,
+            ElementItem.StarShape => EngineStrings.Star,
+            ElementItem.HeartShape => EngineStrings.Heart,
             _ => equalSides ? EngineStrings.Square2 : EngineStrings.Rectangle,
         };
     }

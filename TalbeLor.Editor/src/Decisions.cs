@@ -55,7 +55,7 @@ namespace TalbeLor.Editor
             // The width is clamped first and the factor recomputed from it, so height scales by
             // the same amount and the shape holds; a 10 mm element asked to grow 50x on a 300 mm
             // spread stops at 600 mm, factor 60.
-            factor = System.Math.Clamp(element.WidthMm * factor, 2, System.Math.Max(2, spreadWidthMm * 2))
+            factor = System.Math.Clamp(element.WidthMm * factor, AlbumEditor.MinElementMm, System.Math.Max(AlbumEditor.MinElementMm, spreadWidthMm * 2))
                      / System.Math.Max(0.0001, element.WidthMm);
             // A factor pinned at 1 by the clamp means the element was already at a limit, so
             // nothing is written.
@@ -80,10 +80,10 @@ namespace TalbeLor.Editor
             double left = start.X, top = start.Y, right = start.X + start.W, bottom = start.Y + start.H;
             // Each dragged edge stops 2 mm short of its opposite, so width and height never drop
             // below 2 mm.
-            if (handle.Contains('L')) left = System.Math.Min(right - 2, start.X + dxMm);
-            if (handle.Contains('R')) right = System.Math.Max(left + 2, start.X + start.W + dxMm);
-            if (handle.Contains('T')) top = System.Math.Min(bottom - 2, start.Y + dyMm);
-            if (handle.Contains('B')) bottom = System.Math.Max(top + 2, start.Y + start.H + dyMm);
+            if (handle.Contains('L')) left = System.Math.Min(right - AlbumEditor.MinElementMm, start.X + dxMm);
+            if (handle.Contains('R')) right = System.Math.Max(left + AlbumEditor.MinElementMm, start.X + start.W + dxMm);
+            if (handle.Contains('T')) top = System.Math.Min(bottom - AlbumEditor.MinElementMm, start.Y + dyMm);
+            if (handle.Contains('B')) bottom = System.Math.Max(top + AlbumEditor.MinElementMm, start.Y + start.H + dyMm);
             // Only two-letter handles are corners; a zero starting height skips the ratio to avoid
             // dividing by zero.
             if (keepShape && handle.Length == 2 && start.H > 0)

@@ -17,7 +17,7 @@ namespace TalbeLor.Editor {
             switch (result.Outcome) {
                 case EditOutcome.NeedsCrowdingConsent:
                     return (action ?? EngineStrings.AddPhotos,
-                            string.Format(EngineStrings.CrowdingConsent, result.Requested, 25));
+                            string.Format(EngineStrings.CrowdingConsent, result.Requested, result.Limit));
                 case EditOutcome.TooManyPhotos:
                     return (action ?? EngineStrings.AddPhotos,
                             string.Format(EngineStrings.TooManyPhotosMessage, result.Limit, result.Requested));

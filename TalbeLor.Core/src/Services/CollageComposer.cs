@@ -214,7 +214,7 @@ public static class CollageComposer
 
             // Up to twelve photos, guillotine designs not already among the
             // grids fill up the remaining variant slots.
-            if (n <= 12 && variants.Count < maxVariants)
+            if (n <= GuillotineMixMax && variants.Count < maxVariants)
             {
                 // Geometry signatures ignore photo assignment, so a guillotine design that merely
                 // repeats a grid's rectangles is skipped.
@@ -370,7 +370,7 @@ public static class CollageComposer
             }
 
             // Slice: a cell at least three times as wide as high, or as high as wide.
-            if (cellAspect >= MaxCropFactor || cellAspect <= 1.0 / 3.0)
+            if (cellAspect >= SliceAspect || cellAspect <= 1.0 / SliceAspect)
             {
                 if (crop >= SliceCrop)
                 {

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using TalbeLor.Core.Texts;
-using Texts = TalbeLor.Core.Texts;
 
 namespace TalbeLor.Editor {
     /// <summary>

@@ -31,34 +31,34 @@ internal static partial class Program
         // The casts keep only the low 16 or 32 bits, so callers must pass values that fit.
         static void U16(List<byte> to, int v) { var b = new byte[2]; System.Buffers.Binary.BinaryPrimitives.WriteUInt16BigEndian(b, (ushort)v); to.AddRange(b); }
         static void U32(List<byte> to, long v) { var b = new byte[4]; System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(b, (uint)v); to.AddRange(b); }
-        var m = new List<byte>();
+        var psd = new List<byte>();
         // This is the signature and version 1, then six reserved zero bytes, then three channels.
-        m.AddRange("8BPS"u8.ToArray()); U16(m, 1); m.AddRange(new byte[6]); U16(m, 3);
+        psd.AddRange("8BPS"u8.ToArray()); U16(psd, 1); psd.AddRange(new byte[6]); U16(psd, 3);
         // Height comes before width, then 8 bits per channel and colour mode 3.
-        U32(m, height); U32(m, width); U16(m, 8); U16(m, 3);
+        U32(psd, height); U32(psd, width); U16(psd, 8); U16(psd, 3);
         // The colour mode data section is empty, so only its zero length is written.
-        U32(m, 0);
-        var rb = new List<byte>();
-        rb.AddRange("8BIM"u8.ToArray()); U16(rb, 1005); rb.Add(0); rb.Add(0); U32(rb, 16); // resolution 1005: 16 bytes
+        U32(psd, 0);
+        var resources = new List<byte>();
+        resources.AddRange("8BIM"u8.ToArray()); U16(resources, 1005); resources.Add(0); resources.Add(0); U32(resources, 16); // resolution 1005: 16 bytes
         // Both resolutions are 16.16 fixed point, so 300 dpi is written as 19660800. The two 1s
         // after each value are the unit fields.
-        U32(rb, dpi * 65536L); U16(rb, 1); U16(rb, 1); U32(rb, dpi * 65536L); U16(rb, 1); U16(rb, 1);
-        rb.AddRange("8BIM"u8.ToArray()); U16(rb, 1032); rb.Add(0); rb.Add(0); // guides 1032
-        var g = new List<byte>();
-        U32(g, 1); U32(g, 0); U32(g, 0); U32(g, guides.Length);
+        U32(resources, dpi * 65536L); U16(resources, 1); U16(resources, 1); U32(resources, dpi * 65536L); U16(resources, 1); U16(resources, 1);
+        resources.AddRange("8BIM"u8.ToArray()); U16(resources, 1032); resources.Add(0); resources.Add(0); // guides 1032
+        var guideBlock = new List<byte>();
+        U32(guideBlock, 1); U32(guideBlock, 0); U32(guideBlock, 0); U32(guideBlock, guides.Length);
         // Guide positions are stored as pixels times 32 and rounded, so millimetres are converted with the dpi first.
         // The orientation byte is 1 for a guide that is not horizontal and 0 for a horizontal one.
-        foreach (var (mm, h) in guides) { U32(g, (long)Math.Round(mm / 25.4 * dpi * 32)); g.Add((byte)(!h ? 1 : 0)); }
+        foreach (var (mm, h) in guides) { U32(guideBlock, (long)Math.Round(mm / 25.4 * dpi * 32)); guideBlock.Add((byte)(!h ? 1 : 0)); }
         // The length is written before the block and does not count the pad byte added below.
-        U32(rb, g.Count); rb.AddRange(g);
+        U32(resources, guideBlock.Count); resources.AddRange(guideBlock);
         // Each guide adds 5 bytes after a 16-byte header, so an odd number of guides gives an odd
         // length and needs this pad byte. Two guides give 26 bytes and no pad; three give 31 and
         // one pad.
-        if (g.Count % 2 != 0) rb.Add(0); // the section itself is padded to an even length
+        if (guideBlock.Count % 2 != 0) resources.Add(0); // the section itself is padded to an even length
         // This is the length of the whole resources section, written once every resource has been
-        // appended to rb.
-        U32(m, rb.Count); m.AddRange(rb);
-        return m.ToArray();
+        // appended to resources.
+        U32(psd, resources.Count); psd.AddRange(resources);
+        return psd.ToArray();
     }
 
     public static AppBuilder BuildAvaloniaApp()
@@ -119,7 +119,7 @@ internal static partial class Program
                 .GetValue(galleryNow)!;
             int realizedRows = galleryNow.GetVisualDescendants().OfType<StackPanel>()
                 .Count(sp => sp.Orientation == Orientation.Horizontal && sp.Parent is ContentPresenter);
-            int givenRows = galleryNow.GetVisualDescendants().OfType<ContentPresenter>()
+            int visibleRows = galleryNow.GetVisualDescendants().OfType<ContentPresenter>()
                 .Count(cp => cp.IsVisible && cp.Child is StackPanel);
             var panel = galleryNow.GetVisualDescendants().OfType<VirtualizingStackPanel>().FirstOrDefault();
             var items = galleryNow.GetVisualDescendants().OfType<ItemsPresenter>().FirstOrDefault();
@@ -127,7 +127,7 @@ internal static partial class Program
             Console.WriteLine($"  items panel: {items?.Panel?.GetType().Name ?? "none"} {items?.Panel?.Bounds.Height:0} high; scroll viewer {scroller?.Bounds.Height:0} high, extent {scroller?.Extent.Height:0}, chain: " +
                 string.Join(" > ", (items is not null ? items.GetVisualAncestors() : Array.Empty<Visual>()).TakeWhile(a => a != galleryNow).Select(a => a.GetType().Name).Reverse()));
             Console.WriteLine($"  gallery {galleryNow.Bounds.Width:0}×{galleryNow.Bounds.Height:0}, cells in the dictionary: {realized.Count}, " +
-                $"row presenters in the tree: {realizedRows} ({givenRows} visible), panel {panel?.Bounds.Height:0} high, viewport " +
+                $"row presenters in the tree: {realizedRows} ({visibleRows} visible), panel {panel?.Bounds.Height:0} high, viewport " +
                 $"{panel?.GetType().GetProperty("Viewport", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)?.GetValue(panel)}");
 
             Console.WriteLine("back to collages:");

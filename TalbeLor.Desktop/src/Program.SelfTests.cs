@@ -115,15 +115,15 @@ internal static partial class Program
         var hidden = BindingFlags.Instance | BindingFlags.NonPublic;
         var slideFlags = BindingFlags.Instance | BindingFlags.NonPublic;
         var flags45 = BindingFlags.Instance | BindingFlags.NonPublic;
-        var items31 = main.Session.Project.Spreads[0].Items;
-        string id31 = items31.FirstOrDefault()?.Id;
+        var items = main.Session.Project.Spreads[0].Items;
+        string firstId = items.FirstOrDefault()?.Id;
         main.ShowFrameInspector();
         var inspector = main.FindDescendantOfType<FrameInspector>();
         var galleryView = main.FindDescendantOfType<PhotoGallery>();
         var coverEditor = main.OwnedWindows.OfType<CoverEditorWindow>().FirstOrDefault();
         var custom = main.OwnedWindows.OfType<CustomSizeWindow>().FirstOrDefault();
         var reloadSession = session;
-        PhotoBox framed = items31.FirstOrDefault();
+        PhotoBox framed = items.FirstOrDefault();
 
         void Shot(Window window, string name)
         {
@@ -148,8 +148,8 @@ internal static partial class Program
             // Pixels per millimetre come from the displayed spread width; for example, a 1250 px
             // wide display of a 1250 mm spread gives 1 px per mm. One factor serves both axes, so
             // the display is taken to keep the spread's aspect ratio.
-            var popx = rect.Width / main.Session.Project.Album.SpreadWidthMm;
-            return spreadView.TranslatePoint(new Point(rect.X + xMm * popx, rect.Y + yMm * popx), main).Value;
+            var pxPerMm = rect.Width / main.Session.Project.Album.SpreadWidthMm;
+            return spreadView.TranslatePoint(new Point(rect.X + xMm * pxPerMm, rect.Y + yMm * pxPerMm), main).Value;
         }
 
         void DragBand(Point from, Vector by, RawInputModifiers mods = RawInputModifiers.None, string shot = null)
@@ -189,7 +189,7 @@ internal static partial class Program
             return new Point(rect.X + xMm * px, rect.Y + yMm * px);
         }
         Point inWindow(Point inView) => spreadView.TranslatePoint(inView, main).Value;
-        (string, Point)? lineIn(double x, double y, double w, double h)
+        (string, Point)? RotateZoneNear(double x, double y, double w, double h)
         {
             // Each tuple is a corner of the box and the outward direction from it; probing 10 to
             // 16 px outward looks for a rotate zone that no divider, resize handle or element
@@ -211,8 +211,8 @@ internal static partial class Program
         }
         // A box counts as cuttable only if it is itself the topmost layer at its centre, which is
         // why the hit result is compared by reference.
-        bool Cuttable(PhotoBox b) => b.Id != id31 && !b.IsHidden && !b.Locked && Hit("LayerAt", onView(b.XMm + b.WidthMm / 2, b.YMm + b.HeightMm / 2)) == (object)b;
-        bool Movable(PhotoBox b) => b.Id != id31 && b.PhotoId != null && !b.IsHidden && b.WidthMm > 40 && b.HeightMm > 40;
+        bool Cuttable(PhotoBox b) => b.Id != firstId && !b.IsHidden && !b.Locked && Hit("LayerAt", onView(b.XMm + b.WidthMm / 2, b.YMm + b.HeightMm / 2)) == (object)b;
+        bool Movable(PhotoBox b) => b.Id != firstId && b.PhotoId != null && !b.IsHidden && b.WidthMm > 40 && b.HeightMm > 40;
         int[] Pixels(params Point[] at)
         {
             spreadView.InvalidateVisual();
@@ -229,8 +229,8 @@ internal static partial class Program
             // it into channels.
             return at.Select(p => Marshal.ReadInt32(pixels.Address, (int)(p.Y * scale) * pixels.RowBytes + (int)(p.X * scale) * 4)).ToArray();
         }
-        bool DropTarget(PhotoBox b) => b.Id != id31 && b.PhotoId != null && !b.IsHidden && b.WidthMm > 20;
-        IEnumerable<PhotoBox> CutCells(PhotoBox a) => items31;
+        bool DropTarget(PhotoBox b) => b.Id != firstId && b.PhotoId != null && !b.IsHidden && b.WidthMm > 20;
+        IEnumerable<PhotoBox> CutCells(PhotoBox a) => items;
 
         Slider SliderFor(string label) =>
             inspector.GetVisualDescendants().OfType<TextBlock>().First(t => TextOf(t) == label)

@@ -220,29 +220,29 @@ internal static partial class Program
 
                 // Hide-while-capture: screenshot the screen mid-pick and
                 // confirm the magnifier is not in it.
-                var room = picker.Screens.ScreenFromPoint(new Avalonia.PixelPoint(400, 400))!;
+                var screen = picker.Screens.ScreenFromPoint(new Avalonia.PixelPoint(400, 400))!;
                 // The magnifier rectangle is built around point (400, 400) in device pixels: 204
                 // by 64 logical units, starting 102 left and 12 up. At scaling 1.5, for example,
                 // it starts at (447, 582) and is 306 by 96.
                 var magRect = new Avalonia.PixelRect(
-                    (int)((400 - 102) * room.Scaling), (int)((400 - 12) * room.Scaling),
-                    (int)(204 * room.Scaling), (int)(64 * room.Scaling));
-                var shot = TalbeLor.Desktop.Services.ColorLoupe.CaptureScreen(room.Bounds, room.Scaling);
+                    (int)((400 - 102) * screen.Scaling), (int)((400 - 12) * screen.Scaling),
+                    (int)(204 * screen.Scaling), (int)(64 * screen.Scaling));
+                var shot = TalbeLor.Desktop.Services.ColorLoupe.CaptureScreen(screen.Bounds, screen.Scaling);
                 // A pixel brighter than 115 at the pick point counts as something drawn over the
                 // screen.
-                bool busy = shot[(int)((400 - room.Bounds.X) * room.Scaling),
-                    (int)((400 - room.Bounds.Y) * room.Scaling)] > 115;
-                bool issawBottom = false, issawTop = false;
+                bool busy = shot[(int)((400 - screen.Bounds.X) * screen.Scaling),
+                    (int)((400 - screen.Bounds.Y) * screen.Scaling)] > 115;
+                bool sawBelowCentre = false, sawAboveCentre = false;
                 // Rows outside the shot are skipped, so a rectangle that runs off the captured
                 // screen cannot index out of range.
                 for (int y = magRect.Y; y < magRect.Bottom && y < shot.Height; y++)
                     if (y >= 0 && shot[magRect.Center.X - 1, y] > 115 && shot[magRect.Center.X - 1, y] < 135)
-                    { if (y > magRect.Center.Y) issawBottom = true; else issawTop = true; }
+                    { if (y > magRect.Center.Y) sawBelowCentre = true; else sawAboveCentre = true; }
                 Check("a screenshot taken mid-pick does not contain the magnifier",
-                    magnifier is not null && !busy && !issawTop && !issawBottom);
+                    magnifier is not null && !busy && !sawAboveCentre && !sawBelowCentre);
                 var cursorPath = System.IO.Path.GetTempPath() + "/col-cursor-check.png";
                 TalbeLor.Desktop.Services.ColorLoupe.SaveSnapshot(
-                    shot, shot.Width, shot.Height, room.Scaling, room.Bounds.Position,
+                    shot, shot.Width, shot.Height, screen.Scaling, screen.Bounds.Position,
                     cursorPath, "test", "> HEX #808080", "#808080", new[] { "#808080" }, null, null, -1);
                 var labelled = new SkiaSharp.SKBitmap();
                 using (SkiaSharp.SKImage.FromEncodedData(cursorPath))
@@ -251,42 +251,42 @@ internal static partial class Program
                 System.Console.WriteLine($"mid-pick snapshot at {cursorPath} ({labelled.Width}x{labelled.Height}); GRID line: {grid}");
                 grid = grid.Replace("#", "");
                 bool ringLit = grid.Contains("GHHHHHIH");
-                int greenX = 0, haloX = 0, ringX = 0;
-                var greenPx = new System.Collections.Generic.List<SkiaSharp.SKPoint>();
+                int greenCount = 0, haloCount = 0, brightCount = 0;
+                var markedPoints = new System.Collections.Generic.List<SkiaSharp.SKPoint>();
                 // The snapshot is sampled on a 36-pixel grid, starting at 10, over rows below 165
                 // and columns below 1100.
                 for (int r = 10; r < 165; r += 36) for (int c = 10; c < 1100; c += 36)
                 {
                     var px = labelled.GetPixel(c, r);
-                    if (px.Red == 0x2E && px.Green == 0xCC && px.Blue == 0x71) greenX++;
-                    if (px.Red == 0x80 && px.Green == 0x80 && px.Blue == 0x80) haloX++;
-                    if (px.Red == 0xFF && px.Green == 0xFF && px.Blue == 0xFF) ringX++;
+                    if (px.Red == 0x2E && px.Green == 0xCC && px.Blue == 0x71) greenCount++;
+                    if (px.Red == 0x80 && px.Green == 0x80 && px.Blue == 0x80) haloCount++;
+                    if (px.Red == 0xFF && px.Green == 0xFF && px.Blue == 0xFF) brightCount++;
                     if ((px.Red == 0x2E && px.Green == 0xCC && px.Blue == 0x71)
                         || (px.Red == 0x80 && px.Green == 0x80 && px.Blue == 0x80)
                         || (px.Red == 0xFF && px.Green == 0xFF && px.Blue == 0xFF))
-                        greenPx.Add(new SkiaSharp.SKPoint(c, r));
+                        markedPoints.Add(new SkiaSharp.SKPoint(c, r));
                 }
                 // Only pairs 34 to 40 pixels apart are printed, or any distance of at least 34
                 // when exactly two points matched. The next loop counts the same pairs.
-                for (int i = 0; i + 1 < greenPx.Count; i++) for (int j = i + 1; j < greenPx.Count; j++)
+                for (int i = 0; i + 1 < markedPoints.Count; i++) for (int j = i + 1; j < markedPoints.Count; j++)
                 {
-                    int d = (int)SkiaSharp.SKPoint.Distance(greenPx[i], greenPx[j]);
-                    if (d >= 34 && (greenPx.Count == 2 || d <= 40)) System.Console.WriteLine(
-                        $"pixel ({(int)greenPx[i].X},{(int)greenPx[i].Y}) to ({(int)greenPx[j].X},{(int)greenPx[j].Y}) distance {d}");
+                    int d = (int)SkiaSharp.SKPoint.Distance(markedPoints[i], markedPoints[j]);
+                    if (d >= 34 && (markedPoints.Count == 2 || d <= 40)) System.Console.WriteLine(
+                        $"pixel ({(int)markedPoints[i].X},{(int)markedPoints[i].Y}) to ({(int)markedPoints[j].X},{(int)markedPoints[j].Y}) distance {d}");
                 }
                 int cross = 0;
-                for (int i = 0; i + 1 < greenPx.Count; i++) for (int j = i + 1; j < greenPx.Count; j++)
+                for (int i = 0; i + 1 < markedPoints.Count; i++) for (int j = i + 1; j < markedPoints.Count; j++)
                 {
-                    int d = (int)SkiaSharp.SKPoint.Distance(greenPx[i], greenPx[j]);
-                    if (d >= 34 && (greenPx.Count == 2 || d <= 40)) cross++;
+                    int d = (int)SkiaSharp.SKPoint.Distance(markedPoints[i], markedPoints[j]);
+                    if (d >= 34 && (markedPoints.Count == 2 || d <= 40)) cross++;
                 }
                 // Pixel (579, 79) is read as the centre of the magnifier in the saved snapshot.
                 var centerPixRgb = labelled.GetPixel(579, 79);
                 System.Console.WriteLine($"pixel (579,79) is {centerPixRgb.Red:X2}{centerPixRgb.Green:X2}{centerPixRgb.Blue:X2}");
                 Check("the cross and its ring are drawn in the magnifier",
-                    greenX == 1 && haloX >= 2 && ringX == 0 && cross == 1
+                    greenCount == 1 && haloCount >= 2 && brightCount == 0 && cross == 1
                         && System.StringComparer.Ordinal.Equals(centerPixRgb, new SkiaSharp.SKColor(0x2E, 0xCC, 0x71)),
-                    $"centre pixel reads ({centerPixRgb.Red:X2}{centerPixRgb.Green:X2}{centerPixRgb.Blue:X2}), {greenX} green, {haloX} halo, {ringX} bright, {cross} cross sets");
+                    $"centre pixel reads ({centerPixRgb.Red:X2}{centerPixRgb.Green:X2}{centerPixRgb.Blue:X2}), {greenCount} green, {haloCount} halo, {brightCount} bright, {cross} cross sets");
                 Check("the ring lights around the cell under the cross",
                     ringLit, $"row is {grid}");
                 // The magnifier and the cursor pipette are closed before the keyboard checks, so
@@ -298,7 +298,7 @@ internal static partial class Program
                 // loupe - Up and Page Up both four lines, Down drops it
                 // back, Left and Right walk two cells, Enter takes the
                 // place as the colour, Escape takes none.
-                object? manual = null;
+                object? loupeSession = null;
                 void Press(Avalonia.Input.Key key)
                 {
                     var m = picker.GetType().GetMethod("LoupeKey",
@@ -330,17 +330,17 @@ internal static partial class Program
                     // handler after this point.
                     filter.SetValue(null, null);
                     ColorLoupe.WhenReady().GetAwaiter().GetResult();
-                    object room = ColorLoupe.OpenMagnifier(400, 400, false,
+                    object openedMagnifier = ColorLoupe.OpenMagnifier(400, 400, false,
                         (System.Collections.Generic.IEnumerable<string>?)null, () => false, () => {},
                         () => {})!;
-                    // manual holds the session the magnifier opened, and At later compares it with
+                    // loupeSession holds the session the magnifier opened, and At later compares it with
                     // the expected source.
-                    manual = room!.GetType().GetField("session",
-                        System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)!.GetValue(room);
+                    loupeSession = openedMagnifier!.GetType().GetField("session",
+                        System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)!.GetValue(openedMagnifier);
                     // Release the magnifier's own global hook before
                     // OpenMagnifier gives up looking for the enclosing
                     // session and answers with cancellation right away.
-                    ((System.Threading.CancellationTokenSource)manual!).Cancel();
+                    ((System.Threading.CancellationTokenSource)loupeSession!).Cancel();
                     ColorLoupe.Dispose();
                 }
                 // Enter takes the place the magnifier rests on, so the
@@ -350,12 +350,12 @@ internal static partial class Program
                     ColorLoupe.MoveTo(x, y);
                     Press(key);
                     var took = (string?)picker.GetType().GetMethod("AwaitEyedroppedColor", flags)!
-                        .Invoke(picker, new object[] { manual! });
+                        .Invoke(picker, new object[] { loupeSession! });
                     // A key passes only when its result matches its kind: Enter or Return must
                     // yield a colour, and every other key must yield none.
-                    bool landed = (expected is null || ReferenceEquals(manual, expected))
+                    bool landed = (expected is null || ReferenceEquals(loupeSession, expected))
                         && (took is not null) == (key is Avalonia.Input.Key.Enter or Avalonia.Input.Key.Return);
-                    Check($"{key}", landed, landed ? "" : $"used {manual}");
+                    Check($"{key}", landed, landed ? "" : $"used {loupeSession}");
                 }
                 // The spot is offset from (400, 400) by whole multiples of the scaled step: 102
                 // steps to the right and 8 steps down. At scaling 1, the step is 4, so the spot is
@@ -371,18 +371,18 @@ internal static partial class Program
                 // still take effect at once. Up and a further Page Up step
                 // whole lines; Left and Right walk two cells at a time, as
                 // the specification's Control arrows do.
-                var spotRoom = picker.Screens.ScreenFromPoint(
+                var spotScreen = picker.Screens.ScreenFromPoint(
                     new Avalonia.PixelPoint(spot.X, spot.Y))!;
                 // x0 and y0 convert the spot into device pixels relative to the origin of its
                 // screen.
-                int x0 = (int)((spot.X - spotRoom.Bounds.X) * spotRoom.Scaling);
-                int y0 = (int)((spot.Y - spotRoom.Bounds.Y) * spotRoom.Scaling);
-                int stepPx = (int)(spotRoom.Scaling * 4);
+                int x0 = (int)((spot.X - spotScreen.Bounds.X) * spotScreen.Scaling);
+                int y0 = (int)((spot.Y - spotScreen.Bounds.Y) * spotScreen.Scaling);
+                int stepPx = (int)(spotScreen.Scaling * 4);
 
                 // This target lies above the top of the spot's screen, so the key must be answered
                 // from the captured snapshot.
                 At(Avalonia.Input.Key.Up, spot.X, spot.Y - stepPx - y0 - 15, null);
-                Check("Up on a loupe cancels it", manual is not null);
+                Check("Up on a loupe cancels it", loupeSession is not null);
                 At(Avalonia.Input.Key.Down, spot.X + 512, spot.Y, null);
                 At(Avalonia.Input.Key.Left, spot.X + 510, spot.Y, null);
                 At(Avalonia.Input.Key.Right, spot.X + 518, spot.Y, null);

@@ -53,7 +53,7 @@ public partial class MainWindow : Window
             }
         }
 
-        return await AddImageToCollageAsync(layout, owner, design.Name);
+        return await PlaceDesignOnCollageAsync(layout, owner, design.Name);
     }
 
     /// <summary>

@@ -53,8 +53,8 @@ public partial class MainWindow : Window
         var api = new ArtApiClient();
         ShowBusy(Strings.OpeningART);
         // Both reads are independent, and both decide what the gallery opens with.
-        Task<List<ArtCategoryInfo>> categoriesAndTask = api.GetCategoriesAsync(Language.Current);
-        Task<List<ArtOwnedDesign>> owned = api.GetCollectionAsync();
+        Task<List<ArtCategoryInfo>> categoriesTask = api.GetCategoriesAsync(Language.Current);
+        Task<List<ArtOwnedDesign>> ownedTask = api.GetCollectionAsync();
 
         List<ArtDesignInfo> designs;
         // Only a catalog failure aborts the gallery. The categories and collection tasks are still
@@ -68,16 +68,16 @@ public partial class MainWindow : Window
             return;
         }
 
-        List<ArtOwnedDesign> ownedList = await owned;
+        List<ArtOwnedDesign> owned = await ownedTask;
 
-        List<ArtCategoryInfo> categories = await categoriesAndTask;
+        List<ArtCategoryInfo> categories = await categoriesTask;
 
         HideBusy();
         // Marks the newest publish date as announced. The guard avoids Max throwing on an empty
         // catalog.
         if (designs.Count > 0) _artPrefs.MarkAnnounced(designs.Max(d => d.PublishedAt));
         // Not awaited, so the gallery opens without waiting for installed designs to be claimed.
-        if (ownedList != null) ClaimInstalledAsync(api, designs, ownedList);
+        if (owned != null) ClaimInstalledAsync(api, designs, owned);
 
         if (focus != null)
         {
@@ -95,7 +95,7 @@ public partial class MainWindow : Window
         int photoCount = editor == null || CurrentSpread == null ? 0 : editor.TimelinePhotos(CurrentSpread).Distinct().Count();
         ArtEventLog artLog = new ArtEventLog();
         // The cart is passed only when a license state exists.
-        await new ArtGalleryWindow(designs, PageAspectFit.PageAspect(album.SpreadWidthMm, album.PageHeightMm), IsArtInstalled, InstallArtDesignAsync, UseArtAlbumAsync, albums, UseArtCollageAsync, categories: categories, owned: ownedList, collagePhotos: photoCount, events: artLog, installedVersion: AlbumSession.Art.InstalledVersion, cart: LicenseState.Current == null ? null : _artCart, pay: PayArtCartAsync, refreshOwned: () => api.GetCollectionAsync(), focus: focus).ShowDialog(this);
+        await new ArtGalleryWindow(designs, PageAspectFit.PageAspect(album.SpreadWidthMm, album.PageHeightMm), IsArtInstalled, InstallArtDesignAsync, UseArtAlbumAsync, albums, UseArtCollageAsync, categories: categories, owned: owned, collagePhotos: photoCount, events: artLog, installedVersion: AlbumSession.Art.InstalledVersion, cart: LicenseState.Current == null ? null : _artCart, pay: PayArtCartAsync, refreshOwned: () => api.GetCollectionAsync(), focus: focus).ShowDialog(this);
         // Not awaited. The event log is flushed after the dialog closes.
         artLog.FlushAsync(api, Language.Current);
     }
@@ -130,7 +130,7 @@ public partial class MainWindow : Window
         AfterEdit(applied);
     }
 
-    private async Task<bool> AddImageToCollageAsync(LayoutDefinition layout, Window owner, string name)
+    private async Task<bool> PlaceDesignOnCollageAsync(LayoutDefinition layout, Window owner, string name)
     {
         AlbumEditor editor = Editor;
         Spread spread = CurrentSpread;

@@ -555,11 +555,11 @@ public partial class MainWindow : Window
         // Without a ref (an album that was never sent) the order is positional.
         if (spreadIndex < 0)
         {
-            var photo = ExportService.SelectSpreads(session.Project, new ExportOptions { IncludeBleed = false });
+            var exportedSpreads = ExportService.SelectSpreads(session.Project, new ExportOptions { IncludeBleed = false });
             // Order is 1-based. Order 3 picks the third exported spread, and an order outside
             // 1..Count leaves the view where it is but still turns the numbers on.
-            spreadIndex = target.Order >= 1 && target.Order <= photo.Count
-                ? session.Project.Spreads.IndexOf(photo[target.Order - 1]) : -1;
+            spreadIndex = target.Order >= 1 && target.Order <= exportedSpreads.Count
+                ? session.Project.Spreads.IndexOf(exportedSpreads[target.Order - 1]) : -1;
         }
 
         if (spreadIndex >= 0)

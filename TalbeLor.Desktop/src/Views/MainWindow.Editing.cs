@@ -105,19 +105,19 @@ public partial class MainWindow
         // person rather than deciding: keeping one photo per page changes the photo count, and flowing
         // them on adds pages. This mirrors the frame asking when it is dropped too many photos onto.
         if (result.Outcome == EditOutcome.MockupFull && spread is not null && dropped is not null
-            && Editor is { } mockups && mockups.PlanMockupOverflow(spread, dropped) is { } overflow)
+            && Editor is { } albumEditor && albumEditor.PlanMockupOverflow(spread, dropped) is { } overflow)
         {
             // A one-based page number for the dialog. For a spread that is not in the project,
             // IndexOf gives -1, so this becomes 0.
-            var spreads = mockups.Project.Spreads.IndexOf(spread) + 1;
-            var choice = await new MockupOverflowWindow(overflow, spreads,
-                id => mockups.FindPhoto(id)?.FileName ?? id).ShowDialog<string?>(this);
+            var collageNumber = albumEditor.Project.Spreads.IndexOf(spread) + 1;
+            var choice = await new MockupOverflowWindow(overflow, collageNumber,
+                id => albumEditor.FindPhoto(id)?.FileName ?? id).ShowDialog<string?>(this);
             // Closing the window without choosing gives null, which falls through to NoChange like
             // any other unknown answer.
             return choice switch
             {
-                "keep" => mockups.PlaceIntoMockupKeepingFirst(spread, dropped, onFrame),
-                "flow" => mockups.PlaceIntoMockupFlowingOn(spread, dropped, onFrame),
+                "keep" => albumEditor.PlaceIntoMockupKeepingFirst(spread, dropped, onFrame),
+                "flow" => albumEditor.PlaceIntoMockupFlowingOn(spread, dropped, onFrame),
                 _ => EditResult.NoChange,
             };
         }
@@ -211,7 +211,7 @@ public partial class MainWindow
     {
         if (CurrentSpread is not { Items.Count: > 0 } spread || Editor is not { } editor) return;
         // Null means no saved layout suits this many photos. The spread is left as it was.
-        if (editor.CycleLayout(spread, direction) is not var (layout, position, of))
+        if (editor.CycleLayout(spread, direction) is not var (layout, position, total))
         {
             ShowToast(Strings.NoSavedLayoutFitsThisManyPhotosYet);
             return;
@@ -221,7 +221,7 @@ public partial class MainWindow
         AfterEdit(EditResult.Done with { Index = _index });
         var photos = spread.Items.Count;
         ShowToast(string.Format(Strings.LayoutPositionOfTotal, layout.Name, position,
-            Language.Count(of, Strings.LayoutCountOne, Strings.LayoutCountOther),
+            Language.Count(total, Strings.LayoutCountOne, Strings.LayoutCountOther),
             Language.Count(photos, Strings.PhotoCountOne, Strings.PhotoCountOther)));
     }
 

@@ -80,7 +80,7 @@ public partial class MainWindow : Window
     private void Window_PreviewKeyUp(object? sender, KeyEventArgs e) =>
         _altHeld &= e.Key is not (Key.LeftAlt or Key.RightAlt);
 
-    private void MainMenu_Closed(object? sender, RoutedEventArgs e)
+    private void MainMenu_Opened(object? sender, RoutedEventArgs e)
     {
         // The menu is closed again only when Alt was used with a pointer press or wheel turn; a
         // plain Alt tap leaves it open.
@@ -108,11 +108,11 @@ public partial class MainWindow : Window
 
     private async Task<Bitmap?> LoadAsync(PhotoAsset photo)
     {
-        byte[]? png;
+        byte[]? bytes;
         // Returns null without caching when there is no thumbnail service or it yields no bytes,
         // so a missing thumbnail is tried again next time.
-        if (_thumbnails == null || (png = await _thumbnails.GetAsync(photo)) == null) return null;
-        using var ms = new MemoryStream(png);
+        if (_thumbnails == null || (bytes = await _thumbnails.GetAsync(photo)) == null) return null;
+        using var ms = new MemoryStream(bytes);
         var bitmap = new Bitmap(ms);
         // A later load of the same photo id replaces the earlier cache entry.
         _thumbnailCache[photo.Id] = bitmap;

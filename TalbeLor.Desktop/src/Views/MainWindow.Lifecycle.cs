@@ -427,14 +427,14 @@ public partial class MainWindow : Window
         var dirty = _session.IsDirty ? "• " : "";
         Title = string.Format(Strings.LAYON2, dirty, _session.Name); AlbumTitle.Text = $"{dirty}{_session.Name}"; AlbumSpec.Text = Language.Count(count, Strings.CollageCountOne, Strings.CollageCountOther);
 
-        var photos = _session.CountUsage().Count;
+        var usedCount = _session.CountUsage().Count;
         var total = _session.Project.Photos.Count;
         var picks = _session.Project.Photos.Count(p => p.Picked);
         // CountUsage gives the number of photos in use, so the unused count is total minus that
         // number.
         GalleryStats.Text = total == 0
             ? Strings.NoPhotosYetAddSome
-            : string.Format(Strings.GalleryStats, total, photos, total - photos)
+            : string.Format(Strings.GalleryStats, total, usedCount, total - usedCount)
               + (picks > 0 ? string.Format(Strings.GalleryStatsMarked, picks) : "");
         RefreshFilterBar();
     }

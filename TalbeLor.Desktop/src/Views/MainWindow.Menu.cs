@@ -53,7 +53,7 @@ public partial class MainWindow
         AddHandler(PointerPressedEvent, Window_PreviewPointerPressed, RoutingStrategies.Tunnel, true);
         AddHandler(PointerWheelChangedEvent, Window_PreviewPointerWheelChanged, RoutingStrategies.Tunnel, true);
         // On the window, so it runs after the menu's own handler has moved the keys to its first item.
-        AddHandler(MenuBase.OpenedEvent, (s, e) => { if (e.Source == MainMenu) MainMenu_Closed(s, e); });
+        AddHandler(MenuBase.OpenedEvent, (s, e) => { if (e.Source == MainMenu) MainMenu_Opened(s, e); });
         if (OperatingSystem.IsMacOS()) WireSystemMenu();
     }
 

@@ -271,10 +271,10 @@ public partial class MainWindow
     /// set one — a muted prompt to set it.
     private void UpdateOwnerChip()
     {
-        var (mail, pn) = Proofing.Photographer();
+        var (mail, studioName) = Proofing.Photographer();
         // Prefers the studio name, then the e-mail. Whitespace-only values count as unset, and
         // both are trimmed.
-        string name = !string.IsNullOrWhiteSpace(pn) ? pn.Trim()
+        string name = !string.IsNullOrWhiteSpace(studioName) ? studioName.Trim()
                     : !string.IsNullOrWhiteSpace(mail) ? mail.Trim() : null;
         OwnerChipText.Text = name ?? Strings.YourStudioName;
         // The dimmed placeholder tells apart "not set yet" from a real name.
@@ -288,9 +288,9 @@ public partial class MainWindow
     // Asks for the studio name and remembers it with the photographer's e-mail.
     private async void OwnerChip_Click(object sender, RoutedEventArgs e)
     {
-        var (mail, pn) = Proofing.Photographer();
+        var (mail, studioName) = Proofing.Photographer();
         var name = await new TextPromptWindow(Strings.YourStudioName,
-            Strings.TheNameOnThisCopyOfLAYONYourClientsSeeItToo, pn ?? "",
+            Strings.TheNameOnThisCopyOfLAYONYourClientsSeeItToo, studioName ?? "",
             Strings.Save).ShowDialog<string>(this);
         // A null result means the dialog was cancelled, so nothing is saved. An empty or
         // whitespace answer is still saved, as a cleared name.
@@ -377,8 +377,8 @@ public partial class MainWindow
                 // and folder.
                 if (entry.HasSession)
                 {
-                    var (text, fg, bg, _) = ProofingOverview.Style(entry.Stage);
-                    var chip = Ui.Chip(text, fg, bg);
+                    var (text, background, foreground, _) = ProofingOverview.Style(entry.Stage);
+                    var chip = Ui.Chip(text, background, foreground);
                     chip.Margin = new Avalonia.Thickness(10, 0, 0, 0);
                     chip.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center;
                     DockPanel.SetDock(chip, Dock.Right);

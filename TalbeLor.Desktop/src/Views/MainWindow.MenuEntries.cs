@@ -131,9 +131,9 @@ public partial class MainWindow : Window
         var s = SettingsStore.Current;
         // Stores the chosen opacity, saves it, then redraws the labels so the change shows at
         // once.
-        var set = new Action<double>(set =>
+        var setOpacity = new Action<double>(opacity =>
         {
-            SettingsStore.Current.FileNameOpacity = set;
+            SettingsStore.Current.FileNameOpacity = opacity;
             SettingsStore.Save();
             ApplyFileNameLabels();
         });
@@ -147,6 +147,6 @@ public partial class MainWindow : Window
         yield return MenuEntry.Separator;
         // Entries are worded as transparency: an opacity of 0.75 reads as 25.
         foreach (var opacity in FileNameOpacities)
-            yield return new MenuEntry(string.Format(TalbeLor.Desktop.Texts.Strings.Transparency, Math.Round((1 - opacity) * 100)), () => set(opacity), Enabled: s.ShowFileNames, Checked: Math.Abs(s.FileNameOpacity - opacity) < 0.01);
+            yield return new MenuEntry(string.Format(TalbeLor.Desktop.Texts.Strings.Transparency, Math.Round((1 - opacity) * 100)), () => setOpacity(opacity), Enabled: s.ShowFileNames, Checked: Math.Abs(s.FileNameOpacity - opacity) < 0.01);
     }
 }

@@ -318,7 +318,7 @@ public partial class MainWindow
         // Each item wraps its own action. Enablement is set on the MenuItem itself, because the
         // command always reports it can execute.
         void Add(string label, System.Action run, bool enabled) =>
-            items.Add(new MenuItem { Header = label, IsEnabled = enabled, Command = new Actions(run) });
+            items.Add(new MenuItem { Header = label, IsEnabled = enabled, Command = new ActionCommand(run) });
     }
 
     // ---------------- albums & arrangement wiring ----------------
@@ -423,15 +423,15 @@ public partial class MainWindow
         // A passed-in pick always builds one collage, even from a single photo. A gallery
         // selection does so only with two or more photos, because one selected photo means the
         // whole gallery is used.
-        bool one = picked != null || selected.Count > 1;
-        var photos = one ? selected : session.Project.Photos.Select(p => p.Id).ToList();
+        bool fromSelection = picked != null || selected.Count > 1;
+        var photos = fromSelection ? selected : session.Project.Photos.Select(p => p.Id).ToList();
         if (photos.Count == 0)
         { await InfoDialog.Show(this, Strings.NoPhotosYet, Strings.AddPhotosToTheGalleryFirstThenTheAlbumCanBe, InfoIllustration.NoPhotosSelected); return; }
 
         // This counts the collages that already have frames or text, so the plan dialog can
         // account for the work already there.
-        int hasWork = session.Project.Spreads.Count(s => s.Items.Count > 0 || s.Texts.Count > 0);
-        var plan = await new AutoAlbumWindow(photos.Count, one, hasWork).ShowDialog<AutoBuildPlan?>(this);
+        int collagesWithWork = session.Project.Spreads.Count(s => s.Items.Count > 0 || s.Texts.Count > 0);
+        var plan = await new AutoAlbumWindow(photos.Count, fromSelection, collagesWithWork).ShowDialog<AutoBuildPlan?>(this);
         // Cancelling the dialog returns null and leaves the album untouched.
         if (plan == null) return;
 
@@ -457,10 +457,10 @@ public partial class MainWindow
 }
 
 /// <summary>Context-menu command adapter.</summary>
-internal sealed class Actions : System.Windows.Input.ICommand
+internal sealed class ActionCommand : System.Windows.Input.ICommand
 {
     private readonly System.Action _run;
-    public Actions(System.Action run) => _run = run;
+    public ActionCommand(System.Action run) => _run = run;
     public event EventHandler? CanExecuteChanged { add { } remove { } }
     public bool CanExecute(object? parameter) => true;
     public void Execute(object? parameter) => _run();

@@ -363,14 +363,14 @@ public partial class MainWindow
             return false;
         }
         // With Ctrl or Cmd held, arrows and delete are left unhandled.
-        var fine = e.KeyModifiers.HasFlag(KeyModifiers.Control) || e.KeyModifiers.HasFlag(KeyModifiers.Meta);
+        var commandHeld = e.KeyModifiers.HasFlag(KeyModifiers.Control) || e.KeyModifiers.HasFlag(KeyModifiers.Meta);
         var step = e.KeyModifiers.HasFlag(KeyModifiers.Shift) ? 10.0 : 1.0;
         (double X, double Y)? delta = e.Key switch
         {
-            Key.Left when !fine => (-step, 0),
-            Key.Right when !fine => (step, 0),
-            Key.Up when !fine => (0, -step),
-            Key.Down when !fine => (0, step),
+            Key.Left when !commandHeld => (-step, 0),
+            Key.Right when !commandHeld => (step, 0),
+            Key.Up when !commandHeld => (0, -step),
+            Key.Down when !commandHeld => (0, step),
             _ => null,
         };
         if (delta is { } nudge)
@@ -397,7 +397,7 @@ public partial class MainWindow
             AfterFrameEdit();
             return true;
         }
-        if (e.Key is Key.Delete or Key.Back && !fine)
+        if (e.Key is Key.Delete or Key.Back && !commandHeld)
         {
             // A shape, when one is selected, is deleted in preference to a text.
             var removed = Spread.SelectedElement is { } overlayElement ? editor.DeleteElement(spread, overlayElement)

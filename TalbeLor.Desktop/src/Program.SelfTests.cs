@@ -108,13 +108,10 @@ internal static partial class Program
         };
 
         // Low opacity keeps the window nearly invisible while it still renders for captures.
-        var win = new MainWindow(session) { Opacity = 0.05 };
-        win.Show();
-        var main = win;
+        var main = new MainWindow(session) { Opacity = 0.05 };
+        main.Show();
         SpreadView spreadView = main.FindDescendantOfType<SpreadView>();
-        var hidden = BindingFlags.Instance | BindingFlags.NonPublic;
-        var slideFlags = BindingFlags.Instance | BindingFlags.NonPublic;
-        var flags45 = BindingFlags.Instance | BindingFlags.NonPublic;
+        var flags = BindingFlags.Instance | BindingFlags.NonPublic;
         var items = main.Session.Project.Spreads[0].Items;
         string firstId = items.FirstOrDefault()?.Id;
         main.ShowFrameInspector();
@@ -122,7 +119,6 @@ internal static partial class Program
         var galleryView = main.FindDescendantOfType<PhotoGallery>();
         var coverEditor = main.OwnedWindows.OfType<CoverEditorWindow>().FirstOrDefault();
         var custom = main.OwnedWindows.OfType<CustomSizeWindow>().FirstOrDefault();
-        var reloadSession = session;
         PhotoBox framed = items.FirstOrDefault();
 
         void Shot(Window window, string name)
@@ -178,9 +174,9 @@ internal static partial class Program
             Wait(400);
         }
         object Field(string name) =>
-            typeof(SpreadView).GetField(name, slideFlags).GetValue(spreadView);
+            typeof(SpreadView).GetField(name, flags).GetValue(spreadView);
         object Hit(string method, Point inView) =>
-            typeof(SpreadView).GetMethod(method, hidden).Invoke(spreadView, new object[] { inView });
+            typeof(SpreadView).GetMethod(method, flags).Invoke(spreadView, new object[] { inView });
 
         Point onView(double xMm, double yMm)
         {
@@ -245,22 +241,22 @@ internal static partial class Program
         Border[] CellParts() =>
             galleryView.GetVisualDescendants().OfType<Border>().Where(b => b.Tag?.GetType().Name == "CellParts").ToArray();
         Point TopOf(Control c) => c.TranslatePoint(new Point(c.Bounds.Width / 2, 20), main).Value;
-        Task<(List<PhotoAsset>, int)> Reload() => PhotoImporter.ReloadAsync(reloadSession, false);
+        Task<(List<PhotoAsset>, int)> Reload() => PhotoImporter.ReloadAsync(session, false);
         Point ViewPoint(double x, double y) => spreadView.TranslatePoint(new Point(x, y), main).Value;
         bool IsFramed(PhotoBox b) => b.Id == framed.Id;
 
         (int, double) ShownMenu()
         {
-            var menu = typeof(MainWindow).GetField("_shownMenu", flags45).GetValue(main) as MenuFlyout;
+            var menu = typeof(MainWindow).GetField("_shownMenu", flags).GetValue(main) as MenuFlyout;
             // Popup is looked up as a public or non-public property; if it is missing, the menu
             // counts as not shown and the result is (0, 0).
-            var popup = typeof(PopupFlyoutBase).GetProperty("Popup", flags45 | BindingFlags.Public)?.GetValue(menu) as Popup;
+            var popup = typeof(PopupFlyoutBase).GetProperty("Popup", flags | BindingFlags.Public)?.GetValue(menu) as Popup;
             if (menu != null && menu.IsOpen && popup?.Child is ItemsControl list)
                 return (list.ItemCount, list.Bounds.Height);
             return (0, 0);
         }
         void HideMenu() =>
-            (typeof(MainWindow).GetField("_shownMenu", flags45).GetValue(main) as MenuFlyout)?.Hide();
+            (typeof(MainWindow).GetField("_shownMenu", flags).GetValue(main) as MenuFlyout)?.Hide();
         void ClickButton(Button button)
         {
             var at = button.TranslatePoint(new Point(button.Bounds.Width / 2, button.Bounds.Height / 2), main).Value;

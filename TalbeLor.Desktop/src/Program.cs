@@ -331,7 +331,7 @@ internal static partial class Program
                     filter.SetValue(null, null);
                     ColorLoupe.WhenReady().GetAwaiter().GetResult();
                     object openedMagnifier = ColorLoupe.OpenMagnifier(400, 400, false,
-                        (System.Collections.Generic.IEnumerable<string>?)null, () => false, () => {},
+                        null, () => false, () => {},
                         () => {})!;
                     // loupeSession holds the session the magnifier opened, and At later compares it with
                     // the expected source.

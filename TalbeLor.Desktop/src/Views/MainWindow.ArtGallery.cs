@@ -125,9 +125,7 @@ public partial class MainWindow : Window
         string chosen = await picker.ShowDialog<string>(this);
         // A null result means the picker was cancelled, and the collage is left as it was.
         if (chosen is null) return;
-        EditResult applied = editor.ApplyLayout(spread, chosen);
-        applied = applied with { Index = _index };
-        AfterEdit(applied);
+        AfterEdit(editor.ApplyLayout(spread, chosen) with { Index = _index });
     }
 
     private async Task<bool> PlaceDesignOnCollageAsync(LayoutDefinition layout, Window owner, string name)
@@ -155,9 +153,7 @@ public partial class MainWindow : Window
         EditResult added = editor.PlaceDesign(spread, layout, keepFree);
         // No change means no edit is recorded and no toast is shown.
         if (!added.Changed) return false;
-        EditResult applied = added;
-        applied = applied with { Index = _index };
-        AfterEdit(applied);
+        AfterEdit(added with { Index = _index });
         int stillFree = editor.FreeFrames(spread).Count;
         ShowToast(stillFree == 0 ? string.Format(Strings.IsOnCollageFilledWithYourPhotos, name, number) : string.Format(Strings.IsOnCollageDragPhotosOntoIts, name, number, Language.Count(stillFree, Strings.FreeFrameCountOne, Strings.FreeFrameCountOther)));
         return true;

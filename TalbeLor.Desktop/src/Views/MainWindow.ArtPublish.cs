@@ -123,10 +123,9 @@ public partial class MainWindow : Window
     {
         if (Editor is not { } ed) return;
         var result = ed.RedesignAlbum();
-        var line = EditorMessages.Describe(result);
         // Describe yields a title and text only when the redesign could not be applied. In that
         // case the album is left as it was and no toast is shown.
-        if (line is (var title, var text))
+        if (EditorMessages.Describe(result) is (var title, var text))
         {
             await InfoDialog.Show(this, title, text, InfoIllustration.NoPhotosSelected);
             return;

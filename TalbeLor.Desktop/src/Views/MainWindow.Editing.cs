@@ -288,10 +288,8 @@ public partial class MainWindow
     {
         if (CurrentSpread is not { } spread || Editor is not { } editor
             || Spread.Selected is not { PhotoId: not null } box) return;
-        var result = editor.RemovePhoto(spread, box);
         // Removing a photo keeps the current collage selected.
-        result = result with { Index = _index };
-        AfterEdit(result);
+        AfterEdit(editor.RemovePhoto(spread, box) with { Index = _index });
         // The selection is cleared because the selected box no longer holds a photo.
         Spread.Select(null);
     }

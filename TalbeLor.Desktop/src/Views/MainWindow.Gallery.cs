@@ -177,7 +177,7 @@ public partial class MainWindow
         {
             bool lit = dot.Tag is string name && Gallery.ColorFilter.Contains(name);
             dot.BorderBrush = lit ? Brushes.White : Brushes.Transparent;
-            ((Avalonia.Visual)dot).Opacity = Gallery.ColorFilter.Count == 0 || lit ? 1 : 0.4;
+            dot.Opacity = Gallery.ColorFilter.Count == 0 || lit ? 1 : 0.4;
         }
         int total = _session?.Project.Photos.Count ?? 0;
         // The shown/total count appears only while a filter is active; total is 0 without a

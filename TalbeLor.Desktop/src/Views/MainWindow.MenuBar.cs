@@ -30,11 +30,9 @@ public partial class MainWindow
         }
         foreach (var path in recent)
         {
-            // Copies the loop variable into a local so each menu item's click opens its own path.
-            string p = path;
-            yield return new MenuEntry(System.IO.Path.GetFileNameWithoutExtension(p),
-                      () => { _ = OpenRecentAsync(p); },
-                      Enabled: true, Tip: p);
+            yield return new MenuEntry(System.IO.Path.GetFileNameWithoutExtension(path),
+                      () => { _ = OpenRecentAsync(path); },
+                      Enabled: true, Tip: path);
         }
     }
 

@@ -369,8 +369,7 @@ internal static partial class Program
                 // The same keys, answered from the captured snapshot: above
                 // the top edge the screen cannot show any of it, and these
                 // still take effect at once. Up and a further Page Up step
-                // whole lines; Left and Right walk two cells at a time, as
-                // the specification's Control arrows do.
+                // whole lines; Left and Right walk two cells at a time.
                 var spotScreen = picker.Screens.ScreenFromPoint(
                     new Avalonia.PixelPoint(spot.X, spot.Y))!;
                 // x0 and y0 convert the spot into device pixels relative to the origin of its

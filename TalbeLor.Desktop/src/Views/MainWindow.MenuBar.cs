@@ -390,7 +390,7 @@ public partial class MainWindow
         return row;
     }
 
-    // ---- check for a new agreement on start (KA7: customers with a current licence) ----------------
+    // ---- check for a current offer on start ----------------------------------------------------------
 
     private async System.Threading.Tasks.Task StartupOfferCheckAsync()
     {

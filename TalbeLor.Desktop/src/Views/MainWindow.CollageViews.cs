@@ -289,7 +289,7 @@ public partial class MainWindow : Window
                 // A private photo cache for this export is disposed with the task, so its memory
                 // is released when rendering ends.
                 using var photos = new PreviewPhotoCache(4096, 450L * 1024 * 1024);
-                var pictures = SocialExport.Render(project, copy, options, new SpreadRenderer(photos), 2048);
+                var pictures = SocialExport.Render(project, copy, options, new SpreadRenderer(photos));
                 // The rendered pictures are disposed even when saving throws.
                 try { return SocialExport.Save(pictures, folder, baseName); }
                 finally { foreach (var picture in pictures) picture.Dispose(); }

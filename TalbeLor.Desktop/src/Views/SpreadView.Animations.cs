@@ -36,13 +36,13 @@ public sealed partial class SpreadView : Control
         if (shown.Count != geometry.Count) return true;
         for (int i = 0; i < shown.Count; i++)
         {
-            var (Id, Rect) = shown[i];
+            var (id, rect) = shown[i];
             // Boxes are compared by id, not by position in the list, so reordering alone does not
             // trigger a reflow. A box whose id is missing, or whose edges moved more than 0.3 mm,
             // does.
-            var match = geometry.FirstOrDefault(g => g.Id == shown[i].Id);
-            if (match.Item1 is null || Math.Abs(Rect.X - match.Item2.X) > 0.3 || Math.Abs(Rect.Y - match.Item2.Y) > 0.3
-                || Math.Abs(Rect.Width - match.Item2.Width) > 0.3 || Math.Abs(Rect.Height - match.Item2.Height) > 0.3) return true;
+            var match = geometry.FirstOrDefault(g => g.Id == id);
+            if (match.Item1 is null || Math.Abs(rect.X - match.Item2.X) > 0.3 || Math.Abs(rect.Y - match.Item2.Y) > 0.3
+                || Math.Abs(rect.Width - match.Item2.Width) > 0.3 || Math.Abs(rect.Height - match.Item2.Height) > 0.3) return true;
         }
         return false;
     }
@@ -99,11 +99,11 @@ public sealed partial class SpreadView : Control
                 // fade out.
                 var t = Ease(ms / (ReflowMs * 0.7));
                 using var _ = context.PushOpacity(1 - t);
-                context.DrawImage(_reflowOld, BleededPixels(_reflowOld, _reflowOldBleedMm, r0, album), Scaled(P(r0), 1 - 0.18 * t));
+                context.DrawImage(_reflowOld, PixelRectInFrame(_reflowOld, _reflowOldBleedMm, r0, album), Scaled(P(r0), 1 - 0.18 * t));
             }
         }
         var i = 0;
-        foreach (var (photoId, born) in _reflowTo)
+        foreach (var (photoId, to) in _reflowTo)
         {
             // Boxes start 28 ms apart in list order, capped at ReflowStaggerMaxMs: the fifth box
             // waits 112 ms, and a long list stops spreading out once it reaches the cap.
@@ -111,30 +111,30 @@ public sealed partial class SpreadView : Control
             // A negative time clamps to zero inside Ease, so a box that has not started yet is
             // drawn at its old geometry, or fully transparent if it is new.
             var t = Ease((ms - delay) / ReflowMs);
-            var new0 = BleededPixels(_frame, _frameBleedMm, born, album);
-            var new1 = P(born);
+            var sourcePx = PixelRectInFrame(_frame, _frameBleedMm, to, album);
+            var toOnScreen = P(to);
             // A box is matched to its old geometry by id; the default tuple has a null Id, which
             // marks a box that has just arrived.
             var old = _reflowFrom.FirstOrDefault(f => f.Id == photoId);
             if (old.Item1 is not null)
             {
                 var r0 = P(old.Item2);
-                var box = new Rect(r0.X + (new1.X - r0.X) * t, r0.Y + (new1.Y - r0.Y) * t,
-                                   r0.Width + (new1.Width - r0.Width) * t, r0.Height + (new1.Height - r0.Height) * t);
-                context.DrawImage(_frame, new0, box);
+                var box = new Rect(r0.X + (toOnScreen.X - r0.X) * t, r0.Y + (toOnScreen.Y - r0.Y) * t,
+                                   r0.Width + (toOnScreen.Width - r0.Width) * t, r0.Height + (toOnScreen.Height - r0.Height) * t);
+                context.DrawImage(_frame, sourcePx, box);
             }
             else
             {
                 // A new image arrives by fading up on a slight scale.
                 using var _ = context.PushOpacity(t);
-                context.DrawImage(_frame, new0, Scaled(new1, 0.86 + 0.14 * t));
+                context.DrawImage(_frame, sourcePx, Scaled(toOnScreen, 0.86 + 0.14 * t));
             }
         }
     }
 
     /// <summary>Where a box given in millimetres lies in a rendered frame's own pixels: the frame
     /// carries <paramref name="bleedMm"/> of bleed around the spread on every side.</summary>
-    private static Rect BleededPixels(Bitmap frame, double bleedMm, Rect mmRect, AlbumSettings album)
+    private static Rect PixelRectInFrame(Bitmap frame, double bleedMm, Rect mmRect, AlbumSettings album)
     {
         double perMm = frame.PixelSize.Width / (album.SpreadWidthMm + 2 * bleedMm);
         return new Rect((mmRect.X + bleedMm) * perMm, (mmRect.Y + bleedMm) * perMm, mmRect.Width * perMm, mmRect.Height * perMm);
@@ -434,13 +434,13 @@ public sealed partial class SpreadView : Control
 
     private Rect FitArea()
     {
-        var rails = ShowRulers ? 24d : 0;
-        var scroll = ShowRulers ? 18d : 0;
-        var x = rails + 16;
-        var y = scroll + 16;
-        var w = Math.Max(0, Bounds.Width - rails - 32);
+        var leftRuler = ShowRulers ? 24d : 0;
+        var topRuler = ShowRulers ? 18d : 0;
+        var x = leftRuler + 16;
+        var y = topRuler + 16;
+        var w = Math.Max(0, Bounds.Width - leftRuler - 32);
         // The bottom keeps room for the badges that sit inside the box's lower edge.
-        var h = Math.Max(0, Bounds.Height - scroll - 16 - BadgeBesidePx);
+        var h = Math.Max(0, Bounds.Height - topRuler - 16 - BadgeBesidePx);
         return new Rect(x, y, w, h);
     }
 

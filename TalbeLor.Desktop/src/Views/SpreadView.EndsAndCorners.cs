@@ -57,7 +57,7 @@ public sealed partial class SpreadView : Control
     /// <summary>A small pill of text; its left top corner at <paramref name="at"/> unless <paramref name="centreAbove"/>.</summary>
     private static void DrawChip(DrawingContext context, string text, Point at, IBrush foreground, double size, bool centreAbove = false)
     {
-        var label = new FormattedText(text, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, Ui, size, foreground);
+        var label = new FormattedText(text, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, UiFace, size, foreground);
         double width = label.Width + 10;
         double height = label.Height + 4;
         var corner = centreAbove ? new Point(at.X - width / 2, at.Y - height) : at;
@@ -217,7 +217,7 @@ public sealed partial class SpreadView : Control
         {
             context.DrawRectangle(new SolidColorBrush(Color.FromRgb(0x20, 0x24, 0x2B)), new Pen(new SolidColorBrush(Color.FromRgb(0x4A, 0x53, 0x60), 1), 1), d, 3, 3);
         }
-        var label = new FormattedText(_hasCover ? Strings.Cover2 : Strings.Cover, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, Ui, 12, Brushes.White);
+        var label = new FormattedText(_hasCover ? Strings.Cover2 : Strings.Cover, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, UiFace, 12, Brushes.White);
         // With a picture the label sits in that band; without one it is centred on the
         // placeholder.
         context.DrawText(label, new Point(d.Center.X - label.Width / 2, _coverPicture is null ? d.Center.Y - label.Height / 2 : d.Bottom - 20));
@@ -375,14 +375,14 @@ public sealed partial class SpreadView : Control
             var c = t.Rect.Center;
             // The angle swept around the middle since the press.
             var deg = Turn360(_turnStartDeg + (Math.Atan2(p.Y - c.Y, p.X - c.X) - _turnFromRad) * 180 / Math.PI);
-            bool straight = mods.HasFlag(KeyModifiers.Control) || mods.HasFlag(KeyModifiers.Meta);
+            bool free = mods.HasFlag(KeyModifiers.Control) || mods.HasFlag(KeyModifiers.Meta);
             // Shift snaps to 15° steps; otherwise within 3° of a right angle it snaps to it,
             // unless Control or Meta asks for a free angle.
             if (mods.HasFlag(KeyModifiers.Shift))
             {
                 deg = Math.Round(deg / 15) * 15;
             }
-            else if (!straight && Math.Abs(deg - Math.Round(deg / 90) * 90) <= 3)
+            else if (!free && Math.Abs(deg - Math.Round(deg / 90) * 90) <= 3)
             {
                 deg = Math.Round(deg / 90) * 90;
             }

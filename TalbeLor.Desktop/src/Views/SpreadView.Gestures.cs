@@ -504,7 +504,7 @@ public sealed partial class SpreadView : Control
     {
         // Near-zero rotation skips the transform; the returned disposable keeps the using blocks
         // uniform.
-        if (Math.Abs(box.FrameRotationDeg) < 0.01) return new Nothing();
+        if (Math.Abs(box.FrameRotationDeg) < 0.01) return new NoTransform();
         var centre = rect.Center;
         return context.PushTransform(Matrix.CreateTranslation(-centre.X, -centre.Y)
             * Matrix.CreateRotation(box.FrameRotationDeg * Math.PI / 180)

@@ -928,12 +928,12 @@ public sealed partial class SpreadView : Control
             {
                 while (enumerator.MoveNext())
                 {
-                    var (boxId, (crop, fitted)) = enumerator.Current;
+                    var (boxId, (offsetX, offsetY)) = enumerator.Current;
                     PhotoBox? restore = _spread.Items.FirstOrDefault(b => b.Id == boxId);
                     if (restore != null)
                     {
-                        restore.Crop.OffsetX = crop;
-                        restore.Crop.OffsetY = fitted;
+                        restore.Crop.OffsetX = offsetX;
+                        restore.Crop.OffsetY = offsetY;
                     }
                 }
             }

@@ -30,7 +30,7 @@ public sealed partial class SpreadView : Control
     private static readonly string[] Corners4 = { "LT", "RT", "RB", "LB" };
     private static readonly IPen DotEdge = new Pen(new SolidColorBrush(Color.FromRgb(0x1A, 0x1D, 0x24), 1), 1.2);
     private static readonly IBrush Gold = new SolidColorBrush(Color.FromRgb(0xF2, 0xC2, 0x3E), 1);
-    private static readonly Typeface Ui = new Typeface(FontFamily.Default, FontStyle.Normal, FontWeight.SemiBold, FontStretch.Normal);
+    private static readonly Typeface UiFace = new Typeface(FontFamily.Default, FontStyle.Normal, FontWeight.SemiBold, FontStretch.Normal);
     private static readonly Typeface LabelFace = new Typeface(FontFamily.Default, FontStyle.Normal, FontWeight.Normal, FontStretch.Normal);
     private static readonly IBrush LabelBack = new SolidColorBrush(Color.FromArgb(0xA6, 0x00, 0x00, 0x00), 1);
     private static readonly IBrush OrientationBrush = new SolidColorBrush(Color.FromArgb(0xC2, 0xF0, 0x6E, 0xA8), 1);
@@ -175,14 +175,14 @@ public sealed partial class SpreadView : Control
         // 2.
         int majorEvery = new[] { 1, 2, 5, 10, 20 }.FirstOrDefault(n => n * pxPerCm >= 34, 50);
         var tick = new Pen(RulerTick, 1);
-        double bleedCm = ViewBleedMm;
+        double bleedMm = ViewBleedMm;
 
         // The clip keeps horizontal ticks and labels out of the 24 px corner the vertical ruler
         // already covers.
         using (context.PushClip(new Rect(24, 0, Math.Max(0, Bounds.Width - 24), 18)))
         {
             // x axis is page-local (0..SpreadWidth) and runs on into the bleed at either end
-            for (int cm = (int)Math.Floor(-bleedCm / 10.0); cm * 10.0 <= album.SpreadWidthMm + bleedCm; cm++)
+            for (int cm = (int)Math.Floor(-bleedMm / 10.0); cm * 10.0 <= album.SpreadWidthMm + bleedMm; cm++)
             {
                 double x = display.X + cm * pxPerCm;
                 // In C# a negative cm gives a negative or zero remainder, which still equals 0 for
@@ -191,7 +191,7 @@ public sealed partial class SpreadView : Control
                 context.DrawLine(tick, new Point(x, 18), new Point(x, 18 - (major ? 8 : 4)));
                 if (major)
                 {
-                    var t = new FormattedText(cm.ToString(CultureInfo.InvariantCulture), CultureInfo.InvariantCulture, FlowDirection.LeftToRight, Ui, 9.5, RulerTick);
+                    var t = new FormattedText(cm.ToString(CultureInfo.InvariantCulture), CultureInfo.InvariantCulture, FlowDirection.LeftToRight, UiFace, 9.5, RulerTick);
                     context.DrawText(t, new Point(x + 3, 1));
                 }
                 // Half-centimetre ticks are added only when a centimetre spans at least 24 px,
@@ -206,14 +206,14 @@ public sealed partial class SpreadView : Control
 
         using (context.PushClip(new Rect(0, 18, 24, Math.Max(0, Bounds.Height - 18))))
         {
-            for (int cm = (int)Math.Floor(-bleedCm / 10.0); cm * 10.0 <= album.PageHeightMm + bleedCm; cm++)
+            for (int cm = (int)Math.Floor(-bleedMm / 10.0); cm * 10.0 <= album.PageHeightMm + bleedMm; cm++)
             {
                 double y = display.Y + cm * pxPerCm;
                 bool major = cm % majorEvery == 0;
                 context.DrawLine(tick, new Point(24, y), new Point(24 - (major ? 8 : 4), y));
                 if (major)
                 {
-                    var t = new FormattedText(cm.ToString(CultureInfo.InvariantCulture), CultureInfo.InvariantCulture, FlowDirection.LeftToRight, Ui, 9.5, RulerTick);
+                    var t = new FormattedText(cm.ToString(CultureInfo.InvariantCulture), CultureInfo.InvariantCulture, FlowDirection.LeftToRight, UiFace, 9.5, RulerTick);
                     context.DrawText(t, new Point(2, y + 2));
                 }
                 if (pxPerCm >= 24)
@@ -227,7 +227,7 @@ public sealed partial class SpreadView : Control
 
     // ---- helper types ------------------------------------------------------------------------
 
-    private sealed class Nothing : IDisposable
+    private sealed class NoTransform : IDisposable
     {
         public void Dispose()
         {

@@ -148,13 +148,13 @@ public sealed partial class SpreadView : Control
             });
             // Warm the photos the coming frames will need; a moved view or a waiting edit cuts it short.
             var photos = _photos;
-            foreach (var uri in prefetch)
+            foreach (var path in prefetch)
             {
                 // Prefetching runs after the result has been posted, so it never delays the frame.
                 if (version != _version) break;  // the view moved on — what is left is already stale
                 if (_renderAgain) return;        // an edit is waiting; it would only queue behind this
-                try { using (photos.Load(uri, SKColorSpace.CreateSrgb())) { } }
-                catch (Exception ex) { Log.Error("prefetch failed for " + uri, ex); }
+                try { using (photos.Load(path, SKColorSpace.CreateSrgb())) { } }
+                catch (Exception ex) { Log.Error("prefetch failed for " + path, ex); }
             }
         });
     }
@@ -294,12 +294,12 @@ public sealed partial class SpreadView : Control
         }
         // Frames still waiting for a photo get a drop target drawn, numbered by their place
         // on the spread.
-        var empties = 0;
+        var itemNumber = 0;
         foreach (var box in _spread.Items)
         {
             // The counter is raised before the skip, so a cue's number is the frame's position
             // among all items, not among the empty ones.
-            empties++;
+            itemNumber++;
             if (box.IsHidden || box.WidthMm <= 0 || HasPhoto(box)) continue;
             var rect = ScreenRect(box);
             using var _ = Turned(context, box, rect);
@@ -308,8 +308,8 @@ public sealed partial class SpreadView : Control
                 EmptyFrameShape(box, rect));
             if (rect.Width > 70 && rect.Height > 26)
             {
-                var cue = new FormattedText(string.Format(Strings.DropPhoto, empties), System.Globalization.CultureInfo.CurrentCulture,
-                    FlowDirection.LeftToRight, Ui, Math.Clamp(rect.Height * 0.09, 11, 16), new SolidColorBrush(Color.FromRgb(0x8C, 0x86, 0x7A)));
+                var cue = new FormattedText(string.Format(Strings.DropPhoto, itemNumber), System.Globalization.CultureInfo.CurrentCulture,
+                    FlowDirection.LeftToRight, UiFace, Math.Clamp(rect.Height * 0.09, 11, 16), new SolidColorBrush(Color.FromRgb(0x8C, 0x86, 0x7A)));
                 context.DrawText(cue, new Point(rect.Center.X - cue.Width / 2, rect.Center.Y - cue.Height / 2));
             }
         }
@@ -339,7 +339,7 @@ public sealed partial class SpreadView : Control
                 context.DrawEllipse(new SolidColorBrush(highlighted ? Color.FromRgb(0xF2, 0xC2, 0x3E) : Color.FromRgb(0xD9, 0x36, 0x3E)),
                     new Pen(Brushes.White, highlighted ? 3 : 1.5), centre, radius, radius);
                 var glyph = new FormattedText(number.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                    System.Globalization.CultureInfo.InvariantCulture, FlowDirection.LeftToRight, Ui,
+                    System.Globalization.CultureInfo.InvariantCulture, FlowDirection.LeftToRight, UiFace,
                     highlighted ? 14 : 12, highlighted ? Brushes.Black : Brushes.White);
                 context.DrawText(glyph, new Point(centre.X - glyph.Width / 2, centre.Y - glyph.Height / 2));
             }
@@ -358,7 +358,7 @@ public sealed partial class SpreadView : Control
             var note = new FormattedText(_spread.Items.Count == 0 ? Strings.NoFrames
                                          : complete ? Strings.Complete
                                          : Language.Count(empty, Strings.FreeFrameCountOne, Strings.FreeFrameCountOther),
-                System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, Ui, 12, Brushes.White);
+                System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, UiFace, 12, Brushes.White);
             var pill = new Rect(display.X + 8, display.Y + 8, note.Width + 22, note.Height + 10);
             context.DrawRectangle(new SolidColorBrush(complete ? Color.FromArgb(0xE6, 0x1E, 0x7A, 0x4A) : Color.FromArgb(0xD9, 0x16, 0x1A, 0x20)),
                 new Pen(new SolidColorBrush(Color.FromArgb(0x70, 0xFF, 0xFF, 0xFF)), 1), pill, pill.Height / 2, pill.Height / 2);
@@ -373,7 +373,7 @@ public sealed partial class SpreadView : Control
             if (rect.Width > 90 && rect.Height > 30)
             {
                 var label = new FormattedText(Strings.FillThisShape,
-                    System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, Ui, 13, Brushes.White);
+                    System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, UiFace, 13, Brushes.White);
                 var pill = new Rect(rect.Center.X - label.Width / 2 - 11, rect.Center.Y - label.Height / 2 - 5,
                     label.Width + 22, label.Height + 10);
                 context.DrawRectangle(new SolidColorBrush(Color.FromArgb(0xD8, 0x1A, 0x1A, 0x1A)),
@@ -398,7 +398,7 @@ public sealed partial class SpreadView : Control
                     pill, pill.Height / 2, pill.Height / 2);
                 // Pills narrower than 78 px show only the symbol.
                 var label = new FormattedText(pill.Width >= 78 ? Strings.Replace : "⇄",
-                    System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, Ui, 13,
+                    System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, UiFace, 13,
                     _dropOnPill ? Brushes.Black : Brushes.White);
                 context.DrawText(label, new Point(pill.Center.X - label.Width / 2, pill.Center.Y - label.Height / 2));
             }
@@ -430,25 +430,25 @@ public sealed partial class SpreadView : Control
             }
             return;
         }
-        var paths = DragFormats.PhotoIds(e);
-        if (paths.Count == 0 || _spread == null) { e.DragEffects = DragDropEffects.None; return; }
+        var photoIds = DragFormats.PhotoIds(e);
+        if (photoIds.Count == 0 || _spread == null) { e.DragEffects = DragDropEffects.None; return; }
         e.DragEffects = DragDropEffects.Copy;
 
         // New photos land on a shape first, otherwise on the frame under the pointer; past
         // the spread they go around it (DragAround).
         var position = e.GetPosition(this);
-        // paths.Count is always above zero here, so shapes and the spread's ends are always
+        // photoIds.Count is always above zero here, so shapes and the spread's ends are always
         // considered.
-        if (DragAround(position, paths.Count > 0))
+        if (DragAround(position, photoIds.Count > 0))
         {
             if (_dropFrame != null) { _dropFrame = null; InvalidateVisual(); }
             return;
         }
-        var shape = paths.Count > 0 ? ShapeAt(position) : null;
+        var shape = photoIds.Count > 0 ? ShapeAt(position) : null;
         var frame = shape == null ? FrameAt(position) : null;
         // Replacing applies only to a single photo, and only when the pointer is over the pill
         // itself.
-        var pill = frame != null && paths.Count == 1 && HasPhoto(frame) && PillRect(ScreenRect(frame)).Contains(position);
+        var pill = frame != null && photoIds.Count == 1 && HasPhoto(frame) && PillRect(ScreenRect(frame)).Contains(position);
         // The view is redrawn only when the hover target actually changes, because drag-over
         // events arrive continuously.
         if (!ReferenceEquals(frame, _dropFrame) || !ReferenceEquals(shape, _dropShape) || pill != _dropOnPill)
@@ -476,20 +476,20 @@ public sealed partial class SpreadView : Control
                 SwapRequested?.Invoke(from, holding, e.KeyModifiers.HasFlag(KeyModifiers.Control) || e.KeyModifiers.HasFlag(KeyModifiers.Meta));
             return;
         }
-        var paths = DragFormats.PhotoIds(e);
-        if (paths.Count > 0 && DropOnNeighbour(paths)) { ClearDropHover(); return; }
+        var photoIds = DragFormats.PhotoIds(e);
+        if (photoIds.Count > 0 && DropOnNeighbour(photoIds)) { ClearDropHover(); return; }
         // Past the end / before the start: the photo lands where its position says it does.
-        if (paths.Count > 0 && _dropBeside is { } beside2 && beside2 != 0) { ClearDropHover(); PhotosDroppedBeside?.Invoke(beside2, paths); return; }
+        if (photoIds.Count > 0 && _dropBeside is { } beside2 && beside2 != 0) { ClearDropHover(); PhotosDroppedBeside?.Invoke(beside2, photoIds); return; }
         // Captured before ClearDropHover, for the same reason as above.
         var frame = _dropFrame;
         var shape = _dropShape;
         var pill = _dropOnPill;
         ClearDropHover();
-        if (paths.Count == 0) return;
+        if (photoIds.Count == 0) return;
         // A shape under the drop takes the photos before any frame does.
-        if (shape != null) { PhotosDroppedOnShape?.Invoke(shape, paths); return; }
+        if (shape != null) { PhotosDroppedOnShape?.Invoke(shape, photoIds); return; }
         // frame may be null here when the drop landed on no frame, and the handler receives it
         // that way.
-        PhotosDropped?.Invoke(frame, paths, pill);
+        PhotosDropped?.Invoke(frame, photoIds, pill);
     }
 }

@@ -80,7 +80,7 @@ public sealed class ArtPresentationWindow : Window
         close.HorizontalContentAlignment = HorizontalAlignment.Center;
         close.Click += (_, _) => Close(false);
 
-        var meta_panel = new StackPanel { Width = 280, Margin = new Thickness(8, 22, 22, 18), Spacing = 8,
+        var metaPanel = new StackPanel { Width = 280, Margin = new Thickness(8, 22, 22, 18), Spacing = 8,
             Children =
             {
                 Ui.Heading(design.Name), Ui.Muted(meta, 12),
@@ -90,8 +90,8 @@ public sealed class ArtPresentationWindow : Window
                 Ui.Muted(design.IsAlbum ? Strings.AMockUpLaysOutEveryCollageOfTheOpenAlbum2
                     : Strings.ADownloadedDesignJoinsYourTemplatesUnderART, 11.5),
             } };
-        meta_panel[DockPanel.DockProperty] = Dock.Right;
-        Content = new DockPanel { Children = { meta_panel, stage } };
+        metaPanel[DockPanel.DockProperty] = Dock.Right;
+        Content = new DockPanel { Children = { metaPanel, stage } };
 
         // The first picture is shown only once the window is open, so its load starts when the
         // viewer appears.

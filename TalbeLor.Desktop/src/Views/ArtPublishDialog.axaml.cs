@@ -29,7 +29,7 @@ public partial class ArtPublishDialog : Window
     private readonly List<string> _showcase = new();
 
     // category slug -> chip
-    private readonly List<(string Slug, ToggleButton Box)> _categoryChips = new();
+    private readonly List<(string Slug, ToggleButton Chip)> _categoryChips = new();
 
     private bool _categoriesOffered;
 
@@ -135,7 +135,7 @@ public partial class ArtPublishDialog : Window
             ? null : SlugBox.Text.Trim().ToLowerInvariant();
 
         var categorySlugs = _categoryChips
-            .Where(c => c.Box.IsChecked == true)
+            .Where(c => c.Chip.IsChecked == true)
             .Select(c => c.Slug).ToList();
 
         Close(new ArtPublishForm(

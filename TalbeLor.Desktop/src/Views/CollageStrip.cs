@@ -190,15 +190,15 @@ public sealed class CollageStrip : UserControl
         };
 
         var menu = new ContextMenu();
-        void cmd(string header, string command, bool enabled = true)
+        void AddItem(string header, string command, bool enabled = true)
         {
             var item = new MenuItem { Header = header, IsEnabled = enabled };
             item.Click += (_, _) => CoverCommand?.Invoke(command);
             menu.Items.Add(item);
         }
-        cmd(cover is null ? Texts.Strings.CreateCover : Texts.Strings.EditCover, "edit");
-        cmd(Texts.Strings.ExportCover, "export", enabled: cover is not null);
-        cmd(Texts.Strings.RemoveCover, "remove", enabled: cover is not null);
+        AddItem(cover is null ? Texts.Strings.CreateCover : Texts.Strings.EditCover, "edit");
+        AddItem(Texts.Strings.ExportCover, "export", enabled: cover is not null);
+        AddItem(Texts.Strings.RemoveCover, "remove", enabled: cover is not null);
         tile.ContextMenu = menu;
 
         // Real miniature: rendered off the UI thread from a scaled-down clone of the
@@ -259,22 +259,22 @@ public sealed class CollageStrip : UserControl
     private ContextMenu BuildMenu(int index)
     {
         var menu = new ContextMenu();
-        void cmd(string header, string command)
+        void AddItem(string header, string command)
         {
             var item = new MenuItem { Header = header };
             item.Click += (_, _) => CollageCommand?.Invoke(index, command);
             menu.Items.Add(item);
         }
-        cmd(Texts.Strings.AddAnEmptyCollageAfter, "add");
-        cmd(Texts.Strings.Duplicate, "duplicate");
+        AddItem(Texts.Strings.AddAnEmptyCollageAfter, "add");
+        AddItem(Texts.Strings.Duplicate, "duplicate");
         menu.Items.Add(new Separator());
-        cmd(Texts.Strings.MoveLeft, "left");
-        cmd(Texts.Strings.MoveRight, "right");
+        AddItem(Texts.Strings.MoveLeft, "left");
+        AddItem(Texts.Strings.MoveRight, "right");
         menu.Items.Add(new Separator());
-        cmd(Texts.Strings.DeleteCollage, "delete");
+        AddItem(Texts.Strings.DeleteCollage, "delete");
         menu.Items.Add(new Separator());
-        cmd(Texts.Strings.ExportThisCollagePrint, "export-print");
-        cmd(Texts.Strings.ExportForSocialMediaBeta, "export-social");
+        AddItem(Texts.Strings.ExportThisCollagePrint, "export-print");
+        AddItem(Texts.Strings.ExportForSocialMediaBeta, "export-social");
         return menu;
     }
 

@@ -128,8 +128,8 @@ internal static partial class EditCursors
     private static void DrawRadius(DrawingContext c)
     {
         Arrow(c);
-        var rod = new StreamGeometry();
-        using (var path = rod.Open())
+        var corner = new StreamGeometry();
+        using (var path = corner.Open())
         {
             path.BeginFigure(new Point(17, 29), false);
             path.LineTo(new Point(17, 25), true);
@@ -140,8 +140,8 @@ internal static partial class EditCursors
         // A wide white stroke goes down first and the thinner ink line goes on top, so the corner
         // stays visible on any background.
         c.DrawGeometry(null, new Pen(Brushes.White, 4.4,
-            lineCap: PenLineCap.Round, lineJoin: PenLineJoin.Round), rod);
-        c.DrawGeometry(null, new Pen(Ink, 2, lineCap: PenLineCap.Round, lineJoin: PenLineJoin.Round), rod);
+            lineCap: PenLineCap.Round, lineJoin: PenLineJoin.Round), corner);
+        c.DrawGeometry(null, new Pen(Ink, 2, lineCap: PenLineCap.Round, lineJoin: PenLineJoin.Round), corner);
     }
 
     /// <summary>A double headed arrow, turned to the handle's direction.</summary>

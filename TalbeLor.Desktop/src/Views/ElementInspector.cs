@@ -41,10 +41,10 @@ public sealed class ElementInspector : InspectorPanel<ElementItem>
             Height = 30,
             Margin = new Thickness(0, 6, 0, 0),
         };
-        var s = new StackPanel { Spacing = 4 };
-        s.Children.Add(_title);
+        var stack = new StackPanel { Spacing = 4 };
+        stack.Children.Add(_title);
 
-        var size = Section(s, Strings.SIZEANDPLACE);
+        var size = Section(stack, Strings.SIZEANDPLACE);
         size.Children.Add(SliderRow(Strings.WidthMm, 2, 600, "", 0, e => e.WidthMm, (e, v) => e.WidthMm = v));
         size.Children.Add(SliderRow(Strings.HeightMm, 2, 600, "", 0, e => e.HeightMm, (e, v) => e.HeightMm = v));
         size.Children.Add(SliderRow(Strings.Rotation, -180, 180, "°", 0, e => e.RotationDeg, (e, v) => e.RotationDeg = v));
@@ -65,10 +65,10 @@ public sealed class ElementInspector : InspectorPanel<ElementItem>
 
         // The index is taken before Section adds its header, so it points at that header and lets
         // the whole section be hidden.
-        var shapeIndex = s.Children.Count;
-        var shape = Section(s, Strings.ShapeCaption);
+        var shapeIndex = stack.Children.Count;
+        var shape = Section(stack, Strings.ShapeCaption);
         _shapeBody = shape;
-        _shapeHeader = s.Children[shapeIndex];
+        _shapeHeader = stack.Children[shapeIndex];
         shape.Children.Add(SliderRow(Strings.FillOpacity, 0, 100, "%", 0,
             e => e.FillOpacity * 100, (e, v) => e.FillOpacity = v / 100, null, ColorButton(e => e.FillColor, (e, hex) => e.FillColor = hex, Strings.FillColour)));
         shape.Children.Add(SliderRow(Strings.BorderPt, 0, 24, "", 1,
@@ -77,17 +77,17 @@ public sealed class ElementInspector : InspectorPanel<ElementItem>
             Strings.RoundsARectangleSCorners);
         shape.Children.Add(_cornerRow);
 
-        var delBtn = new Button { Classes = { "bar" }, Content = Strings.DeleteElement, Height = 32, Margin = new Thickness(0, 14, 0, 0) };
-        delBtn.Click += (_, _) => {
+        var delete = new Button { Classes = { "bar" }, Content = Strings.DeleteElement, Height = 32, Margin = new Thickness(0, 14, 0, 0) };
+        delete.Click += (_, _) => {
             // Edits are committed before deletion; change and commit events are raised only when
             // the editor reports the element removed.
             Commit();
             if (_editor is not null && _spread is not null && Primary is { } de && _editor.DeleteElement(_spread, de))
             { RaiseChanged(); RaiseCommitted(); }
         };
-        s.Children.Add(delBtn);
-        s.Children.Add(new TextBlock { Classes = { "muted" }, FontSize = 11.5, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0), Text = Strings.ElementHelp });
-        Content = Host(s);
+        stack.Children.Add(delete);
+        stack.Children.Add(new TextBlock { Classes = { "muted" }, FontSize = 11.5, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0), Text = Strings.ElementHelp });
+        Content = Host(stack);
     }
     public void Show(AlbumEditor editor, Spread spread, ElementItem? element)
     {

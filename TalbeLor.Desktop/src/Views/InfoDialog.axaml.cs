@@ -275,9 +275,9 @@ public partial class InfoDialog : Window
         var canvas = new Canvas { Width = 190, Height = 116 };
         // Foto verticale, centrata, su un paesaggio orizzontale.
         double photoW = 66, photoH = 96;
-        // Centring: lastX = (190 − 66) / 2 = 62, lastY = (116 − 96) / 2 = 10, so the photo sticks
+        // Centring: photoX = (190 − 66) / 2 = 62, photoY = (116 − 96) / 2 = 10, so the photo sticks
         // out of the 64-high landscape above and below.
-        double lastX = (canvas.Width - photoW) / 2, lastY = (canvas.Height - photoH) / 2;
+        double photoX = (canvas.Width - photoW) / 2, photoY = (canvas.Height - photoH) / 2;
         canvas.Children.Add(At(new Avalonia.Controls.Shapes.Rectangle
         {
             Width = 154, Height = 64, RadiusX = 5, RadiusY = 5,
@@ -309,21 +309,21 @@ public partial class InfoDialog : Window
         // Mascheratura attorno alla foto.
         canvas.Children.Add(At(new Avalonia.Controls.Shapes.Rectangle
         {
-            Width = Math.Max(0, lastX - 18), Height = 64, Fill = Brush(16, 18, 22, 158),
+            Width = Math.Max(0, photoX - 18), Height = 64, Fill = Brush(16, 18, 22, 158),
         }, 18, 26));
         // The landscape ends at 18 + 154 = 172; the right mask covers 172 − 128 = 44 pixels, and
         // Math.Max stops a negative width if the photo grows.
         canvas.Children.Add(At(new Avalonia.Controls.Shapes.Rectangle
         {
-            Width = Math.Max(0, 172 - (lastX + photoW)), Height = 64, Fill = Brush(16, 18, 22, 158),
-        }, lastX + photoW, 26));
+            Width = Math.Max(0, 172 - (photoX + photoW)), Height = 64, Fill = Brush(16, 18, 22, 158),
+        }, photoX + photoW, 26));
         // The dashed frame is added last so it is drawn above the masks and the landscape.
         canvas.Children.Add(At(new Avalonia.Controls.Shapes.Rectangle
         {
             Width = photoW, Height = photoH, RadiusX = 4, RadiusY = 4,
             Stroke = Brush(229, 57, 53), StrokeThickness = 2.5,
             StrokeDashArray = [3, 2.2],
-        }, lastX, lastY));
+        }, photoX, photoY));
         return canvas;
     }
 

@@ -274,27 +274,27 @@ public sealed class LayersPanel : UserControl
 
         // Hide first, then Lock.
         if (hidden is { } h)
-            buttons.Children.Add(Btn(Res(h.On ? "Icon.eye_off" : "Icon.eye"),
+            buttons.Children.Add(IconButton(IconGeometry(h.On ? "Icon.eye_off" : "Icon.eye"),
                 h.On ? Strings.HiddenClickToShowItAgain
                      : Strings.HideThisFrameItIsNotPrintedWhileHidden, h.Toggle, on: h.On));
 
         if (locked is { } l)
-            buttons.Children.Add(Btn(Res(l.On ? "Icon.lock_closed" : "Icon.lock_open"),
+            buttons.Children.Add(IconButton(IconGeometry(l.On ? "Icon.lock_closed" : "Icon.lock_open"),
                 l.On ? Strings.LockedClickToUnlock : Strings.LockItTheMouseLeavesItAlone,
                 l.Toggle, on: l.On));
 
         // In the compact list the move buttons are dropped: dragging the row does it.
         if (!_compact)
         {
-            buttons.Children.Add(Btn(Res("Icon.arrow_up"), Strings.BringForward,
+            buttons.Children.Add(IconButton(IconGeometry("Icon.arrow_up"), Strings.BringForward,
                 () => { if (up()) Committed?.Invoke(); }, enabled: !isTop));
-            buttons.Children.Add(Btn(Res("Icon.arrow_down"), Strings.SendBackward,
+            buttons.Children.Add(IconButton(IconGeometry("Icon.arrow_down"), Strings.SendBackward,
                 () => { if (down()) Committed?.Invoke(); }, enabled: !isBottom));
         }
 
         var grip = new PathIcon
         {
-            Data    = Res("Icon.re_order_dots_vertical"),
+            Data    = IconGeometry("Icon.re_order_dots_vertical"),
             Width   = 12, Height = 12,
             Margin  = new Thickness(0, 0, 4, 0),
             Opacity = 0.55
@@ -454,7 +454,7 @@ public sealed class LayersPanel : UserControl
         return control;
     }
 
-    internal static Button Btn(Geometry? icon, string tip, Action act,
+    internal static Button IconButton(Geometry? icon, string tip, Action act,
                                        bool enabled = true, bool on = false)
     {
         var button = new Button
@@ -472,6 +472,6 @@ public sealed class LayersPanel : UserControl
         return button;
     }
 
-    internal static Geometry? Res(string key)
+    internal static Geometry? IconGeometry(string key)
         => Application.Current?.FindResource(key) as Geometry;
 }

@@ -56,7 +56,7 @@ public partial class LayoutPickerWindow : Window
     // The filter is the window's, not one tile's — applying it means visibility across every
     // tile, and the row headings, which is more than any single tile can know.
     readonly List<(LayoutChoice Choice, Border Tile, StackPanel Group)> _offered = [];
-    readonly List<(StackPanel Panel, TextBlock Sub, string AllThere, string EmptyNote, List<LayoutChoice> Choices)> _rows = [];
+    readonly List<(StackPanel Panel, TextBlock Sub, string Note, string EmptyNote, List<LayoutChoice> Choices)> _rows = [];
     readonly Dictionary<LayoutFilter, Border> _chips = [];
     readonly Action<LayoutFilter> _setFilter;
     readonly Func<string, bool> _canRemove = _ => false;
@@ -121,8 +121,8 @@ public partial class LayoutPickerWindow : Window
         // ART group (may be empty). It leads the list: gradient border, tinted fill,
         // paint-brush icon + ART title.
         _artChoices = candidates.Where(c => c.IsArt).ToList();
-        var artFilled = candidates.Where(c => !c.IsArt && c.KeepsOrder).ToList();
-        var artReordered = candidates.Where(c => !c.IsArt && !c.KeepsOrder).ToList();
+        var orderKeeping = candidates.Where(c => !c.IsArt && c.KeepsOrder).ToList();
+        var reordering = candidates.Where(c => !c.IsArt && !c.KeepsOrder).ToList();
         if (_artChoices.Count > 0)
         {
             _artBlock = BuildArtBlock(_artChoices);
@@ -132,14 +132,14 @@ public partial class LayoutPickerWindow : Window
         // Two rows, kept apart rather than mixed: one keeps each photo in its own slot,
         // the other moves photos between frames to fit their shape.
         GroupsPanel.Children.Add(BuildRow(Strings.KeepsThePhotoOrder,
-            Strings.EachPhotoStaysInItsPlaceThePageStillReadsIn, artFilled,
+            Strings.EachPhotoStaysInItsPlaceThePageStillReadsIn, orderKeeping,
             Strings.NoLayoutKeepsThisOrderForThisMixOfShapesThe));
         // The order-keeping row is always added, even when empty, so its empty note can explain
         // the gap. The swapping row is added only when it has something to show.
-        if (artReordered.Count > 0)
+        if (reordering.Count > 0)
         {
             GroupsPanel.Children.Add(BuildRow(Strings.SwapsPhotosToFitTheirShape,
-                Strings.PhotosChangeFramesSoAPortraitLandsInATall, artReordered, ""));
+                Strings.PhotosChangeFramesSoAPortraitLandsInATall, reordering, ""));
         }
         if (hidden.Count > 0)
         {
@@ -255,11 +255,11 @@ public partial class LayoutPickerWindow : Window
         }
         // Each row says, when the chosen layouts don't pass the filter, why
         // there is nothing here — one shared empty line read as a bug, not a setting.
-        foreach (var (panel, sub, allThere, emptyNote, choices) in _rows)
+        foreach (var (panel, sub, note, emptyNote, choices) in _rows)
         {
             var passing = choices.Any(c => c.Passes(_filter));
             sub.Text = passing
-                ? allThere
+                ? note
                 : _filter == LayoutFilter.All
                     ? emptyNote
                     : string.Format(Strings.NothingHerePassesTheFilterChooseAllLayoutsTo, LayoutFilters.Label(_filter));

@@ -277,27 +277,27 @@ public partial class NewAlbumWindow : Window
         var scale = Math.Min(140 / Math.Max(1, pw * 2), 96 / Math.Max(1, ph));
         // A nonzero bleed is drawn at least 5 px wide so it stays visible. For example, 3 mm ×
         // 0.233 ≈ 0.7 px is raised to 5 px. A bleed of zero draws no band.
-        var marginOnScreen = bleed <= 0 ? 0 : Math.Max(5, bleed * scale);
+        var bleedOnScreen = bleed <= 0 ? 0 : Math.Max(5, bleed * scale);
         var pageWidth = pw * 2 * scale;
         var pageHeight = ph * scale;
-        var totalWidth = pageWidth + marginOnScreen * 2;
-        var totalHeight = pageHeight + marginOnScreen * 2;
+        var totalWidth = pageWidth + bleedOnScreen * 2;
+        var totalHeight = pageHeight + bleedOnScreen * 2;
         // Centres the bleed box in the 168 × 126 canvas declared in the XAML.
         var originX = (168 - totalWidth) / 2;
         var originY = (126 - totalHeight) / 2;
 
         SpecDiagram.Children.Clear();
         SpecDiagram.Children.Add(Box(originX, originY, totalWidth, totalHeight, Color.FromRgb(74, 62, 46), null, false));
-        SpecDiagram.Children.Add(Box(originX + marginOnScreen, originY + marginOnScreen, pageWidth, pageHeight, Color.FromRgb(242, 240, 235), Color.FromRgb(229, 83, 75), false));
+        SpecDiagram.Children.Add(Box(originX + bleedOnScreen, originY + bleedOnScreen, pageWidth, pageHeight, Color.FromRgb(242, 240, 235), Color.FromRgb(229, 83, 75), false));
         // A 1 px line at half the spread width marks the fold between the two pages.
-        SpecDiagram.Children.Add(Box(originX + marginOnScreen + pageWidth / 2 - 0.5, originY + marginOnScreen, 1, pageHeight, Color.FromRgb(201, 196, 186), null, false));
+        SpecDiagram.Children.Add(Box(originX + bleedOnScreen + pageWidth / 2 - 0.5, originY + bleedOnScreen, 1, pageHeight, Color.FromRgb(201, 196, 186), null, false));
 
         // The safe inset is capped so the dashed rectangle keeps at least 6 px on its shorter
         // side. A zero safe margin draws no rectangle.
         var safeInset = Math.Min(safe * scale, Math.Min(pageWidth, pageHeight) / 2 - 3);
         if (safeInset > 0)
         {
-            SpecDiagram.Children.Add(Box(originX + marginOnScreen + safeInset, originY + marginOnScreen + safeInset, pageWidth - safeInset * 2, pageHeight - safeInset * 2, null, Color.FromRgb(91, 200, 140), true));
+            SpecDiagram.Children.Add(Box(originX + bleedOnScreen + safeInset, originY + bleedOnScreen + safeInset, pageWidth - safeInset * 2, pageHeight - safeInset * 2, null, Color.FromRgb(91, 200, 140), true));
         }
 
         SpecText.Text = string.Format(Strings.BleedSafeExplained, bleed, safe);
@@ -349,7 +349,7 @@ public partial class NewAlbumWindow : Window
 
         // A blank name falls back to the untitled label. Otherwise surrounding spaces are trimmed.
         var name = string.IsNullOrWhiteSpace(NameBox.Text) ? Strings.UntitledAlbum : NameBox.Text.Trim();
-        TalbeLor.Core.Models.AlbumProject album;
+        TalbeLor.Core.Models.AlbumProject project;
         try
         {
             // The folder is created up front, so a path that can't be used is reported here, with
@@ -363,12 +363,12 @@ public partial class NewAlbumWindow : Window
         }
 
         // Every new album starts with one freeform spread, numbered 1.
-        album = new() { ProjectName = name, Album = TalbeLor.Core.Models.AlbumSettings.CreateForPageSize(width, height, dpi), Spreads = [new() { Id = "spread_001", Index = 1, IsFreeform = true }] };
-        album.Album.BleedMm = Read(BleedBox.Text);
-        album.Album.SafeMarginMm = Read(SafeBox.Text);
+        project = new() { ProjectName = name, Album = TalbeLor.Core.Models.AlbumSettings.CreateForPageSize(width, height, dpi), Spreads = [new() { Id = "spread_001", Index = 1, IsFreeform = true }] };
+        project.Album.BleedMm = Read(BleedBox.Text);
+        project.Album.SafeMarginMm = Read(SafeBox.Text);
         // The dialog's result is the album together with a file path that does not exist yet.
         // Cancel closes with null instead.
-        Close(new NewAlbum(UniquePath(folder, name), album));
+        Close(new NewAlbum(UniquePath(folder, name), project));
     }
 
     private static string UniquePath(string folder, string name)

@@ -261,18 +261,18 @@ public sealed class SocialExportWindow : Window
     {
         // The width to height ratio of the whole spread; the height is held at no less than 1 mm
         // so a zero height cannot divide by zero.
-        var wide = album.SpreadWidthMm / Math.Max(1.0, album.PageHeightMm);
+        var aspect = album.SpreadWidthMm / Math.Max(1.0, album.PageHeightMm);
         if (layout == SocialLayout.FullSpread)
         {
             // The long side is 2048 px. A 600 x 300 mm spread gives a ratio of 2, so the size is
             // 2048 x 1024; a 200 x 400 mm spread gives 0.5, so the size is 1024 x 2048.
-            var width = wide >= 1 ? 2048 : (int)Math.Round(2048 * wide);
-            var height = wide >= 1 ? (int)Math.Round(2048 / wide) : 2048;
+            var width = aspect >= 1 ? 2048 : (int)Math.Round(2048 * aspect);
+            var height = aspect >= 1 ? (int)Math.Round(2048 / aspect) : 2048;
             return string.Format(Strings.T1PicturePx, width, height);
         }
         // Each carousel panel is one page, half the spread's width. A 600 x 300 mm spread gives a
         // page ratio of 1, so each panel is 2048 x 2048.
-        var page = wide / 2;
+        var page = aspect / 2;
         var panelWidth = page >= 1 ? 2048 : (int)Math.Round(2048 * page);
         var panelHeight = page >= 1 ? (int)Math.Round(2048 / page) : 2048;
         // Panels with a width to height ratio below 0.8 or above 1.91 get the padding note added

@@ -139,8 +139,7 @@ public static class Themes
         Set("VersionTextBrush", light ? Color.FromRgb(109, 40, 217) : Color.FromRgb(201, 167, 255));
 
         // The blueprint backdrop and its translucent grid lines.
-        var fog = light ? Lerp(palette.Workspace, Hex(0xC9DCEE), 0.75) : Lerp(palette.Workspace, Hex(0x1E4468), 0.5);
-        Set("BlueprintBrush", fog);
+        Set("BlueprintBrush", light ? Lerp(palette.Workspace, Hex(0xC9DCEE), 0.75) : Lerp(palette.Workspace, Hex(0x1E4468), 0.5));
         Set("BlueprintLineBrush", light ? Color.FromArgb(28, 30, 68, 104) : Color.FromArgb(20, 255, 255, 255));
         Set("BlueprintMajorLineBrush", light ? Color.FromArgb(58, 30, 68, 104) : Color.FromArgb(44, 255, 255, 255));
 

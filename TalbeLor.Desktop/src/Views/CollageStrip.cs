@@ -330,7 +330,7 @@ public sealed class CollageStrip : UserControl
         {
             // Only collage tiles carry an int Tag; the cover ("cover") and the add tile are
             // skipped, so their borders are never recoloured.
-            var raw = child.Tag; if (raw is not int index) continue;
+            if (child.Tag is not int index) continue;
             child.BorderBrush = index == current ? Gold : Brushes.Transparent;
             if (index == current) child.BringIntoView();
         }
@@ -403,7 +403,7 @@ public sealed class CollageStrip : UserControl
         _dropTarget = target;
         foreach (var tile in _tiles.Children.OfType<Border>())
         {
-            var raw = tile.Tag; if (raw is not int index) continue;
+            if (tile.Tag is not int index) continue;
             // The placed-on collage is solid gold; the current collage stays visible in a dimmer
             // gold so the user keeps track of it during the drag.
             tile.BorderBrush = target is { Item2: false } t && t.Item1 == index ? Gold

@@ -68,8 +68,7 @@ public sealed class CoverEditorWindow : Window
         _loading = true;
         // A draft that matches no template gives -1, which clears the selection; _loading stops
         // that assignment from re-applying a template over the cloned or starter draft.
-        var match = _templates.FindIndex(t => t.Id == _draft.TemplateId);
-        _templateBox.SelectedIndex = match;
+        _templateBox.SelectedIndex = _templates.FindIndex(t => t.Id == _draft.TemplateId);
         _loading = false;
         FillFields();
         _canvas.Show(project, _draft);
@@ -214,8 +213,7 @@ public sealed class CoverEditorWindow : Window
         // Items[0] is always the main photo box; SetZone, ChoosePhotoAsync and the Full and Guide
         // buttons rely on that position, and overlays are only ever appended after it.
         if (_draft.Items.Count == 0) _draft.Items.Add(new PhotoBox { Id = "cover_photo" });
-        var zone = _draft.PhotoRectMm ?? new CoverRect { WidthMm = _draft.WidthMm, HeightMm = _draft.HeightMm };
-        SetZone(zone);
+        SetZone(_draft.PhotoRectMm ?? new CoverRect { WidthMm = _draft.WidthMm, HeightMm = _draft.HeightMm });
     }
 
     private static CoverRect? Copy(CoverRect? r) => r == null ? null : new CoverRect { XMm = r.XMm, YMm = r.YMm, WidthMm = r.WidthMm, HeightMm = r.HeightMm };

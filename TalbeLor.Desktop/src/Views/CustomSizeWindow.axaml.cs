@@ -90,10 +90,9 @@ public partial class CustomSizeWindow : Window
     {
         // For example, 300 mm in inches is 11.811023…, shown as "11.811".
         var v = mm / PerUnit(_unit);
-        var s = (_unit == "cm" ? v.ToString("0.###", CultureInfo.InvariantCulture)
+        return _unit == "cm" ? v.ToString("0.###", CultureInfo.InvariantCulture)
                : _unit == "in" ? v.ToString("0.####", CultureInfo.InvariantCulture)
-               : v.ToString("0.##", CultureInfo.InvariantCulture));
-        return s;
+               : v.ToString("0.##", CultureInfo.InvariantCulture);
     }
 
     private string UnitLabel => _unit switch { "cm" => Strings.UnitCm, "in" => Strings.UnitInch, _ => Strings.UnitMm };

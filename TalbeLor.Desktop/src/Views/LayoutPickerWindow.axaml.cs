@@ -207,14 +207,12 @@ public partial class LayoutPickerWindow : Window
                 LayoutFilter.Only3To2Frames => Strings.OnlyLayoutsWhoseEveryFrameIs32Or23OnThePage,
                 _ => Strings.EveryLayoutForThisManyPhotos,
             });
-            // Takes a per-iteration copy for the handler to close over.
-            var captured = option;
             chip.PointerPressed += (_, _) =>
             {
-                _filter = captured;
+                _filter = option;
                 // Reports the filter to the caller and also applies it here, so the window keeps
                 // working when no callback is wired up.
-                _setFilter?.Invoke(captured);
+                _setFilter?.Invoke(option);
                 ApplyFilter();
             };
             _chips[option] = chip;

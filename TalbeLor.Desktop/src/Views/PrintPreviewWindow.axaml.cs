@@ -189,7 +189,7 @@ public partial class PrintPreviewWindow : Window
         // Bleed is zero in trimmed and print-resolution modes, so the trim-line guide is only
         // drawn over the full file. The four values are fractions of the image: left, top, right,
         // bottom.
-        Image.TrimLine = render.BleedX > 0 ? ((double)render.BleedX, (double)render.BleedY, 1 - render.BleedX, 1 - render.BleedY) : null;
+        Image.TrimLine = render.BleedX > 0 ? (render.BleedX, render.BleedY, 1 - render.BleedX, 1 - render.BleedY) : null;
         // keepView is true only when stepping between spreads, so the zoom and pan carry over. A
         // mode switch or the first show starts from a fresh view.
         Image.Show(render.Image, keepView);
@@ -219,8 +219,7 @@ public partial class PrintPreviewWindow : Window
     /// is safe to call from one.
     private PageRender RenderPage(Spread spread, Mode mode, int pixelWidth)
     {
-        var project = _project;
-        var album = project.Album;
+        var album = _project.Album;
         // Counts only visible frames that hold a photo. The ready-to-print text uses this number
         // to choose between singular and plural wording.
         var filled = spread.Items.Count(b => !b.IsHidden && !string.IsNullOrEmpty(b.PhotoId));
@@ -241,7 +240,7 @@ public partial class PrintPreviewWindow : Window
                 ApplyWatermark = false
             };
 
-            using var printed = _printRenderer.Render(project, spread, export, warnings);
+            using var printed = _printRenderer.Render(_project, spread, export, warnings);
             // The print path uses the album's DPI with zero bleed, so no trim line is drawn and
             // the page info reads the bitmap's real pixel size.
             return new PageRender(ToBitmap(printed), mode, album.Dpi, 0, 0, warnings, filled);
@@ -249,7 +248,7 @@ public partial class PrintPreviewWindow : Window
 
         var wholeSpread = mode == Mode.FullFile;
 
-        using var preview = _previewRenderer.RenderPreview(project, spread, pixelWidth, new ExportOptions { ApplyWatermark = false }, null, wholeSpread, false, false);
+        using var preview = _previewRenderer.RenderPreview(_project, spread, pixelWidth, new ExportOptions { ApplyWatermark = false }, null, wholeSpread, false, false);
 
         // The bleed as a fraction of the whole image, for the guide that marks the
         // trim line. Zero bleed means there is no line to draw.

@@ -223,7 +223,7 @@ public sealed class ProofingDashboardWindow : Window
             entry.HasSession ? string.Format(Strings.Rev, Math.Max(1, entry.Revision)) : null,
         }.Where(s => !string.IsNullOrWhiteSpace(s)));
 
-        var card = new Border
+        return new Border
         {
             Padding = new(10, 8),
             CornerRadius = new(6),
@@ -247,6 +247,5 @@ public sealed class ProofingDashboardWindow : Window
                 },
             },
         };
-        return card;
     }
 }

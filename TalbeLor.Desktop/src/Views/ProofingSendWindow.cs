@@ -233,10 +233,9 @@ public sealed class ProofingSendWindow : Window
         {
             // Rendering is the slow part, so it runs off the UI thread and
             // reports as it goes rather than one blocked spinner.
-            var project = _project;
             var rendered = await Task.Run(
                 () => new ProofExporter()
-                        .RenderSpreads(project, null, 1500, 220_000, progress, SettingsStore.Current.ProofFileNameOpacity),
+                        .RenderSpreads(_project, null, 1500, 220_000, progress, SettingsStore.Current.ProofFileNameOpacity),
                 _cancel.Token);
 
             // The upload reports no progress, so the bar goes back to indeterminate after

@@ -127,7 +127,7 @@ public sealed class ProofingStatusWindow : Window
         var close = Ui.Button(S.Close, false, 32);
         close.Click += (_, _) => Close();
 
-        ((Border)_badge).Child = _badgeText;
+        _badge.Child = _badgeText;
 
         var header = new StackPanel { Spacing = 6 };
         header.Children.Add(_title);

@@ -45,8 +45,7 @@ public sealed class SocialExportWindow : Window
         _renderLock = new object();
         _preview = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
         _sizes = Ui.Muted("", 12);
-        var signed = new CheckBox { Content = Strings.SignThePictures, FontWeight = FontWeight.SemiBold };
-        _signed = signed;
+        _signed = new CheckBox { Content = Strings.SignThePictures, FontWeight = FontWeight.SemiBold };
         _studio = Ui.Box(null, Strings.YourStudioName);
         _line = Ui.Muted("", 12);
         _signatureOptions = new StackPanel { Spacing = 10 };

@@ -274,8 +274,8 @@ public sealed partial class SpreadView : Control
     {
         if (SlideOffset() is not {} delta || _slideBack is null || _slidePicture is null) return false;
         // The moved picture is drawn above everything else on the spread.
-        context.DrawImage(_slideBack, new Rect(0, 0, _slideBack.PixelSize.Width, (double)_slideBack.PixelSize.Height), OnPixels(imageRect, _slideBack));
-        context.DrawImage(_slidePicture, new Rect(0, 0, _slidePicture.PixelSize.Width, (double)_slidePicture.PixelSize.Height),
+        context.DrawImage(_slideBack, new Rect(0, 0, _slideBack.PixelSize.Width, _slideBack.PixelSize.Height), OnPixels(imageRect, _slideBack));
+        context.DrawImage(_slidePicture, new Rect(0, 0, _slidePicture.PixelSize.Width, _slidePicture.PixelSize.Height),
             OnPixels(imageRect, _slidePicture).Translate(delta));
         return true;
     }

@@ -107,7 +107,7 @@ public sealed partial class SpreadView : Control
         {
             // Boxes start 28 ms apart in list order, capped at ReflowStaggerMaxMs: the fifth box
             // waits 112 ms, and a long list stops spreading out once it reaches the cap.
-            var delay = Math.Min(i++ * 28d, ReflowStaggerMaxMs);
+            var delay = Math.Min(i++ * ReflowStaggerMs, ReflowStaggerMaxMs);
             // A negative time clamps to zero inside Ease, so a box that has not started yet is
             // drawn at its old geometry, or fully transparent if it is new.
             var t = Ease((ms - delay) / ReflowMs);
@@ -286,7 +286,7 @@ public sealed partial class SpreadView : Control
         var badges = new List<(TalbeLor.Core.Models.PhotoBox, string, Rect)>();
         if (_project is null || _spread is null) return badges;
         // One point in screen pixels.
-        var pxPerPt = 25.4 / 72 * PxPerMm;
+        var pxPerPt = PxPerPt;
         foreach (var box in _spread.Items)
         {
             if (box.IsHidden || box.WidthMm <= 0) continue;
@@ -295,15 +295,15 @@ public sealed partial class SpreadView : Control
             bool Face() => FoldGuard.FaceAtRisk(_project.Album.SpreadWidthMm, box, photo);
             var rect = ScreenRect(box);
             // Boxes under 36 px on either side get no badges, since two 18 px dots would not fit.
-            if (rect.Width < 36 || rect.Height < 36) continue;
+            if (rect.Width < 2 * BadgeSize || rect.Height < 2 * BadgeSize) continue;
             var rounded = FrameStyle.NormalizeMaskShape(box.MaskShape) == "rectangle";
-            var y = rect.Bottom - 18 - 5;
+            var y = rect.Bottom - BadgeSize - BadgeMargin;
             // How far a badge sits in from its corner: clear of the corner's rounding, never past the box's middle.
-            double Beside(double radiusPt) => Math.Clamp(Math.Max(BadgeBesidePx, (rounded ? radiusPt * pxPerPt : 0) + CornerDotInsetPx), CornerDotInsetPx, Math.Max(CornerDotInsetPx, rect.Width / 2 - 9 - 2));
+            double Beside(double radiusPt) => Math.Clamp(Math.Max(BadgeBesidePx, (rounded ? radiusPt * pxPerPt : 0) + CornerDotInsetPx), CornerDotInsetPx, Math.Max(CornerDotInsetPx, rect.Width / 2 - BadgeSize / 2 - 2));
             if (OrientationClassifier.IsMismatch(photo.WidthPx, photo.HeightPx, box.WidthMm, box.HeightMm))
-                badges.Add((box, OrientationWarning, new Rect(rect.Right - Beside(box.CornerRadiusBRPt) - 9, y, 18, 18)));
+                badges.Add((box, OrientationWarning, new Rect(rect.Right - Beside(box.CornerRadiusBRPt) - BadgeSize / 2, y, BadgeSize, BadgeSize)));
             if (Face())
-                badges.Add((box, FoldWarning, new Rect(rect.X + Beside(box.CornerRadiusBLPt) - 9, y, 18, 18)));
+                badges.Add((box, FoldWarning, new Rect(rect.X + Beside(box.CornerRadiusBLPt) - BadgeSize / 2, y, BadgeSize, BadgeSize)));
         }
         return badges;
     }
@@ -350,7 +350,7 @@ public sealed partial class SpreadView : Control
         foreach (var (_, kind, rect) in WarningBadges())
         {
             var face = kind == FoldWarning;
-            context.DrawEllipse(face ? FoldBrush : OrientationBrush, BadgePen, rect.Center, 9, 9);
+            context.DrawEllipse(face ? FoldBrush : OrientationBrush, BadgePen, rect.Center, BadgeSize / 2, BadgeSize / 2);
             var glyph = new FormattedText(face ? "!" : "i", System.Globalization.CultureInfo.InvariantCulture,
                 FlowDirection.LeftToRight, face ? BadgeFace : InfoFace, face ? 11 : 12, Brushes.White);
             context.DrawText(glyph, new Point(rect.Center.X - glyph.Width / 2, rect.Center.Y - glyph.Height / 2));
@@ -377,7 +377,7 @@ public sealed partial class SpreadView : Control
         // The factor is rounded to 4 places so repeated steps do not drift, and clamped between
         // MinZoom and 4. If the clamp leaves the zoom unchanged, the method returns without any
         // work.
-        var z = Math.Clamp(Math.Round(_zoom * factor, 4), MinZoom, 4);
+        var z = Math.Clamp(Math.Round(_zoom * factor, 4), MinZoom, MaxZoom);
         if (Math.Abs(z - _zoom) < 1E-6) return;
         // The anchor's fractional position in the current display is taken before the zoom
         // changes. It is then used to rebuild the pan so that point stays fixed on screen; an
@@ -434,8 +434,8 @@ public sealed partial class SpreadView : Control
 
     private Rect FitArea()
     {
-        var leftRuler = ShowRulers ? 24d : 0;
-        var topRuler = ShowRulers ? 18d : 0;
+        var leftRuler = ShowRulers ? LeftRulerPx : 0;
+        var topRuler = ShowRulers ? TopRulerPx : 0;
         var x = leftRuler + 16;
         var y = topRuler + 16;
         var w = Math.Max(0, Bounds.Width - leftRuler - 32);

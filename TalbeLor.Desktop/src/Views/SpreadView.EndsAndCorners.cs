@@ -182,7 +182,7 @@ public sealed partial class SpreadView : Control
         {
             // While the spread slides away, the ends of the spread being left are drawn one page
             // width plus the 28 px gap further out, so they travel with it.
-            using var move = context.PushTransform(Matrix.CreateTranslation(-(d.Width + 28), 0));
+            using var move = context.PushTransform(Matrix.CreateTranslation(-(d.Width + NeighbourGap), 0));
             RenderStart(context);
         }
 
@@ -192,7 +192,7 @@ public sealed partial class SpreadView : Control
         }
         else if (_endsLeaving > 0 && Sliding)
         {
-            using var move = context.PushTransform(Matrix.CreateTranslation(d.Width + 28, 0));
+            using var move = context.PushTransform(Matrix.CreateTranslation(d.Width + NeighbourGap, 0));
             DrawPlus(context, AddRect(1));
         }
 
@@ -315,7 +315,7 @@ public sealed partial class SpreadView : Control
         // Turning the pointer back by the target's angle lets the hit test work in the unrotated
         // frame.
         var local = Spin(t.Rect, p, -t.Deg);
-        return Corners4.FirstOrDefault(c => Distance(DotLocal(t.Rect, c, RadiusPx(t, c)), local) <= 7);
+        return Corners4.FirstOrDefault(c => Distance(DotLocal(t.Rect, c, RadiusPx(t, c)), local) <= CornerDotHitPx);
     }
     /// <summary>A click just outside a corner, near it, turns it.</summary>
     string? RotateZoneAt(Point p)
@@ -328,7 +328,7 @@ public sealed partial class SpreadView : Control
         var local = Spin(t.Rect, p, -t.Deg);
         // Only points outside the frame count, within 24 px of a corner, so a click inside stays a
         // move.
-        return t.Rect.Contains(local) ? null : Corners4.FirstOrDefault(c => Distance(HandlePoint(t.Rect, c), local) <= 24);
+        return t.Rect.Contains(local) ? null : Corners4.FirstOrDefault(c => Distance(HandlePoint(t.Rect, c), local) <= RotateZonePx);
     }
 
     bool PressedCorner(PointerPressedEventArgs e, Point p)
@@ -382,7 +382,7 @@ public sealed partial class SpreadView : Control
             {
                 deg = Math.Round(deg / 15) * 15;
             }
-            else if (!free && Math.Abs(deg - Math.Round(deg / 90) * 90) <= 3)
+            else if (!free && Math.Abs(deg - Math.Round(deg / 90) * 90) <= RotateRestDeg)
             {
                 deg = Math.Round(deg / 90) * 90;
             }

@@ -50,7 +50,7 @@ public sealed partial class SpreadView : Control
         {
             // Travel is measured per axis in screen pixels, so a move of 3 px right and 3 px down
             // still counts as a click; the threshold does not scale with zoom.
-            if (Math.Abs(at.X - _pressAt.X) < 4 && Math.Abs(at.Y - _pressAt.Y) < 4) return;
+            if (Math.Abs(at.X - _pressAt.X) < TravelPx && Math.Abs(at.Y - _pressAt.Y) < TravelPx) return;
             _travelled = true;
             // Setup runs once, on the first move past the threshold, so a click without travel
             // never opens an undo step.
@@ -125,7 +125,7 @@ public sealed partial class SpreadView : Control
         var surface = FrameGestures.SurfaceOf(_project.Album);
         // A 7-pixel snap tolerance converted to millimetres, so snapping feels the same at any
         // zoom; at 2 px/mm it is 3.5 mm.
-        double tolerance = 7 / scale;
+        double tolerance = SnapPx / scale;
         switch (_gesture)
         {
             case GestureKind.Move:
@@ -413,7 +413,7 @@ public sealed partial class SpreadView : Control
         var selectionPen = new Pen(Gold, 2);
         // Points to pixels: 25.4/72 mm per point times px per mm, so at 2 px/mm 1 pt is about 0.71
         // px.
-        double pxPerPt = 25.4 / 72 * scale;
+        double pxPerPt = PxPerPt;
         foreach (var selected in _selection)
         {
             var selectedRect = ScreenRect(selected);
@@ -513,7 +513,7 @@ public sealed partial class SpreadView : Control
 
     private static void DrawHandle(DrawingContext context, Point at)
     {
-        var rect = new Rect(at.X - 4.5, at.Y - 4.5, 9, 9);
+        var rect = new Rect(at.X - HandlePx / 2, at.Y - HandlePx / 2, HandlePx, HandlePx);
         context.DrawRectangle(Brushes.White, new Pen(new SolidColorBrush(Color.FromRgb(26, 29, 36)), 1.2), rect, 1.5, 1.5);
     }
 }

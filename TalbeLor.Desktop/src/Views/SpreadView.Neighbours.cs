@@ -382,7 +382,7 @@ public sealed partial class SpreadView : Control
         Rect area = Display();
         // The 28 is the gap also used in NeighbourRect and NeighbourRoom. For an area 800 wide,
         // the slide starts 828 away.
-        _slideFrom = side * (area.Width + 28);
+        _slideFrom = side * (area.Width + NeighbourGap);
         _slide = _slideFrom;
         _slideClock = Stopwatch.StartNew();
         EnsureTicking();
@@ -458,14 +458,14 @@ public sealed partial class SpreadView : Control
 
     /// <summary>The page's own strength while neighbours are shown: it rises
     /// from the neighbours' strength as the slide lands.</summary>
-    private double PageOpacity => ShowsNeighbours ? NeighbourOpacity + (1 - 0.82) * SlideProgress : 1;
+    private double PageOpacity => ShowsNeighbours ? NeighbourOpacity + (1 - NeighbourOpacity) * SlideProgress : 1;
 
     /// <summary>How much of the area to the side of the page is held back for
     /// the neighbours. The side is held whether or not a neighbour is present,
     /// so the page does not move when one arrives.</summary>
     private double NeighbourRoom(double areaWidth) =>
         ShowsNeighbours
-            ? System.Math.Clamp(areaWidth * 0.08, 56, 160) + 28
+            ? System.Math.Clamp(areaWidth * 0.08, 56, 160) + NeighbourGap
             : 0;
 
     /// <summary>Where the adjacent page sits, just beyond the area's edge.</summary>
@@ -473,8 +473,8 @@ public sealed partial class SpreadView : Control
     {
         Rect area = Display();
         return side < 0
-            ? new Rect(area.X - 28 - area.Width, area.Y, area.Width, area.Height)
-            : new Rect(area.Right + 28, area.Y, area.Width, area.Height);
+            ? new Rect(area.X - NeighbourGap - area.Width, area.Y, area.Width, area.Height)
+            : new Rect(area.Right + NeighbourGap, area.Y, area.Width, area.Height);
     }
 
     /// <summary>The neighbouring pages beside this one, dimmed, popping in as their pictures
@@ -702,8 +702,8 @@ public sealed partial class SpreadView : Control
         // A handle is grabbed within 9 pixels on each axis, measured in the element's unturned
         // coordinates.
         return Handles.FirstOrDefault(h =>
-            Math.Abs(HandlePoint(rect, h).X - local.X) <= 9 &&
-            Math.Abs(HandlePoint(rect, h).Y - local.Y) <= 9);
+            Math.Abs(HandlePoint(rect, h).X - local.X) <= HandleHitPx / 2 &&
+            Math.Abs(HandlePoint(rect, h).Y - local.Y) <= HandleHitPx / 2);
     }
 
     /// <summary>Press on an overlay: the selected layer's handle first (a

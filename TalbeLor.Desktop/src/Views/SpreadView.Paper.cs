@@ -166,8 +166,8 @@ public sealed partial class SpreadView : Control
             return;
 
         AlbumSettings album = _project.Album;
-        context.FillRectangle(RulerBack, new Rect(0, 0, Bounds.Width, 18));
-        context.FillRectangle(RulerBack, new Rect(0, 0, 24, Bounds.Height));
+        context.FillRectangle(RulerBack, new Rect(0, 0, Bounds.Width, TopRulerPx));
+        context.FillRectangle(RulerBack, new Rect(0, 0, LeftRulerPx, Bounds.Height));
 
         var pxPerCm = mm * 10.0;
         // Labels every n-th centimetre, where n is the smallest of 1, 2, 5, 10 or 20 that leaves
@@ -179,7 +179,7 @@ public sealed partial class SpreadView : Control
 
         // The clip keeps horizontal ticks and labels out of the 24 px corner the vertical ruler
         // already covers.
-        using (context.PushClip(new Rect(24, 0, Math.Max(0, Bounds.Width - 24), 18)))
+        using (context.PushClip(new Rect(LeftRulerPx, 0, Math.Max(0, Bounds.Width - LeftRulerPx), TopRulerPx)))
         {
             // x axis is page-local (0..SpreadWidth) and runs on into the bleed at either end
             for (int cm = (int)Math.Floor(-bleedMm / 10.0); cm * 10.0 <= album.SpreadWidthMm + bleedMm; cm++)
@@ -188,7 +188,7 @@ public sealed partial class SpreadView : Control
                 // In C# a negative cm gives a negative or zero remainder, which still equals 0 for
                 // multiples, so -10 counts as major just like 10.
                 bool major = cm % majorEvery == 0;
-                context.DrawLine(tick, new Point(x, 18), new Point(x, 18 - (major ? 8 : 4)));
+                context.DrawLine(tick, new Point(x, TopRulerPx), new Point(x, TopRulerPx - (major ? 8 : 4)));
                 if (major)
                 {
                     var t = new FormattedText(cm.ToString(CultureInfo.InvariantCulture), CultureInfo.InvariantCulture, FlowDirection.LeftToRight, UiFace, 9.5, RulerTick);
@@ -199,18 +199,18 @@ public sealed partial class SpreadView : Control
                 if (pxPerCm >= 24)
                 {
                     double half = x + pxPerCm / 2.0;
-                    context.DrawLine(tick, new Point(half, 18), new Point(half, 18 - 2.5));
+                    context.DrawLine(tick, new Point(half, TopRulerPx), new Point(half, TopRulerPx - 2.5));
                 }
             }
         }
 
-        using (context.PushClip(new Rect(0, 18, 24, Math.Max(0, Bounds.Height - 18))))
+        using (context.PushClip(new Rect(0, TopRulerPx, LeftRulerPx, Math.Max(0, Bounds.Height - TopRulerPx))))
         {
             for (int cm = (int)Math.Floor(-bleedMm / 10.0); cm * 10.0 <= album.PageHeightMm + bleedMm; cm++)
             {
                 double y = display.Y + cm * pxPerCm;
                 bool major = cm % majorEvery == 0;
-                context.DrawLine(tick, new Point(24, y), new Point(24 - (major ? 8 : 4), y));
+                context.DrawLine(tick, new Point(LeftRulerPx, y), new Point(LeftRulerPx - (major ? 8 : 4), y));
                 if (major)
                 {
                     var t = new FormattedText(cm.ToString(CultureInfo.InvariantCulture), CultureInfo.InvariantCulture, FlowDirection.LeftToRight, UiFace, 9.5, RulerTick);
@@ -219,7 +219,7 @@ public sealed partial class SpreadView : Control
                 if (pxPerCm >= 24)
                 {
                     double half = y + pxPerCm / 2.0;
-                    context.DrawLine(tick, new Point(24, half), new Point(24 - 2.5, half));
+                    context.DrawLine(tick, new Point(LeftRulerPx, half), new Point(LeftRulerPx - 2.5, half));
                 }
             }
         }

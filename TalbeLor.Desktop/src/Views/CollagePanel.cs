@@ -26,7 +26,7 @@ public sealed class CollagePanel : InspectorPanel<PageFill>
     private readonly TextBlock _previewHint = new() { FontSize = 11.5, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
     private readonly StackPanel _solid = new();
     private readonly StackPanel _photo = new();
-    private readonly Slider _gap = new() { Minimum = 0, Maximum = 16 };
+    private readonly Slider _gap = new() { Minimum = 0, Maximum = BackgroundRules.MaxGapPt };
     private readonly TextBlock _gapValue = new() { FontSize = 12, Width = 48, TextAlignment = TextAlignment.Right, VerticalAlignment = VerticalAlignment.Center };
     private Spread? _spread;
     private string _scope = "whole";
@@ -193,7 +193,7 @@ public sealed class CollagePanel : InspectorPanel<PageFill>
         _loading = true;
         // The slider only spans 0 to 16, so a stored gap outside that range is clamped for the
         // thumb. The value label and the summary still show the stored, unclamped gap.
-        _gap.Value = Math.Clamp(spread.GapPt, 0, 16);
+        _gap.Value = Math.Clamp(spread.GapPt, 0, BackgroundRules.MaxGapPt);
         _gapValue.Text = string.Format(Texts.Strings.Pt, spread.GapPt);
         _loading = false;
 

@@ -265,18 +265,18 @@ public sealed class SocialExportWindow : Window
         {
             // The long side is 2048 px. A 600 x 300 mm spread gives a ratio of 2, so the size is
             // 2048 x 1024; a 200 x 400 mm spread gives 0.5, so the size is 1024 x 2048.
-            var width = aspect >= 1 ? 2048 : (int)Math.Round(2048 * aspect);
-            var height = aspect >= 1 ? (int)Math.Round(2048 / aspect) : 2048;
+            var width = aspect >= 1 ? SocialExport.LongSide : (int)Math.Round(SocialExport.LongSide * aspect);
+            var height = aspect >= 1 ? (int)Math.Round(SocialExport.LongSide / aspect) : SocialExport.LongSide;
             return string.Format(Strings.T1PicturePx, width, height);
         }
         // Each carousel panel is one page, half the spread's width. A 600 x 300 mm spread gives a
         // page ratio of 1, so each panel is 2048 x 2048.
         var page = aspect / 2;
-        var panelWidth = page >= 1 ? 2048 : (int)Math.Round(2048 * page);
-        var panelHeight = page >= 1 ? (int)Math.Round(2048 / page) : 2048;
+        var panelWidth = page >= 1 ? SocialExport.LongSide : (int)Math.Round(SocialExport.LongSide * page);
+        var panelHeight = page >= 1 ? (int)Math.Round(SocialExport.LongSide / page) : SocialExport.LongSide;
         // Panels with a width to height ratio below 0.8 or above 1.91 get the padding note added
         // to the size text.
-        var padded = page is < 0.8 or > 1.91 ? Strings.PaddedWithWhiteToFitInstagram : "";
+        var padded = page is < SocialExport.TallestAspect or > SocialExport.WidestAspect ? Strings.PaddedWithWhiteToFitInstagram : "";
         return string.Format(Strings.T2PicturesPxEachPostThemInThisOrderTheLeft, panelWidth, panelHeight, padded);
     }
 }

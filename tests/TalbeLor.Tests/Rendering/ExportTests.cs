@@ -12,7 +12,7 @@ namespace TalbeLor.Tests.Rendering;
 
 public class ExportTests
 {
-    /// <summary>J59: every spread of the album to a folder, sized from mm and DPI, tagged with
+    /// <summary>Every spread of the album to a folder, sized from mm and DPI, tagged with
     /// its DPI and colour profile, with the photo's colour inside its box.</summary>
     [Theory]
     [InlineData(ExportFormat.Jpg, ExportColorSpace.Srgb, true)]
@@ -81,7 +81,7 @@ public class ExportTests
         }
     }
 
-    /// <summary>J59 PDF: the cover page first, then a page per spread at its size in points;
+    /// <summary>PDF: the cover page first, then a page per spread at its size in points;
     /// Adobe RGB is refused with a warning and written as sRGB.</summary>
     [Fact]
     public void Album_exports_as_one_pdf_with_a_page_per_spread()
@@ -103,7 +103,7 @@ public class ExportTests
         Assert.Equal(2, boxes.Count(b => b == (584d, 244d)));
     }
 
-    /// <summary>J60 and J57: a range of spreads with the cover, one collage to a file, and the
+    /// <summary>A range of spreads with the cover, one collage to a file, and the
     /// cover on its own at the cover's size and DPI.</summary>
     [Fact]
     public void A_range_one_collage_and_the_cover_export_on_their_own()

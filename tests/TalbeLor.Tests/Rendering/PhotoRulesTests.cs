@@ -6,7 +6,7 @@ namespace TalbeLor.Tests.Rendering;
 
 public class PhotoRulesTests
 {
-    /// <summary>J44: a face on the fold is flagged, and the nudge slides the crop until it sits
+    /// <summary>A face on the fold is flagged, and the nudge slides the crop until it sits
     /// past the keep-out band; only the crop moves.</summary>
     [Fact]
     public void The_fold_guard_nudges_a_face_off_the_fold()
@@ -26,7 +26,7 @@ public class PhotoRulesTests
         Assert.False(FoldGuard.NudgeClear(200, new PhotoBox { XMm = 80, WidthMm = 40, HeightMm = 40 }, new PhotoAsset { WidthPx = 800, HeightPx = 400 }));
     }
 
-    /// <summary>J19: the date taken, the rating and the colour label, with the size turned upright.</summary>
+    /// <summary>The date taken, the rating and the colour label, with the size turned upright.</summary>
     [Fact]
     public void Photo_metadata_reads_date_rating_label_and_upright_size()
     {

@@ -7,7 +7,7 @@ namespace TalbeLor.Tests.Rendering;
 
 public class SocialAndProofTests
 {
-    /// <summary>J61: one picture of the whole spread, or a carousel of one per page padded to
+    /// <summary>One picture of the whole spread, or a carousel of one per page padded to
     /// Instagram's tallest shape; the signature lands in its corner; files never overwrite.</summary>
     [Fact]
     public void Social_pictures_come_in_each_layout_with_the_signature()
@@ -40,7 +40,7 @@ public class SocialAndProofTests
         foreach (var picture in carousel.Append(plain).Append(signed)) picture.Dispose();
     }
 
-    /// <summary>J64 and J26: proofs of the chosen spreads, small and within the byte budget, with
+    /// <summary>Proofs of the chosen spreads, small and within the byte budget, with
     /// each photo's number and, when asked, its file name baked in.</summary>
     [Fact]
     public void Proofs_render_the_chosen_spreads_with_photo_numbers_and_file_names()
@@ -64,7 +64,7 @@ public class SocialAndProofTests
         Assert.True(labelled.GetPixel(20, 73).Red < 150);
     }
 
-    /// <summary>J66: photos number page by page, in rows from the top, each row left to right;
+    /// <summary>Photos number page by page, in rows from the top, each row left to right;
     /// hidden, empty and off-spread boxes get none.</summary>
     [Fact]
     public void Photos_number_page_by_page_in_rows_left_to_right()

@@ -7,7 +7,7 @@ namespace TalbeLor.Tests.Rendering;
 
 public class SpreadRendererTests
 {
-    /// <summary>J62: print resolution renders the export's file; the other modes a screen picture,
+    /// <summary>Print resolution renders the export's file; the other modes a screen picture,
     /// with or without the (veiled) bleed, at the DPI the preview reports.</summary>
     [Fact]
     public void Print_preview_shows_the_print_file_or_a_screen_picture()

@@ -25,7 +25,7 @@ using static TalbeLor.Tests.Desktop.MainWindowTests;
 
 namespace TalbeLor.Tests.Desktop.Jobs;
 
-/// <summary>The jobs of placing photos, the collage editor and the cover (JOBS.md F, G, H), each
+/// <summary>The jobs of placing photos, the collage editor and the cover, each
 /// done from the main window as a user does it: its buttons, menus, keys and drags.</summary>
 [Collection("LicenceState")]
 public class EditorJobsTests

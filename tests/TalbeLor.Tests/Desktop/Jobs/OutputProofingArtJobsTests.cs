@@ -21,7 +21,7 @@ using static TalbeLor.Tests.Desktop.Views.DialogTests;
 
 namespace TalbeLor.Tests.Desktop.Jobs;
 
-/// <summary>Output, client proofing and ART (JOBS.md I, J, K), each reached from the main window as a
+/// <summary>Output, client proofing and ART, each reached from the main window as a
 /// user reaches it, behind the self-test licence, against the stand-in server.</summary>
 [Collection("LicenceState")]
 public class OutputProofingArtJobsTests

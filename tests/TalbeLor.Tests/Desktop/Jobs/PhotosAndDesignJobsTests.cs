@@ -21,7 +21,7 @@ using static TalbeLor.Tests.Desktop.MainWindowTests;
 namespace TalbeLor.Tests.Desktop.Jobs;
 
 /// <summary>
-/// The photo and gallery jobs, collage browsing and the quick design tools (JOBS.md C, D, E), each
+/// The photo and gallery jobs, collage browsing and the quick design tools, each
 /// reached from the main window the way a user reaches it: its buttons, menus, keys, mouse and
 /// drops, with the system pickers answered by <see cref="Pickers"/>.
 /// </summary>
@@ -29,7 +29,7 @@ namespace TalbeLor.Tests.Desktop.Jobs;
 public class PhotosAndDesignJobsTests
 {
     [Fact]
-    public void J18_J21_J22_PhotosComeInByButtonFolderOrDrop_AndTheGalleryFiltersAndShowsThem()
+    public void PhotosComeInByButtonFolderOrDrop_AndTheGalleryFiltersAndShowsThem()
     {
         var folder = DesktopData.Folder();
         var album = Album(folder, 2);
@@ -97,7 +97,7 @@ public class PhotosAndDesignJobsTests
     }
 
     [Fact]
-    public void J19_J20_MissingPhotosAreFoundInTheirNewFolder_AndChangedFilesAreReadAgain()
+    public void MissingPhotosAreFoundInTheirNewFolder_AndChangedFilesAreReadAgain()
     {
         var folder = DesktopData.Folder();
         var album = Album(folder, 2);
@@ -145,7 +145,7 @@ public class PhotosAndDesignJobsTests
     }
 
     [Fact]
-    public void J23_J24_J25_PMarksTheSelection_ThePreviewPages_AndTheGalleryMovesToItsOwnWindow()
+    public void PMarksTheSelection_ThePreviewPages_AndTheGalleryMovesToItsOwnWindow()
     {
         var album = Album(DesktopData.Folder(), 4);
         HeadlessUi.Run(async () =>
@@ -200,7 +200,7 @@ public class PhotosAndDesignJobsTests
     }
 
     [Fact]
-    public void J26_OriginalFileNames_ShowWhereAndHowStronglyTheViewMenuSays()
+    public void OriginalFileNames_ShowWhereAndHowStronglyTheViewMenuSays()
     {
         var album = Album(DesktopData.Folder(), 2);
         HeadlessUi.Run(async () =>
@@ -228,7 +228,7 @@ public class PhotosAndDesignJobsTests
     }
 
     [Fact]
-    public void J27_J28_J29_CollagesAreReachedByButtonsKeysStripAndNeighbours_InEachViewAndTheTimeline()
+    public void CollagesAreReachedByButtonsKeysStripAndNeighbours_InEachViewAndTheTimeline()
     {
         var album = Album(DesktopData.Folder(), 4);
         HeadlessUi.Run(async () =>
@@ -285,7 +285,7 @@ public class PhotosAndDesignJobsTests
     }
 
     [Fact]
-    public void J30_TheTimelineSplitsMergesAndShiftsCollages_AndAsksBeforeCrowdingOne()
+    public void TheTimelineSplitsMergesAndShiftsCollages_AndAsksBeforeCrowdingOne()
     {
         var album = Album(DesktopData.Folder(), 9);
         var twoOfThem = AlbumSession.Open(album);
@@ -337,7 +337,7 @@ public class PhotosAndDesignJobsTests
     }
 
     [Fact]
-    public void J31_J32_J33_J34_TheCollageTakesAnotherLayout_PickedShuffledByTheEngineMirroredOrFlipped()
+    public void TheCollageTakesAnotherLayout_PickedShuffledByTheEngineMirroredOrFlipped()
     {
         var album = Album(DesktopData.Folder(), 2);
         HeadlessUi.Run(async () =>
@@ -387,7 +387,7 @@ public class PhotosAndDesignJobsTests
     }
 
     [Fact]
-    public void J35_J36_TheAlbumIsRedesigned_OrArrangedByCaptureTime_OnceThePhotosCarryOne()
+    public void TheAlbumIsRedesigned_OrArrangedByCaptureTime_OnceThePhotosCarryOne()
     {
         var album = Album(DesktopData.Folder(), 4);
         HeadlessUi.Run(async () =>
@@ -429,7 +429,7 @@ public class PhotosAndDesignJobsTests
     }
 
     [Fact]
-    public void J37_TheMarkedPhotos_BecomeTheAlbum_AfterThePlanIsAgreed()
+    public void TheMarkedPhotos_BecomeTheAlbum_AfterThePlanIsAgreed()
     {
         var album = Album(DesktopData.Folder(), 4);
         HeadlessUi.Run(async () =>
@@ -462,7 +462,7 @@ public class PhotosAndDesignJobsTests
     }
 
     [Fact]
-    public void J38_J39_AnAlbumIsMadeFromAFolder_OrFromTheClientsSelectionInTheirOrder()
+    public void AnAlbumIsMadeFromAFolder_OrFromTheClientsSelectionInTheirOrder()
     {
         var folder = DesktopData.Folder();
         var wedding = Path.Combine(folder, "wedding");

@@ -26,17 +26,16 @@ using static TalbeLor.Tests.Desktop.MainWindowTests;
 namespace TalbeLor.Tests.Desktop.Jobs;
 
 /// <summary>
-/// The jobs of start-up, licence and account (J03–J08), album files (J09–J15) and the program's
-/// settings and help (J81–J87), each reached from the main window as a user reaches it, with the
-/// stand-in server for what calls a server. J01/J02 (the gate refused, the activation window), J16
-/// (--roundtrip) and J17 (second launch) have their tests in MainWindowTests, DialogTests,
-/// ProgramModesTests and DesktopServicesTests.
+/// The jobs of start-up, licence and account, album files and the program's settings and help,
+/// each reached from the main window as a user reaches it, with the stand-in server for what calls
+/// a server. The refused gate and the activation window, --roundtrip and the second launch have
+/// their tests in MainWindowTests, DialogTests, ProgramModesTests and DesktopServicesTests.
 /// </summary>
 [Collection("LicenceState")]
 public class StartAndFilesJobsTests
 {
     [Fact]
-    public void J03_J04_J06_TheLicenceMenu_ShowsTheLicence_RefreshKeepsIt_DeactivatingIsRefused() => HeadlessUi.Run(() =>
+    public void TheLicenceMenu_ShowsTheLicence_RefreshKeepsIt_DeactivatingIsRefused() => HeadlessUi.Run(() =>
     {
         var window = Open();
         var button = window.FindControl<Button>("LicenseButton")!;
@@ -71,7 +70,7 @@ public class StartAndFilesJobsTests
     });
 
     [Fact]
-    public void J05_J08_WithNoCredits_BuyTakesThePlaceOfExport_AndTheRefusedUnlockLetsNothingOut()
+    public void WithNoCredits_BuyTakesThePlaceOfExport_AndTheRefusedUnlockLetsNothingOut()
     {
         var album = Album(DesktopData.Folder(), 2);
         HeadlessUi.Run(() =>
@@ -111,7 +110,7 @@ public class StartAndFilesJobsTests
     }
 
     [Fact]
-    public void J07_TheOfferBanner_ShowsTheShopsOffer_ToATrialOnly_UntilDismissed() => HeadlessUi.Run(() =>
+    public void TheOfferBanner_ShowsTheShopsOffer_ToATrialOnly_UntilDismissed() => HeadlessUi.Run(() =>
     {
         var offer = Path.Combine(StandInHost.DataDir, "offer.json");
         void Shop(string name) => File.WriteAllText(offer, $$"""
@@ -153,7 +152,7 @@ public class StartAndFilesJobsTests
     });
 
     [Fact]
-    public void J09_J10_ANewAlbum_TakesACustomSizeFromTheLabsPsdTemplate() => HeadlessUi.Run(() =>
+    public void ANewAlbum_TakesACustomSizeFromTheLabsPsdTemplate() => HeadlessUi.Run(() =>
     {
         var folder = DesktopData.Folder();
         // The lab's spread: two 200 × 250 mm pages at 254 dpi, guides for 3 mm of bleed, 10 mm of safe margin and the fold.
@@ -192,7 +191,7 @@ public class StartAndFilesJobsTests
     });
 
     [Fact]
-    public void J11_J12_J15_AlbumsOpenFromTheMenuAndTheRecentLists_AfterUnsavedWorkIsSettled()
+    public void AlbumsOpenFromTheMenuAndTheRecentLists_AfterUnsavedWorkIsSettled()
     {
         var (first, second) = (Album(DesktopData.Folder(), 2, "Harbour"), Album(DesktopData.Folder(), 2, "Garden"));
         HeadlessUi.Run(() =>
@@ -240,7 +239,7 @@ public class StartAndFilesJobsTests
     }
 
     [Fact]
-    public void J13_J14_SaveSaveAsAndAutoSave_FollowTheSaveStatusPill()
+    public void SaveSaveAsAndAutoSave_FollowTheSaveStatusPill()
     {
         var folder = DesktopData.Folder();
         var album = Album(folder, 2);
@@ -292,7 +291,7 @@ public class StartAndFilesJobsTests
     }
 
     [Fact]
-    public void J81_J82_J83_ThemeLanguageAndPlacement_AreRemembered() => HeadlessUi.Run(() =>
+    public void ThemeLanguageAndPlacement_AreRemembered() => HeadlessUi.Run(() =>
     {
         var window = Open();
         var other = Themes.All.First(p => p.Name != Themes.Current.Name);
@@ -330,7 +329,7 @@ public class StartAndFilesJobsTests
     });
 
     [Fact]
-    public void J84_CheckForUpdates_SaysUpToDate_OrOffersTheNewestRelease() => HeadlessUi.Run(() =>
+    public void CheckForUpdates_SaysUpToDate_OrOffersTheNewestRelease() => HeadlessUi.Run(() =>
     {
         var releases = Path.Combine(StandInHost.DataDir, "releases.json");
         var window = Open();
@@ -357,7 +356,7 @@ public class StartAndFilesJobsTests
     });
 
     [Fact]
-    public void J85_J86_J87_HelpReportsAProblem_OpensTheLogAndTheTutorials_AndSaysWhatThisIs() => HeadlessUi.Run(() =>
+    public void HelpReportsAProblem_OpensTheLogAndTheTutorials_AndSaysWhatThisIs() => HeadlessUi.Run(() =>
     {
         var window = Open();
         Menu(window, Strings.Help, Strings.ReportAProblem);

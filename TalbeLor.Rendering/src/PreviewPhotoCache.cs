@@ -19,6 +19,9 @@ public sealed class PreviewPhotoCache : IPhotoImageSource, IDisposable
     /// </summary>
     private readonly LinkedList<string> _recency = new(); // Front = least recently used.
     private long _bytesHeld;
+    /// <summary>Open leases per bitmap; an evicted bitmap that still has some is disposed when the last ends.</summary>
+    private readonly Dictionary<SKBitmap, int> _leases = new(ReferenceEqualityComparer.Instance);
+    private readonly HashSet<SKBitmap> _evicted = new(ReferenceEqualityComparer.Instance);
 
     /// <summary>
     /// The default budget is 90% of 500 MiB: 524,288,000 * 9 / 10 = 471,859,200 bytes.
@@ -47,7 +50,7 @@ public sealed class PreviewPhotoCache : IPhotoImageSource, IDisposable
                 Touch(path);
                 // Leases are created with false, so the caller must not dispose the shared bitmap;
                 // the cache keeps ownership.
-                return new PhotoImageLease(hit.Bitmap, false);
+                return Lease(hit.Bitmap);
             }
         }
 
@@ -60,7 +63,7 @@ public sealed class PreviewPhotoCache : IPhotoImageSource, IDisposable
             {
                 decoded?.Dispose();
                 Touch(path);
-                return new PhotoImageLease(hit.Bitmap, false);
+                return Lease(hit.Bitmap);
             }
             // Room is made before inserting, so after this call the held bytes plus the new bitmap
             // fit the budget unless the bitmap alone is larger.
@@ -68,7 +71,7 @@ public sealed class PreviewPhotoCache : IPhotoImageSource, IDisposable
             _entries[path] = new Entry(decoded!, decoded?.ByteCount ?? 0);
             _bytesHeld += decoded?.ByteCount ?? 0;
             Touch(path);
-            return new PhotoImageLease(decoded!, false);
+            return Lease(decoded);
         }
     }
 
@@ -122,8 +125,26 @@ public sealed class PreviewPhotoCache : IPhotoImageSource, IDisposable
             if (_entries.Remove(path, out var entry))
             {
                 _bytesHeld -= entry.Bytes;
-                entry.Bitmap?.Dispose();
+                if (entry.Bitmap is { } bitmap && _leases.ContainsKey(bitmap)) _evicted.Add(bitmap);
+                else entry.Bitmap?.Dispose();
             }
+        }
+    }
+
+    private PhotoImageLease Lease(SKBitmap? bitmap)
+    {
+        if (bitmap is null) return new PhotoImageLease(null, false);
+        _leases[bitmap] = _leases.GetValueOrDefault(bitmap) + 1;
+        return new PhotoImageLease(bitmap, false, () => Release(bitmap));
+    }
+
+    private void Release(SKBitmap bitmap)
+    {
+        lock (_gate)
+        {
+            if (--_leases[bitmap] > 0) return;
+            _leases.Remove(bitmap);
+            if (_evicted.Remove(bitmap)) bitmap.Dispose();
         }
     }
 

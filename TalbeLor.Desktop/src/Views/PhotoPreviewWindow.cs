@@ -128,9 +128,17 @@ public sealed class PhotoPreviewWindow : Window
             + (photo.WidthPx > 0 ? string.Format(Strings.PixelSizeSuffix, photo.WidthPx, photo.HeightPx) : "");
 
         // The thumbnail is shown only if no newer Show call has started while it loaded; a stale
-        // one would overwrite the newer photo.
-        if (_thumbnails is not null && await _thumbnails.GetAsync(photo) is { } thumb && generation == _generation)
-            Replace(new Bitmap(new System.IO.MemoryStream(thumb)), keepView: false);
+        // one would overwrite the newer photo. A thumbnail that fails is logged, and the full
+        // image is still loaded.
+        try
+        {
+            if (_thumbnails is not null && await _thumbnails.GetAsync(photo) is { } thumb && generation == _generation)
+                Replace(new Bitmap(new System.IO.MemoryStream(thumb)), keepView: false);
+        }
+        catch (System.Exception ex)
+        {
+            Services.Log.Error("thumbnail of " + photo.Path, ex);
+        }
 
         SkiaSharp.SKBitmap? full = null;
         try

@@ -33,6 +33,16 @@ public class SpreadRendererTests
         Samples.Near(Samples.Blue, whole.GetPixel(306, 80));
         // The bleed is veiled, lighter than the page beside it.
         Assert.True(whole.GetPixel(2, 80).Red > Samples.Blue.Red + 40);
+
+        // A load past the budget evicts a photo still being drawn; it lasts until its lease ends.
+        using var small = new PreviewPhotoCache(300, 1);
+        var held = small.Load(project.Photos[0].Path, SKColorSpace.CreateSrgb());
+        small.Load(samples.Photo("blue.jpg", 60, 40, Samples.Blue), SKColorSpace.CreateSrgb()).Dispose();
+        var photo = held.Bitmap!;
+        Assert.NotEqual(IntPtr.Zero, photo.Handle);
+        Samples.Near(Samples.Red, photo.GetPixel(150, 100));
+        held.Dispose();
+        Assert.Equal(IntPtr.Zero, photo.Handle);
     }
 
     [Fact]

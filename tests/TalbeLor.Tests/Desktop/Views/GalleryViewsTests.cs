@@ -189,6 +189,9 @@ public sealed class GalleryViewsTests
     {
         using var folder = new TempFolder();
         var session = Album(folder, 3);
+        // A damaged thumbnail of the photo it opens on is passed over for the full image.
+        var opened = session.Project.Photos[1];
+        File.WriteAllBytes(session.Thumbnails.GetCachePath(opened.Path, opened.ExifOrientation)!, [1, 2, 3]);
         var owner = Host(new Panel());
         var preview = new PhotoPreviewWindow(session.Project.Photos, 1, new ThumbnailService(session));
         preview.Show(owner);
